@@ -248,17 +248,17 @@ namespace Quantum
             else if (!seated) { car->Driver = EntityRef.None; car->TransferPhase = 0; }
             UpdateHeldDoors(frame, car, *transform, c);
 
-            // A closed entrance on a walkable-interior car cuts throttle, so the car cannot drive
-            // off with its ramp in the wrong state.
-            var closed = c.WalkableInterior && UpdateEntrance(frame, entity, car, *transform, c, throttle != 0);
-            if (closed) { throttle = 0; car->Throttle = 0; }
+            // An entrance that is not fully shut on a walkable-interior car cuts throttle, so the
+            // car cannot drive off with its ramp in the wrong state.
+            var open = c.WalkableInterior && UpdateEntrance(frame, entity, car, *transform, c, throttle != 0);
+            if (open) { throttle = 0; car->Throttle = 0; }
 
             car->WindowOpenAmount = HeistMath.Move(car->WindowOpenAmount,
                 car->WindowsOpen ? FP._1 : FP._0, dt * HeistMath.F(1250));
             // Input opposite to the current motion above HeistMath.F(250) speed counts as braking,
             // not as driving the other way.
             var reverse = throttle * car->Speed < -HeistMath.F(250);
-            car->Brake = !seated || car->TransferPhase != 0 || closed ? FP._1 : reverse ? FPMath.Abs(throttle) : FP._0;
+            car->Brake = !seated || car->TransferPhase != 0 || open ? FP._1 : reverse ? FPMath.Abs(throttle) : FP._0;
             car->Handbraking = brake;
             car->Throttle = HeistMath.Move(car->Throttle,
                 reverse ? FP._0 : throttle, dt * 4);
@@ -564,7 +564,7 @@ namespace Quantum
         private static unsafe void ToggleEntrance(Frame frame, EntityRef entity, HeistVehicle* car)
         {
             var c = frame.FindAsset<HeistVehicleConfig>(car->Config);
-            // Bit 2 set means the entrance is closed. Opening is always allowed, but closing waits
+            // Bit 2 set means the entrance is open. Opening is always allowed, but closing waits
             // until nobody stands in the ramp area.
             var closed = (car->HeldDoorMask & 2) != 0;
             if (closed && !EntranceClear(frame, frame.Get<Transform3D>(entity), c)) return;

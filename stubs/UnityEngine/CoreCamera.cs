@@ -1,0 +1,217 @@
+// Stand-in for the engine's Camera and AudioListener: projection math and the values set on them; nothing is drawn.
+namespace UnityEngine
+{
+    using System;
+    using System.Collections.Generic;
+
+    public enum CameraClearFlags
+    {
+        Skybox = 1,
+        Color = 2,
+        SolidColor = 2,
+        Depth = 3,
+        Nothing = 4,
+    }
+
+    [Flags]
+    public enum DepthTextureMode
+    {
+        None = 0,
+        Depth = 1,
+        DepthNormals = 2,
+        MotionVectors = 4,
+    }
+
+    public sealed class Camera : Behaviour
+    {
+        Matrix4x4? customProjection;
+
+        public float fieldOfView { get; set; } = 60f;
+        public float nearClipPlane { get; set; } = 0.3f;
+        public float farClipPlane { get; set; } = 1000f;
+        public bool orthographic { get; set; }
+        public float orthographicSize { get; set; } = 5f;
+        public float depth { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public int eventMask { get; set; } = -1;
+        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
+        public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
+        public RenderTexture targetTexture { get; set; }
+        public Rect rect { get; set; } = new(0f, 0f, 1f, 1f);
+        public bool allowHDR { get; set; } = true;
+        public bool allowMSAA { get; set; } = true;
+        public bool useOcclusionCulling { get; set; } = true;
+        public DepthTextureMode depthTextureMode { get; set; }
+        public int targetDisplay { get; set; }
+        public float aspectOverride { get; set; }
+
+        public static Camera current { get; internal set; }
+
+        // The first enabled camera tagged MainCamera.
+        public static Camera main
+        {
+            get
+            {
+                foreach (var c in allCameras)
+                {
+                    if (c.CompareTag("MainCamera"))
+                    {
+                        return c;
+                    }
+                }
+
+                return null;
+            }
+        }
+
+        public static Camera[] allCameras
+        {
+            get
+            {
+                var list = new List<Camera>();
+                foreach (var o in Engine.FindObjects(typeof(Camera), false))
+                {
+                    var c = (Camera)o;
+                    if (c.isActiveAndEnabled)
+                    {
+                        list.Add(c);
+                    }
+                }
+
+                list.Sort((a, b) => a.depth.CompareTo(b.depth));
+                return list.ToArray();
+            }
+        }
+
+        public static int allCamerasCount => allCameras.Length;
+
+        public int pixelWidth => (int)pixelRect.width;
+        public int pixelHeight => (int)pixelRect.height;
+
+        public Rect pixelRect
+        {
+            get
+            {
+                float w = targetTexture != null ? targetTexture.width : Screen.width;
+                float h = targetTexture != null ? targetTexture.height : Screen.height;
+                var r = rect;
+                return new Rect(r.x * w, r.y * h, r.width * w, r.height * h);
+            }
+        }
+
+        public float aspect
+        {
+            get
+            {
+                if (aspectOverride > 0f)
+                {
+                    return aspectOverride;
+                }
+
+                var p = pixelRect;
+                return p.height > 0f ? p.width / p.height : 1f;
+            }
+            set => aspectOverride = value;
+        }
+
+        public void ResetAspect() => aspectOverride = 0f;
+
+        public Matrix4x4 projectionMatrix
+        {
+            get => customProjection ?? (orthographic
+                ? Matrix4x4.Ortho(-orthographicSize * aspect, orthographicSize * aspect, -orthographicSize, orthographicSize, nearClipPlane, farClipPlane)
+                : Matrix4x4.Perspective(fieldOfView, aspect, nearClipPlane, farClipPlane));
+            set => customProjection = value;
+        }
+
+        public void ResetProjectionMatrix() => customProjection = null;
+
+        // Camera space looks down -Z, as the engine's view matrices do.
+        public Matrix4x4 worldToCameraMatrix =>
+            Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
+
+        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
+
+        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
+
+        public Vector3 WorldToViewportPoint(Vector3 position)
+        {
+            var clip = projectionMatrix * (worldToCameraMatrix * new Vector4(position.x, position.y, position.z, 1f));
+            var w = MathF.Abs(clip.w) < 1e-12f ? 1e-12f : clip.w;
+            var depthAlong = Vector3.Dot(position - transform.position, transform.forward);
+            return new Vector3(clip.x / w * 0.5f + 0.5f, clip.y / w * 0.5f + 0.5f, depthAlong);
+        }
+
+        public Vector3 ViewportToScreenPoint(Vector3 v)
+        {
+            var p = pixelRect;
+            return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
+        }
+
+        public Vector3 ScreenToViewportPoint(Vector3 s)
+        {
+            var p = pixelRect;
+            return new Vector3((s.x - p.x) / p.width, (s.y - p.y) / p.height, s.z);
+        }
+
+        public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
+
+        // The points on the near and far planes under a viewport point.
+        void NearFar(Vector3 viewport, out Vector3 near, out Vector3 far)
+        {
+            var inv = (projectionMatrix * worldToCameraMatrix).inverse;
+            var x = viewport.x * 2f - 1f;
+            var y = viewport.y * 2f - 1f;
+            near = inv.MultiplyPoint(new Vector3(x, y, -1f));
+            far = inv.MultiplyPoint(new Vector3(x, y, 1f));
+        }
+
+        public Vector3 ViewportToWorldPoint(Vector3 viewport)
+        {
+            NearFar(viewport, out var near, out var far);
+            var fwd = transform.forward;
+            var origin = transform.position;
+            var dn = Vector3.Dot(near - origin, fwd);
+            var df = Vector3.Dot(far - origin, fwd);
+            var t = MathF.Abs(df - dn) < 1e-9f ? 0f : (viewport.z - dn) / (df - dn);
+            return Vector3.LerpUnclamped(near, far, t);
+        }
+
+        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
+
+        public Ray ViewportPointToRay(Vector3 viewport)
+        {
+            NearFar(viewport, out var near, out var far);
+            return new Ray(near, far - near);
+        }
+
+        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
+
+        public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
+        {
+            // Corners in camera-local space (looking down +Z of the transform).
+            var local = new[] { new Vector2(viewport.xMin, viewport.yMin), new Vector2(viewport.xMin, viewport.yMax), new Vector2(viewport.xMax, viewport.yMax), new Vector2(viewport.xMax, viewport.yMin) };
+            for (var i = 0; i < 4 && i < outCorners.Length; i++)
+            {
+                var world = ViewportToWorldPoint(new Vector3(local[i].x, local[i].y, z));
+                outCorners[i] = transform.InverseTransformPoint(world);
+            }
+        }
+
+        public enum MonoOrStereoscopicEye
+        {
+            Left,
+            Right,
+            Mono,
+        }
+
+        /// <summary>Renders nothing but raises the pipeline's per-camera callbacks.</summary>
+        public void Render() => Rendering.RenderPipelineManager.RenderCamera(this, targetTexture);
+    }
+
+    public sealed class AudioListener : Behaviour
+    {
+        public static float volume { get; set; } = 1f;
+        public static bool pause { get; set; }
+    }
+}

@@ -1,0 +1,89 @@
+// Stand-in for the engine's UnityEngine.Events: UnityAction delegates and UnityEvent listener lists.
+namespace UnityEngine.Events
+{
+    using System;
+    using System.Collections.Generic;
+
+    public delegate void UnityAction();
+
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
+
+    public delegate void UnityAction<T0, T1, T2>(T0 arg0, T1 arg1, T2 arg2);
+
+    [Serializable]
+    public abstract class UnityEventBase
+    {
+        // Listener exceptions are logged and the rest still run, as in the engine.
+        protected static void Run(Action call)
+        {
+            try
+            {
+                call();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent : UnityEventBase
+    {
+        // Not serialized: the cloner leaves runtime listeners behind like the engine.
+        [NonSerialized]
+        List<UnityAction> listeners = new();
+
+        public void AddListener(UnityAction call) => (listeners ??= new()).Add(call);
+        public void RemoveListener(UnityAction call) => listeners?.Remove(call);
+        public void RemoveAllListeners() => listeners?.Clear();
+
+        public void Invoke()
+        {
+            foreach (var l in (listeners ?? new()).ToArray())
+            {
+                Run(() => l());
+            }
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        [NonSerialized]
+        List<UnityAction<T0>> listeners = new();
+
+        public void AddListener(UnityAction<T0> call) => (listeners ??= new()).Add(call);
+        public void RemoveListener(UnityAction<T0> call) => listeners?.Remove(call);
+        public void RemoveAllListeners() => listeners?.Clear();
+
+        public void Invoke(T0 arg0)
+        {
+            foreach (var l in (listeners ?? new()).ToArray())
+            {
+                Run(() => l(arg0));
+            }
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0, T1> : UnityEventBase
+    {
+        [NonSerialized]
+        List<UnityAction<T0, T1>> listeners = new();
+
+        public void AddListener(UnityAction<T0, T1> call) => (listeners ??= new()).Add(call);
+        public void RemoveListener(UnityAction<T0, T1> call) => listeners?.Remove(call);
+        public void RemoveAllListeners() => listeners?.Clear();
+
+        public void Invoke(T0 arg0, T1 arg1)
+        {
+            foreach (var l in (listeners ?? new()).ToArray())
+            {
+                Run(() => l(arg0, arg1));
+            }
+        }
+    }
+}

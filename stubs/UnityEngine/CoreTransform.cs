@@ -1,0 +1,371 @@
+// Stand-in for the engine's Transform hierarchy (local TRS, world space derived through the parents).
+namespace UnityEngine
+{
+    using System.Collections;
+    using System.Collections.Generic;
+
+    public enum Space
+    {
+        World,
+        Self,
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform parentInternal;
+        internal readonly List<Transform> children = new();
+        Vector3 m_LocalPosition;
+        Quaternion m_LocalRotation = Quaternion.identity;
+        Vector3 m_LocalScale = Vector3.one;
+
+        public bool hasChanged { get; set; }
+
+        public Vector3 localPosition
+        {
+            get => m_LocalPosition;
+            set
+            {
+                m_LocalPosition = value;
+                hasChanged = true;
+            }
+        }
+
+        public Quaternion localRotation
+        {
+            get => m_LocalRotation;
+            set
+            {
+                m_LocalRotation = Quaternion.Normalize(value);
+                hasChanged = true;
+            }
+        }
+
+        public Vector3 localScale
+        {
+            get => m_LocalScale;
+            set
+            {
+                m_LocalScale = value;
+                hasChanged = true;
+            }
+        }
+
+        public Vector3 localEulerAngles
+        {
+            get => m_LocalRotation.eulerAngles;
+            set => localRotation = Quaternion.Euler(value);
+        }
+
+        public Vector3 position
+        {
+            get => parentInternal is null ? m_LocalPosition : parentInternal.TransformPoint(m_LocalPosition);
+            set => localPosition = parentInternal is null ? value : parentInternal.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => parentInternal is null ? m_LocalRotation : parentInternal.rotation * m_LocalRotation;
+            set => localRotation = parentInternal is null ? value : Quaternion.Inverse(parentInternal.rotation) * value;
+        }
+
+        public Vector3 eulerAngles
+        {
+            get => rotation.eulerAngles;
+            set => rotation = Quaternion.Euler(value);
+        }
+
+        // Component-wise product of the scales: exact without skew, like the engine's approximation.
+        public Vector3 lossyScale => parentInternal is null ? m_LocalScale : Vector3.Scale(parentInternal.lossyScale, m_LocalScale);
+
+        public Vector3 forward
+        {
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value);
+        }
+
+        public Vector3 right
+        {
+            get => rotation * Vector3.right;
+            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
+        }
+
+        public Vector3 up
+        {
+            get => rotation * Vector3.up;
+            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
+        }
+
+        public Matrix4x4 localToWorldMatrix
+        {
+            get
+            {
+                var local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
+                return parentInternal is null ? local : parentInternal.localToWorldMatrix * local;
+            }
+        }
+
+        public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
+
+        public Transform parent
+        {
+            get => parentInternal;
+            set => SetParent(value, true);
+        }
+
+        public Transform root
+        {
+            get
+            {
+                var t = this;
+                while (t.parentInternal is not null)
+                {
+                    t = t.parentInternal;
+                }
+
+                return t;
+            }
+        }
+
+        public int childCount => children.Count;
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, parentInternal))
+            {
+                return;
+            }
+
+            for (var t = p; t is not null; t = t.parentInternal)
+            {
+                if (ReferenceEquals(t, this))
+                {
+                    Debug.LogError("Cannot make a transform a child of itself.");
+                    return;
+                }
+            }
+
+            Vector3 pos = position, scale = lossyScale;
+            var rot = rotation;
+            var wasScene = gameObject.scene;
+            parentInternal?.children.Remove(this);
+            parentInternal = p;
+            p?.children.Add(this);
+            if (p is null)
+            {
+                // A new root stays in the scene it was in.
+                gameObject.m_Scene = wasScene;
+            }
+
+            if (worldPositionStays)
+            {
+                m_LocalPosition = p is null ? pos : p.InverseTransformPoint(pos);
+                m_LocalRotation = p is null ? rot : Quaternion.Normalize(Quaternion.Inverse(p.rotation) * rot);
+                var ps = p is null ? Vector3.one : p.lossyScale;
+                m_LocalScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+
+            hasChanged = true;
+            if (p is not null && p.gameObject.m_IsAsset && !gameObject.m_IsAsset)
+            {
+                // Parts parented under a prefab become part of the prefab asset.
+                foreach (var t in GetComponentsInChildren<Transform>(true))
+                {
+                    t.gameObject.m_IsAsset = true;
+                    t.gameObject.m_Scene = default;
+                }
+            }
+
+            Engine.RefreshActivation(gameObject);
+            Engine.SendMessageToSubtree(gameObject, "OnTransformParentChanged");
+        }
+
+        static float Div(float a, float b) => b == 0f ? a : a / b;
+
+        public void SetPositionAndRotation(Vector3 pos, Quaternion rot)
+        {
+            rotation = rot;
+            position = pos;
+        }
+
+        public void SetLocalPositionAndRotation(Vector3 pos, Quaternion rot)
+        {
+            localRotation = rot;
+            localPosition = pos;
+        }
+
+        public void GetPositionAndRotation(out Vector3 pos, out Quaternion rot)
+        {
+            pos = position;
+            rot = rotation;
+        }
+
+        public void GetLocalPositionAndRotation(out Vector3 pos, out Quaternion rot)
+        {
+            pos = m_LocalPosition;
+            rot = m_LocalRotation;
+        }
+
+        // Composed level by level (exactly the matrix product, without building matrices).
+        public Vector3 TransformPoint(Vector3 p)
+        {
+            var local = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
+            return parentInternal is null ? local : parentInternal.TransformPoint(local);
+        }
+        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
+        public Vector3 TransformVector(Vector3 v)
+        {
+            var local = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
+            return parentInternal is null ? local : parentInternal.TransformVector(local);
+        }
+
+        static Vector3 Unscale(Vector3 v, Vector3 s) => new(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
+
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            var inParent = parentInternal is null ? p : parentInternal.InverseTransformPoint(p);
+            return Unscale(Quaternion.Inverse(m_LocalRotation) * (inParent - m_LocalPosition), m_LocalScale);
+        }
+
+        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
+        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
+        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
+        public Vector3 InverseTransformVector(Vector3 v)
+        {
+            var inParent = parentInternal is null ? v : parentInternal.InverseTransformVector(v);
+            return Unscale(Quaternion.Inverse(m_LocalRotation) * inParent, m_LocalScale);
+        }
+
+        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
+
+        public void Translate(Vector3 translation, Space relativeTo) =>
+            position += relativeTo == Space.World ? translation : TransformDirection(translation);
+
+        public void Translate(Vector3 translation, Transform relativeTo) =>
+            position += relativeTo is null ? translation : relativeTo.TransformDirection(translation);
+
+        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
+
+        public void Rotate(Vector3 eulers, Space relativeTo)
+        {
+            var q = Quaternion.Euler(eulers);
+            if (relativeTo == Space.Self)
+            {
+                localRotation = m_LocalRotation * q;
+            }
+            else
+            {
+                rotation = q * rotation;
+            }
+        }
+
+        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
+        public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
+
+        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
+
+        public void Rotate(Vector3 axis, float angle, Space relativeTo)
+        {
+            if (relativeTo == Space.Self)
+            {
+                localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
+            }
+            else
+            {
+                rotation = Quaternion.AngleAxis(angle, axis) * rotation;
+            }
+        }
+
+        public void RotateAround(Vector3 point, Vector3 axis, float angle)
+        {
+            var q = Quaternion.AngleAxis(angle, axis);
+            position = point + q * (position - point);
+            rotation = q * rotation;
+        }
+
+        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
+        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
+        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
+
+        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
+        {
+            var d = worldPosition - position;
+            if (d.sqrMagnitude > 1e-12f)
+            {
+                rotation = Quaternion.LookRotation(d, worldUp);
+            }
+        }
+
+        public Transform GetChild(int index) => children[index];
+
+        // "a/b/c" walks down by names.
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                Transform next = null;
+                foreach (var c in t.children)
+                {
+                    if (c.name == part)
+                    {
+                        next = c;
+                        break;
+                    }
+                }
+
+                if (next is null)
+                {
+                    return null;
+                }
+
+                t = next;
+            }
+
+            return t;
+        }
+
+        public bool IsChildOf(Transform p)
+        {
+            for (var t = this; t is not null; t = t.parentInternal)
+            {
+                if (ReferenceEquals(t, p))
+                {
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        public int GetSiblingIndex() => parentInternal is null ? 0 : parentInternal.children.IndexOf(this);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parentInternal is null)
+            {
+                return;
+            }
+
+            var list = parentInternal.children;
+            list.Remove(this);
+            list.Insert(System.Math.Clamp(index, 0, list.Count), this);
+        }
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        public void DetachChildren()
+        {
+            foreach (var c in children.ToArray())
+            {
+                c.SetParent(null, true);
+            }
+        }
+
+        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
+    }
+}

@@ -1,0 +1,730 @@
+// Stand-in for the engine's IMGUI: each frame's OnGUI calls are recorded as a printable "screen"; buttons click by label.
+namespace UnityEngine
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Globalization;
+
+    public enum FontStyle
+    {
+        Normal,
+        Bold,
+        Italic,
+        BoldAndItalic,
+    }
+
+    public enum TextAnchor
+    {
+        UpperLeft,
+        UpperCenter,
+        UpperRight,
+        MiddleLeft,
+        MiddleCenter,
+        MiddleRight,
+        LowerLeft,
+        LowerCenter,
+        LowerRight,
+    }
+
+    public enum TextClipping
+    {
+        Overflow,
+        Clip,
+        Ellipsis,
+    }
+
+    public enum ImagePosition
+    {
+        ImageLeft,
+        ImageAbove,
+        ImageOnly,
+        TextOnly,
+    }
+
+    public enum ScaleMode
+    {
+        StretchToFill,
+        ScaleAndCrop,
+        ScaleToFit,
+    }
+
+    public enum EventType
+    {
+        MouseDown = 0,
+        MouseUp = 1,
+        MouseMove = 2,
+        MouseDrag = 3,
+        KeyDown = 4,
+        KeyUp = 5,
+        ScrollWheel = 6,
+        Repaint = 7,
+        Layout = 8,
+        Used = 12,
+    }
+
+    public class Font : Object
+    {
+        public Font()
+        {
+        }
+
+        public Font(string name) => this.name = name;
+
+        public int fontSize { get; set; }
+        public bool dynamic => true;
+    }
+
+    public sealed class Event
+    {
+        public static Event current { get; internal set; } = new();
+
+        public EventType type { get; set; } = EventType.Repaint;
+        public EventType rawType => type;
+        public Vector2 mousePosition { get; set; }
+        public Vector2 delta { get; set; }
+        public int button { get; set; }
+        public int clickCount { get; set; }
+        public char character { get; set; }
+        public bool shift { get; set; }
+        public bool control { get; set; }
+        public bool alt { get; set; }
+        public bool command { get; set; }
+
+        public void Use() => type = EventType.Used;
+    }
+
+    [Serializable]
+    public class RectOffset
+    {
+        public RectOffset()
+        {
+        }
+
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+            this.left = left;
+            this.right = right;
+            this.top = top;
+            this.bottom = bottom;
+        }
+
+        public int left { get; set; }
+        public int right { get; set; }
+        public int top { get; set; }
+        public int bottom { get; set; }
+        public int horizontal => left + right;
+        public int vertical => top + bottom;
+
+        public Rect Add(Rect r) => new(r.x - left, r.y - top, r.width + horizontal, r.height + vertical);
+        public Rect Remove(Rect r) => new(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
+    }
+
+    [Serializable]
+    public class GUIStyleState
+    {
+        public Texture2D background { get; set; }
+        public Color textColor { get; set; } = Color.black;
+        public Texture2D[] scaledBackgrounds { get; set; } = Array.Empty<Texture2D>();
+
+        internal GUIStyleState Copy() => new() { background = background, textColor = textColor, scaledBackgrounds = scaledBackgrounds };
+    }
+
+    [Serializable]
+    public class GUIContent
+    {
+        public static readonly GUIContent none = new(string.Empty);
+
+        public GUIContent()
+        {
+        }
+
+        public GUIContent(string text) => this.text = text;
+
+        public GUIContent(string text, Texture image)
+        {
+            this.text = text;
+            this.image = image;
+        }
+
+        public GUIContent(string text, string tooltip)
+        {
+            this.text = text;
+            this.tooltip = tooltip;
+        }
+
+        public GUIContent(Texture image) => this.image = image;
+
+        public GUIContent(GUIContent src)
+        {
+            text = src.text;
+            image = src.image;
+            tooltip = src.tooltip;
+        }
+
+        public string text { get; set; } = string.Empty;
+        public Texture image { get; set; }
+        public string tooltip { get; set; } = string.Empty;
+    }
+
+    [Serializable]
+    public class GUIStyle
+    {
+        public GUIStyle()
+        {
+        }
+
+        public GUIStyle(GUIStyle other)
+        {
+            if (other == null)
+            {
+                return;
+            }
+
+            name = other.name;
+            font = other.font;
+            fontSize = other.fontSize;
+            fontStyle = other.fontStyle;
+            alignment = other.alignment;
+            wordWrap = other.wordWrap;
+            richText = other.richText;
+            clipping = other.clipping;
+            imagePosition = other.imagePosition;
+            contentOffset = other.contentOffset;
+            fixedWidth = other.fixedWidth;
+            fixedHeight = other.fixedHeight;
+            stretchWidth = other.stretchWidth;
+            stretchHeight = other.stretchHeight;
+            normal = other.normal.Copy();
+            hover = other.hover.Copy();
+            active = other.active.Copy();
+            focused = other.focused.Copy();
+            onNormal = other.onNormal.Copy();
+            onHover = other.onHover.Copy();
+            onActive = other.onActive.Copy();
+            onFocused = other.onFocused.Copy();
+            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
+            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
+            padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
+            overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
+        }
+
+        public static GUIStyle none => new();
+
+        public string name { get; set; } = string.Empty;
+        public Font font { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+        public TextAnchor alignment { get; set; }
+        public bool wordWrap { get; set; }
+        public bool richText { get; set; } = true;
+        public TextClipping clipping { get; set; }
+        public ImagePosition imagePosition { get; set; }
+        public Vector2 contentOffset { get; set; }
+        public float fixedWidth { get; set; }
+        public float fixedHeight { get; set; }
+        public bool stretchWidth { get; set; } = true;
+        public bool stretchHeight { get; set; }
+        public GUIStyleState normal { get; set; } = new();
+        public GUIStyleState hover { get; set; } = new();
+        public GUIStyleState active { get; set; } = new();
+        public GUIStyleState focused { get; set; } = new();
+        public GUIStyleState onNormal { get; set; } = new();
+        public GUIStyleState onHover { get; set; } = new();
+        public GUIStyleState onActive { get; set; } = new();
+        public GUIStyleState onFocused { get; set; } = new();
+        public RectOffset border { get; set; } = new();
+        public RectOffset margin { get; set; } = new();
+        public RectOffset padding { get; set; } = new();
+        public RectOffset overflow { get; set; } = new();
+
+        float Size => fontSize > 0 ? fontSize : 13f;
+
+        public float lineHeight => MathF.Round(Size * 1.2f);
+
+        // A plain text metric: each character is 0.55 em wide (bold 0.6), lines are 1.2 em.
+        public Vector2 CalcSize(GUIContent content)
+        {
+            var text = content?.text ?? string.Empty;
+            var em = fontStyle == FontStyle.Bold || fontStyle == FontStyle.BoldAndItalic ? 0.6f : 0.55f;
+            var widest = 0;
+            var lines = 1;
+            foreach (var line in text.Split('\n'))
+            {
+                widest = Math.Max(widest, line.Length);
+            }
+
+            lines = text.Split('\n').Length;
+            var w = fixedWidth > 0f ? fixedWidth : MathF.Ceiling(widest * Size * em) + padding.horizontal;
+            var h = fixedHeight > 0f ? fixedHeight : lines * lineHeight + padding.vertical;
+            return new Vector2(w, h);
+        }
+
+        public float CalcHeight(GUIContent content, float width)
+        {
+            if (fixedHeight > 0f)
+            {
+                return fixedHeight;
+            }
+
+            var size = CalcSize(content);
+            var inner = MathF.Max(1f, width - padding.horizontal);
+            var rows = wordWrap ? MathF.Max(1f, MathF.Ceiling((size.x - padding.horizontal) / inner)) : 1f;
+            return rows * (size.y - padding.vertical) + padding.vertical;
+        }
+
+        public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
+
+        public override string ToString() => name;
+    }
+
+    public sealed class GUISkin : ScriptableObject
+    {
+        public Font font { get; set; }
+        public GUIStyle box { get; set; } = Named("box", 12, TextAnchor.UpperCenter);
+        public GUIStyle label { get; set; } = Named("label", 12, TextAnchor.UpperLeft);
+        public GUIStyle button { get; set; } = Named("button", 12, TextAnchor.MiddleCenter);
+        public GUIStyle textField { get; set; } = Named("textfield", 12, TextAnchor.UpperLeft);
+        public GUIStyle textArea { get; set; } = Named("textarea", 12, TextAnchor.UpperLeft);
+        public GUIStyle toggle { get; set; } = Named("toggle", 12, TextAnchor.UpperLeft);
+        public GUIStyle window { get; set; } = Named("window", 12, TextAnchor.UpperCenter);
+        public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
+
+        static GUIStyle Named(string name, int size, TextAnchor anchor) => new()
+        {
+            name = name,
+            fontSize = size,
+            alignment = anchor,
+            padding = new RectOffset(4, 4, 3, 3),
+            margin = new RectOffset(4, 4, 4, 4),
+            normal = { textColor = Color.white },
+        };
+
+        public GUIStyle GetStyle(string styleName)
+        {
+            foreach (var s in new[] { box, label, button, textField, textArea, toggle, window })
+            {
+                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return s;
+                }
+            }
+
+            foreach (var s in customStyles)
+            {
+                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return s;
+                }
+            }
+
+            return new GUIStyle { name = styleName };
+        }
+    }
+
+    public sealed class GUILayoutOption
+    {
+        internal enum Kind
+        {
+            Width,
+            Height,
+            MinWidth,
+            MinHeight,
+            MaxWidth,
+            MaxHeight,
+            ExpandWidth,
+            ExpandHeight,
+        }
+
+        internal readonly Kind kind;
+        internal readonly float value;
+
+        internal GUILayoutOption(Kind kind, float value)
+        {
+            this.kind = kind;
+            this.value = value;
+        }
+    }
+
+    public static class GUIUtility
+    {
+        public static string systemCopyBuffer { get; set; } = string.Empty;
+        public static int hotControl { get; set; }
+        public static int keyboardControl { get; set; }
+
+        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) =>
+            GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.Translate(-pivot) * GUI.matrix;
+
+        public static void RotateAroundPivot(float angle, Vector2 pivot) =>
+            GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, angle)) * Matrix4x4.Translate(-pivot) * GUI.matrix;
+    }
+
+    public static class GUI
+    {
+        public static GUISkin skin
+        {
+            get => GuiRecorder.Skin ??= ScriptableObject.CreateInstance<GUISkin>();
+            set => GuiRecorder.Skin = value;
+        }
+
+        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static Color color { get; set; } = Color.white;
+        public static Color backgroundColor { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static bool enabled { get; set; } = true;
+        public static bool changed { get; set; }
+        public static int depth { get; set; }
+        public static string tooltip { get; set; } = string.Empty;
+
+        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
+        public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
+        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
+        public static void Label(Rect position, Texture image) => Label(position, new GUIContent(image), skin.label);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Record("Label", content?.text, position);
+
+        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
+        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
+        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Record("Box", content?.text, position);
+
+        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
+        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
+        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Button(content?.text, position);
+
+        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, text, skin.toggle);
+        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => GuiRecorder.Toggle(value, text, position);
+
+        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
+        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
+        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
+        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => GuiRecorder.TextField(text, maxLength, position);
+
+        public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
+        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => GuiRecorder.Texture(image, position);
+
+        public static void BeginGroup(Rect position) => GuiRecorder.PushOffset(position.position);
+        public static void EndGroup() => GuiRecorder.PopOffset();
+
+        public static void SetNextControlName(string name) => GuiRecorder.NextControlName = name;
+
+        public static void FocusControl(string name)
+        {
+        }
+    }
+
+    public static class GUILayout
+    {
+        public static GUILayoutOption Width(float w) => new(GUILayoutOption.Kind.Width, w);
+        public static GUILayoutOption Height(float h) => new(GUILayoutOption.Kind.Height, h);
+        public static GUILayoutOption MinWidth(float w) => new(GUILayoutOption.Kind.MinWidth, w);
+        public static GUILayoutOption MinHeight(float h) => new(GUILayoutOption.Kind.MinHeight, h);
+        public static GUILayoutOption MaxWidth(float w) => new(GUILayoutOption.Kind.MaxWidth, w);
+        public static GUILayoutOption MaxHeight(float h) => new(GUILayoutOption.Kind.MaxHeight, h);
+        public static GUILayoutOption ExpandWidth(bool expand) => new(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
+        public static GUILayoutOption ExpandHeight(bool expand) => new(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f);
+
+        public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
+        public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(content, GUI.skin.label, options);
+        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("Label", content?.text, GuiRecorder.Next(content, style, options));
+
+        public static void Box(string text, params GUILayoutOption[] options) => Box(new GUIContent(text), GUI.skin.box, options);
+        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Box(new GUIContent(text), style, options);
+        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("Box", content?.text, GuiRecorder.Next(content, style, options));
+
+        public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
+        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
+        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Button(content?.text, GuiRecorder.Next(content, style, options));
+
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
+        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Toggle(value, text, GuiRecorder.Next(new GUIContent(text), style, options));
+
+        public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
+        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
+        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
+        public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
+            GuiRecorder.TextField(text, maxLength, GuiRecorder.Next(new GUIContent(text), style, options));
+
+        public static void Space(float pixels) => GuiRecorder.Space(pixels);
+
+        public static void FlexibleSpace()
+        {
+        }
+
+        public static void BeginArea(Rect screenRect) => GuiRecorder.BeginArea(screenRect);
+        public static void BeginArea(Rect screenRect, GUIStyle style) => GuiRecorder.BeginArea(screenRect);
+        public static void EndArea() => GuiRecorder.EndGroup();
+        public static void BeginHorizontal(params GUILayoutOption[] options) => GuiRecorder.BeginGroup(true);
+        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.BeginGroup(true);
+        public static void EndHorizontal() => GuiRecorder.EndGroup();
+        public static void BeginVertical(params GUILayoutOption[] options) => GuiRecorder.BeginGroup(false);
+        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.BeginGroup(false);
+        public static void EndVertical() => GuiRecorder.EndGroup();
+    }
+
+    // Records the frame's IMGUI calls and plays back the host's clicks and typing.
+    internal static class GuiRecorder
+    {
+        sealed class Group
+        {
+            public Vector2 origin;
+            public Vector2 cursor;
+            public bool horizontal;
+            public float width;
+            public float extent;
+        }
+
+        static readonly List<string> current = new();
+        static readonly List<string> currentButtons = new();
+        static readonly List<string> clicks = new();
+        static readonly List<(string key, string text)> typing = new();
+        static readonly Stack<Group> groups = new();
+        static readonly Stack<Vector2> offsets = new();
+
+        internal static GUISkin Skin;
+        internal static string NextControlName;
+        internal static List<string> LastScreen = new();
+        internal static List<string> LastButtons = new();
+
+        /// <summary>Clicks queued but not yet matched by a drawn button.</summary>
+        internal static IReadOnlyList<string> PendingClicks => clicks;
+
+        internal static void QueueClick(string label) => clicks.Add(label);
+
+        internal static void Reset()
+        {
+            clicks.Clear();
+            typing.Clear();
+            current.Clear();
+            currentButtons.Clear();
+            LastScreen = new List<string>();
+            LastButtons = new List<string>();
+            Skin = null;
+            GUI.matrix = Matrix4x4.identity;
+            GUI.color = GUI.backgroundColor = GUI.contentColor = Color.white;
+            GUI.enabled = true;
+        }
+
+        internal static void QueueType(string key, string text) => typing.Add((key, text));
+
+        internal static void RunOnGui()
+        {
+            current.Clear();
+            currentButtons.Clear();
+            groups.Clear();
+            offsets.Clear();
+            Event.current = new Event { type = EventType.Repaint };
+            Engine.RunLoop(m => m.OnGUI, false);
+            GUI.matrix = Matrix4x4.identity;
+            LastScreen = new List<string>(current);
+            LastButtons = new List<string>(currentButtons);
+        }
+
+        static Rect ToScreen(Rect r)
+        {
+            foreach (var o in offsets)
+            {
+                r.x += o.x;
+                r.y += o.y;
+            }
+
+            var m = GUI.matrix;
+            var p0 = m.MultiplyPoint3x4(new Vector3(r.xMin, r.yMin, 0f));
+            var p1 = m.MultiplyPoint3x4(new Vector3(r.xMax, r.yMax, 0f));
+            return Rect.MinMaxRect(MathF.Min(p0.x, p1.x), MathF.Min(p0.y, p1.y), MathF.Max(p0.x, p1.x), MathF.Max(p0.y, p1.y));
+        }
+
+        static string Where(Rect r)
+        {
+            var s = ToScreen(r);
+            return string.Format(CultureInfo.InvariantCulture, " @({0:0},{1:0} {2:0}x{3:0})", s.x, s.y, s.width, s.height);
+        }
+
+        internal static void Record(string kind, string text, Rect rect)
+        {
+            if (string.IsNullOrEmpty(text))
+            {
+                return;
+            }
+
+            current.Add($"[{kind}] {text.Replace("\n", " / ")}{Where(rect)}");
+        }
+
+        internal static void Texture(Texture image, Rect rect)
+        {
+            // Plain fills are decoration; named textures are worth a line.
+            if (image != null && !string.IsNullOrEmpty(image.name) && image != Texture2D.whiteTexture)
+            {
+                current.Add($"[Texture] {image.name}{Where(rect)}");
+            }
+        }
+
+        // Case and surrounding spaces are ignored; a trailing '*' matches any label with that start.
+        static bool Matches(string label, string text)
+        {
+            label = label?.Trim() ?? string.Empty;
+            text = text?.Trim() ?? string.Empty;
+            return label.EndsWith('*')
+                ? text.StartsWith(label.Substring(0, label.Length - 1).TrimEnd(), StringComparison.OrdinalIgnoreCase)
+                : string.Equals(label, text, StringComparison.OrdinalIgnoreCase);
+        }
+
+        internal static bool Button(string text, Rect rect)
+        {
+            text ??= string.Empty;
+            current.Add($"[Button] {text}{(GUI.enabled ? string.Empty : " (disabled)")}{Where(rect)}");
+            currentButtons.Add(text);
+            if (!GUI.enabled)
+            {
+                return false;
+            }
+
+            var i = clicks.FindIndex(c => Matches(c, text));
+            if (i < 0)
+            {
+                return false;
+            }
+
+            clicks.RemoveAt(i);
+            GUI.changed = true;
+            return true;
+        }
+
+        internal static bool Toggle(bool value, string text, Rect rect)
+        {
+            current.Add($"[Toggle] {(value ? "[x]" : "[ ]")} {text}{Where(rect)}");
+            currentButtons.Add(text);
+            var i = clicks.FindIndex(c => Matches(c, text));
+            if (i < 0 || !GUI.enabled)
+            {
+                return value;
+            }
+
+            clicks.RemoveAt(i);
+            GUI.changed = true;
+            return !value;
+        }
+
+        internal static string TextField(string text, int maxLength, Rect rect)
+        {
+            text ??= string.Empty;
+            var name = NextControlName;
+            NextControlName = null;
+            var i = typing.FindIndex(t => t.key == null || t.key == text || (name != null && t.key == name));
+            if (i >= 0 && GUI.enabled)
+            {
+                text = typing[i].text ?? string.Empty;
+                typing.RemoveAt(i);
+                GUI.changed = true;
+            }
+
+            if (maxLength >= 0 && text.Length > maxLength)
+            {
+                text = text.Substring(0, maxLength);
+            }
+
+            current.Add($"[TextField] \"{text}\"{Where(rect)}");
+            return text;
+        }
+
+        internal static void PushOffset(Vector2 o) => offsets.Push(o);
+
+        internal static void PopOffset()
+        {
+            if (offsets.Count > 0)
+            {
+                offsets.Pop();
+            }
+        }
+
+        internal static void BeginArea(Rect r) => groups.Push(new Group { origin = r.position, cursor = r.position, width = r.width });
+
+        internal static void BeginGroup(bool horizontal)
+        {
+            var parent = groups.Count > 0 ? groups.Peek() : new Group { width = Screen.width };
+            groups.Push(new Group { origin = parent.cursor, cursor = parent.cursor, horizontal = horizontal, width = parent.width });
+        }
+
+        internal static void EndGroup()
+        {
+            if (groups.Count == 0)
+            {
+                return;
+            }
+
+            var g = groups.Pop();
+            if (groups.Count > 0)
+            {
+                var size = g.horizontal ? new Vector2(g.cursor.x - g.origin.x, g.extent) : new Vector2(g.width, g.cursor.y - g.origin.y);
+                Advance(groups.Peek(), size);
+            }
+        }
+
+        static void Advance(Group g, Vector2 size)
+        {
+            if (g.horizontal)
+            {
+                g.cursor.x += size.x;
+                g.extent = MathF.Max(g.extent, size.y);
+            }
+            else
+            {
+                g.cursor.y += size.y;
+                g.extent = MathF.Max(g.extent, size.x);
+            }
+        }
+
+        internal static void Space(float pixels)
+        {
+            if (groups.Count > 0)
+            {
+                Advance(groups.Peek(), groups.Peek().horizontal ? new Vector2(pixels, 0f) : new Vector2(0f, pixels));
+            }
+        }
+
+        // The next layout rect: a vertical stack (or a row) inside the current area.
+        internal static Rect Next(GUIContent content, GUIStyle style, GUILayoutOption[] options)
+        {
+            if (groups.Count == 0)
+            {
+                groups.Push(new Group { width = Screen.width });
+            }
+
+            var g = groups.Peek();
+            var natural = (style ?? GUI.skin.label).CalcSize(content ?? GUIContent.none);
+            var w = g.horizontal ? natural.x : g.width;
+            var h = natural.y;
+            foreach (var o in options ?? Array.Empty<GUILayoutOption>())
+            {
+                switch (o.kind)
+                {
+                    case GUILayoutOption.Kind.Width:
+                        w = o.value;
+                        break;
+                    case GUILayoutOption.Kind.Height:
+                        h = o.value;
+                        break;
+                    case GUILayoutOption.Kind.MinWidth:
+                        w = MathF.Max(w, o.value);
+                        break;
+                    case GUILayoutOption.Kind.MinHeight:
+                        h = MathF.Max(h, o.value);
+                        break;
+                    case GUILayoutOption.Kind.MaxWidth:
+                        w = MathF.Min(w, o.value);
+                        break;
+                    case GUILayoutOption.Kind.MaxHeight:
+                        h = MathF.Min(h, o.value);
+                        break;
+                }
+            }
+
+            var r = new Rect(g.cursor.x, g.cursor.y, w, h);
+            Advance(g, new Vector2(w, h));
+            return r;
+        }
+    }
+}

@@ -1,0 +1,725 @@
+// Stand-in for the engine's player loop: Time, Debug, Application, the loop's SynchronizationContext and the host's entry points.
+namespace UnityEngine
+{
+    using System;
+    using System.Collections.Concurrent;
+    using System.Collections.Generic;
+    using System.Globalization;
+    using System.Reflection;
+    using System.Text;
+    using System.Threading;
+    using UnityEngine.SceneManagement;
+
+    public enum LogType
+    {
+        Error,
+        Assert,
+        Warning,
+        Log,
+        Exception,
+    }
+
+    public enum StackTraceLogType
+    {
+        None,
+        ScriptOnly,
+        Full,
+    }
+
+    public enum RuntimePlatform
+    {
+        OSXEditor = 0,
+        OSXPlayer = 1,
+        WindowsPlayer = 2,
+        WindowsEditor = 7,
+        LinuxPlayer = 13,
+        LinuxEditor = 16,
+    }
+
+    public enum CursorLockMode
+    {
+        None,
+        Locked,
+        Confined,
+    }
+
+    public static class Time
+    {
+        public static float time { get; internal set; }
+        public static double timeAsDouble => time;
+        public static float deltaTime { get; internal set; }
+        public static float unscaledTime { get; internal set; }
+        public static double unscaledTimeAsDouble => unscaledTime;
+        public static float unscaledDeltaTime { get; internal set; }
+        public static float smoothDeltaTime => deltaTime;
+        public static float fixedTime { get; internal set; }
+        public static float fixedUnscaledTime => fixedTime;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        public static float timeScale { get; set; } = 1f;
+        public static int frameCount { get; internal set; }
+        public static bool inFixedTimeStep { get; internal set; }
+        public static float timeSinceLevelLoad => time - EngineHost.levelLoadTime;
+
+        // The loop's clock: advanced by the host's frame times so runs are repeatable.
+        public static float realtimeSinceStartup => (float)EngineHost.realtime;
+        public static double realtimeSinceStartupAsDouble => EngineHost.realtime;
+    }
+
+    public static class Debug
+    {
+        public static bool isDebugBuild => true;
+
+        public static void Log(object message) => Application.Emit(LogType.Log, message, null);
+        public static void Log(object message, Object context) => Application.Emit(LogType.Log, message, null);
+        public static void LogFormat(string format, params object[] args) => Log(string.Format(CultureInfo.InvariantCulture, format, args));
+        public static void LogWarning(object message) => Application.Emit(LogType.Warning, message, null);
+        public static void LogWarning(object message, Object context) => Application.Emit(LogType.Warning, message, null);
+        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(CultureInfo.InvariantCulture, format, args));
+        public static void LogError(object message) => Application.Emit(LogType.Error, message, null);
+        public static void LogError(object message, Object context) => Application.Emit(LogType.Error, message, null);
+        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(CultureInfo.InvariantCulture, format, args));
+        public static void LogAssertion(object message) => Application.Emit(LogType.Assert, message, null);
+
+        public static void LogException(Exception exception) => LogException(exception, null);
+
+        public static void LogException(Exception exception, Object context) =>
+            Application.Emit(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace);
+
+        public static void Assert(bool condition)
+        {
+            if (!condition)
+            {
+                LogAssertion("Assertion failed");
+            }
+        }
+
+        public static void Assert(bool condition, object message)
+        {
+            if (!condition)
+            {
+                LogAssertion(message);
+            }
+        }
+
+        // Lines are drawn by the renderer, which is not rebuilt.
+        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true)
+        {
+        }
+
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true)
+        {
+        }
+    }
+
+    public static class Application
+    {
+        static readonly Dictionary<LogType, StackTraceLogType> stackTraceTypes = new();
+
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        public static event LogCallback logMessageReceived;
+        public static event LogCallback logMessageReceivedThreaded;
+        public static event Action quitting;
+        public static event Func<bool> wantsToQuit;
+        public static event Action<bool> focusChanged;
+
+        public static bool isPlaying => true;
+        public static bool isEditor => false;
+        public static bool isBatchMode => true;
+        public static bool isFocused { get; internal set; } = true;
+        public static bool runInBackground { get; set; }
+        public static int targetFrameRate { get; set; } = -1;
+        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
+        public static string version { get; set; } = "1.0";
+        public static string unityVersion => "6000.0";
+        public static string productName { get; set; } = "RaccoonHeist";
+        public static string companyName { get; set; } = "RaccoonHeist";
+        public static string identifier { get; set; } = "com.raccoonheist.game";
+        public static string dataPath { get; set; } = AppContext.BaseDirectory;
+        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
+        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RaccoonHeist");
+        public static string temporaryCachePath => System.IO.Path.GetTempPath();
+
+        public static bool IsPlaying(Object obj) => true;
+
+        public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManager.FindRegistered(levelName) != null;
+
+        public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < SceneManager.sceneCountInBuildSettings;
+
+        public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => stackTraceTypes[logType] = stackTraceType;
+
+        public static StackTraceLogType GetStackTraceLogType(LogType logType) => stackTraceTypes.TryGetValue(logType, out var t) ? t : StackTraceLogType.ScriptOnly;
+
+        public static void Quit() => Quit(0);
+
+        // Ends the loop after the current frame with this exit code.
+        public static void Quit(int exitCode)
+        {
+            if (wantsToQuit != null)
+            {
+                foreach (Func<bool> f in wantsToQuit.GetInvocationList())
+                {
+                    if (!f())
+                    {
+                        return;
+                    }
+                }
+            }
+
+            EngineHost.RequestQuit(exitCode);
+        }
+
+        internal static void RaiseQuitting() => Safe(() => quitting?.Invoke());
+
+        internal static void Reset()
+        {
+            logMessageReceived = null;
+            logMessageReceivedThreaded = null;
+            quitting = null;
+            wantsToQuit = null;
+            focusChanged = null;
+            isFocused = true;
+            stackTraceTypes.Clear();
+        }
+
+        internal static void RaiseFocus(bool focus) => Safe(() => focusChanged?.Invoke(focus));
+
+        static void Safe(Action a)
+        {
+            try
+            {
+                a();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
+        }
+
+        [ThreadStatic]
+        static bool emitting;
+
+        // Prints to stdout (warnings and errors with a tag) and raises the log events.
+        internal static void Emit(LogType type, object message, string stackTrace)
+        {
+            var text = message switch
+            {
+                null => "Null",
+                IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+                _ => message.ToString(),
+            };
+            var trace = GetStackTraceLogType(type) == StackTraceLogType.None ? string.Empty : stackTrace ?? string.Empty;
+            var prefix = type switch
+            {
+                LogType.Warning => "Warning: ",
+                LogType.Error => "Error: ",
+                LogType.Assert => "Assert: ",
+                LogType.Exception => "Exception: ",
+                _ => string.Empty,
+            };
+            lock (stackTraceTypes)
+            {
+                EngineHost.Output.WriteLine(prefix + text);
+                if (type == LogType.Exception && trace.Length > 0)
+                {
+                    EngineHost.Output.WriteLine(trace);
+                }
+
+                EngineHost.Output.Flush();
+            }
+
+            if (emitting)
+            {
+                return;
+            }
+
+            emitting = true;
+            try
+            {
+                logMessageReceivedThreaded?.Invoke(text, trace, type);
+                if (EngineHost.IsLoopThread)
+                {
+                    logMessageReceived?.Invoke(text, trace, type);
+                }
+                else
+                {
+                    EngineHost.Context.Post(_ => logMessageReceived?.Invoke(text, trace, type), null);
+                }
+            }
+            catch (Exception e)
+            {
+                EngineHost.Output.WriteLine("Exception: " + e.GetType().FullName + ": " + e.Message);
+            }
+            finally
+            {
+                emitting = false;
+            }
+        }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
+        public static float dpi => 96f;
+        public static bool fullScreen { get; set; }
+
+        public static void SetResolution(int w, int h, bool full)
+        {
+            width = w;
+            height = h;
+            fullScreen = full;
+        }
+    }
+
+    public static class Cursor
+    {
+        public static CursorLockMode lockState { get; set; }
+        public static bool visible { get; set; } = true;
+    }
+
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+        public static int antiAliasing { get; set; }
+        public static float shadowDistance { get; set; } = 150f;
+    }
+
+    public static class PlayerPrefs
+    {
+        static readonly Dictionary<string, object> values = new();
+
+        public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
+        public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
+        public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
+        public static void SetString(string key, string value) => values[key] = value;
+        public static void SetInt(string key, int value) => values[key] = value;
+        public static void SetFloat(string key, float value) => values[key] = value;
+        public static bool HasKey(string key) => values.ContainsKey(key);
+        public static void DeleteKey(string key) => values.Remove(key);
+        public static void DeleteAll() => values.Clear();
+
+        public static void Save()
+        {
+        }
+    }
+
+    public static class Resources
+    {
+        // Nothing is cached by this engine, so the unload is done at once.
+        public static AsyncOperation UnloadUnusedAssets()
+        {
+            var op = new AsyncOperation();
+            op.Complete();
+            return op;
+        }
+
+        public static T Load<T>(string path) where T : Object => EngineHost.FindResource(path) as T;
+
+        public static Object Load(string path) => EngineHost.FindResource(path);
+    }
+
+    public static class JsonUtility
+    {
+        public static string ToJson(object obj) => ToJson(obj, false);
+
+        // Public and [SerializeField] fields, like the engine's serializer.
+        public static string ToJson(object obj, bool prettyPrint)
+        {
+            var sb = new StringBuilder();
+            Write(sb, obj, 0);
+            return sb.ToString();
+        }
+
+        static void Write(StringBuilder sb, object v, int depth)
+        {
+            switch (v)
+            {
+                case null:
+                    sb.Append("null");
+                    return;
+                case string s:
+                    sb.Append('"').Append(s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n")).Append('"');
+                    return;
+                case bool b:
+                    sb.Append(b ? "true" : "false");
+                    return;
+                case Enum e:
+                    sb.Append(Convert.ToInt64(e, CultureInfo.InvariantCulture));
+                    return;
+                case IFormattable f when v.GetType().IsPrimitive || v is decimal:
+                    sb.Append(f.ToString(null, CultureInfo.InvariantCulture));
+                    return;
+                case Object o:
+                    sb.Append("{\"instanceID\":").Append(o.GetInstanceID()).Append('}');
+                    return;
+                case System.Collections.IEnumerable list:
+                    sb.Append('[');
+                    var first = true;
+                    foreach (var item in list)
+                    {
+                        if (!first)
+                        {
+                            sb.Append(',');
+                        }
+
+                        first = false;
+                        Write(sb, item, depth + 1);
+                    }
+
+                    sb.Append(']');
+                    return;
+            }
+
+            if (depth > 10)
+            {
+                sb.Append("{}");
+                return;
+            }
+
+            sb.Append('{');
+            var firstField = true;
+            foreach (var field in v.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+            {
+                if (field.IsDefined(typeof(NonSerializedAttribute), false) || (!field.IsPublic && field.GetCustomAttribute<SerializeField>() == null))
+                {
+                    continue;
+                }
+
+                if (!firstField)
+                {
+                    sb.Append(',');
+                }
+
+                firstField = false;
+                sb.Append('"').Append(field.Name).Append("\":");
+                Write(sb, field.GetValue(v), depth + 1);
+            }
+
+            sb.Append('}');
+        }
+    }
+
+    // Async continuations posted here run on the loop during the next frame.
+    internal sealed class LoopSynchronizationContext : SynchronizationContext
+    {
+        readonly ConcurrentQueue<(SendOrPostCallback callback, object state)> queue = new();
+
+        public override void Post(SendOrPostCallback d, object state) => queue.Enqueue((d, state));
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            if (EngineHost.IsLoopThread)
+            {
+                d(state);
+                return;
+            }
+
+            using var done = new ManualResetEventSlim();
+            Post(_ =>
+            {
+                try
+                {
+                    d(state);
+                }
+                finally
+                {
+                    done.Set();
+                }
+            }, null);
+            done.Wait();
+        }
+
+        public override SynchronizationContext CreateCopy() => this;
+
+        internal int Pending => queue.Count;
+
+        // Runs what was queued before the call; new posts wait for the next drain.
+        internal void Drain()
+        {
+            var count = queue.Count;
+            while (count-- > 0 && queue.TryDequeue(out var item))
+            {
+                try
+                {
+                    item.callback(item.state);
+                }
+                catch (Exception e)
+                {
+                    Debug.LogException(e);
+                }
+            }
+        }
+    }
+
+    /// <summary>The host program's handle on the engine: scenes, frames, input, IMGUI and quitting.</summary>
+    public static class EngineHost
+    {
+        internal static double realtime;
+        internal static float levelLoadTime;
+        static float fixedAccumulator;
+        static Thread loopThread;
+        static bool shutDown;
+        static readonly Dictionary<string, Object> resources = new();
+
+        internal static readonly LoopSynchronizationContext Context = new();
+
+        /// <summary>Where Debug.Log output goes; stdout unless the host changes it.</summary>
+        public static System.IO.TextWriter Output
+        {
+            get => output ?? Console.Out;
+            set => output = value;
+        }
+
+        static System.IO.TextWriter output;
+
+        public static bool QuitRequested { get; private set; }
+
+        public static int ExitCode { get; private set; }
+
+        /// <summary>Frames run so far (same as Time.frameCount).</summary>
+        public static int FrameCount => Time.frameCount;
+
+        internal static bool IsLoopThread => loopThread == null || Thread.CurrentThread == loopThread;
+
+        /// <summary>Makes the calling thread the loop thread and installs the loop's SynchronizationContext.</summary>
+        public static void Initialize()
+        {
+            loopThread = Thread.CurrentThread;
+            SynchronizationContext.SetSynchronizationContext(Context);
+        }
+
+        /// <summary>Registers a scene by path (for example "Assets/Scenes/Heist.unity"); the builder creates its objects.</summary>
+        public static void RegisterScene(string path, Action builder) => SceneManager.Register(path, _ => builder());
+
+        public static void RegisterScene(string path, Action<Scene> builder) => SceneManager.Register(path, builder);
+
+        /// <summary>Loads the first registered scene (build index 0) at once, in single mode.</summary>
+        public static Scene LoadFirstScene() => LoadScene(SceneManager.RegisteredPath(0));
+
+        /// <summary>Loads a registered scene at once: objects built, Awake/OnEnable run, sceneLoaded raised.</summary>
+        public static Scene LoadScene(string pathOrName, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            EnsureInitialized();
+            return SceneManager.LoadNow(pathOrName, mode);
+        }
+
+        /// <summary>Objects created inside build() are prefab/asset objects: in no scene, never awoken; Instantiate makes live copies.</summary>
+        public static T BuildAsset<T>(Func<T> build)
+        {
+            Engine.BeginAssets();
+            try
+            {
+                return build();
+            }
+            finally
+            {
+                Engine.EndAssets();
+            }
+        }
+
+        /// <summary>Creates an empty prefab root (an asset GameObject); children parented under it become assets too.</summary>
+        public static GameObject CreatePrefab(string name) => BuildAsset(() => new GameObject(name));
+
+        /// <summary>Makes an object loadable by Resources.Load(path).</summary>
+        public static void RegisterResource(string path, Object asset) => resources[path] = asset;
+
+        internal static Object FindResource(string path) => resources.TryGetValue(path, out var o) ? o : null;
+
+        public static void SetScreenSize(int width, int height)
+        {
+            Screen.width = width;
+            Screen.height = height;
+        }
+
+        /// <summary>Sends OnApplicationFocus(focus) to every live behaviour and sets Application.isFocused.</summary>
+        public static void SetFocus(bool focus)
+        {
+            Application.isFocused = focus;
+            Application.RaiseFocus(focus);
+            Engine.Broadcast(m => m.OnApplicationFocus == null ? null : () => m.OnApplicationFocus(focus));
+        }
+
+        internal static void RequestQuit(int code)
+        {
+            if (!QuitRequested)
+            {
+                QuitRequested = true;
+                ExitCode = code;
+            }
+        }
+
+        // The thread that runs frames is the loop thread (tests may move between threads).
+        static void EnsureInitialized()
+        {
+            if (loopThread != Thread.CurrentThread || SynchronizationContext.Current != Context)
+            {
+                Initialize();
+            }
+        }
+
+        /// <summary>
+        /// Runs one frame of deltaTime seconds: input, pending Starts, FixedUpdate steps, Update, async continuations,
+        /// coroutines and Invoke timers, scene operations, LateUpdate, OnGUI (recorded), end-of-frame coroutines, destroys.
+        /// Returns false once Application.Quit was called (the quit is then carried out: quitting event, everything destroyed).
+        /// </summary>
+        public static bool RunFrame(float deltaTime)
+        {
+            EnsureInitialized();
+            if (shutDown)
+            {
+                return false;
+            }
+
+            if (!QuitRequested)
+            {
+                Frame(deltaTime);
+            }
+
+            if (QuitRequested)
+            {
+                Shutdown();
+                return false;
+            }
+
+            return true;
+        }
+
+        static void Frame(float dt)
+        {
+            Time.frameCount++;
+            Time.unscaledDeltaTime = dt;
+            Time.unscaledTime += dt;
+            realtime += dt;
+            var scaled = MathF.Min(dt, Time.maximumDeltaTime) * Time.timeScale;
+            InputSystem.InputState.BeginFrame();
+
+            Engine.RunPendingStarts();
+            fixedAccumulator += scaled;
+            var fixedStep = Time.fixedDeltaTime;
+            while (fixedStep > 0f && fixedAccumulator >= fixedStep - 1e-6f)
+            {
+                fixedAccumulator -= fixedStep;
+                Time.inFixedTimeStep = true;
+                Time.deltaTime = fixedStep;
+                Time.fixedTime += fixedStep;
+                Time.time = Time.fixedTime;
+                Engine.RunPendingStarts();
+                Engine.RunLoop(m => m.FixedUpdate);
+                Physics.Simulate(fixedStep);
+                Coroutines.Run(Coroutines.Phase.Fixed);
+                Time.inFixedTimeStep = false;
+            }
+
+            Time.deltaTime = scaled;
+            Time.time = Time.fixedTime + fixedAccumulator;
+            Engine.RunPendingStarts();
+            Engine.RunLoop(m => m.Update);
+            Context.Drain();
+            SceneManager.ProcessOperations();
+            Coroutines.RunInvokes();
+            Coroutines.Run(Coroutines.Phase.Update);
+            Animator.UpdateAll(Time.deltaTime);
+            Engine.RunLoop(m => m.LateUpdate);
+            Rendering.RenderPipelineManager.RenderFrame();
+            GuiRecorder.RunOnGui();
+            Coroutines.Run(Coroutines.Phase.EndOfFrame);
+            Engine.ProcessDestroys();
+            InputSystem.InputState.EndFrame();
+        }
+
+        /// <summary>Carries out a quit now: quitting event, OnApplicationQuit, then every object is destroyed.</summary>
+        public static void Shutdown()
+        {
+            if (shutDown)
+            {
+                return;
+            }
+
+            shutDown = true;
+            QuitRequested = true;
+            Application.RaiseQuitting();
+            Engine.Broadcast(m => m.OnApplicationQuit);
+            Engine.DestroyScene(default, true);
+            Context.Drain();
+        }
+
+        /// <summary>
+        /// Returns the engine to its starting state for another run in the same process: every object destroyed
+        /// (without messages), scenes, time, input devices, IMGUI queues, quit state and log handlers cleared.
+        /// </summary>
+        public static void Reset()
+        {
+            Engine.Reset();
+            SceneManager.Reset();
+            Coroutines.Reset();
+            GuiRecorder.Reset();
+            InputSystem.InputState.Reset();
+            Application.Reset();
+            Time.frameCount = 0;
+            Time.time = Time.unscaledTime = Time.fixedTime = Time.deltaTime = Time.unscaledDeltaTime = 0f;
+            Time.timeScale = 1f;
+            Time.fixedDeltaTime = 0.02f;
+            realtime = 0;
+            levelLoadTime = 0f;
+            fixedAccumulator = 0f;
+            shutDown = false;
+            QuitRequested = false;
+            ExitCode = 0;
+            resources.Clear();
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
+            Context.Drain();
+        }
+
+        /// <summary>Runs frames of deltaTime until Quit or until seconds of loop time have passed; returns the exit code (or null if still running).</summary>
+        public static int? Run(float seconds, float deltaTime = 1f / 60f, Action<int> beforeFrame = null)
+        {
+            var frames = (int)MathF.Ceiling(seconds / deltaTime);
+            for (var i = 0; i < frames; i++)
+            {
+                beforeFrame?.Invoke(Time.frameCount + 1);
+                if (!RunFrame(deltaTime))
+                {
+                    return ExitCode;
+                }
+            }
+
+            return QuitRequested ? ExitCode : null;
+        }
+
+        /// <summary>Queues a click on the IMGUI button with this label (case-insensitive; "SKIN*" matches by prefix); it fires the next time that button is drawn.</summary>
+        public static void ClickButton(string label) => GuiRecorder.QueueClick(label);
+
+        /// <summary>Text typed into the next-drawn text field whose current text or control name matches (null = the first field drawn).</summary>
+        public static void TypeText(string fieldTextOrName, string newText) => GuiRecorder.QueueType(fieldTextOrName, newText);
+
+        /// <summary>What IMGUI drew in the last frame, one line per label, button, box or text field.</summary>
+        public static IReadOnlyList<string> ScreenLines => GuiRecorder.LastScreen;
+
+        /// <summary>Clicks queued by ClickButton that no drawn button has taken yet.</summary>
+        public static IReadOnlyList<string> PendingClicks => GuiRecorder.PendingClicks;
+
+        /// <summary>Buttons drawn in the last frame (their labels).</summary>
+        public static IReadOnlyList<string> ScreenButtons => GuiRecorder.LastButtons;
+
+        public static void PressKey(InputSystem.Key key) => InputSystem.InputState.SetKey(key, true);
+
+        public static void ReleaseKey(InputSystem.Key key) => InputSystem.InputState.SetKey(key, false);
+
+        /// <summary>Moves the mouse by delta this frame (Mouse.current.delta); creates the mouse device.</summary>
+        public static void MoveMouse(Vector2 delta) => InputSystem.InputState.AddMouseDelta(delta);
+
+        public static void SetMouseButton(int button, bool pressed) => InputSystem.InputState.SetMouseButton(button, pressed);
+
+        /// <summary>Sets a gamepad stick (0 left, 1 right); creates the gamepad device.</summary>
+        public static void SetGamepadStick(int stick, Vector2 value) => InputSystem.InputState.SetStick(stick, value);
+
+        public static void SetGamepadButton(InputSystem.GamepadButton button, bool pressed) => InputSystem.InputState.SetGamepadButton(button, pressed);
+
+        /// <summary>Names a physics layer so LayerMask.NameToLayer/GetMask find it.</summary>
+        public static void SetLayerName(int layer, string name) => LayerMask.SetLayerName(layer, name);
+    }
+}
