@@ -24,6 +24,15 @@ namespace Quantum
         TwoPaws
     }
 
+    /// <summary>The locomotion motion ids, as HeistLocomotion numbers them (Start, Stop, Pivot).</summary>
+    public enum HeistMotion : byte
+    {
+        Cruise,
+        JumpUp,
+        JumpAcross,
+        Pivot
+    }
+
     public enum HeistContentKind
     {
         QuantumPrototype,

@@ -97,6 +97,7 @@ namespace Quantum
     public partial class SimulationConfig : AssetObject
     {
         public SimulationConfigChecksumErrorDumpOptions ChecksumErrorDumpOptions;
+        public FPVector3 Gravity = new FPVector3(0, -(FP)981 / 100, 0);
     }
 
     /// <summary>A list of component prototypes that Frame.Create materializes onto a new entity.</summary>

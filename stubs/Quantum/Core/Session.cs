@@ -286,6 +286,7 @@ namespace Quantum
             Configurations.Simulation = frame.SimulationConfig;
             frame.Global->DeltaTime = FP._1 / session.SessionConfig.UpdateFPS;
             frame.Global->Map = runtimeConfig.Map;
+            frame.Global->PhysicsSettings.Gravity = frame.SimulationConfig.Gravity;
             Frames.Verified = Frames.Predicted = frame;
             Publish(new CallbackGameInit(this));
             systems = SystemSetup.CreateSystems(runtimeConfig, frame.SimulationConfig);

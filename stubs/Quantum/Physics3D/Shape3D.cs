@@ -43,7 +43,7 @@ namespace Quantum
         public static Shape3D CreateCapsule(FP radius, FP extent, FPVector3 center = default, FPQuaternion rotation = default) =>
             new Shape3D { Type = Shape3DType.Capsule, Radius = radius, Extent = extent, Center = center, Rotation = rotation };
 
-        /// <summary>An empty compound; its sub-shapes live in native memory until FreePersistent.</summary>
+        /// <summary>An empty compound to add sub-shapes to; a collider created from it keeps them.</summary>
         public static Shape3D CreatePersistentCompound() => new Shape3D { Type = Shape3DType.Compound };
 
         public override int GetHashCode()

@@ -1,0 +1,173 @@
+using System;
+using System.Linq;
+using Photon.Deterministic;
+using Quantum;
+using Xunit;
+using Assert = Xunit.Assert;
+using static RaccoonHeist.Tests.TestWorlds;
+
+namespace RaccoonHeist.Tests
+{
+    public unsafe class MovementTests
+    {
+        static Input Forward(bool sprint = false, bool sneak = false, bool jump = false) =>
+            new Input { Move = new FPVector2(0, 1), Sprint = sprint, Sneak = sneak, Jump = jump };
+
+        /// <summary>Planar speed over the last half second of a two second run.</summary>
+        static float Speed(Func<int, Input> input, out HeistRaccoon motor)
+        {
+            var (world, map, _) = Level();
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => input(frame);
+            session.Tick(90);
+            var from = session.Position;
+            session.Tick(30);
+            motor = session.Motor;
+            return (session.Position - from).XZ.Magnitude.AsFloat * 2;
+        }
+
+        [Fact]
+        public void WalkSprintAndSneakSpeeds()
+        {
+            Assert.InRange(Speed(_ => Forward(), out var walking), 1.3f, 1.5f);
+            Assert.True(walking.Moving);
+            Assert.InRange(Speed(_ => Forward(sprint: true), out _), 4.0f, 4.4f);
+            Assert.InRange(Speed(_ => Forward(sneak: true), out var sneaking), 0.4f, 0.5f);
+            Assert.True(sneaking.Sneaking);
+            Assert.Equal(0f, Speed(_ => default, out var standing));
+            Assert.False(standing.Moving);
+        }
+
+        [Fact]
+        public void TurnsTowardTheInput()
+        {
+            var (world, map, _) = Level();
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => new Input { Move = new FPVector2(1, 0) };
+            session.Tick(90);
+            var facing = session.Frame.Get<Transform3D>(session.Raccoon).Rotation * FPVector3.Forward;
+            Assert.True(facing.X > Meters(0.98), $"facing {facing}");
+            Assert.True(session.Position.X > 0);
+        }
+
+        [Fact]
+        public void JumpRisesAndLands()
+        {
+            var (world, map, _) = Level();
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => new Input { Jump = frame >= 30 && frame < 60 };
+            session.Tick(30);
+            var landings = session.Motor.LandingSequence;
+            var top = 0f;
+            var rising = false;
+            for (var tick = 0; tick < 90; tick++)
+            {
+                session.Tick();
+                top = Math.Max(top, session.Position.Y.AsFloat);
+                rising |= session.Motor.VerticalSpeed > 0;
+            }
+            Assert.True(rising);
+            Assert.InRange(top, 0.8f, 1.0f);
+            Assert.Equal(1, session.Motor.JumpSequence);
+            Assert.Equal(landings + 1, session.Motor.LandingSequence);
+            Assert.InRange(session.Position.Y.AsFloat, -0.01f, 0.02f);
+            Assert.True(session.Frame.Get<KCC>(session.Raccoon).Data.IsGrounded);
+        }
+
+        /// <summary>Ticks until the raccoon's landing counter first rises, or -1.</summary>
+        static int Run(HeistWorld world, Map map, Func<int, Input> input, int ticks, out HeistRaccoon motor)
+        {
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => input(frame);
+            var landed = -1;
+            for (var tick = 1; tick <= ticks; tick++)
+            {
+                session.Tick();
+                if (landed < 0 && session.Motor.LandingSequence > 0) landed = session.Frame.Number;
+            }
+            motor = session.Motor;
+            return landed;
+        }
+
+        [Fact]
+        public void JumpBufferTakesAPressJustBeforeLanding()
+        {
+            var (world, map, _) = Level();
+            world.Spawns[0] = Vector(0, 1.5, 0);
+            var landing = Run(world, map, _ => default, 60, out _);
+            Assert.True(landing > 0);
+
+            Run(world, map, frame => new Input { Jump = frame == landing - 5 }, 90, out var buffered);
+            Assert.Equal(1, buffered.JumpSequence);
+            Run(world, map, frame => new Input { Jump = frame == landing - 20 }, 90, out var early);
+            Assert.Equal(0, early.JumpSequence);
+        }
+
+        [Fact]
+        public void CoyoteTimeTakesAPressJustAfterWalkingOffALedge()
+        {
+            // A 3 m platform ending at z = 1; walking +Z leaves it.
+            var (world, map, _) = Level(Box(0, 1.5, -4, 3, 1.5, 5));
+            world.Spawns[0] = Vector(0, 3, 0);
+            int LeftTheLedge(Func<int, Input> input, out HeistRaccoon motor)
+            {
+                using var session = Solo(world, map);
+                session.Input = (slot, frame) => input(frame);
+                var left = -1;
+                for (var tick = 0; tick < 120; tick++)
+                {
+                    session.Tick();
+                    if (session.Frame.Number > 30 && left < 0 && !session.Frame.Get<KCC>(session.Raccoon).Data.IsGrounded) left = session.Frame.Number;
+                }
+                motor = session.Motor;
+                return left;
+            }
+            var off = LeftTheLedge(frame => Forward(), out _);
+            Assert.True(off > 0);
+
+            LeftTheLedge(frame => Forward(jump: frame == off + 3), out var coyote);
+            Assert.Equal(1, coyote.JumpSequence);
+            LeftTheLedge(frame => Forward(jump: frame == off + 12), out var late);
+            Assert.Equal(0, late.JumpSequence);
+        }
+
+        [Fact]
+        public void JumpAssistClimbsOntoALedgeAhead()
+        {
+            // A 0.6 m ledge whose face is 1 m ahead of the spawn.
+            var (world, map, motor) = Level(Box(0, 0.3, 3, 3, 0.3, 2));
+            motor.EnableJumpAssist = true;
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => frame < 20 ? default : Forward(jump: frame >= 20 && frame < 30);
+            var planned = false;
+            for (var tick = 0; tick < 150; tick++)
+            {
+                session.Tick();
+                planned |= session.Motor.Assisting;
+            }
+            Assert.True(planned);
+            Assert.InRange(session.Position.Y.AsFloat, 0.58f, 0.63f);
+            Assert.True(session.Position.Z > 1);
+        }
+
+        [Fact]
+        public void AnimationDrivenMovementPlaysStartStopAndPivot()
+        {
+            var (world, map, _) = Level();
+            var clip = new HeistMotionClip { Travel = new FP[] { 0, Meters(0.2), Meters(0.4) }, Duration = Meters(0.31), ReferenceSpeed = Meters(1.4) };
+            world.Locomotion = new HeistLocomotionData { Clips = Enumerable.Repeat(clip, 8).ToArray(), WalkStride = 1, RunStride = 2, MaximumStep = Meters(0.2) };
+            using var session = Solo(world, map, animationDriven: true);
+            // Forward, stop, then reverse.
+            session.Input = (slot, frame) => frame < 60 ? Forward() : frame < 120 ? default : new Input { Move = new FPVector2(0, -1) };
+            var motions = new System.Collections.Generic.HashSet<int>();
+            for (var tick = 0; tick < 200; tick++)
+            {
+                session.Tick();
+                motions.Add(session.Motor.Motion);
+            }
+            Assert.Contains(HeistLocomotion.Start, motions);
+            Assert.Contains(HeistLocomotion.Stop, motions);
+            Assert.Contains(HeistLocomotion.Pivot, motions);
+        }
+    }
+}
