@@ -85,7 +85,7 @@ namespace RaccoonHeist {
                 int frontBody = 0;
                 bool openEntrance = false;
                 HeistVehicles.TryInteraction(frame, view.EntityRef, focused, cagePosition,
-                    ref closestDoor, ref frontBody, ref openEntrance);
+                    out closestDoor, out frontBody, out openEntrance);
                 // When an entrance is open, a held door mask other than zero offers close;
                 // otherwise it offers open. With no open entrance the prompt is to enter.
                 prompt = $"{label}{(openEntrance ? vehicle.HeldDoorMask != 0 ? "  CLOSE ENTRANCE" : "  OPEN ENTRANCE" : "  ENTER VEHICLE")}";

@@ -157,7 +157,7 @@ namespace RaccoonHeist {
 			driverCleanSkin = cleanSkin;
 			QuantumRaccoonView.ApplyPlayerAppearance(
 				Boarding.DriverMesh,
-				QuantumRaccoonView.PlayerTint(slot, Game.Session.GameMode == DeterministicGameMode.Local),
+				QuantumRaccoonView.PlayerTint(slot, Game.Session.GameMode == DeterministicGameMode.Multiplayer),
 				cleanSkin,
 				ref driverTintProperties);
 		}

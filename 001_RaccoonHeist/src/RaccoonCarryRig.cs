@@ -997,6 +997,12 @@ namespace RaccoonHeist
             return (lower + upper) * 0.5f;
         }
 
+        /// <summary>
+        /// The carry rig under a carrier's view, or null when the view is missing or destroyed
+        /// (a destroyed view compares equal to null).
+        /// </summary>
+        public static RaccoonCarryRig Find(QuantumEntityView view) => view != null ? view.GetComponentInChildren<RaccoonCarryRig>() : null;
+
         public bool TrySocket(out Vector3 position, out Quaternion rotation)
         {
             var socket = definition?.CarryMode == HeistCarryMode.Mouth ? MouthSocket

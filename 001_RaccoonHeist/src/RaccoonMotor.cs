@@ -18,6 +18,8 @@ namespace RaccoonHeist
             [Range(0.05f, 0.4f)] public float landingRecovery;
             public JumpProfile(float height, float preparation, float forwardBoost, float landingRecovery) { this.height = height; this.preparation = preparation; this.forwardBoost = forwardBoost; this.landingRecovery = landingRecovery; }
         }
+        /// <summary>The simulation's motion ids (HeistLocomotion). Glide is the pivot, whose authored clip steps the paws.</summary>
+        public static class MotionMode { public const int Cruise = Quantum.HeistLocomotion.Cruise, Start = Quantum.HeistLocomotion.Start, Stop = Quantum.HeistLocomotion.Stop, Glide = Quantum.HeistLocomotion.Pivot; }
 
         [Header("Locomotion (metres per second)")]
         [SerializeField, Min(0.1f)] private float walkSpeed = 1.4f, sprintSpeed = 4.2f, sneakSpeed = 0.45f, acceleration = 16f, braking = 22f, airAcceleration = 2.5f;

@@ -1,6 +1,5 @@
 using Photon.Deterministic;
 using Quantum.Physics3D;
-using System.Runtime.CompilerServices;
 
 namespace Quantum
 {

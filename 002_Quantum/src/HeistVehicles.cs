@@ -566,9 +566,9 @@ namespace Quantum
             var c = frame.FindAsset<HeistVehicleConfig>(car->Config);
             // Bit 2 set means the entrance is open. Opening is always allowed, but closing waits
             // until nobody stands in the ramp area.
-            var closed = (car->HeldDoorMask & 2) != 0;
-            if (closed && !EntranceClear(frame, frame.Get<Transform3D>(entity), c)) return;
-            car->HeldDoorMask = closed ? 0 : 2;
+            var open = (car->HeldDoorMask & 2) != 0;
+            if (open && !EntranceClear(frame, frame.Get<Transform3D>(entity), c)) return;
+            car->HeldDoorMask = open ? 0 : 2;
         }
 
         private static unsafe bool EntranceClear(Frame frame, Transform3D pose, HeistVehicleConfig c)
