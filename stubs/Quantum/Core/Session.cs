@@ -54,6 +54,8 @@ namespace Photon.Deterministic
         private double accumulated;
         private readonly List<(int Slot, RuntimePlayer Data)> pendingAdds = new List<(int, RuntimePlayer)>();
         private readonly List<int> pendingRemoves = new List<int>();
+        private readonly IDeterministicStreamReplayInputProvider replay;
+        private int ticks;
 
         public DeterministicSession(DeterministicSessionArgs args)
         {
@@ -62,6 +64,9 @@ namespace Photon.Deterministic
             SessionConfig = args.SessionConfig ?? new DeterministicSessionConfig();
             RuntimeConfig = args.RuntimeConfig;
             PlatformInfo = args.PlatformInfo;
+            if (GameMode == DeterministicGameMode.Replay)
+                replay = args.Replay as IDeterministicStreamReplayInputProvider
+                    ?? throw new NotSupportedException("A replay session needs an IDeterministicStreamReplayInputProvider");
         }
 
         public DeterministicGameMode GameMode { get; }
@@ -76,6 +81,9 @@ namespace Photon.Deterministic
         /// <summary>PlayerRef of each local player slot, once its add was confirmed.</summary>
         public Dictionary<int, PlayerRef> LocalPlayers { get; } = new Dictionary<int, PlayerRef>();
 
+        /// <summary>In a replay, each player's input for the tick being simulated; null otherwise.</summary>
+        internal Input[] ReplayInputs { get; private set; }
+
         public void Join(string clientId)
         {
             ClientId = clientId;
@@ -88,10 +96,31 @@ namespace Photon.Deterministic
             accumulated += dt ?? DeltaTimeDouble;
             while (accumulated >= DeltaTimeDouble)
             {
+                if (replay != null && !ReadReplayFrame(ticks + 1))
+                {
+                    accumulated = 0;
+                    break;
+                }
                 accumulated -= DeltaTimeDouble;
+                ticks++;
                 game.OnSimulate(this);
             }
             game.OnUpdateDone(this, (float)(accumulated / DeltaTimeDouble));
+        }
+
+        // Replay frame format of this stand-in: the block BeginReadFrame/CompleteReadFrame give for
+        // a frame holds Input.MaxCount inputs in PlayerRef order, each written by Input.Write to
+        // one FrameSerializer. Players still join through AddPlayer, as in a local session.
+        private bool ReadReplayFrame(int frame)
+        {
+            if (!replay.CanSimulate(frame)) return false;
+            var length = replay.BeginReadFrame(frame);
+            var data = new byte[length];
+            replay.CompleteReadFrame(frame, length, ref data);
+            var serializer = new FrameSerializer(data);
+            ReplayInputs = new Input[Input.MaxCount];
+            for (var player = 0; player < ReplayInputs.Length; player++) ReplayInputs[player] = Input.Read(serializer);
+            return true;
         }
 
         public void AddPlayer(int slot, RuntimePlayer data) => pendingAdds.Add((slot, data));
@@ -309,7 +338,9 @@ namespace Quantum
             foreach (var slot in removes) RemoveLocalPlayer(frame, slot);
             foreach (var (slot, data) in adds) AddLocalPlayer(frame, slot, data);
             var first = true;
-            foreach (var local in session.LocalPlayers.OrderBy(p => p.Key))
+            if (session.ReplayInputs != null)
+                for (var player = 0; player < session.ReplayInputs.Length; player++) frame.SetPlayerInput(player, session.ReplayInputs[player]);
+            else foreach (var local in session.LocalPlayers.OrderBy(p => p.Key))
             {
                 var poll = new CallbackPollInput(this) { Frame = frame.Number, PlayerSlot = local.Key, IsFirstInThisUpdate = first };
                 first = false;
