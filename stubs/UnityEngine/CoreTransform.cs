@@ -20,6 +20,9 @@ namespace UnityEngine
 
         public bool hasChanged { get; set; }
 
+        // Bumped by every local pose or parent change, so physics can reuse collider shapes while nothing moved.
+        internal static int Changes;
+
         public Vector3 localPosition
         {
             get => m_LocalPosition;
@@ -27,6 +30,7 @@ namespace UnityEngine
             {
                 m_LocalPosition = value;
                 hasChanged = true;
+                Changes++;
             }
         }
 
@@ -37,6 +41,7 @@ namespace UnityEngine
             {
                 m_LocalRotation = Quaternion.Normalize(value);
                 hasChanged = true;
+                Changes++;
             }
         }
 
@@ -47,6 +52,7 @@ namespace UnityEngine
             {
                 m_LocalScale = value;
                 hasChanged = true;
+                Changes++;
             }
         }
 
@@ -167,6 +173,7 @@ namespace UnityEngine
             }
 
             hasChanged = true;
+            Changes++;
             if (p is not null && p.gameObject.m_IsAsset && !gameObject.m_IsAsset)
             {
                 // Parts parented under a prefab become part of the prefab asset.

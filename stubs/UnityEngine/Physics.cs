@@ -91,6 +91,11 @@ namespace UnityEngine
 
         public Collider() => all.Add(this);
 
+        // PhysicsShape.Cached's copy of the placed shape; never cloned.
+        [NonSerialized] internal PhysicsShape shape;
+        [NonSerialized] internal int shapeChanges = -1;
+        [NonSerialized] internal (Vector3, Vector3, int) shapeSize;
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public float contactOffset { get; set; } = 0.01f;
@@ -858,6 +863,7 @@ namespace UnityEngine
             }
 
             var infinite = float.IsInfinity(distance);
+            var reach = ExpandBy(sweep, 1e-3f);
             var list = new List<PhysicsShape>();
             foreach (var c in Collider.all.ToArray())
             {
@@ -866,13 +872,13 @@ namespace UnityEngine
                     continue;
                 }
 
-                var shape = Of(c, null, null);
+                var shape = Cached(c);
                 if (shape.kind == ShapeKind.None)
                 {
                     continue;
                 }
 
-                if (!infinite && !shape.bounds.Intersects(ExpandBy(sweep, 1e-3f)))
+                if (!infinite && !shape.bounds.Intersects(reach))
                 {
                     continue;
                 }
@@ -881,6 +887,27 @@ namespace UnityEngine
             }
 
             return list;
+        }
+
+        // The collider's placed shape, rebuilt once any transform or the collider's own size has changed.
+        static PhysicsShape Cached(Collider c)
+        {
+            var size = c switch
+            {
+                BoxCollider b => (b.center, b.size, 0),
+                SphereCollider s => (s.center, new Vector3(s.radius, 0f, 0f), 1),
+                CapsuleCollider k => (k.center, new Vector3(k.radius, k.height, 0f), 2 + k.direction),
+                CharacterController cc => (cc.center, new Vector3(cc.radius, cc.height, 0f), 5),
+                _ => default,
+            };
+            if (c.shapeChanges != Transform.Changes || c.shapeSize != size)
+            {
+                c.shape = Of(c, null, null);
+                c.shapeChanges = Transform.Changes;
+                c.shapeSize = size;
+            }
+
+            return c.shape;
         }
 
         static Bounds ExpandBy(Bounds b, float amount)

@@ -138,6 +138,18 @@ namespace Quantum
         }
     }
 
+    /// <summary>The view an entity made from the prototype is drawn with.</summary>
+    [Serializable]
+    public class ViewPrototype : ComponentPrototype<View>
+    {
+        public AssetRef<EntityView> Current;
+
+        public override bool AddToEntity(FrameBase f, EntityRef entity, in PrototypeMaterializationContext context)
+        {
+            return f.Set(entity, new View { Current = Current }) == SetResult.ComponentAdded;
+        }
+    }
+
     /// <summary>Index of an entity placed in a map, resolved when a prototype is materialized.</summary>
     [Serializable]
     public struct MapEntityId

@@ -1,0 +1,30 @@
+using System.IO;
+using RaccoonHeist.Host;
+using Xunit;
+using Assert = Xunit.Assert;
+
+namespace RaccoonHeist.Tests
+{
+    /// <summary>The engine stand-in is one per process, so tests that run it take turns.</summary>
+    [CollectionDefinition("Engine", DisableParallelization = true)]
+    public sealed class EngineCollection
+    {
+    }
+
+    [Collection("Engine")]
+    public class HostTests
+    {
+        [Fact]
+        public void TheGameSceneRunsTheSoloSmokeFlowCleanly()
+        {
+            var output = new StringWriter();
+            var exitCode = Program.Run(new[] { "-heist-smoke", "solo", "-heist-seconds", "2" }, output, realTime: false);
+
+            var log = output.ToString();
+            Assert.Contains("HEIST_STATUS frame=120 players=1 ping=0 local_view=True", log);
+            Assert.Contains("HEIST_SMOKE_RESULT mode=solo errors=0", log);
+            Assert.DoesNotContain("Exception:", log);
+            Assert.Equal(0, exitCode);
+        }
+    }
+}
