@@ -8,6 +8,7 @@ namespace RaccoonHeist.Host
     using Quantum;
     using RaccoonHeist.Security;
     using UnityEngine;
+    using UnityEngine.SceneManagement;
 
     public static class GameScene
     {
@@ -24,6 +25,10 @@ namespace RaccoonHeist.Host
             EngineHost.RegisterScene(HeistPath, () => BuildHeist(level));
             EngineHost.RegisterScene(VaultPath, () => BuildVault(level));
         }
+
+        /// <summary>Loads the registered heist scene now, without the smoke flow, and returns its session (for tests).</summary>
+        public static HeistSession Load(LoadSceneMode mode = LoadSceneMode.Single) =>
+            EngineHost.LoadScene(HeistPath, mode).GetRootGameObjects().Select(root => root.GetComponent<HeistSession>()).First(session => session != null);
 
         static void BuildHeist(Level level)
         {

@@ -18,17 +18,20 @@ namespace RaccoonHeist {
             connectionCancellation = new global::System.Threading.CancellationTokenSource();
             var token = connectionCancellation.Token;
             PlayerPrefs.SetString("Heist.Nickname", nickname);
+            // What this connect shows; a reason set meanwhile (by ConnectionLost) is kept over it.
+            var progress = Status;
+            void Show(string text) => Status = progress = text;
             try {
                 if (online) {
                     string room;
                     if (joining) {
                         try { room = ParseCode(code ?? joinCode, out region); }
-                        catch (FormatException exception) { Status = exception.Message; return; }
+                        catch (FormatException exception) { Show(exception.Message); return; }
                     } else {
                         region = (region ?? ServerSettings.AppSettings.FixedRegion).ToLowerInvariant();
-                        room = code != null ? ParseCode(code, out _) : global::System.Random.Shared.Next().ToString("X8");
+                        room = code != null ? ParseCode(code, out _) : global::System.Random.Shared.NextInt64(1L << 32).ToString("X8");
                     }
-                    Status = joining ? "Joining the crew..." : "Opening a room for the crew...";
+                    Show(joining ? "Joining the crew..." : "Opening a room for the crew...");
                     Client = new RealtimeClient();
                     // The suffix keeps test builds in rooms of their own.
                     await Client.ConnectUsingSettingsAsync(new AppSettings {
@@ -36,7 +39,7 @@ namespace RaccoonHeist {
                     if (joining) await Client.JoinRoomAsync(room, token);
                     else await Client.CreateRoomAsync(room, 4, token);
                     RoomCode = $"{region}-{room}";
-                } else Status = "Starting a solo heist...";
+                } else Show("Starting a solo heist...");
 
                 // Gameplay waits until the areas around the spawns are loaded and bound.
                 await Streaming.PrepareAsync(token);
@@ -51,14 +54,12 @@ namespace RaccoonHeist {
                 Runner = runner;
                 ViewUpdater.SetCurrentGame(runner.Game);
                 runner.Game.Session.AddPlayer(0, new RuntimePlayer { PlayerNickname = nickname, CleanRaccoonSkin = CleanRaccoonSkin });
-                Status = RoomCode != null ? "Crew heist running. Share the invite code." : "Solo heist running.";
+                Show(RoomCode != null ? "Crew heist running. Share the invite code." : "Solo heist running.");
                 SetMenu(false);
-            } catch (OperationCanceledException) {
-                await DisconnectResources();
-                Status = "Connection cancelled.";
             } catch (Exception exception) {
-                await DisconnectResources();
-                Status = exception.Message;
+                var reason = exception is OperationCanceledException ? "Connection cancelled." : exception.Message;
+                try { await DisconnectResources(); } catch (Exception cleanup) { Debug.LogWarning(cleanup.Message); }
+                if (Status == progress) Status = reason;
             } finally {
                 Busy = false;
             }
