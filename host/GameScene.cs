@@ -79,6 +79,13 @@ namespace RaccoonHeist.Host
                 Stealable(Level.Loot[i], level.LootViews[i], geometry);
             }
 
+            var rug = new GameObject("Rug");
+            rug.transform.SetParent(geometry, false);
+            rug.transform.position = Level.RugCenter;
+            rug.AddComponent<BoxCollider>().size = Level.RugExtents * 2f;
+            rug.AddComponent<MeshFilter>().sharedMesh = level.RugMesh;
+            rug.AddComponent<MeshRenderer>().sharedMaterial = Placeholder();
+
             var car = new GameObject("Car Spawn").AddComponent<HeistVehicleSpawn>();
             car.transform.position = Level.CarPosition;
             car.Prototype = level.CarPrototype;
@@ -119,7 +126,7 @@ namespace RaccoonHeist.Host
             return colliders;
         }
 
-        static SwingDoor Door(Level.DoorSpec spec, Transform parent, Dictionary<string, Collider> colliders)
+        internal static SwingDoor Door(Level.DoorSpec spec, Transform parent, Dictionary<string, Collider> colliders)
         {
             var go = new GameObject(spec.Name);
             go.transform.SetParent(parent, false);
@@ -144,7 +151,7 @@ namespace RaccoonHeist.Host
         }
 
         /// <summary>The lens sits on the mount, so the sensor's origin is the simulation camera's origin.</summary>
-        static SecurityCameraSensor SecurityCamera(Level.CameraSpec spec, Transform parent)
+        internal static SecurityCameraSensor SecurityCamera(Level.CameraSpec spec, Transform parent)
         {
             var go = new GameObject(spec.Name);
             go.transform.SetParent(parent, false);

@@ -17,7 +17,7 @@ namespace RaccoonHeist.Host
         public const string ControlsFile = "RaccoonControls.inputactions";
 
         /// <summary>The raccoon view of the game scene, one instance per raccoon entity.</summary>
-        public static GameObject Raccoon() => EngineHost.BuildAsset(() => BuildRaccoon(false));
+        public static GameObject Raccoon(RaccoonGroundGeometry ground = null) => EngineHost.BuildAsset(() => BuildRaccoon(false, ground));
 
         /// <summary>The standalone player rig of the playground scene: the same raccoon with its own motor and no simulation.</summary>
         public static GameObject RaccoonRig() => EngineHost.BuildAsset(() => BuildRaccoon(true));
@@ -51,14 +51,15 @@ namespace RaccoonHeist.Host
         public static GameObject Vehicle(HeistVehicleConfig config) => EngineHost.BuildAsset(() =>
         {
             var material = Placeholder();
-            var root = new GameObject(config.WalkableInterior ? "Walk-in Vehicle" : "Car");
+            var root = new GameObject(string.IsNullOrEmpty(config.Name) ? "Vehicle" : config.Name);
             root.AddComponent<QuantumEntityView>();
             var view = root.AddComponent<QuantumVehicleView>();
             var boarding = root.AddComponent<VehicleBoardingView>();
             view.Boarding = boarding;
             if (config.WalkableInterior)
             {
-                view.DisplayName = "NIGHT BUS";
+                // The view's defaults name the car; a walk-in vehicle goes by its config's name.
+                view.DisplayName = (config.Name ?? "BUS").ToUpperInvariant();
                 view.VehicleType = "BUS";
             }
 
@@ -157,7 +158,8 @@ namespace RaccoonHeist.Host
                 boarding.EntranceRampSurface = Child(body, "Entrance Ramp Surface", Vector3.zero).gameObject.AddComponent<BoxCollider>();
             }
 
-            var wheel = Child(body, "Steering Wheel", seat + new Vector3(0f, 0.4f, 0.38f));
+            // Within the driver's arm reach (0.3 m from the shoulder) at full lock, so both paws stay on the grips.
+            var wheel = Child(body, "Steering Wheel", seat + new Vector3(0f, 0.35f, 0.32f));
             view.SteeringWheel = wheel;
             view.SteeringAxis = Vector3.forward;
             var leftGrip = Child(wheel, "Grip L", new Vector3(-0.13f, 0f, 0f));
@@ -203,7 +205,7 @@ namespace RaccoonHeist.Host
         });
 
         // One builder for both raccoons; standalone leaves out the simulation's view and the carry rig, which reads carried loot from it.
-        static GameObject BuildRaccoon(bool standalone)
+        static GameObject BuildRaccoon(bool standalone, RaccoonGroundGeometry ground = null)
         {
             var material = Placeholder();
             var root = new GameObject(standalone ? "Raccoon Rig" : "Raccoon");
@@ -278,6 +280,8 @@ namespace RaccoonHeist.Host
             Set(rig, "legs", skeleton.Legs);
             Set(rig, "adaptiveAnimation", true);
             Set(rig, "poseCadence", cadence);
+            Set(rig, "groundGeometry", ground);
+            Set(stop, "groundGeometry", ground);
             var paws = new RaccoonStopTransition.Paw[4];
             for (var i = 0; i < 4; i++)
             {
@@ -324,6 +328,7 @@ namespace RaccoonHeist.Host
             carry.Skin = skeleton.Skin;
             carry.UprightMesh = skeleton.UprightMesh;
             carry.Jaw = skeleton.Jaw;
+            carry.ClosedJawRotation = skeleton.Jaw.localRotation;
             carry.LowerBitePoint = skeleton.LowerBitePoint;
             carry.LeftArm = skeleton.Arm(0);
             carry.RightArm = skeleton.Arm(1);
@@ -335,6 +340,7 @@ namespace RaccoonHeist.Host
             carry.Head = skeleton.Head;
             carry.Tail = skeleton.Tail;
             carry.PoseCadence = cadence;
+            carry.GroundGeometry = ground;
             return root;
         }
 
@@ -365,6 +371,8 @@ namespace RaccoonHeist.Host
                 Neck = Bone(UpperChest, "Neck", 0f, 0.36f, 0.22f);
                 Head = Bone(Neck, "Head", 0f, 0.4f, 0.28f);
                 Jaw = Bone(Head, "Jaw", 0f, 0.37f, 0.32f);
+                // The jaw hangs from the skull rolled half a turn, as in the art: a negative pitch about its own X opens the mouth downward.
+                Jaw.localRotation = Quaternion.Euler(0f, 0f, 180f);
                 LeftEar = Bone(Head, "Ear.L", -0.04f, 0.46f, 0.27f);
                 RightEar = Bone(Head, "Ear.R", 0.04f, 0.46f, 0.27f);
                 Legs[0] = Leg(UpperChest, "Front", ".L", -0.07f, 0.17f, 0.02f);

@@ -29,6 +29,7 @@ namespace RaccoonHeist.Host
             var keys = new List<(Key Key, float From, float To)>();
             var screen = false;
             var scene = "game";
+            var environment = true;
             for (var i = 0; i < args.Length; i++)
             {
                 switch (args[i])
@@ -51,6 +52,9 @@ namespace RaccoonHeist.Host
                     case "--scene":
                         scene = args[++i];
                         break;
+                    case "-host-no-environment":
+                        environment = false;
+                        break;
                 }
             }
 
@@ -61,7 +65,7 @@ namespace RaccoonHeist.Host
             {
                 if (scene == "playground")
                 {
-                    PlaygroundScene.Register();
+                    PlaygroundScene.Register(environment);
                 }
                 else
                 {

@@ -1,4 +1,4 @@
-// Stand-in for the engine's animation: controllers are plain layer/state lists, the Animator keeps parameters and plays states on its own clock, and clips (blank placeholder art) move no bone.
+// Stand-in for the engine's animation: controllers are plain layer/state lists, the Animator keeps parameters and plays states on its own clock, and clips (blank placeholder art) hold every bone at its rest pose.
 namespace UnityEngine
 {
     using System;
@@ -102,6 +102,11 @@ namespace UnityEngine
         readonly ValueMap<float> floats = new ValueMap<float>(), dampVelocity = new ValueMap<float>();
         readonly ValueMap<int> ints = new ValueMap<int>();
         readonly ValueMap<bool> bools = new ValueMap<bool>();
+        // The placeholder clips key every bone below the Animator at its rest pose (as first bound), so each
+        // evaluation writes that pose back, as authored clips overwrite their bones every frame.
+        [NonSerialized] Transform[] bones;
+        [NonSerialized] Vector3[] restPositions;
+        [NonSerialized] Quaternion[] restRotations;
 
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; }
@@ -139,6 +144,13 @@ namespace UnityEngine
 
         void Bind()
         {
+            if (bones == null)
+            {
+                bones = Array.FindAll(GetComponentsInChildren<Transform>(true), bone => bone != transform);
+                restPositions = Array.ConvertAll(bones, bone => bone.localPosition);
+                restRotations = Array.ConvertAll(bones, bone => bone.localRotation);
+            }
+
             graph = new LayerState[controller.layers.Count];
             for (int i = 0; i < graph.Length; i++)
             {
@@ -196,6 +208,8 @@ namespace UnityEngine
         public void Update(float deltaTime)
         {
             if (Graph == null) return;
+            for (int i = 0; i < bones.Length; i++)
+                if (bones[i] != null) bones[i].SetLocalPositionAndRotation(restPositions[i], restRotations[i]);
             float step = deltaTime * speed;
             foreach (LayerState layer in graph)
             {

@@ -42,7 +42,10 @@ namespace UnityEngine
 
         public void Stop() => playing = false;
 
-        /// <summary>A one-shot layers over the source without changing its clip or state; there is no mixer to hear it.</summary>
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) { }
+        /// <summary>The clip the last PlayOneShot layered over this source (stand-in only: there is no mixer to hear it).</summary>
+        public AudioClip lastOneShot { get; private set; }
+
+        /// <summary>A one-shot layers over the source without changing its clip or state.</summary>
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => lastOneShot = clip;
     }
 }

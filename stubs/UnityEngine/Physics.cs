@@ -321,6 +321,10 @@ namespace UnityEngine
                     var leftover = remaining - dir * travel;
                     var steep = Vector3.Angle(Vector3.up, hit.normal) > slopeLimit;
                     var rise = hit.point.y - Feet();
+                    // The rounded contact at a low edge can look walkable; the face met going forward tells a step from a slope.
+                    var across = new Vector3(leftover.x, 0f, leftover.z);
+                    steep |= flag == CollisionFlags.Below && rise > 1e-3f && across.sqrMagnitude > 1e-10f
+                        && Vector3.Angle(Vector3.up, PhysicsShape.Of(hit.collider, null, null).FaceNormal(hit.point, across)) > slopeLimit;
                     if ((flag == CollisionFlags.Sides || (flag == CollisionFlags.Below && steep)) && rise > 1e-3f && rise <= stepOffset + 1e-3f
                         && (grounded || (flags & CollisionFlags.Below) != 0) && TryStep(leftover))
                     {
@@ -336,14 +340,24 @@ namespace UnityEngine
                         var flat = new Vector3(n.x, 0f, n.z);
                         n = flat.sqrMagnitude > 1e-8f ? flat.normalized : n;
                     }
+                    else if (flag == CollisionFlags.Below && leftover.y < 0f)
+                    {
+                        // Walkable ground holds the body: pressing down on it does not slide it along.
+                        leftover.y = 0f;
+                    }
 
                     var into = Vector3.Dot(leftover, n);
                     remaining = into < 0f ? leftover - n * into : leftover;
                 }
             }
 
-            collisionFlags = flags;
-            isGrounded = (flags & CollisionFlags.Below) != 0;
+            // A move too short to sweep touches nothing new: the contacts of the last move stand.
+            if (motion.magnitude >= minMoveDistance && motion.sqrMagnitude > 1e-10f)
+            {
+                collisionFlags = flags;
+                isGrounded = (flags & CollisionFlags.Below) != 0;
+            }
+
             velocity = Time.deltaTime > 0f ? (transform.position - start) / Time.deltaTime : Vector3.zero;
             return flags;
         }
@@ -442,7 +456,9 @@ namespace UnityEngine
                 return false;
             }
 
-            if (!Sweep(Vector3.down * (up + skinWidth + 0.02f), out var ground, out var fall) || Vector3.Angle(Vector3.up, ground.normal) > slopeLimit)
+            // Like the engine's controller, which sees a box as its faces, the landing is judged by the face it rests on, not the rounded contact at an edge.
+            if (!Sweep(Vector3.down * (up + skinWidth + 0.02f), out var ground, out var fall)
+                || Vector3.Angle(Vector3.up, PhysicsShape.Of(ground.collider, null, null).FaceNormal(ground.point, Vector3.down)) > slopeLimit)
             {
                 transform.position = saved;
                 return false;
@@ -661,6 +677,35 @@ namespace UnityEngine
                     return d.sqrMagnitude > 1e-12f ? d.normalized : Vector3.up;
                 }
             }
+        }
+
+        // For a point on a box's surface, the normal of the face there that most opposes dir (the top face at an edge met from above); elsewhere Normal.
+        internal Vector3 FaceNormal(Vector3 p, Vector3 dir)
+        {
+            if (kind != ShapeKind.Box)
+            {
+                return Normal(p);
+            }
+
+            var l = inverse * (p - center);
+            var local = inverse * dir;
+            var best = Vector3.zero;
+            for (var axis = 0; axis < 3; axis++)
+            {
+                if (MathF.Abs(l[axis]) < half[axis] - 1e-3f)
+                {
+                    continue;
+                }
+
+                var n = Vector3.zero;
+                n[axis] = l[axis] >= 0f ? 1f : -1f;
+                if (best == Vector3.zero || Vector3.Dot(n, local) < Vector3.Dot(best, local))
+                {
+                    best = n;
+                }
+            }
+
+            return best == Vector3.zero ? Normal(p) : rotation * best;
         }
 
         // Minimum of the signed distance over the segment p0-p1 (convex, so a golden-section search finds it).
