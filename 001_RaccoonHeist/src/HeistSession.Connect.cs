@@ -53,7 +53,8 @@ namespace RaccoonHeist {
                 runner.IsSessionUpdateDisabled = true;
                 Runner = runner;
                 ViewUpdater.SetCurrentGame(runner.Game);
-                runner.Game.Session.AddPlayer(0, new RuntimePlayer { PlayerNickname = nickname, CleanRaccoonSkin = CleanRaccoonSkin });
+                // Online, the local player takes the seat the room gave this client.
+                runner.Game.Session.AddPlayer(0, new RuntimePlayer { PlayerNickname = nickname, CleanRaccoonSkin = CleanRaccoonSkin }, Client?.LocalPlayer);
                 Show(RoomCode != null ? "Crew heist running. Share the invite code." : "Solo heist running.");
                 SetMenu(false);
             } catch (Exception exception) {

@@ -7,6 +7,7 @@ namespace Photon.Realtime
     using System.Threading.Tasks;
     using Photon.Client;
     using Photon.Deterministic;
+    using Quantum;
 
     /// <summary>Which server a client reaches: only clients with the same app version and region meet.</summary>
     [Serializable]
@@ -62,6 +63,68 @@ namespace Photon.Realtime
         /// <summary>The configs of the first game started in the room; later members play with these.</summary>
         internal byte[] RuntimeConfig;
         internal DeterministicSessionConfig SessionConfig;
+
+        /// <summary>Each member's seat: the PlayerRef its local player gets in every member's game.</summary>
+        internal readonly Dictionary<RealtimeClient, int> Seats = new Dictionary<RealtimeClient, int>();
+        private readonly Dictionary<RealtimeClient, DeterministicSession> games = new Dictionary<RealtimeClient, DeterministicSession>();
+        private readonly Dictionary<RealtimeClient, (PlayerRef Player, RuntimePlayer Data)> players = new Dictionary<RealtimeClient, (PlayerRef, RuntimePlayer)>();
+
+        /// <summary>Seats a member at the lowest seat no other member holds; callers hold the Clients lock.</summary>
+        internal void Seat(RealtimeClient client)
+        {
+            var seat = 0;
+            while (Seats.ContainsValue(seat)) seat++;
+            Seats[client] = seat;
+        }
+
+        // The room relays players and inputs between the members' games as they come: no lockstep
+        // and no rollback, so each game runs remote players on the latest input it was given and
+        // the games may drift apart slightly. That is enough for this in-process stand-in.
+
+        /// <summary>A member's game joins the relay and gets the players already in the room as remote players.</summary>
+        internal void Attach(RealtimeClient client, DeterministicSession session)
+        {
+            lock (Clients)
+            {
+                games[client] = session;
+                foreach (var other in players)
+                    if (other.Key != client) session.AddRemotePlayer(other.Value.Player, other.Value.Data);
+            }
+        }
+
+        /// <summary>A member's local player was added: every other game adds it as a remote player.</summary>
+        internal void Share(RealtimeClient client, PlayerRef player, RuntimePlayer data)
+        {
+            lock (Clients)
+            {
+                players[client] = (player, data);
+                foreach (var game in games)
+                    if (game.Key != client) game.Value.AddRemotePlayer(player, data);
+            }
+        }
+
+        /// <summary>The input a member's game took for its local player in its latest tick, passed to the others.</summary>
+        internal void Relay(RealtimeClient client, Input input)
+        {
+            lock (Clients)
+            {
+                if (!players.TryGetValue(client, out var shared)) return;
+                foreach (var game in games)
+                    if (game.Key != client) game.Value.SetRemoteInput(shared.Player, input);
+            }
+        }
+
+        /// <summary>A member's player is gone (or its game stopped, when detaching): the others remove it as disconnected.</summary>
+        internal void Unshare(RealtimeClient client, bool detach)
+        {
+            lock (Clients)
+            {
+                if (detach) games.Remove(client);
+                if (!players.Remove(client, out var shared)) return;
+                foreach (var game in games)
+                    if (game.Key != client) game.Value.RemoveRemotePlayer(shared.Player);
+            }
+        }
     }
 
     /// <summary>
@@ -83,6 +146,17 @@ namespace Photon.Realtime
         public string UserId { get; set; }
         public bool IsConnected { get; private set; }
         public Room CurrentRoom { get; private set; }
+
+        /// <summary>The PlayerRef the room gave this client's local player, or null outside a room.</summary>
+        public PlayerRef? LocalPlayer
+        {
+            get
+            {
+                var room = CurrentRoom;
+                if (room == null) return null;
+                lock (room.Clients) return room.Seats.TryGetValue(this, out var seat) ? seat : (PlayerRef?)null;
+            }
+        }
 
         public async Task ConnectUsingSettingsAsync(AppSettings settings, CancellationToken cancellation = default)
         {
@@ -107,6 +181,7 @@ namespace Photon.Realtime
                 if (rooms.ContainsKey(key)) throw new OperationException(OperationError.RoomAlreadyExists, $"Room {name} already exists.");
                 rooms.Add(key, room);
                 room.Clients.Add(this);
+                room.Seat(this);
             }
             CurrentRoom = room;
             return room;
@@ -126,6 +201,7 @@ namespace Photon.Realtime
                 {
                     if (room.Clients.Count >= room.MaxPlayers) throw new OperationException(OperationError.RoomFull, $"Room {name} is full.");
                     room.Clients.Add(this);
+                    room.Seat(this);
                 }
             }
             CurrentRoom = room;
@@ -148,11 +224,13 @@ namespace Photon.Realtime
             var room = CurrentRoom;
             CurrentRoom = null;
             if (room == null) return;
+            room.Unshare(this, true);
             lock (rooms)
             {
                 lock (room.Clients)
                 {
                     room.Clients.Remove(this);
+                    room.Seats.Remove(this);
                     if (room.Clients.Count == 0 && rooms.TryGetValue(room.Key, out var listed) && listed == room) rooms.Remove(room.Key);
                 }
             }

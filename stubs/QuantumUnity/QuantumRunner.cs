@@ -14,7 +14,7 @@ namespace Quantum
     /// Owns one QuantumGame and its DeterministicSession. Unless IsSessionUpdateDisabled is set,
     /// the session is serviced once per engine frame by a hidden behaviour.
     /// </summary>
-    public sealed class QuantumRunner
+    public sealed unsafe class QuantumRunner
     {
         /// <summary>What a session is started from.</summary>
         public class Arguments
@@ -34,6 +34,10 @@ namespace Quantum
         private static int lastRunner;
         private readonly DeterministicSession session;
         private QuantumRunnerBehaviour behaviour;
+        // Online only: the client and room whose members' games share their players with this one.
+        private RealtimeClient client;
+        private Room room;
+        private PlayerRef? sharedPlayer;
 
         private QuantumRunner(string id, QuantumGame game, DeterministicSession session)
         {
@@ -116,6 +120,12 @@ namespace Quantum
             UnityEngine.Object.DontDestroyOnLoad(host);
             runner.behaviour = host.AddComponent<QuantumRunnerBehaviour>();
             runner.behaviour.Runner = runner;
+            if (online)
+            {
+                runner.client = arguments.Client;
+                runner.room = arguments.Client.CurrentRoom;
+                runner.room.Attach(runner.client, session);
+            }
             return Task.FromResult(runner);
         }
 
@@ -134,16 +144,28 @@ namespace Quantum
             };
         }
 
-        /// <summary>Advances the session by dt seconds of real time (one tick when null).</summary>
+        /// <summary>
+        /// Advances the session by dt seconds of real time (one tick when null). Online, the room
+        /// then hears of the local player (added or gone) and gets its input of the latest tick.
+        /// </summary>
         public void Service(double? dt = null)
         {
-            if (IsRunning) session.Update(dt);
+            if (!IsRunning) return;
+            session.Update(dt);
+            if (room == null || client.CurrentRoom != room) return;
+            var local = session.LocalPlayers.TryGetValue(0, out var player) ? player : (PlayerRef?)null;
+            if (sharedPlayer.HasValue && sharedPlayer != local) room.Unshare(client, false);
+            if (local.HasValue && sharedPlayer != local) room.Share(client, player, Game.Frames.Verified.GetPlayerData(player));
+            sharedPlayer = local;
+            if (local.HasValue) room.Relay(client, *Game.Frames.Verified.GetPlayerInput(player));
         }
 
         /// <summary>Destroys the session (raising GameDestroyed) and stops servicing it.</summary>
         public Task ShutdownAsync()
         {
             active.Remove(this);
+            room?.Unshare(client, true);
+            room = null;
             if (behaviour != null)
             {
                 behaviour.Runner = null;

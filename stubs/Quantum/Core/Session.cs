@@ -52,8 +52,11 @@ namespace Photon.Deterministic
     {
         private readonly IDeterministicGame game;
         private double accumulated;
-        private readonly List<(int Slot, RuntimePlayer Data)> pendingAdds = new List<(int, RuntimePlayer)>();
+        private readonly List<(int Slot, RuntimePlayer Data, PlayerRef? Player)> pendingAdds = new List<(int, RuntimePlayer, PlayerRef?)>();
         private readonly List<int> pendingRemoves = new List<int>();
+        private readonly List<(PlayerRef Player, RuntimePlayer Data)> pendingRemoteAdds = new List<(PlayerRef, RuntimePlayer)>();
+        private readonly List<PlayerRef> pendingRemoteRemoves = new List<PlayerRef>();
+        private readonly Dictionary<PlayerRef, Input> pendingRemoteInputs = new Dictionary<PlayerRef, Input>();
         private readonly IDeterministicStreamReplayInputProvider replay;
         private int ticks;
 
@@ -80,6 +83,9 @@ namespace Photon.Deterministic
 
         /// <summary>PlayerRef of each local player slot, once its add was confirmed.</summary>
         public Dictionary<int, PlayerRef> LocalPlayers { get; } = new Dictionary<int, PlayerRef>();
+
+        /// <summary>Each remote player (one another machine plays) and the latest input relayed for it.</summary>
+        public Dictionary<PlayerRef, Input> RemotePlayers { get; } = new Dictionary<PlayerRef, Input>();
 
         /// <summary>In a replay, each player's input for the tick being simulated; null otherwise.</summary>
         internal Input[] ReplayInputs { get; private set; }
@@ -123,16 +129,37 @@ namespace Photon.Deterministic
             return true;
         }
 
-        public void AddPlayer(int slot, RuntimePlayer data) => pendingAdds.Add((slot, data));
+        /// <summary>Adds a local player; without a PlayerRef it takes the first free seat.</summary>
+        public void AddPlayer(int slot, RuntimePlayer data, PlayerRef? player = null) => pendingAdds.Add((slot, data, player));
 
         public void RemovePlayer(int slot) => pendingRemoves.Add(slot);
 
+        /// <summary>Adds a player that another machine plays; its input comes from SetRemoteInput.</summary>
+        public void AddRemotePlayer(PlayerRef player, RuntimePlayer data) => pendingRemoteAdds.Add((player, data));
+
+        /// <summary>Removes a remote player with the disconnected signal.</summary>
+        public void RemoveRemotePlayer(PlayerRef player) => pendingRemoteRemoves.Add(player);
+
+        /// <summary>The remote player's input from the next tick on, until another one is set.</summary>
+        public void SetRemoteInput(PlayerRef player, Input input) => pendingRemoteInputs[player] = input;
+
         /// <summary>The adds and removes asked for since the last tick, taken once.</summary>
-        internal (List<(int Slot, RuntimePlayer Data)> Adds, List<int> Removes) TakePlayerRequests()
+        internal (List<(int Slot, RuntimePlayer Data, PlayerRef? Player)> Adds, List<int> Removes) TakePlayerRequests()
         {
-            var result = (new List<(int, RuntimePlayer)>(pendingAdds), new List<int>(pendingRemoves));
+            var result = (new List<(int, RuntimePlayer, PlayerRef?)>(pendingAdds), new List<int>(pendingRemoves));
             pendingAdds.Clear();
             pendingRemoves.Clear();
+            return result;
+        }
+
+        /// <summary>The remote adds, removes and inputs asked for since the last tick, taken once.</summary>
+        internal (List<(PlayerRef Player, RuntimePlayer Data)> Adds, List<PlayerRef> Removes, Dictionary<PlayerRef, Input> Inputs) TakeRemoteRequests()
+        {
+            var result = (new List<(PlayerRef, RuntimePlayer)>(pendingRemoteAdds), new List<PlayerRef>(pendingRemoteRemoves),
+                new Dictionary<PlayerRef, Input>(pendingRemoteInputs));
+            pendingRemoteAdds.Clear();
+            pendingRemoteRemoves.Clear();
+            pendingRemoteInputs.Clear();
             return result;
         }
 
@@ -326,8 +353,8 @@ namespace Quantum
         }
 
         /// <summary>
-        /// One tick: players join or leave, each local player's input is polled, then every main
-        /// thread system updates in list order.
+        /// One tick: players join or leave, each local player's input is polled (a remote player
+        /// takes its latest relayed input), then every main thread system updates in list order.
         /// </summary>
         public void OnSimulate(DeterministicSession session)
         {
@@ -335,8 +362,13 @@ namespace Quantum
             Frames.PredictedPrevious.CopyFrom(frame);
             frame.Number++;
             var (adds, removes) = session.TakePlayerRequests();
+            var (remoteAdds, remoteRemoves, remoteInputs) = session.TakeRemoteRequests();
             foreach (var slot in removes) RemoveLocalPlayer(frame, slot);
-            foreach (var (slot, data) in adds) AddLocalPlayer(frame, slot, data);
+            foreach (var player in remoteRemoves) RemoveRemotePlayer(frame, player);
+            foreach (var (player, data) in remoteAdds) AddRemotePlayer(frame, player, data);
+            foreach (var (slot, data, player) in adds) AddLocalPlayer(frame, slot, data, player);
+            foreach (var (player, input) in remoteInputs)
+                if (session.RemotePlayers.ContainsKey(player)) session.RemotePlayers[player] = input;
             var first = true;
             if (session.ReplayInputs != null)
                 for (var player = 0; player < session.ReplayInputs.Length; player++) frame.SetPlayerInput(player, session.ReplayInputs[player]);
@@ -347,6 +379,8 @@ namespace Quantum
                 Publish(poll);
                 frame.SetPlayerInput(local.Value, poll.IsInputSet ? poll.Input : default);
             }
+            if (session.ReplayInputs == null)
+                foreach (var remote in session.RemotePlayers) frame.SetPlayerInput(remote.Key, remote.Value);
             foreach (var system in systems)
                 if (system is SystemMainThread main) main.Update(frame);
             Publish(new CallbackSimulateFinished(this) { Frame = frame });
@@ -360,13 +394,15 @@ namespace Quantum
             }
         }
 
-        private void AddLocalPlayer(Frame frame, int slot, RuntimePlayer data)
+        private void AddLocalPlayer(Frame frame, int slot, RuntimePlayer data, PlayerRef? seat)
         {
-            var player = Enumerable.Range(0, Session.SessionConfig.PlayerCount)
+            var player = seat.HasValue ? (int)seat.Value : Enumerable.Range(0, Session.SessionConfig.PlayerCount)
                 .Where(p => !frame.Global->PlayerLastConnectionState.IsSet(p)).DefaultIfEmpty(-1).First();
-            if (Session.LocalPlayers.ContainsKey(slot) || player < 0)
+            var taken = seat.HasValue && (player < 0 || player >= Session.SessionConfig.PlayerCount || frame.Global->PlayerLastConnectionState.IsSet(player));
+            if (Session.LocalPlayers.ContainsKey(slot) || player < 0 || taken)
             {
-                Publish(new CallbackLocalPlayerAddFailed(this) { PlayerSlot = slot, Message = player < 0 ? "Room is full" : $"Slot {slot} already added" });
+                Publish(new CallbackLocalPlayerAddFailed(this) { PlayerSlot = slot,
+                    Message = taken ? $"Player {player} is not free" : player < 0 ? "Room is full" : $"Slot {slot} already added" });
                 return;
             }
             frame.Global->PlayerLastConnectionState.Set(player);
@@ -375,6 +411,24 @@ namespace Quantum
             Session.LocalPlayers[slot] = player;
             AddPlayer(frame, player);
             Publish(new CallbackLocalPlayerAddConfirmed(this) { Frame = frame, PlayerSlot = slot, Player = player });
+        }
+
+        /// <summary>Fills a free seat with a remote player; a taken or unknown seat is left as it is.</summary>
+        private void AddRemotePlayer(Frame frame, PlayerRef player, RuntimePlayer data)
+        {
+            var seat = (int)player;
+            if (seat < 0 || seat >= Session.SessionConfig.PlayerCount || frame.Global->PlayerLastConnectionState.IsSet(seat)) return;
+            frame.Global->PlayerLastConnectionState.Set(seat);
+            frame.Global->PlayerConnectedCount++;
+            frame.SetPlayerData(player, data);
+            Session.RemotePlayers[player] = default;
+            AddPlayer(frame, player);
+        }
+
+        private void RemoveRemotePlayer(Frame frame, PlayerRef player)
+        {
+            if (!Session.RemotePlayers.Remove(player)) return;
+            RemovePlayer(frame, player, true);
         }
 
         /// <summary>Raises the added signal for a player whose seat this frame has just filled.</summary>

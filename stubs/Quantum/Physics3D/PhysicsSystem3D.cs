@@ -22,6 +22,8 @@ namespace Quantum
         static readonly FP Friction = Geo.Milli(500);
         static readonly FP SleepSpeed = Geo.Milli(40);
         const int SleepAfterTicks = 20;
+        static readonly FP MaxSubStep = Geo.Milli(80);
+        const int MaxSubSteps = 16;
 
         [System.ThreadStatic] static List<Contact> _contacts;
 
@@ -57,14 +59,18 @@ namespace Quantum
             if ((body->Freeze & RotationFreezeFlags.FreezeY) != 0) body->AngularVelocity.Y = 0;
             if ((body->Freeze & RotationFreezeFlags.FreezeZ) != 0) body->AngularVelocity.Z = 0;
 
-            // Continuous collision splits the move so no sub-step covers more than half the
-            // body's thinnest size.
+            // Continuous collision splits the move so no point of the body (travel plus spin at its
+            // farthest corner) goes more than a quarter of its thinnest half size, nor more than
+            // MaxSubStep, in one sub-step: a corner then never gets halfway into a static wall 0.2 m
+            // or thicker, so the push-out sends it back rather than out of the far side.
             var steps = 1;
             if (body->UseContinuousCollisionDetection && frame.TryGet<PhysicsCollider3D>(entity, out var collider))
             {
                 var half = Geo.HalfSize(collider.Shape);
                 var thinnest = FPMath.Max(Geo.Milli(10), FPMath.Min(half.X, FPMath.Min(half.Y, half.Z)));
-                steps = System.Math.Clamp(FPMath.CeilToInt(Geo.Len(body->Velocity * dt) / thinnest), 1, 8);
+                var reach = FPMath.Min(thinnest / 4, MaxSubStep);
+                var travel = (Geo.Len(body->Velocity) + Geo.Len(body->AngularVelocity) * Geo.Len(half)) * dt;
+                steps = System.Math.Clamp(FPMath.CeilToInt(travel / reach), 1, MaxSubSteps);
             }
             var h = dt / steps;
             for (var i = 0; i < steps; i++)
