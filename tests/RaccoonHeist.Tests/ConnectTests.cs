@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Photon.Deterministic;
 using Quantum;
@@ -13,43 +12,10 @@ using Assert = Xunit.Assert;
 namespace RaccoonHeist.Tests
 {
     /// <summary>The host's heist scene driven frame by frame through its menu, as a person would, without the smoke flow.</summary>
-    [Collection("Engine")]
-    public sealed class ConnectTests : IDisposable
+    public sealed class ConnectTests : HeistSceneTests
     {
-        readonly StringWriter log = new StringWriter();
-        readonly HeistSession session;
-
-        public ConnectTests()
-        {
-            EngineHost.Reset();
-            EngineHost.Output = log;
-            GameScene.Register();
-            session = GameScene.Load();
-            Frames(1);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            EngineHost.Output = null;
-            Assert.DoesNotContain("Exception:", log.ToString());
-            Assert.DoesNotContain("Error:", log.ToString());
-        }
-
-        static void Frames(int count)
-        {
-            for (var i = 0; i < count; i++) EngineHost.RunFrame(1f / 60f);
-        }
 
         /// <summary>Runs frames until the condition holds (at most five seconds of them).</summary>
-        static void Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 300 && !condition(); i++) Frames(1);
-            Assert.True(condition());
-        }
-
-        static bool Shows(string text) => EngineHost.ScreenLines.Any(line => line.Contains(text));
-
         [Fact]
         public void PlaySoloStartsAGameWithTheLocalRaccoon()
         {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Photon.Deterministic;
 using Quantum;
@@ -12,34 +11,8 @@ using Assert = Xunit.Assert;
 namespace RaccoonHeist.Tests
 {
     /// <summary>Two of the host's heist scenes in one room: each game holds the other member's raccoon as a remote player.</summary>
-    [Collection("Engine")]
-    public sealed class OnlineTests : IDisposable
+    public sealed class OnlineTests : HeistSceneTests
     {
-        readonly StringWriter log = new StringWriter();
-        readonly HeistSession session;
-
-        public OnlineTests()
-        {
-            EngineHost.Reset();
-            EngineHost.Output = log;
-            GameScene.Register();
-            session = GameScene.Load();
-            EngineHost.RunFrame(1f / 60f);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            EngineHost.Output = null;
-            Assert.DoesNotContain("Exception:", log.ToString());
-            Assert.DoesNotContain("Error:", log.ToString());
-        }
-
-        static void Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 300 && !condition(); i++) EngineHost.RunFrame(1f / 60f);
-            Assert.True(condition());
-        }
 
         static unsafe QuantumRaccoonView[] Raccoons(HeistSession of)
         {

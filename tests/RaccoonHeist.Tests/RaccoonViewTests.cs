@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using Photon.Deterministic;
@@ -16,39 +15,8 @@ namespace RaccoonHeist.Tests
     /// The raccoon view's scripts in the host's heist scene, the simulation driven by test input: what each
     /// script sets (parameters, transforms, values) follows the simulated state. Art is a blank placeholder.
     /// </summary>
-    [Collection("Engine")]
-    public sealed class RaccoonViewTests : IDisposable
+    public sealed class RaccoonViewTests : HeistSceneTests
     {
-        readonly StringWriter log = new StringWriter();
-        readonly HeistSession session;
-
-        public RaccoonViewTests()
-        {
-            EngineHost.Reset();
-            EngineHost.Output = log;
-            GameScene.Register();
-            session = GameScene.Load();
-            Frames(1);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            EngineHost.Output = null;
-            Assert.DoesNotContain("Exception:", log.ToString());
-            Assert.DoesNotContain("Error:", log.ToString());
-        }
-
-        static void Frames(int count)
-        {
-            for (var i = 0; i < count; i++) EngineHost.RunFrame(1f / 60f);
-        }
-
-        static void Until(Func<bool> condition, int frames = 900)
-        {
-            for (var i = 0; i < frames && !condition(); i++) Frames(1);
-            Assert.True(condition());
-        }
 
         static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Photon.Deterministic;
 using Quantum;
@@ -14,34 +13,19 @@ namespace RaccoonHeist.Tests
     /// The vehicle view in the host's heist scene: the raccoon spawns the station's car, walks to its left
     /// door and boards; each test then checks what the view places or draws against the simulation.
     /// </summary>
-    [Collection("Engine")]
-    public sealed class VehicleViewTests : IDisposable
+    public sealed class VehicleViewTests : HeistSceneTests
     {
         /// <summary>The station's car faces +X, so its left door's entry point lies to the north.</summary>
         static readonly Vector3 LeftDoor = Level.StationSpawn + new Vector3(0f, 0.4f, 1.35f);
-        readonly StringWriter log = new StringWriter();
-        readonly HeistSession session;
         Quantum.Input input;
         EntityRef car;
         QuantumVehicleView view;
 
         public VehicleViewTests()
         {
-            EngineHost.Reset();
-            EngineHost.Output = log;
-            GameScene.Register();
-            session = GameScene.Load();
             session.TestInput = _ => input;
-            Frames(1);
             EngineHost.ClickButton("PLAY SOLO");
             Until(() => session.LocalView != null);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            EngineHost.Output = null;
-            Assert.DoesNotContain("Exception:", log.ToString());
         }
 
         Frame Frame => session.Runner.Game.Frames.Predicted;
@@ -49,19 +33,6 @@ namespace RaccoonHeist.Tests
         Vector3 Feet => Frame.Get<Transform3D>(session.LocalView.EntityRef).Position.ToUnityVector3();
         VehicleBoardingView Boarding => view.Boarding;
         float Progress => HeistVehicles.TransferProgress(Car.TransferElapsed, Car.DoorSide, Car.TransferPhase, Frame.FindAsset<HeistVehicleConfig>(Car.Config)).AsFloat;
-
-        static void Frames(int count)
-        {
-            for (var i = 0; i < count; i++) EngineHost.RunFrame(1f / 60f);
-        }
-
-        static void Until(Func<bool> condition, int frames = 600)
-        {
-            for (var i = 0; i < frames && !condition(); i++) Frames(1);
-            Assert.True(condition());
-        }
-
-        static bool Shows(string text) => EngineHost.ScreenLines.Any(line => line.Contains(text));
 
         static bool ShowsLabel(string text) => EngineHost.ScreenLines.Any(line => line.StartsWith("[Label] " + text + " @"));
 

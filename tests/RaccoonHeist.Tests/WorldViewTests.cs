@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Photon.Deterministic;
 using Quantum;
@@ -15,49 +14,20 @@ using SimInput = Quantum.Input;
 namespace RaccoonHeist.Tests
 {
     /// <summary>The world's views in the host's heist scene, played solo with the raccoon steered through HeistSession.TestInput.</summary>
-    [Collection("Engine")]
-    public sealed class WorldViewTests : IDisposable
+    public sealed class WorldViewTests : HeistSceneTests
     {
-        readonly StringWriter log = new StringWriter();
-        readonly HeistSession session;
         Func<SimInput> steer = () => default;
 
         public WorldViewTests()
         {
-            EngineHost.Reset();
-            EngineHost.Output = log;
-            GameScene.Register();
-            session = GameScene.Load();
             session.TestInput = _ => steer();
-            Frames(1);
             EngineHost.ClickButton("PLAY SOLO");
             Until(() => session.LocalView != null);
-        }
-
-        public void Dispose()
-        {
-            EngineHost.Shutdown();
-            EngineHost.Output = null;
-            Assert.DoesNotContain("Exception:", log.ToString());
-            Assert.DoesNotContain("Error:", log.ToString());
         }
 
         Frame Frame => session.Runner.Game.Frames.Predicted;
         HeistRaccoon Raccoon => Frame.Get<HeistRaccoon>(session.LocalView.EntityRef);
         Vector3 Position => Frame.Get<Transform3D>(session.LocalView.EntityRef).Position.ToUnityVector3();
-
-        static void Frames(int count)
-        {
-            for (var i = 0; i < count; i++) EngineHost.RunFrame(1f / 60f);
-        }
-
-        static void Until(Func<bool> condition, int frames = 300)
-        {
-            for (var i = 0; i < frames && !condition(); i++) Frames(1);
-            Assert.True(condition());
-        }
-
-        static bool Shows(string text) => EngineHost.ScreenLines.Any(line => line.Contains(text));
 
         /// <summary>Holds an input until the condition holds, then lets go.</summary>
         void Hold(Func<SimInput> input, Func<bool> condition, int frames = 300)
