@@ -11,7 +11,6 @@ namespace UnityEngine
     public sealed class AnimationClip : Object
     {
         public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
         public bool isLooping { get; set; }
 
         /// <summary>The placeholder clips hold no curves, so sampling leaves every transform where it is.</summary>
@@ -77,7 +76,6 @@ namespace UnityEngine
             return hash == shortNameHash || hash == fullPathHash;
         }
 
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
     }
 
     public sealed class Animator : Behaviour
@@ -127,8 +125,6 @@ namespace UnityEngine
 
         /// <summary>True once the graph is bound, which needs a controller and an active object.</summary>
         public bool isInitialized => Graph != null;
-
-        public int layerCount => controller != null ? controller.layers.Count : 0;
 
         /// <summary>The engine's name hash: CRC-32 of the UTF-8 name.</summary>
         public static int StringToHash(string name) => unchecked((int)Crc32.Compute(Encoding.UTF8.GetBytes(name ?? "")));
@@ -180,13 +176,6 @@ namespace UnityEngine
                 else if (parameter.type == AnimatorControllerParameterType.Int) ints.Set(id, parameter.defaultInt);
                 else bools.Set(id, parameter.defaultBool);
             }
-        }
-
-        /// <summary>Back to the default states and parameter values.</summary>
-        public void Rebind()
-        {
-            graph = null;
-            ResetParameters();
         }
 
         void OnEnable()
@@ -321,8 +310,6 @@ namespace UnityEngine
         public bool IsInTransition(int layerIndex) => LayerAt(layerIndex)?.next != null;
 
         public int GetLayerIndex(string layerName) => controller?.layers.FindIndex(layer => layer.name == layerName) ?? -1;
-        public string GetLayerName(int layerIndex) => controller?.layers[layerIndex].name;
-        public float GetLayerWeight(int layerIndex) => LayerAt(layerIndex)?.weight ?? 0f;
 
         public void SetLayerWeight(int layerIndex, float weight)
         {

@@ -9,7 +9,6 @@ namespace Unity.Cinemachine.TargetTracking
     {
         public BindingMode BindingMode;
         public Vector3 PositionDamping;
-        public float AngularDamping;
     }
 }
 
@@ -210,7 +209,6 @@ namespace Unity.Cinemachine
     /// <summary>Obstacle handling extensions; their settings are kept, and nothing is pushed.</summary>
     public sealed class CinemachineDeoccluder : MonoBehaviour
     {
-        public float MinimumDistanceFromTarget = 0.3f;
     }
 
     public sealed class CinemachineDecollider : MonoBehaviour
@@ -242,7 +240,6 @@ namespace Unity.Cinemachine
         bool blending;
 
         public Camera OutputCamera => GetComponent<Camera>();
-        public CinemachineVirtualCameraBase ActiveVirtualCamera => active;
         public bool IsBlending => blending;
 
         /// <summary>Forgets the live camera and any blend, so the next update cuts.</summary>

@@ -33,14 +33,9 @@ namespace UnityEngine
         public float orthographicSize { get; set; } = 5f;
         public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public int eventMask { get; set; } = -1;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new(0f, 0f, 1f, 1f);
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
-        public bool useOcclusionCulling { get; set; } = true;
         public DepthTextureMode depthTextureMode { get; set; }
         public int targetDisplay { get; set; }
         public float aspectOverride { get; set; }
@@ -83,11 +78,6 @@ namespace UnityEngine
             }
         }
 
-        public static int allCamerasCount => allCameras.Length;
-
-        public int pixelWidth => (int)pixelRect.width;
-        public int pixelHeight => (int)pixelRect.height;
-
         public Rect pixelRect
         {
             get
@@ -114,8 +104,6 @@ namespace UnityEngine
             set => aspectOverride = value;
         }
 
-        public void ResetAspect() => aspectOverride = 0f;
-
         public Matrix4x4 projectionMatrix
         {
             get => customProjection ?? (orthographic
@@ -129,10 +117,6 @@ namespace UnityEngine
         // Camera space looks down -Z, as the engine's view matrices do.
         public Matrix4x4 worldToCameraMatrix =>
             Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one).inverse;
-
-        public Matrix4x4 cameraToWorldMatrix => worldToCameraMatrix.inverse;
-
-        public Matrix4x4 previousViewProjectionMatrix => projectionMatrix * worldToCameraMatrix;
 
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
@@ -148,12 +132,6 @@ namespace UnityEngine
             return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
         }
 
-        public Vector3 ScreenToViewportPoint(Vector3 s)
-        {
-            var p = pixelRect;
-            return new Vector3((s.x - p.x) / p.width, (s.y - p.y) / p.height, s.z);
-        }
-
         public Vector3 WorldToScreenPoint(Vector3 position) => ViewportToScreenPoint(WorldToViewportPoint(position));
 
         // The points on the near and far planes under a viewport point.
@@ -166,36 +144,10 @@ namespace UnityEngine
             far = inv.MultiplyPoint(new Vector3(x, y, 1f));
         }
 
-        public Vector3 ViewportToWorldPoint(Vector3 viewport)
-        {
-            NearFar(viewport, out var near, out var far);
-            var fwd = transform.forward;
-            var origin = transform.position;
-            var dn = Vector3.Dot(near - origin, fwd);
-            var df = Vector3.Dot(far - origin, fwd);
-            var t = MathF.Abs(df - dn) < 1e-9f ? 0f : (viewport.z - dn) / (df - dn);
-            return Vector3.LerpUnclamped(near, far, t);
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position) => ViewportToWorldPoint(ScreenToViewportPoint(position));
-
         public Ray ViewportPointToRay(Vector3 viewport)
         {
             NearFar(viewport, out var near, out var far);
             return new Ray(near, far - near);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
-
-        public void CalculateFrustumCorners(Rect viewport, float z, MonoOrStereoscopicEye eye, Vector3[] outCorners)
-        {
-            // Corners in camera-local space (looking down +Z of the transform).
-            var local = new[] { new Vector2(viewport.xMin, viewport.yMin), new Vector2(viewport.xMin, viewport.yMax), new Vector2(viewport.xMax, viewport.yMax), new Vector2(viewport.xMax, viewport.yMin) };
-            for (var i = 0; i < 4 && i < outCorners.Length; i++)
-            {
-                var world = ViewportToWorldPoint(new Vector3(local[i].x, local[i].y, z));
-                outCorners[i] = transform.InverseTransformPoint(world);
-            }
         }
 
         public enum MonoOrStereoscopicEye

@@ -275,8 +275,6 @@ namespace UnityEngine
 
         internal static void Defer(Component c) => deferred.Add(c);
 
-        internal static bool IsDeferring => deferDepth > 0;
-
         static void AwakeAndEnable(Component c)
         {
             if (!c.m_Awoken)

@@ -132,8 +132,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => children.Count;
-
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
@@ -200,18 +198,6 @@ namespace UnityEngine
         {
             localRotation = rot;
             localPosition = pos;
-        }
-
-        public void GetPositionAndRotation(out Vector3 pos, out Quaternion rot)
-        {
-            pos = position;
-            rot = rotation;
-        }
-
-        public void GetLocalPositionAndRotation(out Vector3 pos, out Quaternion rot)
-        {
-            pos = m_LocalPosition;
-            rot = m_LocalRotation;
         }
 
         // Composed level by level (exactly the matrix product, without building matrices).
@@ -286,13 +272,6 @@ namespace UnityEngine
             }
         }
 
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
         public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
         public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -305,8 +284,6 @@ namespace UnityEngine
                 rotation = Quaternion.LookRotation(d, worldUp);
             }
         }
-
-        public Transform GetChild(int index) => children[index];
 
         // "a/b/c" walks down by names.
         public Transform Find(string n)
@@ -346,31 +323,6 @@ namespace UnityEngine
             }
 
             return false;
-        }
-
-        public int GetSiblingIndex() => parentInternal is null ? 0 : parentInternal.children.IndexOf(this);
-
-        public void SetSiblingIndex(int index)
-        {
-            if (parentInternal is null)
-            {
-                return;
-            }
-
-            var list = parentInternal.children;
-            list.Remove(this);
-            list.Insert(System.Math.Clamp(index, 0, list.Count), this);
-        }
-
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (var c in children.ToArray())
-            {
-                c.SetParent(null, true);
-            }
         }
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();

@@ -79,7 +79,6 @@ namespace UnityEngine
         public static Event current { get; internal set; } = new();
 
         public EventType type { get; set; } = EventType.Repaint;
-        public EventType rawType => type;
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
@@ -259,19 +258,6 @@ namespace UnityEngine
             return new Vector2(w, h);
         }
 
-        public float CalcHeight(GUIContent content, float width)
-        {
-            if (fixedHeight > 0f)
-            {
-                return fixedHeight;
-            }
-
-            var size = CalcSize(content);
-            var inner = MathF.Max(1f, width - padding.horizontal);
-            var rows = wordWrap ? MathF.Max(1f, MathF.Ceiling((size.x - padding.horizontal) / inner)) : 1f;
-            return rows * (size.y - padding.vertical) + padding.vertical;
-        }
-
         public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
 
         public override string ToString() => name;
@@ -407,11 +393,6 @@ namespace UnityEngine
         public static void BeginGroup(Rect position) => GuiRecorder.PushOffset(position.position);
         public static void EndGroup() => GuiRecorder.PopOffset();
 
-        public static void SetNextControlName(string name) => GuiRecorder.NextControlName = name;
-
-        public static void FocusControl(string name)
-        {
-        }
     }
 
     public static class GUILayout
@@ -450,10 +431,6 @@ namespace UnityEngine
 
         public static void Space(float pixels) => GuiRecorder.Space(pixels);
 
-        public static void FlexibleSpace()
-        {
-        }
-
         public static void BeginArea(Rect screenRect) => GuiRecorder.BeginArea(screenRect);
         public static void BeginArea(Rect screenRect, GUIStyle style) => GuiRecorder.BeginArea(screenRect);
         public static void EndArea() => GuiRecorder.EndGroup();
@@ -462,7 +439,6 @@ namespace UnityEngine
         public static void EndHorizontal() => GuiRecorder.EndGroup();
         public static void BeginVertical(params GUILayoutOption[] options) => GuiRecorder.BeginGroup(false);
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.BeginGroup(false);
-        public static void EndVertical() => GuiRecorder.EndGroup();
     }
 
     // Records the frame's IMGUI calls and plays back the host's clicks and typing.

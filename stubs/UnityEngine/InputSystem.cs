@@ -289,54 +289,12 @@ namespace UnityEngine.InputSystem
         internal IEnumerable<KeyControl> allKeys => keys.Values;
         internal override string Layout => "Keyboard";
 
-        public KeyControl spaceKey => keys[Key.Space];
-        public KeyControl enterKey => keys[Key.Enter];
-        public KeyControl tabKey => keys[Key.Tab];
         public KeyControl escapeKey => keys[Key.Escape];
-        public KeyControl backspaceKey => keys[Key.Backspace];
-        public KeyControl leftShiftKey => keys[Key.LeftShift];
-        public KeyControl rightShiftKey => keys[Key.RightShift];
-        public KeyControl leftCtrlKey => keys[Key.LeftCtrl];
-        public KeyControl rightCtrlKey => keys[Key.RightCtrl];
-        public KeyControl leftAltKey => keys[Key.LeftAlt];
-        public KeyControl rightAltKey => keys[Key.RightAlt];
-        public KeyControl upArrowKey => keys[Key.UpArrow];
-        public KeyControl downArrowKey => keys[Key.DownArrow];
-        public KeyControl leftArrowKey => keys[Key.LeftArrow];
-        public KeyControl rightArrowKey => keys[Key.RightArrow];
         public KeyControl leftBracketKey => keys[Key.LeftBracket];
         public KeyControl rightBracketKey => keys[Key.RightBracket];
-        public KeyControl aKey => keys[Key.A];
-        public KeyControl bKey => keys[Key.B];
-        public KeyControl cKey => keys[Key.C];
-        public KeyControl dKey => keys[Key.D];
         public KeyControl eKey => keys[Key.E];
-        public KeyControl fKey => keys[Key.F];
-        public KeyControl gKey => keys[Key.G];
-        public KeyControl hKey => keys[Key.H];
-        public KeyControl iKey => keys[Key.I];
-        public KeyControl jKey => keys[Key.J];
-        public KeyControl kKey => keys[Key.K];
-        public KeyControl lKey => keys[Key.L];
-        public KeyControl mKey => keys[Key.M];
-        public KeyControl nKey => keys[Key.N];
         public KeyControl oKey => keys[Key.O];
-        public KeyControl pKey => keys[Key.P];
-        public KeyControl qKey => keys[Key.Q];
         public KeyControl rKey => keys[Key.R];
-        public KeyControl sKey => keys[Key.S];
-        public KeyControl tKey => keys[Key.T];
-        public KeyControl uKey => keys[Key.U];
-        public KeyControl vKey => keys[Key.V];
-        public KeyControl wKey => keys[Key.W];
-        public KeyControl xKey => keys[Key.X];
-        public KeyControl yKey => keys[Key.Y];
-        public KeyControl zKey => keys[Key.Z];
-        public KeyControl digit1Key => keys[Key.Digit1];
-        public KeyControl digit2Key => keys[Key.Digit2];
-        public KeyControl digit3Key => keys[Key.Digit3];
-        public KeyControl digit4Key => keys[Key.Digit4];
-        public KeyControl digit0Key => keys[Key.Digit0];
     }
 
     public sealed class Gamepad : InputDevice
@@ -377,10 +335,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonEast { get; }
         public ButtonControl buttonSouth { get; }
         public ButtonControl buttonWest { get; }
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
         public ButtonControl leftStickButton { get; }
         public ButtonControl rightStickButton { get; }
         public ButtonControl leftShoulder { get; }
@@ -435,12 +389,6 @@ namespace UnityEngine.InputSystem
                     m.press.Set(down ? 1f : 0f);
                 }
             });
-        }
-
-        internal static void SetStick(int stick, Vector2 value)
-        {
-            var s = stick == 0 ? GamepadDevice.leftStick : GamepadDevice.rightStick;
-            queued.Add(() => s.Set(value));
         }
 
         internal static void SetGamepadButton(GamepadButton button, bool down)
@@ -550,7 +498,6 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<InputBinding> bindings => bindingList;
         bool selfEnabled;
         public bool enabled => selfEnabled || (actionMap?.enabled ?? false);
-        public bool triggered => WasPerformedThisFrame();
         public InputActionPhase phase => !enabled ? InputActionPhase.Disabled : IsPressed() ? InputActionPhase.Performed : InputActionPhase.Waiting;
 
         /// <summary>The control that currently drives the action (the strongest one).</summary>
@@ -562,18 +509,6 @@ namespace UnityEngine.InputSystem
         {
             selfEnabled = false;
             actionMap?.DisableAction(this);
-        }
-
-        public InputActionBindingSyntax AddBinding(string path)
-        {
-            bindingList.Add(new InputBinding { path = path, action = name });
-            return new InputActionBindingSyntax(this);
-        }
-
-        public InputActionBindingSyntax AddCompositeBinding(string composite)
-        {
-            bindingList.Add(new InputBinding { path = composite, action = name, isComposite = true, name = composite });
-            return new InputActionBindingSyntax(this);
         }
 
         public TValue ReadValue<TValue>()
@@ -594,15 +529,9 @@ namespace UnityEngine.InputSystem
             };
         }
 
-        public object ReadValueAsObject() => enabled ? Evaluate().value : null;
-
         public bool IsPressed() => enabled && Evaluate().actuation >= ButtonControl.PressPoint;
 
         public bool WasPressedThisFrame() => enabled && AnyButton(b => b.wasPressedThisFrame);
-
-        public bool WasReleasedThisFrame() => enabled && AnyButton(b => b.wasReleasedThisFrame);
-
-        public bool WasPerformedThisFrame() => type == InputActionType.Button ? WasPressedThisFrame() : enabled && Evaluate().actuation > 0f && AnyChanged();
 
         bool AnyChanged() => AnyButton(b => b.wasPressedThisFrame || b.wasReleasedThisFrame) || Evaluate().actuation > 0f;
 
@@ -811,8 +740,6 @@ namespace UnityEngine.InputSystem
     public sealed class InputActionAsset : ScriptableObject
     {
         internal readonly List<InputActionMap> maps = new();
-
-        public IReadOnlyList<InputActionMap> actionMaps => maps;
 
         public bool enabled
         {
@@ -1183,7 +1110,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => value >= PressPoint;
         public bool wasPressedThisFrame => pressedThisFrame;
         public bool wasReleasedThisFrame => releasedThisFrame;
-        public float pressPoint => PressPoint;
 
         public override float ReadValue() => value;
 

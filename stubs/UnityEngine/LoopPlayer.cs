@@ -46,21 +46,15 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; internal set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime => fixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static bool inFixedTimeStep { get; internal set; }
-        public static float timeSinceLevelLoad => time - EngineHost.levelLoadTime;
 
         // The loop's clock: advanced by the host's frame times so runs are repeatable.
         public static float realtimeSinceStartup => (float)EngineHost.realtime;
@@ -69,17 +63,13 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static bool isDebugBuild => true;
 
         public static void Log(object message) => Application.Emit(LogType.Log, message, null);
         public static void Log(object message, Object context) => Application.Emit(LogType.Log, message, null);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(CultureInfo.InvariantCulture, format, args));
         public static void LogWarning(object message) => Application.Emit(LogType.Warning, message, null);
         public static void LogWarning(object message, Object context) => Application.Emit(LogType.Warning, message, null);
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(CultureInfo.InvariantCulture, format, args));
         public static void LogError(object message) => Application.Emit(LogType.Error, message, null);
         public static void LogError(object message, Object context) => Application.Emit(LogType.Error, message, null);
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(CultureInfo.InvariantCulture, format, args));
         public static void LogAssertion(object message) => Application.Emit(LogType.Assert, message, null);
 
         public static void LogException(Exception exception) => LogException(exception, null);
@@ -103,14 +93,6 @@ namespace UnityEngine
             }
         }
 
-        // Lines are drawn by the renderer, which is not rebuilt.
-        public static void DrawLine(Vector3 start, Vector3 end, Color color = default, float duration = 0f, bool depthTest = true)
-        {
-        }
-
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color = default, float duration = 0f, bool depthTest = true)
-        {
-        }
     }
 
     public static class Application
@@ -126,21 +108,11 @@ namespace UnityEngine
         public static event Action<bool> focusChanged;
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
         public static bool isFocused { get; internal set; } = true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0";
-        public static string unityVersion => "6000.0";
-        public static string productName { get; set; } = "RaccoonHeist";
-        public static string companyName { get; set; } = "RaccoonHeist";
-        public static string identifier { get; set; } = "com.raccoonheist.game";
-        public static string dataPath { get; set; } = AppContext.BaseDirectory;
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "RaccoonHeist");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
 
         public static bool IsPlaying(Object obj) => true;
 
@@ -183,8 +155,6 @@ namespace UnityEngine
             isFocused = true;
             stackTraceTypes.Clear();
         }
-
-        internal static void RaiseFocus(bool focus) => Safe(() => focusChanged?.Invoke(focus));
 
         static void Safe(Action a)
         {
@@ -263,15 +233,8 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static float dpi => 96f;
         public static bool fullScreen { get; set; }
 
-        public static void SetResolution(int w, int h, bool full)
-        {
-            width = w;
-            height = h;
-            fullScreen = full;
-        }
     }
 
     public static class Cursor
@@ -297,13 +260,7 @@ namespace UnityEngine
         public static void SetString(string key, string value) => values[key] = value;
         public static void SetInt(string key, int value) => values[key] = value;
         public static void SetFloat(string key, float value) => values[key] = value;
-        public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
-        public static void DeleteAll() => values.Clear();
 
-        public static void Save()
-        {
-        }
     }
 
     public static class Resources
@@ -520,27 +477,10 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Creates an empty prefab root (an asset GameObject); children parented under it become assets too.</summary>
-        public static GameObject CreatePrefab(string name) => BuildAsset(() => new GameObject(name));
-
         /// <summary>Makes an object loadable by Resources.Load(path).</summary>
         public static void RegisterResource(string path, Object asset) => resources[path] = asset;
 
         internal static Object FindResource(string path) => resources.TryGetValue(path, out var o) ? o : null;
-
-        public static void SetScreenSize(int width, int height)
-        {
-            Screen.width = width;
-            Screen.height = height;
-        }
-
-        /// <summary>Sends OnApplicationFocus(focus) to every live behaviour and sets Application.isFocused.</summary>
-        public static void SetFocus(bool focus)
-        {
-            Application.isFocused = focus;
-            Application.RaiseFocus(focus);
-            Engine.Broadcast(m => m.OnApplicationFocus == null ? null : () => m.OnApplicationFocus(focus));
-        }
 
         internal static void RequestQuit(int code)
         {
@@ -702,9 +642,6 @@ namespace UnityEngine
         /// <summary>Clicks queued by ClickButton that no drawn button has taken yet.</summary>
         public static IReadOnlyList<string> PendingClicks => GuiRecorder.PendingClicks;
 
-        /// <summary>Buttons drawn in the last frame (their labels).</summary>
-        public static IReadOnlyList<string> ScreenButtons => GuiRecorder.LastButtons;
-
         public static void PressKey(InputSystem.Key key) => InputSystem.InputState.SetKey(key, true);
 
         public static void ReleaseKey(InputSystem.Key key) => InputSystem.InputState.SetKey(key, false);
@@ -713,9 +650,6 @@ namespace UnityEngine
         public static void MoveMouse(Vector2 delta) => InputSystem.InputState.AddMouseDelta(delta);
 
         public static void SetMouseButton(int button, bool pressed) => InputSystem.InputState.SetMouseButton(button, pressed);
-
-        /// <summary>Sets a gamepad stick (0 left, 1 right); creates the gamepad device.</summary>
-        public static void SetGamepadStick(int stick, Vector2 value) => InputSystem.InputState.SetStick(stick, value);
 
         public static void SetGamepadButton(InputSystem.GamepadButton button, bool pressed) => InputSystem.InputState.SetGamepadButton(button, pressed);
 

@@ -127,8 +127,6 @@ namespace UnityEngine
         public static Vector3 right => new(1f, 0f, 0f);
         public static Vector3 forward => new(0f, 0f, 1f);
         public static Vector3 back => new(0f, 0f, -1f);
-        public static Vector3 positiveInfinity => new(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity);
-        public static Vector3 negativeInfinity => new(float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity);
 
         public float this[int i]
         {
@@ -174,7 +172,6 @@ namespace UnityEngine
         public static Vector3 Max(Vector3 a, Vector3 b) => new(MathF.Max(a.x, b.x), MathF.Max(a.y, b.y), MathF.Max(a.z, b.z));
         public static Vector3 Lerp(Vector3 a, Vector3 b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Vector3 LerpUnclamped(Vector3 a, Vector3 b, float t) => new(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-        public static Vector3 Reflect(Vector3 dir, Vector3 normal) => dir - 2f * Dot(dir, normal) * normal;
 
         public static Vector3 Project(Vector3 v, Vector3 onNormal)
         {
@@ -691,23 +688,6 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int i) => new(this[0, i], this[1, i], this[2, i], this[3, i]);
-        public Vector4 GetRow(int i) => new(this[i, 0], this[i, 1], this[i, 2], this[i, 3]);
-
-        public void SetColumn(int i, Vector4 c)
-        {
-            this[0, i] = c.x;
-            this[1, i] = c.y;
-            this[2, i] = c.z;
-            this[3, i] = c.w;
-        }
-
-        public void SetRow(int i, Vector4 r)
-        {
-            this[i, 0] = r.x;
-            this[i, 1] = r.y;
-            this[i, 2] = r.z;
-            this[i, 3] = r.w;
-        }
 
         public Vector3 GetPosition() => new(m03, m13, m23);
         public Vector3 lossyScale => new(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
@@ -840,8 +820,6 @@ namespace UnityEngine
 
         public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s) => Translate(pos) * Rotate(q) * Scale(s);
 
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
-
         // Camera-space is right-handed (looks down -Z) like the engine's projection matrices.
         public static Matrix4x4 Perspective(float fov, float aspect, float near, float far)
         {
@@ -957,14 +935,7 @@ namespace UnityEngine
         public static Color white => new(1f, 1f, 1f, 1f);
         public static Color black => new(0f, 0f, 0f, 1f);
         public static Color clear => new(0f, 0f, 0f, 0f);
-        public static Color red => new(1f, 0f, 0f, 1f);
-        public static Color green => new(0f, 1f, 0f, 1f);
-        public static Color blue => new(0f, 0f, 1f, 1f);
         public static Color yellow => new(1f, 0.92156863f, 0.015686275f, 1f);
-        public static Color cyan => new(0f, 1f, 1f, 1f);
-        public static Color magenta => new(1f, 0f, 1f, 1f);
-        public static Color gray => new(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
 
         public float this[int i]
         {
@@ -982,60 +953,14 @@ namespace UnityEngine
             }
         }
 
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => MathF.Max(r, MathF.Max(g, b));
-
         static float ToLinear(float c) => c <= 0.04045f ? c / 12.92f : MathF.Pow((c + 0.055f) / 1.055f, 2.4f);
         static float ToGamma(float c) => c <= 0.0031308f ? c * 12.92f : 1.055f * MathF.Pow(c, 1f / 2.4f) - 0.055f;
 
         public Color linear => new(ToLinear(r), ToLinear(g), ToLinear(b), a);
-        public Color gamma => new(ToGamma(r), ToGamma(g), ToGamma(b), a);
 
         public static Color Lerp(Color x, Color y, float t) => LerpUnclamped(x, y, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color x, Color y, float t) =>
             new(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t, x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
-
-        public static Color HSVToRGB(float h, float s, float v)
-        {
-            h = Mathf.Repeat(h, 1f) * 6f;
-            var i = (int)MathF.Floor(h);
-            var f = h - i;
-            float p = v * (1f - s), q = v * (1f - s * f), t = v * (1f - s * (1f - f));
-            return (i % 6) switch
-            {
-                0 => new Color(v, t, p),
-                1 => new Color(q, v, p),
-                2 => new Color(p, v, t),
-                3 => new Color(p, q, v),
-                4 => new Color(t, p, v),
-                _ => new Color(v, p, q),
-            };
-        }
-
-        public static void RGBToHSV(Color c, out float h, out float s, out float v)
-        {
-            var max = c.maxColorComponent;
-            var min = MathF.Min(c.r, MathF.Min(c.g, c.b));
-            var d = max - min;
-            v = max;
-            s = max <= 0f ? 0f : d / max;
-            if (d <= 0f)
-            {
-                h = 0f;
-            }
-            else if (max == c.r)
-            {
-                h = Mathf.Repeat((c.g - c.b) / d, 6f) / 6f;
-            }
-            else if (max == c.g)
-            {
-                h = ((c.b - c.r) / d + 2f) / 6f;
-            }
-            else
-            {
-                h = ((c.r - c.g) / d + 4f) / 6f;
-            }
-        }
 
         public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
         public static Color operator -(Color x, Color y) => new(x.r - y.r, x.g - y.g, x.b - y.b, x.a - y.a);
@@ -1364,10 +1289,6 @@ namespace UnityEngine
             set => m_Distance = value;
         }
 
-        public float GetDistanceToPoint(Vector3 p) => Vector3.Dot(m_Normal, p) + m_Distance;
-        public bool GetSide(Vector3 p) => GetDistanceToPoint(p) > 0f;
-        public Vector3 ClosestPointOnPlane(Vector3 p) => p - m_Normal * GetDistanceToPoint(p);
-
         public bool Raycast(Ray ray, out float enter)
         {
             var vdot = Vector3.Dot(ray.direction, m_Normal);
@@ -1386,7 +1307,6 @@ namespace UnityEngine
     public static class Mathf
     {
         public const float PI = MathF.PI;
-        public const float Infinity = float.PositiveInfinity;
         public const float NegativeInfinity = float.NegativeInfinity;
         public const float Deg2Rad = MathF.PI / 180f;
         public const float Rad2Deg = 180f / MathF.PI;
@@ -1434,7 +1354,6 @@ namespace UnityEngine
         public static float Log(float f) => MathF.Log(f);
         public static float Log(float f, float p) => MathF.Log(f, p);
         public static float Log10(float f) => MathF.Log10(f);
-        public static float Ceil(float f) => MathF.Ceiling(f);
         public static float Floor(float f) => MathF.Floor(f);
         public static float Round(float f) => MathF.Round(f);
         public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
@@ -1449,11 +1368,6 @@ namespace UnityEngine
         public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
         public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
-        public static float PingPong(float t, float length)
-        {
-            t = Repeat(t, length * 2f);
-            return length - MathF.Abs(t - length);
-        }
 
         public static float DeltaAngle(float current, float target)
         {
@@ -1465,12 +1379,6 @@ namespace UnityEngine
 
         public static float MoveTowards(float current, float target, float maxDelta) =>
             MathF.Abs(target - current) <= maxDelta ? target : current + MathF.Sign(target - current) * maxDelta;
-
-        public static float MoveTowardsAngle(float current, float target, float maxDelta)
-        {
-            var d = DeltaAngle(current, target);
-            return -maxDelta < d && d < maxDelta ? target : MoveTowards(current, current + d, maxDelta);
-        }
 
         public static float SmoothStep(float from, float to, float t)
         {
@@ -1518,41 +1426,12 @@ namespace UnityEngine
         public static float SmoothDampAngle(float current, float target, ref float velocity, float smoothTime) =>
             SmoothDampAngle(current, target, ref velocity, smoothTime, float.PositiveInfinity, Time.deltaTime);
 
-        public static bool IsPowerOfTwo(int v) => v > 0 && (v & (v - 1)) == 0;
-        public static int NextPowerOfTwo(int v)
-        {
-            var p = 1;
-            while (p < v)
-            {
-                p <<= 1;
-            }
-
-            return p;
-        }
-
-        public static float PerlinNoise(float x, float y)
-        {
-            // Smooth value noise in [0, 1]: enough for wobble, not a copy of any particular noise.
-            static float Hash(int ix, int iy)
-            {
-                var h = (uint)(ix * 374761393 + iy * 668265263);
-                h = (h ^ (h >> 13)) * 1274126177u;
-                return (h ^ (h >> 16)) / (float)uint.MaxValue;
-            }
-
-            int x0 = (int)MathF.Floor(x), y0 = (int)MathF.Floor(y);
-            float fx = SmoothStep(0f, 1f, x - x0), fy = SmoothStep(0f, 1f, y - y0);
-            var a = LerpUnclamped(Hash(x0, y0), Hash(x0 + 1, y0), fx);
-            var b = LerpUnclamped(Hash(x0, y0 + 1), Hash(x0 + 1, y0 + 1), fx);
-            return LerpUnclamped(a, b, fy);
-        }
     }
 
     public static class Random
     {
         static System.Random rng = new(12345);
 
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * (float)rng.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
@@ -1577,7 +1456,6 @@ namespace UnityEngine
             }
         }
 
-        public static Vector3 insideUnitSphere => onUnitSphere * MathF.Cbrt(value);
         public static Quaternion rotation => Quaternion.AngleAxis(Range(0f, 360f), onUnitSphere);
     }
 

@@ -22,8 +22,6 @@ namespace UnityEngine
             public Vector3 velocity;
             public float startSize;
             public float startLifetime;
-            public float remainingLifetime;
-            public Color32 startColor;
 
             /// <summary>No size-over-lifetime module is kept, so the current size is the start size.</summary>
             public float GetCurrentSize(ParticleSystem system) => startSize;
@@ -68,7 +66,6 @@ namespace UnityEngine
         public EmissionModule emission => new EmissionModule(this);
         public int particleCount => alive.Length;
         public bool isPlaying => playing;
-        public bool isEmitting => playing && emissionEnabled;
 
         public void Play() => playing = true;
         public void Stop() => playing = false;
@@ -80,15 +77,6 @@ namespace UnityEngine
             int count = Math.Min(particles.Length, alive.Length);
             Array.Copy(alive, particles, count);
             return count;
-        }
-
-        /// <summary>Replaces the live particles with the first size entries (all when negative), capped at maxParticles.</summary>
-        public void SetParticles(Particle[] particles, int size = -1)
-        {
-            int count = Math.Min(size < 0 ? particles.Length : Math.Min(size, particles.Length), capacity);
-            var copy = new Particle[count];
-            Array.Copy(particles, copy, count);
-            alive = copy;
         }
 
         internal Particle[] Alive => alive;

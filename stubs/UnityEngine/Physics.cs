@@ -63,8 +63,6 @@ namespace UnityEngine
 
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
         public float bounciness { get; set; }
     }
 
@@ -76,13 +74,9 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
 
         public Collider collider => m_Collider;
-        public int colliderInstanceID => m_Collider != null ? m_Collider.GetInstanceID() : 0;
         public Transform transform => m_Collider != null ? (m_Collider.attachedRigidbody != null ? m_Collider.attachedRigidbody.transform : m_Collider.transform) : null;
-        public Rigidbody rigidbody => m_Collider != null ? m_Collider.attachedRigidbody : null;
     }
 
     public class Collider : Component
@@ -98,7 +92,6 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
         public PhysicsMaterial sharedMaterial { get; set; }
         public PhysicsMaterial material
         {
@@ -119,8 +112,6 @@ namespace UnityEngine
             var s = PhysicsShape.Of(this, null, null);
             return s.kind == ShapeKind.None || s.Sdf(position) <= 0f ? position : s.Closest(position);
         }
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
@@ -196,8 +187,6 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public bool detectCollisions { get; set; } = true;
         public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public float maxAngularVelocity { get; set; } = 7f;
         public bool freezeRotation
         {
             get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
@@ -215,9 +204,6 @@ namespace UnityEngine
             get => transform.rotation;
             set => transform.rotation = value;
         }
-
-        // Applied at the next physics step, like a kinematic body's move.
-        public void MovePosition(Vector3 p) => pendingPosition = p;
 
         public void MoveRotation(Quaternion q) => pendingRotation = q;
 
@@ -245,8 +231,6 @@ namespace UnityEngine
         public void WakeUp()
         {
         }
-
-        public bool IsSleeping() => !isKinematic && linearVelocity.sqrMagnitude < 1e-6f && angularVelocity.sqrMagnitude < 1e-6f;
 
         internal override void OnDestroyedInternal() => all.Remove(this);
 
@@ -280,13 +264,6 @@ namespace UnityEngine
         public bool isGrounded { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
         public Vector3 velocity { get; private set; }
-
-        public bool SimpleMove(Vector3 speed)
-        {
-            var dt = Time.deltaTime;
-            Move(new Vector3(speed.x, 0f, speed.z) * dt + Physics.gravity * dt);
-            return isGrounded;
-        }
 
         // Sweeps the upright capsule, slides along what it hits and climbs steps up to stepOffset.
         public CollisionFlags Move(Vector3 motion)
@@ -964,7 +941,6 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -975,8 +951,6 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         public static bool queriesHitBackfaces { get; set; }
         public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static bool simulationMode => true;
 
         // Transforms are read live by every query, so there is nothing to push.
         public static void SyncTransforms()
@@ -1013,12 +987,6 @@ namespace UnityEngine
         }
 
         public static bool GetIgnoreCollision(Collider a, Collider b) => a != null && b != null && ignoredPairs.Contains(Pair(a, b));
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            ignoredLayers[layer1, layer2] = ignore;
-            ignoredLayers[layer2, layer1] = ignore;
-        }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoredLayers[layer1 & 31, layer2 & 31];
 

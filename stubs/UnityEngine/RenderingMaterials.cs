@@ -196,7 +196,6 @@ namespace UnityEngine
     {
         internal readonly PropertySheet sheet = new PropertySheet();
 
-        public bool isEmpty => sheet.Count == 0;
         public void Clear() => sheet.Clear();
 
         public void SetFloat(int nameID, float value) => sheet.Set(nameID, value);

@@ -60,8 +60,6 @@ namespace UnityEngine
             }
         }
 
-        public int[] GetTriangles(int submesh) => Copy(submeshes[submesh]);
-
         public void SetTriangles(int[] triangles, int submesh)
         {
             if (submesh < 0 || submesh >= submeshes.Count) throw new IndexOutOfRangeException("Submesh index " + submesh + " is out of range.");
@@ -124,7 +122,6 @@ namespace UnityEngine
             }
         }
 
-        public bool HasPropertyBlock() => block.Count > 0;
         public void GetPropertyBlock(MaterialPropertyBlock properties) => properties.sheet.CopyFrom(block);
 
         public void SetPropertyBlock(MaterialPropertyBlock properties)
@@ -140,7 +137,6 @@ namespace UnityEngine
         internal virtual Bounds ContentBounds => new Bounds(Vector3.zero, Vector3.zero);
 
         public Bounds localBounds { get => localOverride ?? ContentBounds; set => localOverride = value; }
-        public void ResetLocalBounds() => localOverride = null;
 
         /// <summary>World-space box around the eight corners of the local bounds.</summary>
         public Bounds bounds

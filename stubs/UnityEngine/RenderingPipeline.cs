@@ -13,9 +13,6 @@ namespace UnityEngine
         public static FogMode fogMode { get; set; } = FogMode.ExponentialSquared;
         public static float fogStartDistance { get; set; }
         public static float fogEndDistance { get; set; } = 300f;
-        public static float fogDensity { get; set; } = 0.01f;
-        public static Color fogColor { get; set; } = Color.gray;
-        public static Color ambientLight { get; set; } = Color.gray;
     }
 
     /// <summary>Baked light probe positions; nothing samples them, so tetrahedralizing has nothing to build.</summary>
@@ -41,7 +38,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
     }
 
     public sealed class TrailRenderer : Renderer
@@ -50,11 +46,7 @@ namespace UnityEngine
 
         public bool emitting { get; set; } = true;
         public float time { get; set; } = 5f;
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public int positionCount => points.Count;
 
-        public void AddPosition(Vector3 position) => points.Add(position);
         public Vector3 GetPosition(int index) => points[index];
         public void Clear() => points.Clear();
     }
@@ -64,7 +56,6 @@ namespace UnityEngine
         public string text { get; set; } = "";
         public Font font { get; set; }
         public int fontSize { get; set; }
-        public float characterSize { get; set; } = 1f;
         public Color color { get; set; } = Color.white;
     }
 }

@@ -41,7 +41,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
-        public bool isReadable => readable;
 
         public static Texture2D whiteTexture
         {
@@ -59,18 +58,6 @@ namespace UnityEngine
         void CheckReadable()
         {
             if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable.");
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = color;
         }
 
         public Color[] GetPixels()

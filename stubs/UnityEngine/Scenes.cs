@@ -47,8 +47,6 @@ namespace UnityEngine.SceneManagement
         public string path => Data?.path;
         public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data?.loaded ?? false;
-        public bool isDirty => false;
-        public int rootCount => GetRootGameObjects().Length;
 
         public bool IsValid() => Data != null;
 
@@ -108,8 +106,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => LoadedScenes().Count;
-        public static int loadedSceneCount => sceneCount;
         public static int sceneCountInBuildSettings => registered.Count;
 
         internal static void Reset()
@@ -240,19 +236,6 @@ namespace UnityEngine.SceneManagement
             return default;
         }
 
-        public static Scene GetSceneByName(string name)
-        {
-            foreach (var d in scenes.Values)
-            {
-                if (d.loaded && d.name == name)
-                {
-                    return new Scene(d.handle);
-                }
-            }
-
-            return default;
-        }
-
         public static Scene GetSceneByBuildIndex(int buildIndex)
         {
             foreach (var d in scenes.Values)
@@ -264,18 +247,6 @@ namespace UnityEngine.SceneManagement
             }
 
             return default;
-        }
-
-        public static Scene GetSceneAt(int index) => LoadedScenes()[index];
-
-        public static Scene CreateScene(string sceneName) => NewScene(sceneName, string.Empty, -1);
-
-        public static void MoveGameObjectToScene(GameObject go, Scene scene)
-        {
-            if (go.transform.parentInternal == null && scene.IsValid())
-            {
-                go.m_Scene = scene;
-            }
         }
 
         // The engine finishes a LoadScene call in the next frame; so does this one.

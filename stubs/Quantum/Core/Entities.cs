@@ -213,7 +213,6 @@ namespace Quantum
         }
 
         public bool Reading { get; }
-        public bool Writing => !Reading;
 
         public void Serialize<T>(T* value) where T : unmanaged
         {

@@ -214,7 +214,6 @@ namespace Quantum
     [Serializable]
     public partial class RuntimeConfig
     {
-        public int Seed;
         public AssetRef<Map> Map;
         public AssetRef<SimulationConfig> SimulationConfig;
     }

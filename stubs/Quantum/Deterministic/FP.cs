@@ -30,7 +30,6 @@ namespace Photon.Deterministic
         public readonly float AsFloat => RawValue / (float)OneRaw;
         // Arithmetic shift, so negative values floor rather than truncate toward zero.
         public readonly int AsInt => (int)(RawValue >> FractionBits);
-        public readonly long AsLong => RawValue >> FractionBits;
 
         public static FP FromRaw(long raw)
         {

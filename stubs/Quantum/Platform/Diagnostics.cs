@@ -35,8 +35,6 @@ namespace Photon.Deterministic
     public class DeterministicTickChecksumError
     {
         public int Tick;
-        public ulong LocalChecksum;
-        public ulong RemoteChecksum;
     }
 }
 
@@ -69,27 +67,11 @@ namespace Quantum
 
     public static class Log
     {
-        // Warnings and errors reach the console even before anyone initializes logging.
-        private static LogLevel level = LogLevel.Warn;
+        public static LogLevel Level { get; private set; } = LogLevel.Warn;
 
         public static void InitializeForConsole(LogSettings settings)
         {
-            level = settings.Level;
-        }
-
-        public static void Debug(string message) => Write(LogLevel.Debug, message);
-        public static void Info(string message) => Write(LogLevel.Info, message);
-        public static void Warn(string message) => Write(LogLevel.Warn, message);
-        public static void Error(string message) => Write(LogLevel.Error, message);
-
-        private static void Write(LogLevel messageLevel, string message)
-        {
-            if (messageLevel < level)
-            {
-                return;
-            }
-            var writer = messageLevel >= LogLevel.Warn ? Console.Error : Console.Out;
-            writer.WriteLine($"[{messageLevel}] {message}");
+            Level = settings.Level;
         }
     }
 

@@ -149,17 +149,6 @@ namespace Photon.Deterministic
         [FieldOffset(8)]
         public ulong State1;
 
-        // xorshift128+: the state must not be all zero, or every draw is zero.
-        public ulong NextULong()
-        {
-            var s1 = State0;
-            var s0 = State1;
-            State0 = s0;
-            s1 ^= s1 << 23;
-            State1 = s1 ^ s0 ^ (s1 >> 17) ^ (s0 >> 26);
-            return State1 + s0;
-        }
-
         public override readonly int GetHashCode()
         {
             unchecked

@@ -153,7 +153,6 @@ namespace Photon.Deterministic
     {
         public int Frame;
         public int PlayerSlot;
-        public byte[] Rpc;
         public byte[] Data;
         public int DataLength;
         public DeterministicInputFlags Flags;
