@@ -26,6 +26,7 @@ namespace RaccoonHeist.Host
         {
             var seconds = float.PositiveInfinity;
             var clicks = new List<(string Label, float At)>();
+            var typing = new List<(string Field, string Text, float At)>();
             var keys = new List<(Key Key, float From, float To)>();
             var screen = false;
             var scene = "game";
@@ -41,6 +42,12 @@ namespace RaccoonHeist.Host
                         var click = args[++i];
                         var at = click.LastIndexOf('@');
                         clicks.Add((click[..at], Number(click[(at + 1)..])));
+                        break;
+                    case "-host-type":
+                        var typed = args[++i];
+                        var when = typed.LastIndexOf('@');
+                        var field = typed.IndexOf('=');
+                        typing.Add((typed[..field], typed[(field + 1)..when], Number(typed[(when + 1)..])));
                         break;
                     case "-host-keys":
                         var spec = args[++i].Split('@', '-');
@@ -81,6 +88,11 @@ namespace RaccoonHeist.Host
                     foreach (var click in clicks.Where(c => c.At <= time && c.At > time - FrameTime))
                     {
                         EngineHost.ClickButton(click.Label);
+                    }
+
+                    foreach (var type in typing.Where(t => t.At <= time && t.At > time - FrameTime))
+                    {
+                        EngineHost.TypeText(type.Field, type.Text);
                     }
 
                     foreach (var key in keys)

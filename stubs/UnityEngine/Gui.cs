@@ -465,9 +465,6 @@ namespace UnityEngine
         internal static List<string> LastScreen = new();
         internal static List<string> LastButtons = new();
 
-        /// <summary>Clicks queued but not yet matched by a drawn button.</summary>
-        internal static IReadOnlyList<string> PendingClicks => clicks;
-
         internal static void QueueClick(string label) => clicks.Add(label);
 
         internal static void Reset()
@@ -494,6 +491,8 @@ namespace UnityEngine
             offsets.Clear();
             Event.current = new Event { type = EventType.Repaint };
             Engine.RunLoop(m => m.OnGUI, false);
+            // A click lands on the frame it was made in: one that no drawn button took is gone.
+            clicks.Clear();
             GUI.matrix = Matrix4x4.identity;
             LastScreen = new List<string>(current);
             LastButtons = new List<string>(currentButtons);

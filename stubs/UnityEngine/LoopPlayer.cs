@@ -261,6 +261,8 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => values[key] = value;
         public static void SetFloat(string key, float value) => values[key] = value;
 
+        // Kept in memory only: a new run in the same process starts without them, as a new player would.
+        internal static void Reset() => values.Clear();
     }
 
     public static class Resources
@@ -596,6 +598,7 @@ namespace UnityEngine
             SceneManager.Reset();
             Coroutines.Reset();
             GuiRecorder.Reset();
+            PlayerPrefs.Reset();
             InputSystem.InputState.Reset();
             Application.Reset();
             Time.frameCount = 0;
@@ -630,7 +633,7 @@ namespace UnityEngine
             return QuitRequested ? ExitCode : null;
         }
 
-        /// <summary>Queues a click on the IMGUI button with this label (case-insensitive; "SKIN*" matches by prefix); it fires the next time that button is drawn.</summary>
+        /// <summary>Queues a click on the IMGUI button with this label (case-insensitive; "SKIN*" matches by prefix); it fires if that button is drawn in the next frame, and is dropped otherwise.</summary>
         public static void ClickButton(string label) => GuiRecorder.QueueClick(label);
 
         /// <summary>Text typed into the next-drawn text field whose current text or control name matches (null = the first field drawn).</summary>
@@ -638,9 +641,6 @@ namespace UnityEngine
 
         /// <summary>What IMGUI drew in the last frame, one line per label, button, box or text field.</summary>
         public static IReadOnlyList<string> ScreenLines => GuiRecorder.LastScreen;
-
-        /// <summary>Clicks queued by ClickButton that no drawn button has taken yet.</summary>
-        public static IReadOnlyList<string> PendingClicks => GuiRecorder.PendingClicks;
 
         public static void PressKey(InputSystem.Key key) => InputSystem.InputState.SetKey(key, true);
 

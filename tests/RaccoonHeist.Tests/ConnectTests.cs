@@ -96,11 +96,11 @@ namespace RaccoonHeist.Tests
         {
             // Each network operation takes a frame here, so Cancel is clicked the first frame it shows.
             EngineHost.ClickButton("CREATE ONLINE HEIST");
+            Frames(1);
+            Assert.True(session.Busy);
             EngineHost.ClickButton("Cancel");
-            Until(() => session.Busy);
             Until(() => !session.Busy);
 
-            Assert.Empty(EngineHost.PendingClicks);
             Assert.Null(session.Runner);
             Assert.Null(session.Client);
             Assert.Null(session.RoomCode);

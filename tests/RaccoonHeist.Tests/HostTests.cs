@@ -1,5 +1,6 @@
 using System.IO;
 using RaccoonHeist.Host;
+using UnityEngine;
 using Xunit;
 using Assert = Xunit.Assert;
 
@@ -25,6 +26,20 @@ namespace RaccoonHeist.Tests
             Assert.Contains("HEIST_SMOKE_RESULT mode=solo errors=0", log);
             Assert.DoesNotContain("Exception:", log);
             Assert.Equal(0, exitCode);
+        }
+
+        [Fact]
+        public void TypedTextReachesTheMenuAndAStrayClickIsDropped()
+        {
+            var output = new StringWriter();
+            // No Cancel is drawn at 0.5 s; if that click waited, it would cancel the join started at 1 s.
+            Program.Run(new[] { "-host-screen", "-host-type", "Raccoon=Robin@0.5", "-host-type", "=us-0BADC0DE@0.5", "-host-click", "Cancel@0.5",
+                "-host-click", "Join with code@1", "-host-seconds", "3" }, output, realTime: false);
+
+            var log = output.ToString();
+            Assert.Contains("[TextField] \"Robin\"", log);
+            Assert.Contains("Room 0BADC0DE does not exist.", log);
+            Assert.Equal("Robin", PlayerPrefs.GetString("Heist.Nickname"));
         }
     }
 }
