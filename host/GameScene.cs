@@ -113,7 +113,7 @@ namespace RaccoonHeist.Host
             {
                 var go = new GameObject(box.Name);
                 go.transform.SetParent(parent, false);
-                go.transform.position = box.Center;
+                go.transform.SetPositionAndRotation(box.Center, Quaternion.Euler(box.Pitch, 0f, 0f));
                 var collider = go.AddComponent<BoxCollider>();
                 collider.size = box.Extents * 2f;
                 colliders.Add(box.Name, collider);

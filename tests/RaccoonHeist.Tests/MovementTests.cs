@@ -5,6 +5,7 @@ using Quantum;
 using Xunit;
 using Assert = Xunit.Assert;
 using static RaccoonHeist.Tests.TestWorlds;
+using HostLevel = RaccoonHeist.Host.Level;
 
 namespace RaccoonHeist.Tests
 {
@@ -87,6 +88,24 @@ namespace RaccoonHeist.Tests
             }
             motor = session.Motor;
             return landed;
+        }
+
+        [Fact]
+        public void WalksUpTheLevelsRampOntoItsPlatform()
+        {
+            var (world, map, _) = Level(new[] { "Ramp", "Platform" }.Select(box => HostLevel.Collider(HostLevel.Boxes[HostLevel.IndexOf(box)])).ToArray());
+            world.Spawns[0] = Vector(16, 0, 9);
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => Forward();
+            var climbing = false;
+            for (var tick = 0; tick < 150; tick++)
+            {
+                session.Tick();
+                climbing |= session.Position.Y > Meters(0.1) && session.Position.Y < Meters(0.3) && session.Frame.Get<KCC>(session.Raccoon).Data.IsGrounded;
+            }
+            Assert.True(climbing);
+            Assert.InRange(session.Position.Y.AsFloat, 0.38f, 0.42f);
+            Assert.True(session.Position.Z > Meters(12.2), $"raccoon at {session.Position}");
         }
 
         [Fact]

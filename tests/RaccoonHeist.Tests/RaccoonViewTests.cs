@@ -230,6 +230,16 @@ namespace RaccoonHeist.Tests
             var gap = Vector3.Dot(carry.MouthSocket.position - carry.LowerBitePoint.position, carry.MouthSocket.up);
             Assert.InRange(gap, closed + 0.04f, pouch.MouthGripThickness);
 
+            // Put down, then the coin jar held in both paws against the chest.
+            Press(session, null);
+            Assert.False(State(session, view).CarriedItem.IsValid);
+            var jar = Loot(HeistCarryMode.TwoPaws);
+            Walk(session, Level.Loot[3].Position + new Vector3(0.7f, 0f, 0f));
+            Press(session, Level.Loot[3].Position);
+            Frames(10);
+            Assert.True(State(session, view).CarriedItem.IsValid);
+            Assert.InRange(Vector3.Distance(jar.transform.position, carry.CarrySocket.position + carry.CarrySocket.rotation * jar.CarryOffset), 0f, 0.001f);
+
             // Put down, then the gold bust in the shop: held on the overhead socket, resting on it by its half height.
             Press(session, null);
             Assert.False(State(session, view).CarriedItem.IsValid);

@@ -98,6 +98,11 @@ namespace RaccoonHeist.Tests
             Frames(2);
             Assert.True(Shows("E  PUT DOWN  ·  JEWEL POUCH") && Shows("MOUTH CARRY  /  0.3 KG"));
             Assert.False(HeistInteractionView.Local.TryOutline(camera, out _, out _, out _));
+            // Carried in the mouth, it pushes the shop door open as an empty mouth does.
+            WalkTo(-7f, 2.5f);
+            Hold(() => new SimInput { Move = new FPVector2(0, 1) }, () => SimDoor(0).Angle.AsFloat < -30f);
+            Assert.True(Raccoon.CarriedItem.IsValid);
+            WalkTo(-7f, 2.5f);
             Hold(() => new SimInput { Interact = true }, () => !Raccoon.CarriedItem.IsValid);
 
             // A car from the station, entered from its left side.
@@ -133,8 +138,8 @@ namespace RaccoonHeist.Tests
             var reveal = Enumerable.Range(0, 20).Select(_ => { Frames(1); return follow.UpdateSceneryReveal(follow.IsViewObstructed(camera, Position)); }).ToArray();
             Assert.True(reveal[0] > 0f && reveal[8] < 1f && reveal[19] == 1f);
 
-            // Opening the entrance leaves time to cycle the three views.
-            WalkTo(-1f, -19.4f);
+            // Opening the entrance, beside the foot of its ramp, leaves time to cycle the three views.
+            WalkTo(-2f, -19f);
             var bus = Station().Spawned;
             Hold(() => Aim(new Vector3(-1f, 1.2f, -18.7f), true), () => Frame.Get<HeistVehicle>(bus).EntranceDoorAmount > 0);
             Cycle();
@@ -147,9 +152,15 @@ namespace RaccoonHeist.Tests
             Assert.True(follow.View == RaccoonCamera.CameraView.ThirdPerson && !camera.orthographic);
             Until(() => Frame.Get<HeistVehicle>(bus).EntranceRampAmount == FP._1);
 
-            // Up the ramp and inside: the camera pulls in and widens.
-            Hold(() => new SimInput { Move = new FPVector2(0, 1) }, () => Raccoon.SupportVehicle == bus);
+            // On the lower part of the ramp the entrance stays open when asked to close; then up the ramp and inside, where the camera pulls in and widens.
+            Hold(() => new SimInput { Move = new FPVector2(1, 0) }, () => Position.x > -1.5f);
+            steer = () => Aim(new Vector3(-1f, 1.2f, -18.7f), true);
+            Frames(10);
+            Assert.Equal((2, FP._1), (Frame.Get<HeistVehicle>(bus).HeldDoorMask, Frame.Get<HeistVehicle>(bus).EntranceRampAmount));
+            Hold(() => new SimInput { Move = new FPVector2(1, 0) }, () => Position.x > -0.75f);
+            Hold(() => new SimInput { Move = new FPVector2(0, 1) }, () => Position.z > -18.3f);
             Frames(60);
+            Assert.Equal(bus, Raccoon.SupportVehicle);
             Assert.InRange(Vector3.Distance(camera.transform.position, Pivot()), 1.3f, 1.5f);
             Assert.InRange(camera.fieldOfView, 63f, 64.1f);
         }
@@ -179,6 +190,11 @@ namespace RaccoonHeist.Tests
             Assert.Equal(SimDoor(0).Angle.AsFloat, door.Angle);
             Assert.True(Quaternion.Angle(door.transform.rotation, Quaternion.Euler(0f, door.Angle, 0f)) < 0.01f);
             Assert.Equal("Door Unlatch", audio.lastOneShot.name);
+            // Standing inside, in its path but out of its reach: it closes until it is blocked by the raccoon.
+            WalkTo(-7f, 4.5f);
+            var standing = Position;
+            Until(() => SimDoor(0).Blocked, 400);
+            Assert.True(SimDoor(0).Angle.AsFloat < -30f && Vector3.Distance(Position, standing) < 0.02f);
             WalkTo(-7f, 1f);
             Until(() => SimDoor(0).Angle == FP._0, 600);
             Frames(1);
