@@ -53,8 +53,7 @@ namespace RaccoonHeist {
                 runner.IsSessionUpdateDisabled = true;
                 Runner = runner;
                 ViewUpdater.SetCurrentGame(runner.Game);
-                // Online, the local player takes the seat the room gave this client.
-                runner.Game.Session.AddPlayer(0, new RuntimePlayer { PlayerNickname = nickname, CleanRaccoonSkin = CleanRaccoonSkin }, Client?.LocalPlayer);
+                runner.Game.Session.AddPlayer(0, new RuntimePlayer { PlayerNickname = nickname, CleanRaccoonSkin = CleanRaccoonSkin });
                 Show(RoomCode != null ? "Crew heist running. Share the invite code." : "Solo heist running.");
                 SetMenu(false);
             } catch (Exception exception) {

@@ -132,7 +132,7 @@ namespace Photon.Realtime
     /// Operations wait out the simulated lag when network simulation is on; failures throw
     /// OperationException, and a cancelled token throws OperationCanceledException.
     /// </summary>
-    public class RealtimeClient
+    public class RealtimeClient : ICommunicator
     {
         private static readonly Dictionary<string, Room> rooms = new Dictionary<string, Room>();
         private AppSettings server;

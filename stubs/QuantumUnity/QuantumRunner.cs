@@ -100,6 +100,7 @@ namespace Quantum
                 Game = game,
                 SessionConfig = sessionConfig,
                 RuntimeConfig = runtimeConfig,
+                Communicator = online ? arguments.Client : null,
                 PlatformInfo = CreatePlatformInfo(),
                 DisableInterpolatableStates = false
             });

@@ -19,10 +19,11 @@ namespace RaccoonHeist.Tests
         public void TheGameSceneRunsTheSoloSmokeFlowCleanly()
         {
             var output = new StringWriter();
-            var exitCode = Program.Run(new[] { "-heist-smoke", "solo", "-heist-seconds", "2" }, output, realTime: false);
+            var exitCode = Program.Run(new[] { "-heist-smoke", "solo", "-heist-seconds", "2", "-heist-profile" }, output, realTime: false);
 
             var log = output.ToString();
             Assert.Contains("HEIST_STATUS frame=120 players=1 ping=0 local_view=True", log);
+            Assert.Contains("HEIST_PROFILE {\"Frame\":120,\"IsVerified\":true,\"Systems\":[{\"Name\":\"HeistInteractions\",\"Milliseconds\":", log);
             Assert.Contains("HEIST_SMOKE_RESULT mode=solo errors=0", log);
             Assert.DoesNotContain("Exception:", log);
             Assert.Equal(0, exitCode);

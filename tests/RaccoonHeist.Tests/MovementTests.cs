@@ -37,6 +37,13 @@ namespace RaccoonHeist.Tests
             Assert.True(sneaking.Sneaking);
             Assert.Equal(0f, Speed(_ => default, out var standing));
             Assert.False(standing.Moving);
+
+            // Sprinting into a wall that stands on the floor brakes the motor to a stop.
+            var (world, map, _) = Level(Box(0, 1.25, 2, 3, 1.25, 0.1));
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => Forward(sprint: true);
+            session.Tick(120);
+            Assert.True(session.Motor.Velocity.Magnitude < Meters(0.1), $"motor speed {session.Motor.Velocity.Magnitude} at {session.Position}");
         }
 
         [Fact]

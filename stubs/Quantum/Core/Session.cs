@@ -58,6 +58,7 @@ namespace Photon.Deterministic
         private readonly List<PlayerRef> pendingRemoteRemoves = new List<PlayerRef>();
         private readonly Dictionary<PlayerRef, Input> pendingRemoteInputs = new Dictionary<PlayerRef, Input>();
         private readonly IDeterministicStreamReplayInputProvider replay;
+        private readonly ICommunicator communicator;
         private int ticks;
 
         public DeterministicSession(DeterministicSessionArgs args)
@@ -67,6 +68,7 @@ namespace Photon.Deterministic
             SessionConfig = args.SessionConfig ?? new DeterministicSessionConfig();
             RuntimeConfig = args.RuntimeConfig;
             PlatformInfo = args.PlatformInfo;
+            communicator = args.Communicator;
             if (GameMode == DeterministicGameMode.Replay)
                 replay = args.Replay as IDeterministicStreamReplayInputProvider
                     ?? throw new NotSupportedException("A replay session needs an IDeterministicStreamReplayInputProvider");
@@ -129,8 +131,8 @@ namespace Photon.Deterministic
             return true;
         }
 
-        /// <summary>Adds a local player; without a PlayerRef it takes the first free seat.</summary>
-        public void AddPlayer(int slot, RuntimePlayer data, PlayerRef? player = null) => pendingAdds.Add((slot, data, player));
+        /// <summary>Adds a local player: online, slot 0 takes the seat the room gave this machine; otherwise the first free seat.</summary>
+        public void AddPlayer(int slot, RuntimePlayer data) => pendingAdds.Add((slot, data, slot == 0 ? communicator?.LocalPlayer : null));
 
         public void RemovePlayer(int slot) => pendingRemoves.Add(slot);
 
@@ -176,6 +178,7 @@ namespace Quantum
 {
     using System;
     using System.Collections.Generic;
+    using System.Diagnostics;
     using System.Linq;
     using Photon.Deterministic;
     using Quantum.Core;
@@ -380,9 +383,17 @@ namespace Quantum
             }
             if (session.ReplayInputs == null)
                 foreach (var remote in session.RemotePlayers) frame.SetPlayerInput(remote.Key, remote.Value);
+            // Each system's update is timed for the task profiler's report of this tick.
+            var samples = new List<Profiling.ProfilerSample>();
             foreach (var system in systems)
-                if (system is SystemMainThread main) main.Update(frame);
+                if (system is SystemMainThread main)
+                {
+                    var start = Stopwatch.GetTimestamp();
+                    main.Update(frame);
+                    samples.Add(new Profiling.ProfilerSample { Name = system.GetType().Name, Milliseconds = Stopwatch.GetElapsedTime(start).TotalMilliseconds });
+                }
             Publish(new CallbackSimulateFinished(this) { Frame = frame });
+            Publish(new CallbackTaskProfilerReportGenerated(this) { Report = new Profiling.ProfilerContextData { Frame = frame.Number, IsVerified = true, Systems = samples.ToArray() } });
             var interval = session.SessionConfig.ChecksumInterval;
             if (interval > 0 && frame.Number % interval == 0)
             {

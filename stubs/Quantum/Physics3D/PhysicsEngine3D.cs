@@ -56,6 +56,7 @@ namespace Quantum.Physics3D
             var targets = Gather(_frame, layerMask, options, Geo.Min(origin, origin + translation), Geo.Max(origin, origin + translation));
             var hits = new List<Hit3D>();
             var ray = Geo.Capsule(origin, origin, 0);
+            var blocked = false;
             foreach (var target in targets)
             {
                 FP t;
@@ -66,10 +67,13 @@ namespace Quantum.Physics3D
                     point = origin + translation * t;
                     // Settles fixed-point rounding onto the face that was hit.
                     if (t > 0) Geo.PointBox(target.Shape, point, out point, out _);
+                    blocked |= target.StaticIndex >= 0 && Geo.PointBox(target.Shape, origin, out _, out _) < 0;
                 }
                 else if (!Geo.Sweep(ray, translation, target.Shape, out t, out normal, out point)) continue;
                 hits.Add(Hit(target, point, normal, t, 0));
             }
+            // A ray that starts inside a static box is stopped there: that box, at the origin, is all it finds.
+            if (blocked) hits.RemoveAll(hit => hit.CastDistanceNormalized > 0);
             return new HitCollection3D(hits);
         }
 

@@ -259,11 +259,19 @@ namespace Quantum
 namespace Quantum.Profiling
 {
     /// <summary>
-    /// A task profiler report. Frame and IsVerified are what the game client reads from it.
+    /// A task profiler report of one tick: its frame, whether it is verified, and the time each system took.
     /// </summary>
     public class ProfilerContextData
     {
         public int Frame;
         public bool IsVerified;
+        public ProfilerSample[] Systems;
+    }
+
+    /// <summary>One system's update in a tick, in milliseconds.</summary>
+    public struct ProfilerSample
+    {
+        public string Name;
+        public double Milliseconds;
     }
 }

@@ -111,6 +111,8 @@ namespace Photon.Deterministic
     /// </summary>
     public interface ICommunicator
     {
+        /// <summary>The seat the room gave this machine's player, or null outside a room.</summary>
+        Quantum.PlayerRef? LocalPlayer { get; }
     }
 
     /// <summary>
