@@ -2,10 +2,8 @@ using System;
 using System.Linq;
 using Photon.Deterministic;
 using Quantum;
-using RaccoonHeist.Host;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
 using Xunit;
 using Assert = Xunit.Assert;
 
@@ -14,11 +12,12 @@ namespace RaccoonHeist.Tests
     /// <summary>The host's heist scene driven frame by frame through its menu, as a person would, without the smoke flow.</summary>
     public sealed class ConnectTests : HeistSceneTests
     {
-
-        /// <summary>Runs frames until the condition holds (at most five seconds of them).</summary>
         [Fact]
         public void PlaySoloStartsAGameWithTheLocalRaccoon()
         {
+            // The skin and movement buttons, clicked in the same frame, reach the game it starts.
+            EngineHost.ClickButton("SKIN*");
+            EngineHost.ClickButton("MOVEMENT*");
             EngineHost.ClickButton("PLAY SOLO");
             Until(() => session.LocalView != null);
 
@@ -26,6 +25,8 @@ namespace RaccoonHeist.Tests
             Assert.Null(session.Client);
             Assert.Null(session.RoomCode);
             Assert.False(session.MenuOpen);
+            var frame = session.Runner.Game.Frames.Verified;
+            Assert.True(frame.GetPlayerData(0).CleanRaccoonSkin && frame.RuntimeConfig.AnimationDrivenMovement);
             Frames(1);
             Assert.True(Shows("SOLO HEIST"));
         }
@@ -40,26 +41,6 @@ namespace RaccoonHeist.Tests
             Assert.Equal(1, session.Client.CurrentRoom.PlayerCount);
             Frames(1);
             Assert.True(Shows($"CREW {session.RoomCode}  /  1 OF 4"));
-        }
-
-        [Fact]
-        public void ASecondSessionJoinsWithTheInviteCode()
-        {
-            EngineHost.ClickButton("CREATE ONLINE HEIST");
-            Until(() => session.LocalView != null);
-            var joiner = GameScene.Load(LoadSceneMode.Additive);
-            // It stands for another player's process: until it connects, its views show no game (not the host's default runner).
-            joiner.ViewUpdater.SetCurrentGame(null);
-            EngineHost.TypeText("", session.RoomCode);
-            EngineHost.ClickButton("Join with code");
-            Until(() => joiner.LocalView != null);
-
-            Assert.Equal(session.RoomCode, joiner.RoomCode);
-            Assert.Same(session.Client.CurrentRoom, joiner.Client.CurrentRoom);
-            Assert.Equal(2, joiner.Client.CurrentRoom.PlayerCount);
-            Assert.NotNull(session.LocalView);
-            Assert.Same(joiner.Runner.Game, joiner.LocalView.Game);
-            Assert.Same(session.Runner.Game, session.LocalView.Game);
         }
 
         [Fact]

@@ -13,7 +13,6 @@ namespace RaccoonHeist.Tests
     /// <summary>Two of the host's heist scenes in one room: each game holds the other member's raccoon as a remote player.</summary>
     public sealed class OnlineTests : HeistSceneTests
     {
-
         static unsafe QuantumRaccoonView[] Raccoons(HeistSession of)
         {
             var frame = of.Runner.Game.Frames.Predicted;
@@ -43,6 +42,11 @@ namespace RaccoonHeist.Tests
             EngineHost.ClickButton("Join with code");
             Until(() => joiner.LocalView != null && Raccoons(session).Length == 2 && Raccoons(joiner).All(v => v != null && v.IsActive));
 
+            Assert.Equal(session.RoomCode, joiner.RoomCode);
+            Assert.Same(session.Client.CurrentRoom, joiner.Client.CurrentRoom);
+            Assert.Equal(2, joiner.Client.CurrentRoom.PlayerCount);
+            Assert.Same(joiner.Runner.Game, joiner.LocalView.Game);
+            Assert.Same(session.Runner.Game, session.LocalView.Game);
             Assert.Equal(2, Raccoons(joiner).Length);
             Assert.Equal(1, joiner.LocalView.PlayerSlot);
             Assert.Equal(0, session.LocalView.PlayerSlot);

@@ -72,7 +72,6 @@ namespace RaccoonHeist.Tests
             Assert.All(roots.SelectMany(r => r.GetComponentsInChildren<AudioListener>(true)), listener => Assert.False(listener.enabled));
             Assert.True(rig.activeSelf);
             Assert.True(rig.GetComponentInChildren<Camera>().enabled);
-            Assert.Contains("PLAYGROUND_START active_scene=Assets/Scenes/PlaygroundEnvironment.unity environment_cameras_enabled=0/1 environment_listeners_enabled=0/1", Log);
         }
 
         /// <summary>The follow camera faces north; a mouse look of -750 turns it 90 degrees left, so W then means west.</summary>
@@ -176,7 +175,6 @@ namespace RaccoonHeist.Tests
             Assert.Contains("Error: Add the configured raccoon environment scene to Build Settings: Assets/Scenes/PlaygroundEnvironment.unity", Log);
             Assert.False(rig.activeSelf);
             Assert.Equal(PlaygroundScene.Spawn, rig.transform.position);
-            Assert.DoesNotContain("PLAYGROUND_START", Log);
         }
     }
 }

@@ -17,7 +17,6 @@ namespace RaccoonHeist.Tests
     /// </summary>
     public sealed class RaccoonViewTests : HeistSceneTests
     {
-
         static T Field<T>(object target, string name) => (T)target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(target);
 
         static Frame Predicted(HeistSession heist) => heist.Runner.Game.Frames.Predicted;

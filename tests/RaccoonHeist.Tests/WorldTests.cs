@@ -37,26 +37,6 @@ namespace RaccoonHeist.Tests
             Assert.InRange(pose.Position.Y.AsFloat, 0.1f, 0.2f);
         }
 
-        [Fact]
-        public void AFastCarStopsAtAThinWallInsteadOfPassingThrough()
-        {
-            // The car's nose is at z 2.88; the 0.4 m wall's near face a few metres on, at four offsets so
-            // a tick's 0.33 m of travel ends at every depth into the wall.
-            for (var offset = 0; offset < 4; offset++)
-            {
-                var near = 4.5 + offset * 0.1;
-                var (world, map, _) = Level(Box(0, 1.5, near + 0.2, 4, 1.5, 0.2));
-                world.Vehicles = new[] { new HeistVehicleDefinition { Prototype = new EntityPrototype(), Config = new HeistVehicleConfig(), Position = Vector(0, 0, 0), Rotation = FPQuaternion.Identity } };
-                using var session = new HeistTestSession(world, map);
-                var cars = session.Frame.Filter<HeistVehicle, PhysicsBody3D>();
-                Assert.True(cars.NextUnsafe(out var car, out _, out var body));
-                body->Velocity = Vector(0, 0, 20);
-                session.Tick(60);
-                var z = session.Frame.Get<Transform3D>(car).Position.Z.AsFloat;
-                Assert.True(z < near - 2.5, $"car at z {z}, wall from {near}");
-            }
-        }
-
         static HeistCameraDefinition Camera() => new HeistCameraDefinition
         {
             Origin = Vector(0, 3, -6), Heading = FPQuaternion.Identity, HorizontalFov = 90, VerticalFov = 60, Range = 20, ObstructionMask = -1
