@@ -37,8 +37,6 @@ namespace UnityEngine.Events
         List<UnityAction> listeners = new();
 
         public void AddListener(UnityAction call) => (listeners ??= new()).Add(call);
-        public void RemoveListener(UnityAction call) => listeners?.Remove(call);
-        public void RemoveAllListeners() => listeners?.Clear();
 
         public void Invoke()
         {
@@ -52,38 +50,10 @@ namespace UnityEngine.Events
     [Serializable]
     public class UnityEvent<T0> : UnityEventBase
     {
-        [NonSerialized]
-        List<UnityAction<T0>> listeners = new();
-
-        public void AddListener(UnityAction<T0> call) => (listeners ??= new()).Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners?.Remove(call);
-        public void RemoveAllListeners() => listeners?.Clear();
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (var l in (listeners ?? new()).ToArray())
-            {
-                Run(() => l(arg0));
-            }
-        }
     }
 
     [Serializable]
     public class UnityEvent<T0, T1> : UnityEventBase
     {
-        [NonSerialized]
-        List<UnityAction<T0, T1>> listeners = new();
-
-        public void AddListener(UnityAction<T0, T1> call) => (listeners ??= new()).Add(call);
-        public void RemoveListener(UnityAction<T0, T1> call) => listeners?.Remove(call);
-        public void RemoveAllListeners() => listeners?.Clear();
-
-        public void Invoke(T0 arg0, T1 arg1)
-        {
-            foreach (var l in (listeners ?? new()).ToArray())
-            {
-                Run(() => l(arg0, arg1));
-            }
-        }
     }
 }

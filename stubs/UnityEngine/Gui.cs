@@ -21,57 +21,30 @@ namespace UnityEngine
         MiddleLeft,
         MiddleCenter,
         MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight,
     }
 
     public enum TextClipping
     {
         Overflow,
-        Clip,
-        Ellipsis,
     }
 
     public enum ImagePosition
     {
         ImageLeft,
-        ImageAbove,
-        ImageOnly,
-        TextOnly,
     }
 
     public enum ScaleMode
     {
         StretchToFill,
-        ScaleAndCrop,
-        ScaleToFit,
     }
 
     public enum EventType
     {
-        MouseDown = 0,
-        MouseUp = 1,
-        MouseMove = 2,
-        MouseDrag = 3,
-        KeyDown = 4,
-        KeyUp = 5,
-        ScrollWheel = 6,
         Repaint = 7,
-        Layout = 8,
-        Used = 12,
     }
 
     public class Font : Object
     {
-        public Font()
-        {
-        }
-
-        public Font(string name) => this.name = name;
-
-        public int fontSize { get; set; }
-        public bool dynamic => true;
     }
 
     public sealed class Event
@@ -79,17 +52,6 @@ namespace UnityEngine
         public static Event current { get; internal set; } = new();
 
         public EventType type { get; set; } = EventType.Repaint;
-        public Vector2 mousePosition { get; set; }
-        public Vector2 delta { get; set; }
-        public int button { get; set; }
-        public int clickCount { get; set; }
-        public char character { get; set; }
-        public bool shift { get; set; }
-        public bool control { get; set; }
-        public bool alt { get; set; }
-        public bool command { get; set; }
-
-        public void Use() => type = EventType.Used;
     }
 
     [Serializable]
@@ -113,9 +75,6 @@ namespace UnityEngine
         public int bottom { get; set; }
         public int horizontal => left + right;
         public int vertical => top + bottom;
-
-        public Rect Add(Rect r) => new(r.x - left, r.y - top, r.width + horizontal, r.height + vertical);
-        public Rect Remove(Rect r) => new(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
     }
 
     [Serializable]
@@ -133,36 +92,9 @@ namespace UnityEngine
     {
         public static readonly GUIContent none = new(string.Empty);
 
-        public GUIContent()
-        {
-        }
-
         public GUIContent(string text) => this.text = text;
 
-        public GUIContent(string text, Texture image)
-        {
-            this.text = text;
-            this.image = image;
-        }
-
-        public GUIContent(string text, string tooltip)
-        {
-            this.text = text;
-            this.tooltip = tooltip;
-        }
-
-        public GUIContent(Texture image) => this.image = image;
-
-        public GUIContent(GUIContent src)
-        {
-            text = src.text;
-            image = src.image;
-            tooltip = src.tooltip;
-        }
-
         public string text { get; set; } = string.Empty;
-        public Texture image { get; set; }
-        public string tooltip { get; set; } = string.Empty;
     }
 
     [Serializable]
@@ -206,8 +138,6 @@ namespace UnityEngine
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
             overflow = new RectOffset(other.overflow.left, other.overflow.right, other.overflow.top, other.overflow.bottom);
         }
-
-        public static GUIStyle none => new();
 
         public string name { get; set; } = string.Empty;
         public Font font { get; set; }
@@ -258,22 +188,15 @@ namespace UnityEngine
             return new Vector2(w, h);
         }
 
-        public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
-
         public override string ToString() => name;
     }
 
     public sealed class GUISkin : ScriptableObject
     {
-        public Font font { get; set; }
         public GUIStyle box { get; set; } = Named("box", 12, TextAnchor.UpperCenter);
         public GUIStyle label { get; set; } = Named("label", 12, TextAnchor.UpperLeft);
         public GUIStyle button { get; set; } = Named("button", 12, TextAnchor.MiddleCenter);
         public GUIStyle textField { get; set; } = Named("textfield", 12, TextAnchor.UpperLeft);
-        public GUIStyle textArea { get; set; } = Named("textarea", 12, TextAnchor.UpperLeft);
-        public GUIStyle toggle { get; set; } = Named("toggle", 12, TextAnchor.UpperLeft);
-        public GUIStyle window { get; set; } = Named("window", 12, TextAnchor.UpperCenter);
-        public GUIStyle[] customStyles { get; set; } = Array.Empty<GUIStyle>();
 
         static GUIStyle Named(string name, int size, TextAnchor anchor) => new()
         {
@@ -284,27 +207,6 @@ namespace UnityEngine
             margin = new RectOffset(4, 4, 4, 4),
             normal = { textColor = Color.white },
         };
-
-        public GUIStyle GetStyle(string styleName)
-        {
-            foreach (var s in new[] { box, label, button, textField, textArea, toggle, window })
-            {
-                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase))
-                {
-                    return s;
-                }
-            }
-
-            foreach (var s in customStyles)
-            {
-                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase))
-                {
-                    return s;
-                }
-            }
-
-            return new GUIStyle { name = styleName };
-        }
     }
 
     public sealed class GUILayoutOption
@@ -317,8 +219,6 @@ namespace UnityEngine
             MinHeight,
             MaxWidth,
             MaxHeight,
-            ExpandWidth,
-            ExpandHeight,
         }
 
         internal readonly Kind kind;
@@ -334,14 +234,6 @@ namespace UnityEngine
     public static class GUIUtility
     {
         public static string systemCopyBuffer { get; set; } = string.Empty;
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivot) =>
-            GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Scale(new Vector3(scale.x, scale.y, 1f)) * Matrix4x4.Translate(-pivot) * GUI.matrix;
-
-        public static void RotateAroundPivot(float angle, Vector2 pivot) =>
-            GUI.matrix = Matrix4x4.Translate(pivot) * Matrix4x4.Rotate(Quaternion.Euler(0f, 0f, angle)) * Matrix4x4.Translate(-pivot) * GUI.matrix;
     }
 
     public static class GUI
@@ -358,87 +250,35 @@ namespace UnityEngine
         public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
-        public static int depth { get; set; }
-        public static string tooltip { get; set; } = string.Empty;
 
-        public static void Label(Rect position, string text) => Label(position, new GUIContent(text), skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, new GUIContent(text), style);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
-        public static void Label(Rect position, Texture image) => Label(position, new GUIContent(image), skin.label);
         public static void Label(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Record("Label", content?.text, position);
 
-        public static void Box(Rect position, string text) => Box(position, new GUIContent(text), skin.box);
-        public static void Box(Rect position, string text, GUIStyle style) => Box(position, new GUIContent(text), style);
-        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Record("Box", content?.text, position);
-
-        public static bool Button(Rect position, string text) => Button(position, new GUIContent(text), skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, new GUIContent(text), style);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => GuiRecorder.Button(content?.text, position);
-
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, text, skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => GuiRecorder.Toggle(value, text, position);
-
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
-        public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
-        public static string TextField(Rect position, string text, int maxLength, GUIStyle style) => GuiRecorder.TextField(text, maxLength, position);
-
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect) => GuiRecorder.Texture(image, position);
-
-        public static void BeginGroup(Rect position) => GuiRecorder.PushOffset(position.position);
-        public static void EndGroup() => GuiRecorder.PopOffset();
-
     }
 
     public static class GUILayout
     {
         public static GUILayoutOption Width(float w) => new(GUILayoutOption.Kind.Width, w);
         public static GUILayoutOption Height(float h) => new(GUILayoutOption.Kind.Height, h);
-        public static GUILayoutOption MinWidth(float w) => new(GUILayoutOption.Kind.MinWidth, w);
         public static GUILayoutOption MinHeight(float h) => new(GUILayoutOption.Kind.MinHeight, h);
-        public static GUILayoutOption MaxWidth(float w) => new(GUILayoutOption.Kind.MaxWidth, w);
-        public static GUILayoutOption MaxHeight(float h) => new(GUILayoutOption.Kind.MaxHeight, h);
-        public static GUILayoutOption ExpandWidth(bool expand) => new(GUILayoutOption.Kind.ExpandWidth, expand ? 1f : 0f);
-        public static GUILayoutOption ExpandHeight(bool expand) => new(GUILayoutOption.Kind.ExpandHeight, expand ? 1f : 0f);
 
-        public static void Label(string text, params GUILayoutOption[] options) => Label(new GUIContent(text), GUI.skin.label, options);
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => Label(new GUIContent(text), style, options);
-        public static void Label(GUIContent content, params GUILayoutOption[] options) => Label(content, GUI.skin.label, options);
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("Label", content?.text, GuiRecorder.Next(content, style, options));
 
-        public static void Box(string text, params GUILayoutOption[] options) => Box(new GUIContent(text), GUI.skin.box, options);
-        public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => Box(new GUIContent(text), style, options);
-        public static void Box(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Record("Box", content?.text, GuiRecorder.Next(content, style, options));
-
-        public static bool Button(string text, params GUILayoutOption[] options) => Button(new GUIContent(text), GUI.skin.button, options);
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => Button(new GUIContent(text), style, options);
-        public static bool Button(GUIContent content, params GUILayoutOption[] options) => Button(content, GUI.skin.button, options);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Button(content?.text, GuiRecorder.Next(content, style, options));
 
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => Toggle(value, text, GUI.skin.toggle, options);
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.Toggle(value, text, GuiRecorder.Next(new GUIContent(text), style, options));
-
-        public static string TextField(string text, params GUILayoutOption[] options) => TextField(text, -1, GUI.skin.textField, options);
-        public static string TextField(string text, int maxLength, params GUILayoutOption[] options) => TextField(text, maxLength, GUI.skin.textField, options);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => TextField(text, -1, style, options);
         public static string TextField(string text, int maxLength, GUIStyle style, params GUILayoutOption[] options) =>
             GuiRecorder.TextField(text, maxLength, GuiRecorder.Next(new GUIContent(text), style, options));
 
         public static void Space(float pixels) => GuiRecorder.Space(pixels);
 
         public static void BeginArea(Rect screenRect) => GuiRecorder.BeginArea(screenRect);
-        public static void BeginArea(Rect screenRect, GUIStyle style) => GuiRecorder.BeginArea(screenRect);
         public static void EndArea() => GuiRecorder.EndGroup();
         public static void BeginHorizontal(params GUILayoutOption[] options) => GuiRecorder.BeginGroup(true);
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.BeginGroup(true);
         public static void EndHorizontal() => GuiRecorder.EndGroup();
-        public static void BeginVertical(params GUILayoutOption[] options) => GuiRecorder.BeginGroup(false);
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) => GuiRecorder.BeginGroup(false);
     }
 
     // Records the frame's IMGUI calls and plays back the host's clicks and typing.
@@ -568,21 +408,6 @@ namespace UnityEngine
             return true;
         }
 
-        internal static bool Toggle(bool value, string text, Rect rect)
-        {
-            current.Add($"[Toggle] {(value ? "[x]" : "[ ]")} {text}{Where(rect)}");
-            currentButtons.Add(text);
-            var i = clicks.FindIndex(c => Matches(c, text));
-            if (i < 0 || !GUI.enabled)
-            {
-                return value;
-            }
-
-            clicks.RemoveAt(i);
-            GUI.changed = true;
-            return !value;
-        }
-
         internal static string TextField(string text, int maxLength, Rect rect)
         {
             text ??= string.Empty;
@@ -603,16 +428,6 @@ namespace UnityEngine
 
             current.Add($"[TextField] \"{text}\"{Where(rect)}");
             return text;
-        }
-
-        internal static void PushOffset(Vector2 o) => offsets.Push(o);
-
-        internal static void PopOffset()
-        {
-            if (offsets.Count > 0)
-            {
-                offsets.Pop();
-            }
         }
 
         internal static void BeginArea(Rect r) => groups.Push(new Group { origin = r.position, cursor = r.position, width = r.width });

@@ -12,116 +12,29 @@ namespace UnityEngine.InputSystem
     {
         None,
         Space,
-        Enter,
         Tab,
-        Backquote,
-        Quote,
-        Semicolon,
-        Comma,
-        Period,
-        Slash,
-        Backslash,
         LeftBracket,
         RightBracket,
-        Minus,
-        Equals,
         A,
-        B,
         C,
         D,
         E,
-        F,
-        G,
-        H,
-        I,
-        J,
-        K,
-        L,
-        M,
-        N,
         O,
-        P,
-        Q,
         R,
         S,
-        T,
-        U,
         V,
         W,
-        X,
-        Y,
-        Z,
-        Digit1,
-        Digit2,
-        Digit3,
-        Digit4,
-        Digit5,
-        Digit6,
-        Digit7,
-        Digit8,
-        Digit9,
-        Digit0,
         LeftShift,
-        RightShift,
-        LeftAlt,
-        RightAlt,
         LeftCtrl,
-        RightCtrl,
-        LeftMeta,
-        RightMeta,
-        ContextMenu,
         Escape,
         LeftArrow,
         RightArrow,
         UpArrow,
         DownArrow,
-        Backspace,
-        PageDown,
-        PageUp,
-        Home,
-        End,
-        Insert,
-        Delete,
-        CapsLock,
-        NumLock,
-        PrintScreen,
-        ScrollLock,
-        Pause,
-        NumpadEnter,
-        NumpadDivide,
-        NumpadMultiply,
-        NumpadPlus,
-        NumpadMinus,
-        NumpadPeriod,
-        NumpadEquals,
-        Numpad0,
-        Numpad1,
-        Numpad2,
-        Numpad3,
-        Numpad4,
-        Numpad5,
-        Numpad6,
-        Numpad7,
-        Numpad8,
-        Numpad9,
-        F1,
-        F2,
-        F3,
-        F4,
-        F5,
-        F6,
-        F7,
-        F8,
-        F9,
-        F10,
-        F11,
-        F12,
     }
 
     public enum GamepadButton
     {
-        DpadUp,
-        DpadDown,
         DpadLeft,
         DpadRight,
         North,
@@ -130,10 +43,7 @@ namespace UnityEngine.InputSystem
         West,
         LeftStick,
         RightStick,
-        LeftShoulder,
-        RightShoulder,
         Start,
-        Select,
         LeftTrigger,
         RightTrigger,
     }
@@ -145,15 +55,6 @@ namespace UnityEngine.InputSystem
         PassThrough,
     }
 
-    public enum InputActionPhase
-    {
-        Disabled,
-        Waiting,
-        Started,
-        Performed,
-        Canceled,
-    }
-
     public abstract class InputControl
     {
         internal readonly Dictionary<string, InputControl> children = new(StringComparer.OrdinalIgnoreCase);
@@ -162,7 +63,6 @@ namespace UnityEngine.InputSystem
         public InputDevice device => this as InputDevice ?? parent?.device;
         public InputControl parent { get; internal set; }
         public string path => parent == null ? "/" + name : parent.path + "/" + name;
-        public string displayName => name;
 
         internal T Add<T>(string childName, T control) where T : InputControl
         {
@@ -206,19 +106,8 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputDevice : InputControl<float>
     {
-        static int nextId = 1;
-
-        protected InputDevice()
-        {
-            deviceId = nextId++;
-        }
-
-        public int deviceId { get; }
-        public bool enabled => true;
-        public bool added => true;
         public override float ReadValue() => 0f;
         internal override float Actuation => 0f;
-        internal abstract string Layout { get; }
     }
 
     public class Pointer : InputDevice
@@ -233,7 +122,6 @@ namespace UnityEngine.InputSystem
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
         public ButtonControl press { get; }
-        internal override string Layout => "Pointer";
     }
 
     public sealed class Mouse : Pointer
@@ -243,15 +131,12 @@ namespace UnityEngine.InputSystem
             leftButton = Add("leftButton", new ButtonControl());
             rightButton = Add("rightButton", new ButtonControl());
             middleButton = Add("middleButton", new ButtonControl());
-            scroll = Add("scroll", new Vector2Control());
         }
 
         public static Mouse current { get; internal set; }
         public ButtonControl leftButton { get; }
         public ButtonControl rightButton { get; }
         public ButtonControl middleButton { get; }
-        public Vector2Control scroll { get; }
-        internal override string Layout => "Mouse";
     }
 
     public sealed class Keyboard : InputDevice
@@ -264,30 +149,20 @@ namespace UnityEngine.InputSystem
             {
                 if (k != Key.None)
                 {
-                    keys[k] = Add(ControlName(k), new KeyControl(k));
+                    keys[k] = Add(ControlName(k), new KeyControl());
                 }
             }
-
-            anyKey = Add("anyKey", new AnyKeyControl(this));
         }
 
-        // Key.LeftShift -> "leftShift", Key.Digit1 -> "1" (the engine's control names).
+        // Key.LeftShift -> "leftShift" (the engine's control names).
         internal static string ControlName(Key k)
         {
             var s = k.ToString();
-            if (s.StartsWith("Digit", StringComparison.Ordinal))
-            {
-                return s.Substring(5);
-            }
-
             return char.ToLowerInvariant(s[0]) + s.Substring(1);
         }
 
         public static Keyboard current { get; internal set; }
         public KeyControl this[Key key] => keys[key];
-        public AnyKeyControl anyKey { get; }
-        internal IEnumerable<KeyControl> allKeys => keys.Values;
-        internal override string Layout => "Keyboard";
 
         public KeyControl escapeKey => keys[Key.Escape];
         public KeyControl leftBracketKey => keys[Key.LeftBracket];
@@ -312,14 +187,9 @@ namespace UnityEngine.InputSystem
             buttonWest = Button("buttonWest", GamepadButton.West);
             leftStickButton = Button("leftStickPress", GamepadButton.LeftStick);
             rightStickButton = Button("rightStickPress", GamepadButton.RightStick);
-            leftShoulder = Button("leftShoulder", GamepadButton.LeftShoulder);
-            rightShoulder = Button("rightShoulder", GamepadButton.RightShoulder);
             startButton = Button("start", GamepadButton.Start);
-            selectButton = Button("select", GamepadButton.Select);
             leftTrigger = Button("leftTrigger", GamepadButton.LeftTrigger);
             rightTrigger = Button("rightTrigger", GamepadButton.RightTrigger);
-            buttons[GamepadButton.DpadUp] = dpad.up;
-            buttons[GamepadButton.DpadDown] = dpad.down;
             buttons[GamepadButton.DpadLeft] = dpad.left;
             buttons[GamepadButton.DpadRight] = dpad.right;
         }
@@ -337,13 +207,9 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonWest { get; }
         public ButtonControl leftStickButton { get; }
         public ButtonControl rightStickButton { get; }
-        public ButtonControl leftShoulder { get; }
-        public ButtonControl rightShoulder { get; }
         public ButtonControl startButton { get; }
-        public ButtonControl selectButton { get; }
         public ButtonControl leftTrigger { get; }
         public ButtonControl rightTrigger { get; }
-        internal override string Layout => "Gamepad";
     }
 
     // Device state: the host's changes are queued and applied at the start of the next frame.
@@ -464,7 +330,6 @@ namespace UnityEngine.InputSystem
         public string processors { get; set; } = string.Empty;
         public string overrideProcessors { get; set; }
         public string groups { get; set; } = string.Empty;
-        public string action { get; set; } = string.Empty;
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
         public string effectivePath => string.IsNullOrEmpty(overridePath) ? path : overridePath;
@@ -484,7 +349,7 @@ namespace UnityEngine.InputSystem
             this.interactions = interactions ?? string.Empty;
             if (!string.IsNullOrEmpty(binding))
             {
-                bindingList.Add(new InputBinding { path = binding, action = this.name });
+                bindingList.Add(new InputBinding { path = binding });
             }
         }
 
@@ -495,21 +360,10 @@ namespace UnityEngine.InputSystem
         public string processors { get; internal set; }
         public string interactions { get; internal set; }
         public InputActionMap actionMap { get; internal set; }
-        public IReadOnlyList<InputBinding> bindings => bindingList;
-        bool selfEnabled;
-        public bool enabled => selfEnabled || (actionMap?.enabled ?? false);
-        public InputActionPhase phase => !enabled ? InputActionPhase.Disabled : IsPressed() ? InputActionPhase.Performed : InputActionPhase.Waiting;
+        public bool enabled => actionMap?.enabled ?? false;
 
         /// <summary>The control that currently drives the action (the strongest one).</summary>
         public InputControl activeControl => enabled ? Evaluate().control : null;
-
-        public void Enable() => selfEnabled = true;
-
-        public void Disable()
-        {
-            selfEnabled = false;
-            actionMap?.DisableAction(this);
-        }
 
         public TValue ReadValue<TValue>()
             where TValue : struct
@@ -532,8 +386,6 @@ namespace UnityEngine.InputSystem
         public bool IsPressed() => enabled && Evaluate().actuation >= ButtonControl.PressPoint;
 
         public bool WasPressedThisFrame() => enabled && AnyButton(b => b.wasPressedThisFrame);
-
-        bool AnyChanged() => AnyButton(b => b.wasPressedThisFrame || b.wasReleasedThisFrame) || Evaluate().actuation > 0f;
 
         bool AnyButton(Func<ButtonControl, bool> test)
         {
@@ -675,19 +527,6 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public readonly struct InputActionBindingSyntax
-    {
-        readonly InputAction action;
-
-        internal InputActionBindingSyntax(InputAction action) => this.action = action;
-
-        public InputActionBindingSyntax With(string part, string path)
-        {
-            action.bindingList.Add(new InputBinding { name = part, path = path, action = action.name, isPartOfComposite = true });
-            return this;
-        }
-    }
-
     public sealed class InputActionMap
     {
         internal readonly List<InputAction> actionList = new();
@@ -696,19 +535,11 @@ namespace UnityEngine.InputSystem
 
         public string name { get; internal set; }
         public string id { get; internal set; } = Guid.NewGuid().ToString();
-        public InputActionAsset asset { get; internal set; }
         public bool enabled { get; private set; }
-        public IReadOnlyList<InputAction> actions => actionList;
-
-        public InputAction this[string actionName] => FindAction(actionName, true);
 
         public void Enable() => enabled = true;
 
         public void Disable() => enabled = false;
-
-        internal void DisableAction(InputAction action)
-        {
-        }
 
         public InputAction AddAction(string actionName, InputActionType type = InputActionType.Value, string binding = null, string interactions = null, string processors = null, string expectedControlType = null)
         {
@@ -741,43 +572,9 @@ namespace UnityEngine.InputSystem
     {
         internal readonly List<InputActionMap> maps = new();
 
-        public bool enabled
-        {
-            get
-            {
-                foreach (var m in maps)
-                {
-                    if (m.enabled)
-                    {
-                        return true;
-                    }
-                }
-
-                return false;
-            }
-        }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
-
-        public void Enable()
-        {
-            foreach (var m in maps)
-            {
-                m.Enable();
-            }
-        }
-
-        public void Disable()
-        {
-            foreach (var m in maps)
-            {
-                m.Disable();
-            }
-        }
-
         public InputActionMap AddActionMap(string mapName)
         {
-            var m = new InputActionMap(mapName) { asset = this };
+            var m = new InputActionMap(mapName);
             maps.Add(m);
             return m;
         }
@@ -795,38 +592,6 @@ namespace UnityEngine.InputSystem
             if (throwIfNotFound)
             {
                 throw new ArgumentException($"Cannot find action map '{nameOrId}' in '{name}'");
-            }
-
-            return null;
-        }
-
-        // "Map/Action" or just "Action" (first match over all maps).
-        public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
-        {
-            var slash = actionNameOrId.IndexOf('/');
-            if (slash >= 0)
-            {
-                var action = FindActionMap(actionNameOrId.Substring(0, slash))?.FindAction(actionNameOrId.Substring(slash + 1));
-                if (action != null || !throwIfNotFound)
-                {
-                    return action;
-                }
-            }
-            else
-            {
-                foreach (var m in maps)
-                {
-                    var a = m.FindAction(actionNameOrId);
-                    if (a != null)
-                    {
-                        return a;
-                    }
-                }
-            }
-
-            if (throwIfNotFound)
-            {
-                throw new ArgumentException($"No action '{actionNameOrId}' in '{name}'");
             }
 
             return null;
@@ -883,7 +648,6 @@ namespace UnityEngine.InputSystem
                             interactions = Str(b, "interactions") ?? string.Empty,
                             processors = Str(b, "processors") ?? string.Empty,
                             groups = Str(b, "groups") ?? string.Empty,
-                            action = actionName,
                             isComposite = Bool(b, "isComposite"),
                             isPartOfComposite = Bool(b, "isPartOfComposite"),
                         });
@@ -996,7 +760,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    // "<Keyboard>/w", "<Gamepad>/leftStick/up", "<Mouse>/delta", "<Pointer>/delta" ...
+    // "<Keyboard>/w", "<Gamepad>/leftStick", "<Mouse>/delta", "<Pointer>/delta" ...
     internal static class InputControlPath
     {
         internal static InputControl Find(string path)
@@ -1105,11 +869,9 @@ namespace UnityEngine.InputSystem.Controls
         internal const float PressPoint = 0.5f;
         float value;
         bool pressedThisFrame;
-        bool releasedThisFrame;
 
         public bool isPressed => value >= PressPoint;
         public bool wasPressedThisFrame => pressedThisFrame;
-        public bool wasReleasedThisFrame => releasedThisFrame;
 
         public override float ReadValue() => value;
 
@@ -1118,7 +880,6 @@ namespace UnityEngine.InputSystem.Controls
         internal void BeginFrame()
         {
             pressedThisFrame = false;
-            releasedThisFrame = false;
         }
 
         internal void Set(float v)
@@ -1129,63 +890,16 @@ namespace UnityEngine.InputSystem.Controls
             {
                 pressedThisFrame = true;
             }
-            else if (was && !isPressed)
-            {
-                releasedThisFrame = true;
-            }
         }
     }
 
     public sealed class KeyControl : ButtonControl
     {
-        public KeyControl(Key key) => keyCode = key;
-
-        public Key keyCode { get; }
-    }
-
-    public sealed class AnyKeyControl : ButtonControl
-    {
-        readonly Keyboard keyboard;
-
-        internal AnyKeyControl(Keyboard keyboard) => this.keyboard = keyboard;
-
-        public override float ReadValue()
-        {
-            foreach (var k in keyboard.allKeys)
-            {
-                if (k.isPressed)
-                {
-                    return 1f;
-                }
-            }
-
-            return 0f;
-        }
-
-        internal override float Actuation => ReadValue();
-    }
-
-    public class AxisControl : InputControl<float>
-    {
-        internal float value;
-
-        public override float ReadValue() => value;
-
-        internal override float Actuation => MathF.Abs(value);
     }
 
     public class Vector2Control : InputControl<Vector2>
     {
         Vector2 value;
-
-        public Vector2Control()
-        {
-            x = Add("x", new AxisControl());
-            y = Add("y", new AxisControl());
-        }
-
-        public AxisControl x { get; }
-        public AxisControl y { get; }
 
         public override Vector2 ReadValue() => value;
 
@@ -1194,34 +908,11 @@ namespace UnityEngine.InputSystem.Controls
         internal virtual void Set(Vector2 v)
         {
             value = v;
-            x.value = v.x;
-            y.value = v.y;
         }
     }
 
     public sealed class StickControl : Vector2Control
     {
-        public StickControl()
-        {
-            up = Add("up", new ButtonControl());
-            down = Add("down", new ButtonControl());
-            left = Add("left", new ButtonControl());
-            right = Add("right", new ButtonControl());
-        }
-
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
-        public ButtonControl left { get; }
-        public ButtonControl right { get; }
-
-        internal override void Set(Vector2 v)
-        {
-            base.Set(v);
-            up.Set(MathF.Max(0f, v.y));
-            down.Set(MathF.Max(0f, -v.y));
-            left.Set(MathF.Max(0f, -v.x));
-            right.Set(MathF.Max(0f, v.x));
-        }
     }
 
     public sealed class DpadControl : Vector2Control

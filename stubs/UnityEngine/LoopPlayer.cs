@@ -23,24 +23,12 @@ namespace UnityEngine
     {
         None,
         ScriptOnly,
-        Full,
-    }
-
-    public enum RuntimePlatform
-    {
-        OSXEditor = 0,
-        OSXPlayer = 1,
-        WindowsPlayer = 2,
-        WindowsEditor = 7,
-        LinuxPlayer = 13,
-        LinuxEditor = 16,
     }
 
     public enum CursorLockMode
     {
         None,
         Locked,
-        Confined,
     }
 
     public static class Time
@@ -65,33 +53,15 @@ namespace UnityEngine
     {
 
         public static void Log(object message) => Application.Emit(LogType.Log, message, null);
-        public static void Log(object message, Object context) => Application.Emit(LogType.Log, message, null);
         public static void LogWarning(object message) => Application.Emit(LogType.Warning, message, null);
         public static void LogWarning(object message, Object context) => Application.Emit(LogType.Warning, message, null);
         public static void LogError(object message) => Application.Emit(LogType.Error, message, null);
         public static void LogError(object message, Object context) => Application.Emit(LogType.Error, message, null);
-        public static void LogAssertion(object message) => Application.Emit(LogType.Assert, message, null);
 
         public static void LogException(Exception exception) => LogException(exception, null);
 
         public static void LogException(Exception exception, Object context) =>
             Application.Emit(LogType.Exception, exception.GetType().FullName + ": " + exception.Message, exception.StackTrace);
-
-        public static void Assert(bool condition)
-        {
-            if (!condition)
-            {
-                LogAssertion("Assertion failed");
-            }
-        }
-
-        public static void Assert(bool condition, object message)
-        {
-            if (!condition)
-            {
-                LogAssertion(message);
-            }
-        }
 
     }
 
@@ -111,20 +81,15 @@ namespace UnityEngine
         public static bool isFocused { get; internal set; } = true;
         public static bool runInBackground { get; set; }
         public static int targetFrameRate { get; set; } = -1;
-        public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static string version { get; set; } = "1.0";
 
         public static bool IsPlaying(Object obj) => true;
 
         public static bool CanStreamedLevelBeLoaded(string levelName) => SceneManager.FindRegistered(levelName) != null;
 
-        public static bool CanStreamedLevelBeLoaded(int levelIndex) => levelIndex >= 0 && levelIndex < SceneManager.sceneCountInBuildSettings;
-
         public static void SetStackTraceLogType(LogType logType, StackTraceLogType stackTraceType) => stackTraceTypes[logType] = stackTraceType;
 
         public static StackTraceLogType GetStackTraceLogType(LogType logType) => stackTraceTypes.TryGetValue(logType, out var t) ? t : StackTraceLogType.ScriptOnly;
-
-        public static void Quit() => Quit(0);
 
         // Ends the loop after the current frame with this exit code.
         public static void Quit(int exitCode)
@@ -233,7 +198,6 @@ namespace UnityEngine
     {
         public static int width { get; internal set; } = 1920;
         public static int height { get; internal set; } = 1080;
-        public static bool fullScreen { get; set; }
 
     }
 
@@ -246,8 +210,6 @@ namespace UnityEngine
     public static class QualitySettings
     {
         public static int vSyncCount { get; set; } = 1;
-        public static int antiAliasing { get; set; }
-        public static float shadowDistance { get; set; } = 150f;
     }
 
     public static class PlayerPrefs
@@ -255,11 +217,7 @@ namespace UnityEngine
         static readonly Dictionary<string, object> values = new();
 
         public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out var v) && v is string s ? s : defaultValue;
-        public static int GetInt(string key, int defaultValue = 0) => values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
-        public static float GetFloat(string key, float defaultValue = 0f) => values.TryGetValue(key, out var v) && v is float f ? f : defaultValue;
         public static void SetString(string key, string value) => values[key] = value;
-        public static void SetInt(string key, int value) => values[key] = value;
-        public static void SetFloat(string key, float value) => values[key] = value;
 
         // Kept in memory only: a new run in the same process starts without them, as a new player would.
         internal static void Reset() => values.Clear();
@@ -276,8 +234,6 @@ namespace UnityEngine
         }
 
         public static T Load<T>(string path) where T : Object => EngineHost.FindResource(path) as T;
-
-        public static Object Load(string path) => EngineHost.FindResource(path);
     }
 
     public static class JsonUtility
@@ -393,8 +349,6 @@ namespace UnityEngine
 
         public override SynchronizationContext CreateCopy() => this;
 
-        internal int Pending => queue.Count;
-
         // Runs what was queued before the call; new posts wait for the next drain.
         internal void Drain()
         {
@@ -438,9 +392,6 @@ namespace UnityEngine
 
         public static int ExitCode { get; private set; }
 
-        /// <summary>Frames run so far (same as Time.frameCount).</summary>
-        public static int FrameCount => Time.frameCount;
-
         internal static bool IsLoopThread => loopThread == null || Thread.CurrentThread == loopThread;
 
         /// <summary>Makes the calling thread the loop thread and installs the loop's SynchronizationContext.</summary>
@@ -452,8 +403,6 @@ namespace UnityEngine
 
         /// <summary>Registers a scene by path (for example "Assets/Scenes/Heist.unity"); the builder creates its objects.</summary>
         public static void RegisterScene(string path, Action builder) => SceneManager.Register(path, _ => builder());
-
-        public static void RegisterScene(string path, Action<Scene> builder) => SceneManager.Register(path, builder);
 
         /// <summary>Loads the first registered scene (build index 0) at once, in single mode.</summary>
         public static Scene LoadFirstScene() => LoadScene(SceneManager.RegisteredPath(0));
@@ -617,22 +566,6 @@ namespace UnityEngine
             Context.Drain();
         }
 
-        /// <summary>Runs frames of deltaTime until Quit or until seconds of loop time have passed; returns the exit code (or null if still running).</summary>
-        public static int? Run(float seconds, float deltaTime = 1f / 60f, Action<int> beforeFrame = null)
-        {
-            var frames = (int)MathF.Ceiling(seconds / deltaTime);
-            for (var i = 0; i < frames; i++)
-            {
-                beforeFrame?.Invoke(Time.frameCount + 1);
-                if (!RunFrame(deltaTime))
-                {
-                    return ExitCode;
-                }
-            }
-
-            return QuitRequested ? ExitCode : null;
-        }
-
         /// <summary>Queues a click on the IMGUI button with this label (case-insensitive; "SKIN*" matches by prefix); it fires if that button is drawn in the next frame, and is dropped otherwise.</summary>
         public static void ClickButton(string label) => GuiRecorder.QueueClick(label);
 
@@ -648,12 +581,5 @@ namespace UnityEngine
 
         /// <summary>Moves the mouse by delta this frame (Mouse.current.delta); creates the mouse device.</summary>
         public static void MoveMouse(Vector2 delta) => InputSystem.InputState.AddMouseDelta(delta);
-
-        public static void SetMouseButton(int button, bool pressed) => InputSystem.InputState.SetMouseButton(button, pressed);
-
-        public static void SetGamepadButton(InputSystem.GamepadButton button, bool pressed) => InputSystem.InputState.SetGamepadButton(button, pressed);
-
-        /// <summary>Names a physics layer so LayerMask.NameToLayer/GetMask find it.</summary>
-        public static void SetLayerName(int layer, string name) => LayerMask.SetLayerName(layer, name);
     }
 }

@@ -16,26 +16,14 @@ namespace UnityEngine
     {
         None = 0,
         Sides = 1,
-        CollidedSides = 1,
         Above = 2,
-        CollidedAbove = 2,
         Below = 4,
-        CollidedBelow = 4,
-    }
-
-    public enum ForceMode
-    {
-        Force = 0,
-        Impulse = 1,
-        VelocityChange = 2,
-        Acceleration = 5,
     }
 
     public enum RigidbodyInterpolation
     {
         None,
         Interpolate,
-        Extrapolate,
     }
 
     public enum CollisionDetectionMode
@@ -43,27 +31,6 @@ namespace UnityEngine
         Discrete,
         Continuous,
         ContinuousDynamic,
-        ContinuousSpeculative,
-    }
-
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0,
-        FreezePositionX = 2,
-        FreezePositionY = 4,
-        FreezePositionZ = 8,
-        FreezeRotationX = 16,
-        FreezeRotationY = 32,
-        FreezeRotationZ = 64,
-        FreezePosition = 14,
-        FreezeRotation = 112,
-        FreezeAll = 126,
-    }
-
-    public class PhysicsMaterial : Object
-    {
-        public float bounciness { get; set; }
     }
 
     public struct RaycastHit
@@ -73,7 +40,6 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
 
         public Collider collider => m_Collider;
         public Transform transform => m_Collider != null ? (m_Collider.attachedRigidbody != null ? m_Collider.attachedRigidbody.transform : m_Collider.transform) : null;
@@ -92,32 +58,12 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
-
-        public bool providesContacts { get; set; }
 
         public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>(true);
 
         public Bounds bounds => PhysicsShape.Of(this, null, null).bounds;
 
         internal override void OnDestroyedInternal() => all.Remove(this);
-
-        public Vector3 ClosestPoint(Vector3 position)
-        {
-            var s = PhysicsShape.Of(this, null, null);
-            return s.kind == ShapeKind.None || s.Sdf(position) <= 0f ? position : s.Closest(position);
-        }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            var s = PhysicsShape.Of(this, null, null);
-            return PhysicsShape.Cast(s, ray.origin, ray.origin, 0f, ray.direction, maxDistance, false, out hitInfo);
-        }
     }
 
     public class BoxCollider : Collider
@@ -142,13 +88,6 @@ namespace UnityEngine
         public int direction { get; set; } = 1;
     }
 
-    // Kept as values only: queries do not test meshes.
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
-    }
-
     public class Rigidbody : Component
     {
         internal static readonly List<Rigidbody> all = new();
@@ -159,39 +98,9 @@ namespace UnityEngine
 
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float drag
-        {
-            get => linearDamping;
-            set => linearDamping = value;
-        }
-
-        public float angularDrag
-        {
-            get => angularDamping;
-            set => angularDamping = value;
-        }
-
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity
-        {
-            get => linearVelocity;
-            set => linearVelocity = value;
-        }
-
-        public Vector3 angularVelocity { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public Vector3 centerOfMass { get; set; }
-        public bool freezeRotation
-        {
-            get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation;
-            set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation;
-        }
 
         public Vector3 position
         {
@@ -206,31 +115,6 @@ namespace UnityEngine
         }
 
         public void MoveRotation(Quaternion q) => pendingRotation = q;
-
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic)
-            {
-                return;
-            }
-
-            var dt = Time.fixedDeltaTime;
-            linearVelocity += mode switch
-            {
-                ForceMode.Force => force / mass * dt,
-                ForceMode.Acceleration => force * dt,
-                ForceMode.Impulse => force / mass,
-                _ => force,
-            };
-        }
-
-        public void Sleep()
-        {
-        }
-
-        public void WakeUp()
-        {
-        }
 
         internal override void OnDestroyedInternal() => all.Remove(this);
 
@@ -259,7 +143,6 @@ namespace UnityEngine
         public float stepOffset { get; set; } = 0.3f;
         public float skinWidth { get; set; } = 0.08f;
         public float minMoveDistance { get; set; } = 0.001f;
-        public bool detectCollisions { get; set; } = true;
         public bool enableOverlapRecovery { get; set; } = true;
         public bool isGrounded { get; private set; }
         public CollisionFlags collisionFlags { get; private set; }
@@ -947,10 +830,7 @@ namespace UnityEngine
         static readonly HashSet<(int, int)> ignoredPairs = new();
         static readonly bool[,] ignoredLayers = new bool[32, 32];
 
-        public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
 
         // Transforms are read live by every query, so there is nothing to push.
         public static void SyncTransforms()
@@ -1035,23 +915,11 @@ namespace UnityEngine
         }
 
         // Rays.
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(origin, direction, out _, maxDistance, layerMask, q);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             First(CastAll(origin, origin, 0f, direction, maxDistance, layerMask, q, false), out hitInfo);
 
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, q);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, q);
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             CastAll(origin, origin, 0f, direction, maxDistance, layerMask, q, false).ToArray();
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
 
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(CastAll(origin, origin, 0f, direction, maxDistance, layerMask, q, false), results);
@@ -1059,33 +927,9 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, q);
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(start, end - start, out _, (end - start).magnitude, layerMask, q);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, q);
-
-        // Sphere casts: the single-hit form skips colliders the sphere starts in; the multi-hit forms report them at distance 0.
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            First(CastAll(origin, origin, radius, direction, maxDistance, layerMask, q, false), out hitInfo);
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, q);
-
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            CastAll(origin, origin, radius, direction, maxDistance, layerMask, q, true).ToArray();
-
+        // Sphere casts: the multi-hit forms report colliders the sphere starts in at distance 0.
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(CastAll(origin, origin, radius, direction, maxDistance, layerMask, q, true), results);
-
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, q);
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            First(CastAll(point1, point2, radius, direction, maxDistance, layerMask, q, false), out hitInfo);
-
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            CastAll(point1, point2, radius, direction, maxDistance, layerMask, q, true).ToArray();
 
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(CastAll(point1, point2, radius, direction, maxDistance, layerMask, q, true), results);
@@ -1137,40 +981,16 @@ namespace UnityEngine
             return n;
         }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSegment(position, position, radius, layerMask, q).ToArray();
-
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapSegment(position, position, radius, layerMask, q), results);
 
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSegment(point0, point1, radius, layerMask, q).ToArray();
-
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapSegment(point0, point1, radius, layerMask, q), results);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapBoxList(center, halfExtents, Norm(orientation), layerMask, q).ToArray();
 
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapBoxList(center, halfExtents, Norm(orientation), mask, q), results);
 
         static Quaternion Norm(Quaternion q) => q.x == 0f && q.y == 0f && q.z == 0f && q.w == 0f ? Quaternion.identity : q;
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSegment(position, position, radius, layerMask, q).Count > 0;
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSegment(start, end, radius, layerMask, q).Count > 0;
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapBoxList(center, halfExtents, Norm(orientation), layerMask, q).Count > 0;
-
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation)
-        {
-            var s = PhysicsShape.Of(collider, position, rotation);
-            return s.Sdf(point) <= 0f ? point : s.Closest(point);
-        }
 
         /// <summary>Direction and distance that move colliderA (at its given pose) out of colliderB.</summary>
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)

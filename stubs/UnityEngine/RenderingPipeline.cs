@@ -4,8 +4,8 @@ namespace UnityEngine
     using System.Collections.Generic;
     using UnityEngine.Rendering;
 
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
+    public enum FogMode { Linear = 1, ExponentialSquared = 3 }
+    public enum LightType { Spot = 0, Point = 2 }
 
     public static class RenderSettings
     {
@@ -20,10 +20,8 @@ namespace UnityEngine
     {
         Vector3[] probePositions = System.Array.Empty<Vector3>();
 
-        public Vector3[] positions { get => (Vector3[])probePositions.Clone(); set => probePositions = value == null ? System.Array.Empty<Vector3>() : (Vector3[])value.Clone(); }
         public int count => probePositions.Length;
 
-        public static void Tetrahedralize() { }
         public static void TetrahedralizeAsync() { }
     }
 
@@ -35,9 +33,7 @@ namespace UnityEngine
     public sealed class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
-        public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
     }
 
     public sealed class TrailRenderer : Renderer
@@ -45,18 +41,13 @@ namespace UnityEngine
         readonly List<Vector3> points = new List<Vector3>();
 
         public bool emitting { get; set; } = true;
-        public float time { get; set; } = 5f;
 
-        public Vector3 GetPosition(int index) => points[index];
         public void Clear() => points.Clear();
     }
 
     public sealed class TextMesh : Component
     {
         public string text { get; set; } = "";
-        public Font font { get; set; }
-        public int fontSize { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 }
 
@@ -65,9 +56,9 @@ namespace UnityEngine.Rendering
     using System;
     using System.Collections.Generic;
 
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
+    public enum RenderQueue { GeometryLast = 2500 }
+    public enum BlendMode { Zero, One, SrcAlpha = 5 }
+    public enum CullMode { Off, Back = 2 }
 
     /// <summary>Handle passed to the render callbacks; there is no GPU command list behind it.</summary>
     public struct ScriptableRenderContext { }
@@ -145,8 +136,6 @@ namespace UnityEngine.Rendering.Universal
         public class SingleCameraRequest : IRenderTargetRequest
         {
             public RenderTexture destination;
-            public int mipLevel;
-            public int slice;
 
             RenderTexture IRenderTargetRequest.Destination => destination;
         }

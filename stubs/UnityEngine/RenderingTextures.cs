@@ -7,10 +7,10 @@ namespace UnityEngine
     using System.IO.Compression;
     using System.Runtime.InteropServices;
 
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R8 = 63, RFloat = 18, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, ARGBFloat = 11 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAFloat = 20 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
 
     public class Texture : Object
     {
@@ -86,9 +86,7 @@ namespace UnityEngine
 
         static int BytesPerPixel(TextureFormat format) => format switch
         {
-            TextureFormat.Alpha8 or TextureFormat.R8 => 1,
             TextureFormat.RGB24 => 3,
-            TextureFormat.RGBAHalf => 8,
             TextureFormat.RGBAFloat => 16,
             _ => 4,
         };
@@ -97,14 +95,7 @@ namespace UnityEngine
         {
             switch (format)
             {
-                case TextureFormat.Alpha8: return new Color(0f, 0f, 0f, b[0] / 255f);
-                case TextureFormat.R8: return new Color(b[0] / 255f, 0f, 0f, 1f);
                 case TextureFormat.RGB24: return new Color(b[0] / 255f, b[1] / 255f, b[2] / 255f, 1f);
-                case TextureFormat.ARGB32: return new Color(b[1] / 255f, b[2] / 255f, b[3] / 255f, b[0] / 255f);
-                case TextureFormat.RFloat: return new Color(BitConverter.ToSingle(b), 0f, 0f, 1f);
-                case TextureFormat.RGBAHalf:
-                    return new Color((float)BitConverter.ToHalf(b), (float)BitConverter.ToHalf(b.Slice(2)),
-                        (float)BitConverter.ToHalf(b.Slice(4)), (float)BitConverter.ToHalf(b.Slice(6)));
                 case TextureFormat.RGBAFloat:
                     return new Color(BitConverter.ToSingle(b), BitConverter.ToSingle(b.Slice(4)),
                         BitConverter.ToSingle(b.Slice(8)), BitConverter.ToSingle(b.Slice(12)));
