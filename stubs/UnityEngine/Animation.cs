@@ -5,7 +5,7 @@ namespace UnityEngine
     using System.Collections.Generic;
     using System.Text;
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
 
     public sealed class AnimationClip : Object
@@ -46,18 +46,6 @@ namespace UnityEngine
 
         public List<Layer> layers = new List<Layer>();
         public List<Parameter> parameters = new List<Parameter>();
-
-        public AnimationClip[] animationClips
-        {
-            get
-            {
-                var clips = new List<AnimationClip>();
-                foreach (Layer layer in layers)
-                    foreach (State state in layer.states)
-                        if (state.motion != null && !clips.Contains(state.motion)) clips.Add(state.motion);
-                return clips.ToArray();
-            }
-        }
     }
 
     public struct AnimatorStateInfo
@@ -66,9 +54,6 @@ namespace UnityEngine
         public int shortNameHash { get; internal set; }
         public int tagHash { get; internal set; }
         public float normalizedTime { get; internal set; }
-        public float length { get; internal set; }
-        public float speed { get; internal set; }
-        public bool loop { get; internal set; }
 
         public bool IsName(string name)
         {
@@ -245,35 +230,12 @@ namespace UnityEngine
             return false;
         }
 
-        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) =>
-            Play(StringToHash(stateName), layer, normalizedTime);
-
         /// <summary>Jumps straight to the state; negative infinity means from its start.</summary>
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
         {
             if (!Find(stateNameHash, layer, out int index, out var state)) return;
             graph[index].current = new Playing { state = state, normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime };
             graph[index].next = null;
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity) =>
-            CrossFade(StringToHash(stateName), normalizedTransitionDuration, layer, normalizedTimeOffset);
-
-        /// <summary>Fades into the state over a fraction of the current state's length; IsInTransition holds meanwhile.</summary>
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-        {
-            if (!Find(stateHashName, layer, out int index, out var state)) return;
-            LayerState target = graph[index];
-            var next = new Playing { state = state, normalizedTime = float.IsNegativeInfinity(normalizedTimeOffset) ? 0f : normalizedTimeOffset };
-            if (target.current == null || normalizedTransitionDuration <= 0f)
-            {
-                target.current = next;
-                target.next = null;
-                return;
-            }
-            target.next = next;
-            target.fadeElapsed = 0f;
-            target.fadeDuration = normalizedTransitionDuration * Length(target.current.state);
         }
 
         LayerState LayerAt(int layerIndex) =>
@@ -289,9 +251,6 @@ namespace UnityEngine
                 fullPathHash = StringToHash(layer.layer.name + "." + state.name),
                 tagHash = StringToHash(state.tag),
                 normalizedTime = playing.normalizedTime,
-                length = Length(state),
-                speed = state.speed,
-                loop = state.motion != null && state.motion.isLooping,
             };
         }
 
@@ -320,7 +279,6 @@ namespace UnityEngine
         public float GetFloat(int id) => floats.TryGet(id, out float value) ? value : 0f;
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public void SetFloat(int id, float value) => floats.Set(id, value);
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
 
         /// <summary>Moves toward the value as a critically damped spring that settles over dampTime.</summary>
         public void SetFloat(int id, float value, float dampTime, float deltaTime)
@@ -336,20 +294,13 @@ namespace UnityEngine
             dampVelocity.Set(id, velocity);
         }
 
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(StringToHash(name), value, dampTime, deltaTime);
-        public int GetInteger(int id) => ints.TryGet(id, out int value) ? value : 0;
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
         public void SetInteger(int id, int value) => ints.Set(id, value);
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
         public bool GetBool(int id) => bools.TryGet(id, out bool value) && value;
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public void SetBool(int id, bool value) => bools.Set(id, value);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
 
         // Triggers are bools that stay set until reset; no authored transition consumes them here.
         public void SetTrigger(int id) => bools.Set(id, true);
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void ResetTrigger(int id) => bools.Set(id, false);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
     }
 }

@@ -3,7 +3,7 @@ namespace Unity.Cinemachine.TargetTracking
 {
     using UnityEngine;
 
-    public enum BindingMode { LockToTargetOnAssign, LockToTargetWithWorldUp, LockToTargetNoRoll, LockToTarget, WorldSpace, LazyFollow }
+    public enum BindingMode { LockToTargetOnAssign, LockToTargetWithWorldUp, LockToTargetNoRoll, LockToTarget, WorldSpace }
 
     public struct TrackerSettings
     {
@@ -20,7 +20,7 @@ namespace Unity.Cinemachine
 
     public struct LensSettings
     {
-        public enum OverrideModes { None, Orthographic, Perspective, Physical }
+        public enum OverrideModes { None, Orthographic, Perspective }
 
         public float FieldOfView, OrthographicSize, NearClipPlane, FarClipPlane, Dutch;
         public OverrideModes ModeOverride;
@@ -40,7 +40,7 @@ namespace Unity.Cinemachine
 
     public struct CinemachineBlendDefinition
     {
-        public enum Styles { Cut, EaseInOut, EaseIn, EaseOut, HardIn, HardOut, Linear }
+        public enum Styles { Cut, EaseInOut, EaseIn, EaseOut, HardIn, HardOut }
 
         public Styles Style;
         public float Time;
@@ -184,7 +184,6 @@ namespace Unity.Cinemachine
         public struct ObstacleSettings
         {
             public bool Enabled;
-            public float CameraRadius;
         }
 
         public Vector3 Damping = new Vector3(0.1f, 0.5f, 0.3f);
@@ -213,7 +212,6 @@ namespace Unity.Cinemachine
 
     public sealed class CinemachineDecollider : MonoBehaviour
     {
-        public float CameraRadius = 0.4f;
     }
 
     [RequireComponent(typeof(Camera))]

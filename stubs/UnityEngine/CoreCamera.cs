@@ -2,25 +2,6 @@
 namespace UnityEngine
 {
     using System;
-    using System.Collections.Generic;
-
-    public enum CameraClearFlags
-    {
-        Skybox = 1,
-        Color = 2,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4,
-    }
-
-    [Flags]
-    public enum DepthTextureMode
-    {
-        None = 0,
-        Depth = 1,
-        DepthNormals = 2,
-        MotionVectors = 4,
-    }
 
     public sealed class Camera : Behaviour
     {
@@ -31,52 +12,10 @@ namespace UnityEngine
         public float farClipPlane { get; set; } = 1000f;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public float depth { get; set; }
         public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new(0.19f, 0.3f, 0.47f, 0f);
         public RenderTexture targetTexture { get; set; }
         public Rect rect { get; set; } = new(0f, 0f, 1f, 1f);
-        public DepthTextureMode depthTextureMode { get; set; }
-        public int targetDisplay { get; set; }
         public float aspectOverride { get; set; }
-
-        public static Camera current { get; internal set; }
-
-        // The first enabled camera tagged MainCamera.
-        public static Camera main
-        {
-            get
-            {
-                foreach (var c in allCameras)
-                {
-                    if (c.CompareTag("MainCamera"))
-                    {
-                        return c;
-                    }
-                }
-
-                return null;
-            }
-        }
-
-        public static Camera[] allCameras
-        {
-            get
-            {
-                var list = new List<Camera>();
-                foreach (var o in Engine.FindObjects(typeof(Camera), false))
-                {
-                    var c = (Camera)o;
-                    if (c.isActiveAndEnabled)
-                    {
-                        list.Add(c);
-                    }
-                }
-
-                list.Sort((a, b) => a.depth.CompareTo(b.depth));
-                return list.ToArray();
-            }
-        }
 
         public Rect pixelRect
         {
@@ -149,21 +88,9 @@ namespace UnityEngine
             NearFar(viewport, out var near, out var far);
             return new Ray(near, far - near);
         }
-
-        public enum MonoOrStereoscopicEye
-        {
-            Left,
-            Right,
-            Mono,
-        }
-
-        /// <summary>Renders nothing but raises the pipeline's per-camera callbacks.</summary>
-        public void Render() => Rendering.RenderPipelineManager.RenderCamera(this, targetTexture);
     }
 
     public sealed class AudioListener : Behaviour
     {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 }

@@ -54,17 +54,6 @@ namespace UnityEngine
             serials[go] = serial++;
         }
 
-        internal static IEnumerable<GameObject> LiveGameObjects()
-        {
-            foreach (var go in gameObjects.ToArray())
-            {
-                if (!go.m_Destroyed && !go.m_IsAsset)
-                {
-                    yield return go;
-                }
-            }
-        }
-
         internal static List<GameObject> AllGameObjects() => gameObjects;
 
         internal static void Reset()
@@ -578,7 +567,6 @@ namespace UnityEngine
             if (c is MonoBehaviour mb)
             {
                 Coroutines.StopAll(mb);
-                Coroutines.CancelInvoke(mb, null);
             }
 
             if (c.m_Awoken)
@@ -623,7 +611,6 @@ namespace UnityEngine
                     if (c is MonoBehaviour mb)
                     {
                         Coroutines.StopAll(mb);
-                        Coroutines.CancelInvoke(mb, null);
                     }
 
                     if (c.m_Awoken && !(c is Transform))
@@ -707,32 +694,6 @@ namespace UnityEngine
         {
             var all = FindObjects(type, includeInactive);
             return all.Count > 0 ? all[0] : null;
-        }
-
-        internal static void SendMessage(GameObject go, string method, object value)
-        {
-            foreach (var c in go.m_Components.ToArray())
-            {
-                if (c is Transform || c.m_Destroyed)
-                {
-                    continue;
-                }
-
-                var m = FindMethod(c.GetType(), method);
-                if (m == null)
-                {
-                    continue;
-                }
-
-                try
-                {
-                    m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value });
-                }
-                catch (TargetInvocationException e)
-                {
-                    Debug.LogException(e.InnerException ?? e, c);
-                }
-            }
         }
 
         internal static void SendMessageToSubtree(GameObject go, string method)

@@ -319,7 +319,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string t) => m_GameObject.tag == t;
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);

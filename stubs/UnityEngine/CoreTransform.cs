@@ -4,12 +4,6 @@ namespace UnityEngine
     using System.Collections;
     using System.Collections.Generic;
 
-    public enum Space
-    {
-        World,
-        Self,
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform parentInternal;
@@ -17,8 +11,6 @@ namespace UnityEngine
         Vector3 m_LocalPosition;
         Quaternion m_LocalRotation = Quaternion.identity;
         Vector3 m_LocalScale = Vector3.one;
-
-        public bool hasChanged { get; set; }
 
         // Bumped by every local pose or parent change, so physics can reuse collider shapes while nothing moved.
         internal static int Changes;
@@ -29,7 +21,6 @@ namespace UnityEngine
             set
             {
                 m_LocalPosition = value;
-                hasChanged = true;
                 Changes++;
             }
         }
@@ -40,7 +31,6 @@ namespace UnityEngine
             set
             {
                 m_LocalRotation = Quaternion.Normalize(value);
-                hasChanged = true;
                 Changes++;
             }
         }
@@ -51,7 +41,6 @@ namespace UnityEngine
             set
             {
                 m_LocalScale = value;
-                hasChanged = true;
                 Changes++;
             }
         }
@@ -132,8 +121,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
-
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (ReferenceEquals(p, parentInternal))
@@ -170,7 +157,6 @@ namespace UnityEngine
                 m_LocalScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
 
-            hasChanged = true;
             Changes++;
             if (p is not null && p.gameObject.m_IsAsset && !gameObject.m_IsAsset)
             {
@@ -206,9 +192,7 @@ namespace UnityEngine
             var local = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
             return parentInternal is null ? local : parentInternal.TransformPoint(local);
         }
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 TransformDirection(float x, float y, float z) => TransformDirection(new Vector3(x, y, z));
         public Vector3 TransformVector(Vector3 v)
         {
             var local = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
@@ -223,93 +207,11 @@ namespace UnityEngine
             return Unscale(Quaternion.Inverse(m_LocalRotation) * (inParent - m_LocalPosition), m_LocalScale);
         }
 
-        public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 InverseTransformDirection(float x, float y, float z) => InverseTransformDirection(new Vector3(x, y, z));
         public Vector3 InverseTransformVector(Vector3 v)
         {
             var inParent = parentInternal is null ? v : parentInternal.InverseTransformVector(v);
             return Unscale(Quaternion.Inverse(m_LocalRotation) * inParent, m_LocalScale);
-        }
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo) =>
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-
-        public void Translate(Vector3 translation, Transform relativeTo) =>
-            position += relativeTo is null ? translation : relativeTo.TransformDirection(translation);
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-
-        public void Rotate(Vector3 eulers, Space relativeTo)
-        {
-            var q = Quaternion.Euler(eulers);
-            if (relativeTo == Space.Self)
-            {
-                localRotation = m_LocalRotation * q;
-            }
-            else
-            {
-                rotation = q * rotation;
-            }
-        }
-
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
-        public void Rotate(float x, float y, float z, Space relativeTo) => Rotate(new Vector3(x, y, z), relativeTo);
-
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self)
-            {
-                localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            }
-            else
-            {
-                rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-            }
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-12f)
-            {
-                rotation = Quaternion.LookRotation(d, worldUp);
-            }
-        }
-
-        // "a/b/c" walks down by names.
-        public Transform Find(string n)
-        {
-            var t = this;
-            foreach (var part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (var c in t.children)
-                {
-                    if (c.name == part)
-                    {
-                        next = c;
-                        break;
-                    }
-                }
-
-                if (next is null)
-                {
-                    return null;
-                }
-
-                t = next;
-            }
-
-            return t;
         }
 
         public bool IsChildOf(Transform p)

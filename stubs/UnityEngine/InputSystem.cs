@@ -33,26 +33,10 @@ namespace UnityEngine.InputSystem
         DownArrow,
     }
 
-    public enum GamepadButton
-    {
-        DpadLeft,
-        DpadRight,
-        North,
-        East,
-        South,
-        West,
-        LeftStick,
-        RightStick,
-        Start,
-        LeftTrigger,
-        RightTrigger,
-    }
-
     public enum InputActionType
     {
         Value,
         Button,
-        PassThrough,
     }
 
     public abstract class InputControl
@@ -116,12 +100,10 @@ namespace UnityEngine.InputSystem
         {
             position = Add("position", new Vector2Control());
             delta = Add("delta", new Vector2Control());
-            press = Add("press", new ButtonControl());
         }
 
         public Vector2Control position { get; }
         public Vector2Control delta { get; }
-        public ButtonControl press { get; }
     }
 
     public sealed class Mouse : Pointer
@@ -129,14 +111,10 @@ namespace UnityEngine.InputSystem
         public Mouse()
         {
             leftButton = Add("leftButton", new ButtonControl());
-            rightButton = Add("rightButton", new ButtonControl());
-            middleButton = Add("middleButton", new ButtonControl());
         }
 
         public static Mouse current { get; internal set; }
         public ButtonControl leftButton { get; }
-        public ButtonControl rightButton { get; }
-        public ButtonControl middleButton { get; }
     }
 
     public sealed class Keyboard : InputDevice
@@ -174,30 +152,25 @@ namespace UnityEngine.InputSystem
 
     public sealed class Gamepad : InputDevice
     {
-        readonly Dictionary<GamepadButton, ButtonControl> buttons = new();
-
         public Gamepad()
         {
             leftStick = Add("leftStick", new StickControl());
             rightStick = Add("rightStick", new StickControl());
             dpad = Add("dpad", new DpadControl());
-            buttonNorth = Button("buttonNorth", GamepadButton.North);
-            buttonEast = Button("buttonEast", GamepadButton.East);
-            buttonSouth = Button("buttonSouth", GamepadButton.South);
-            buttonWest = Button("buttonWest", GamepadButton.West);
-            leftStickButton = Button("leftStickPress", GamepadButton.LeftStick);
-            rightStickButton = Button("rightStickPress", GamepadButton.RightStick);
-            startButton = Button("start", GamepadButton.Start);
-            leftTrigger = Button("leftTrigger", GamepadButton.LeftTrigger);
-            rightTrigger = Button("rightTrigger", GamepadButton.RightTrigger);
-            buttons[GamepadButton.DpadLeft] = dpad.left;
-            buttons[GamepadButton.DpadRight] = dpad.right;
+            buttonNorth = Button("buttonNorth");
+            buttonEast = Button("buttonEast");
+            buttonSouth = Button("buttonSouth");
+            buttonWest = Button("buttonWest");
+            leftStickButton = Button("leftStickPress");
+            rightStickButton = Button("rightStickPress");
+            startButton = Button("start");
+            leftTrigger = Button("leftTrigger");
+            rightTrigger = Button("rightTrigger");
         }
 
-        ButtonControl Button(string controlName, GamepadButton b) => buttons[b] = Add(controlName, new ButtonControl());
+        ButtonControl Button(string controlName) => Add(controlName, new ButtonControl());
 
         public static Gamepad current { get; internal set; }
-        public ButtonControl this[GamepadButton button] => buttons[button];
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
         public DpadControl dpad { get; }
@@ -220,7 +193,6 @@ namespace UnityEngine.InputSystem
 
         static Keyboard KeyboardDevice => Keyboard.current ??= new Keyboard();
         static Mouse MouseDevice => Mouse.current ??= new Mouse();
-        static Gamepad GamepadDevice => Gamepad.current ??= new Gamepad();
 
         internal static void Reset()
         {
@@ -241,26 +213,6 @@ namespace UnityEngine.InputSystem
         {
             _ = MouseDevice;
             mouseDelta += d;
-        }
-
-        internal static void SetMouseButton(int button, bool down)
-        {
-            var m = MouseDevice;
-            var control = button == 1 ? m.rightButton : button == 2 ? m.middleButton : m.leftButton;
-            queued.Add(() =>
-            {
-                control.Set(down ? 1f : 0f);
-                if (button == 0)
-                {
-                    m.press.Set(down ? 1f : 0f);
-                }
-            });
-        }
-
-        internal static void SetGamepadButton(GamepadButton button, bool down)
-        {
-            var b = GamepadDevice[button];
-            queued.Add(() => b.Set(down ? 1f : 0f));
         }
 
         static IEnumerable<ButtonControl> Buttons()

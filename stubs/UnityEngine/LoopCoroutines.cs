@@ -1,4 +1,4 @@
-// Stand-in for the engine's coroutines, yield instructions, Invoke timers and AsyncOperation.
+// Stand-in for the engine's coroutines, yield instructions and AsyncOperation.
 namespace UnityEngine
 {
     using System;
@@ -12,7 +12,6 @@ namespace UnityEngine
     public sealed class Coroutine : YieldInstruction
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new();
         internal object waitingOn;
         internal float resumeAt;
@@ -76,33 +75,11 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate) => this.predicate = predicate;
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate) => this.predicate = predicate;
-
-        public override bool keepWaiting => predicate();
-    }
-
     public class AsyncOperation : YieldInstruction
     {
         Action<AsyncOperation> completedHandlers;
 
         public bool isDone { get; private set; }
-
-        public float progress { get; internal set; }
-
-        public int priority { get; set; }
 
         public bool allowSceneActivation { get; set; } = true;
 
@@ -131,7 +108,6 @@ namespace UnityEngine
                 return;
             }
 
-            progress = 1f;
             isDone = true;
             var handlers = completedHandlers;
             completedHandlers = null;
@@ -155,17 +131,15 @@ namespace UnityEngine
     internal static class Coroutines
     {
         static readonly List<Coroutine> running = new();
-        static readonly List<(MonoBehaviour owner, string method, float due, float repeat)> invokes = new();
 
         internal static void Reset()
         {
             running.Clear();
-            invokes.Clear();
         }
 
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
-            var co = new Coroutine { owner = owner, root = routine };
+            var co = new Coroutine { owner = owner };
             co.stack.Push(routine);
             running.Add(co);
             Step(co);
@@ -177,17 +151,6 @@ namespace UnityEngine
             if (co != null && co.owner == (object)owner)
             {
                 Finish(co);
-            }
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (var co in running.ToArray())
-            {
-                if (co.owner == (object)owner && co.root == routine)
-                {
-                    Finish(co);
-                }
             }
         }
 
@@ -300,58 +263,6 @@ namespace UnityEngine
                 if (!co.done && Ready(co, phase))
                 {
                     Step(co);
-                }
-            }
-        }
-
-        internal static void Invoke(MonoBehaviour owner, string method, float delay, float repeat) =>
-            invokes.Add((owner, method, Time.time + delay, repeat));
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method) =>
-            invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            invokes.Exists(i => i.owner == (object)owner && i.method == method);
-
-        internal static void RunInvokes()
-        {
-            for (var n = 0; n < invokes.Count; n++)
-            {
-                var (owner, method, due, repeat) = invokes[n];
-                if (owner.m_Destroyed)
-                {
-                    invokes.RemoveAt(n--);
-                    continue;
-                }
-
-                if (due > Time.time || !owner.isActiveAndEnabled)
-                {
-                    continue;
-                }
-
-                if (repeat > 0f)
-                {
-                    invokes[n] = (owner, method, due + repeat, repeat);
-                }
-                else
-                {
-                    invokes.RemoveAt(n--);
-                }
-
-                var m = Engine.FindMethod(owner.GetType(), method);
-                if (m == null)
-                {
-                    Debug.LogError($"Trying to Invoke method: {owner.GetType().Name}.{method} couldn't be called.");
-                    continue;
-                }
-
-                try
-                {
-                    m.Invoke(owner, null);
-                }
-                catch (System.Reflection.TargetInvocationException e)
-                {
-                    Debug.LogException(e.InnerException ?? e, owner);
                 }
             }
         }

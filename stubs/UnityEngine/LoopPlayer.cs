@@ -453,7 +453,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Runs one frame of deltaTime seconds: input, pending Starts, FixedUpdate steps, Update, async continuations,
-        /// coroutines and Invoke timers, scene operations, LateUpdate, OnGUI (recorded), end-of-frame coroutines, destroys.
+        /// coroutines, scene operations, LateUpdate, OnGUI (recorded), end-of-frame coroutines, destroys.
         /// Returns false once Application.Quit was called (the quit is then carried out: quitting event, everything destroyed).
         /// </summary>
         public static bool RunFrame(float deltaTime)
@@ -510,7 +510,6 @@ namespace UnityEngine
             Engine.RunLoop(m => m.Update);
             Context.Drain();
             SceneManager.ProcessOperations();
-            Coroutines.RunInvokes();
             Coroutines.Run(Coroutines.Phase.Update);
             Animator.UpdateAll(Time.deltaTime);
             Engine.RunLoop(m => m.LateUpdate);

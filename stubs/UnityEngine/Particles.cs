@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     using System;
 
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemSimulationSpace { Local }
 
     public struct MinMaxCurve
     {
@@ -19,9 +19,7 @@ namespace UnityEngine
         public struct Particle
         {
             public Vector3 position;
-            public Vector3 velocity;
             public float startSize;
-            public float startLifetime;
 
             /// <summary>No size-over-lifetime module is kept, so the current size is the start size.</summary>
             public float GetCurrentSize(ParticleSystem system) => startSize;
@@ -36,12 +34,6 @@ namespace UnityEngine
 
             public ParticleSystemSimulationSpace simulationSpace { get => system.space; set => system.space = value; }
             public int maxParticles { get => system.capacity; set => system.capacity = Math.Max(0, value); }
-            public MinMaxCurve startLifetime { get => system.lifetime; set => system.lifetime = value; }
-            public MinMaxCurve startSpeed { get => system.startSpeed; set => system.startSpeed = value; }
-            public MinMaxCurve startSize { get => system.startSize; set => system.startSize = value; }
-            public float duration { get => system.duration; set => system.duration = value; }
-            public bool loop { get => system.looping; set => system.looping = value; }
-            public bool playOnAwake { get => system.autoPlay; set => system.autoPlay = value; }
         }
 
         public struct EmissionModule
@@ -50,26 +42,16 @@ namespace UnityEngine
 
             internal EmissionModule(ParticleSystem system) => this.system = system;
 
-            public bool enabled { get => system.emissionEnabled; set => system.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => system.rateOverTime; set => system.rateOverTime = value; }
-            public MinMaxCurve rateOverDistance { get => system.rateOverDistance; set => system.rateOverDistance = value; }
         }
 
         ParticleSystemSimulationSpace space;
         int capacity = 1000;
-        MinMaxCurve lifetime = 5f, startSpeed = 5f, startSize = 1f, rateOverTime = 10f, rateOverDistance;
-        float duration = 5f;
-        bool looping = true, autoPlay = true, emissionEnabled = true, playing;
+        MinMaxCurve rateOverTime = 10f;
         Particle[] alive = Array.Empty<Particle>();
 
         public MainModule main => new MainModule(this);
         public EmissionModule emission => new EmissionModule(this);
-        public int particleCount => alive.Length;
-        public bool isPlaying => playing;
-
-        public void Play() => playing = true;
-        public void Stop() => playing = false;
-        public void Clear() => alive = Array.Empty<Particle>();
 
         /// <summary>Copies the live particles into the array and returns how many were copied.</summary>
         public int GetParticles(Particle[] particles)

@@ -55,7 +55,6 @@ namespace UnityEngine
         List<int> keys = new List<int>();
         List<T> values = new List<T>();
 
-        public int Count => keys.Count;
         public bool Has(int id) => keys.Contains(id);
 
         public bool TryGet(int id, out T value)
@@ -102,7 +101,6 @@ namespace UnityEngine
     {
         readonly ValueMap<object> values = new ValueMap<object>();
 
-        public int Count => values.Count;
         public bool Has(int id) => values.Has(id);
         public void Set(int id, object value) => values.Set(id, value);
         public T Get<T>(int id) => values.TryGet(id, out object value) && value is T typed ? typed : default;
@@ -134,11 +132,9 @@ namespace UnityEngine
             set => queue = value;
         }
 
-        // URP shaders name their main color and texture _BaseColor/_BaseMap; older ones _Color/_MainTex.
-        string MainColor => HasProperty("_BaseColor") ? "_BaseColor" : "_Color";
+        // URP shaders name their main texture _BaseMap; older ones _MainTex.
         string MainTexture => HasProperty("_BaseMap") ? "_BaseMap" : "_MainTex";
 
-        public Color color { get => GetColor(MainColor); set => SetColor(MainColor, value); }
         public Texture mainTexture { get => GetTexture(MainTexture); set => SetTexture(MainTexture, value); }
         public Vector2 mainTextureScale { get => GetTextureScale(MainTexture); set => SetTextureScale(MainTexture, value); }
         public Vector2 mainTextureOffset { get => GetTextureOffset(MainTexture); set => SetTextureOffset(MainTexture, value); }
@@ -150,20 +146,10 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
         public float GetFloat(int nameID) => sheet.Get<float>(nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetColor(int nameID, Color value) => sheet.Set(nameID, value);
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => sheet.Get<Color>(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void SetVector(int nameID, Vector4 value) => sheet.Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
-        public Vector4 GetVector(int nameID) => sheet.Get<Vector4>(nameID);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
-        public void SetMatrix(int nameID, Matrix4x4 value) => sheet.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public Matrix4x4 GetMatrix(int nameID) => sheet.Get<Matrix4x4>(nameID);
-        public Matrix4x4 GetMatrix(string name) => GetMatrix(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => sheet.Set(nameID, value);
         public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => sheet.Get<Texture>(nameID);
@@ -203,19 +189,13 @@ namespace UnityEngine
         public float GetFloat(int nameID) => sheet.Get<float>(nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public void SetColor(int nameID, Color value) => sheet.Set(nameID, value);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public Color GetColor(int nameID) => sheet.Get<Color>(nameID);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public void SetVector(int nameID, Vector4 value) => sheet.Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public Vector4 GetVector(int nameID) => sheet.Get<Vector4>(nameID);
         public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public void SetMatrix(int nameID, Matrix4x4 value) => sheet.Set(nameID, value);
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public Matrix4x4 GetMatrix(int nameID) => sheet.Get<Matrix4x4>(nameID);
-        public Matrix4x4 GetMatrix(string name) => GetMatrix(Shader.PropertyToID(name));
         public void SetTexture(int nameID, Texture value) => sheet.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
         public Texture GetTexture(int nameID) => sheet.Get<Texture>(nameID);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
     }

@@ -15,9 +15,7 @@ namespace UnityEngine
     {
         Vector3[] vertexArray = Array.Empty<Vector3>();
         Vector3[] normalArray = Array.Empty<Vector3>();
-        Vector2[] uvArray = Array.Empty<Vector2>();
         BoneWeight[] weightArray = Array.Empty<BoneWeight>();
-        Matrix4x4[] bindposeArray = Array.Empty<Matrix4x4>();
         List<int[]> submeshes = new List<int[]> { Array.Empty<int>() };
 
         // Arrays are copied in and out, as the engine does, so callers never share the mesh's storage.
@@ -28,9 +26,7 @@ namespace UnityEngine
         /// <summary>Assigning vertices recomputes the bounds.</summary>
         public Vector3[] vertices { get => Copy(vertexArray); set { vertexArray = Copy(value); RecalculateBounds(); } }
         public Vector3[] normals { get => Copy(normalArray); set => normalArray = Copy(value); }
-        public Vector2[] uv { get => Copy(uvArray); set => uvArray = Copy(value); }
         public BoneWeight[] boneWeights { get => Copy(weightArray); set => weightArray = Copy(value); }
-        public Matrix4x4[] bindposes { get => Copy(bindposeArray); set => bindposeArray = Copy(value); }
         public Bounds bounds { get; set; }
 
         public int subMeshCount
@@ -177,7 +173,6 @@ namespace UnityEngine
 
         public Mesh sharedMesh { get; set; }
         public Transform rootBone { get; set; }
-        public bool updateWhenOffscreen { get; set; }
 
         public Transform[] bones
         {
@@ -192,7 +187,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }

@@ -15,22 +15,12 @@ namespace UnityEngine.SceneManagement
     public enum UnloadSceneOptions
     {
         None,
-        UnloadAllEmbeddedSceneObjects,
-    }
-
-    public struct LoadSceneParameters
-    {
-        public LoadSceneMode loadSceneMode;
-
-        public LoadSceneParameters(LoadSceneMode mode) => loadSceneMode = mode;
     }
 
     internal sealed class SceneData
     {
         public int handle;
         public string path;
-        public string name;
-        public int buildIndex;
         public bool loaded;
     }
 
@@ -42,10 +32,7 @@ namespace UnityEngine.SceneManagement
 
         internal SceneData Data => SceneManager.DataOf(m_Handle);
 
-        public int handle => m_Handle;
-        public string name => Data?.name;
         public string path => Data?.path;
-        public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data?.loaded ?? false;
 
         public bool IsValid() => Data != null;
@@ -106,8 +93,6 @@ namespace UnityEngine.SceneManagement
         public static event UnityAction<Scene> sceneUnloaded;
         public static event UnityAction<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCountInBuildSettings => registered.Count;
-
         internal static void Reset()
         {
             registered.Clear();
@@ -127,7 +112,7 @@ namespace UnityEngine.SceneManagement
             {
                 if (dontDestroy.m_Handle == 0)
                 {
-                    dontDestroy = NewScene("DontDestroyOnLoad", "DontDestroyOnLoad", -1);
+                    dontDestroy = NewScene("DontDestroyOnLoad");
                 }
 
                 return dontDestroy;
@@ -147,16 +132,16 @@ namespace UnityEngine.SceneManagement
                 if (!active.IsValid() || !active.isLoaded)
                 {
                     var loaded = LoadedScenes();
-                    active = loaded.Count > 0 ? loaded[0] : NewScene("Untitled", string.Empty, -1);
+                    active = loaded.Count > 0 ? loaded[0] : NewScene(string.Empty);
                 }
 
                 return active;
             }
         }
 
-        static Scene NewScene(string name, string path, int buildIndex)
+        static Scene NewScene(string path)
         {
-            var d = new SceneData { handle = nextHandle++, name = name, path = path, buildIndex = buildIndex, loaded = true };
+            var d = new SceneData { handle = nextHandle++, path = path, loaded = true };
             scenes[d.handle] = d;
             return new Scene(d.handle);
         }
@@ -236,31 +221,7 @@ namespace UnityEngine.SceneManagement
             return default;
         }
 
-        public static Scene GetSceneByBuildIndex(int buildIndex)
-        {
-            foreach (var d in scenes.Values)
-            {
-                if (d.loaded && d.buildIndex == buildIndex)
-                {
-                    return new Scene(d.handle);
-                }
-            }
-
-            return default;
-        }
-
-        // The engine finishes a LoadScene call in the next frame; so does this one.
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(Resolve(sceneName), mode);
-
-        public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(RegisteredPath(sceneBuildIndex), mode);
-
-        public static void LoadScene(string sceneName, LoadSceneParameters parameters) => LoadScene(sceneName, parameters.loadSceneMode);
-
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Queue(Resolve(sceneName), mode);
-
-        public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Queue(RegisteredPath(sceneBuildIndex), mode);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => LoadSceneAsync(sceneName, parameters.loadSceneMode);
 
         public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
 
@@ -275,10 +236,6 @@ namespace UnityEngine.SceneManagement
             pending.Add(p);
             return p.op;
         }
-
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByPath(Resolve(sceneName)));
-
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) => UnloadSceneAsync(GetSceneByBuildIndex(sceneBuildIndex));
 
         static string Resolve(string key) =>
             FindRegistered(key) ?? throw new ArgumentException($"Scene '{key}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
@@ -302,7 +259,6 @@ namespace UnityEngine.SceneManagement
 
                 if (!p.isUnload && !p.op.allowSceneActivation)
                 {
-                    p.op.progress = 0.9f;
                     continue;
                 }
 
@@ -333,7 +289,7 @@ namespace UnityEngine.SceneManagement
                 }
             }
 
-            var scene = NewScene(NameOf(path), path, index);
+            var scene = NewScene(path);
             scenes[scene.m_Handle].loaded = false;
             var previousBuilding = building;
             building = scene;
