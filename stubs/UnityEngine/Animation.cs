@@ -75,8 +75,7 @@ namespace UnityEngine
         {
             public RuntimeAnimatorController.Layer layer;
             public float weight;
-            public Playing current, next;
-            public float fadeDuration, fadeElapsed;
+            public Playing current;
         }
 
         static readonly List<Animator> live = new List<Animator>();
@@ -178,25 +177,14 @@ namespace UnityEngine
                 if (animator.isActiveAndEnabled) animator.Update(deltaTime);
         }
 
-        /// <summary>Runs the clock: state times advance by speed over clip length, and a cross-fade completes when its time is up.</summary>
+        /// <summary>Runs the clock: state times advance by speed over clip length.</summary>
         public void Update(float deltaTime)
         {
             if (Graph == null) return;
             for (int i = 0; i < bones.Length; i++)
                 if (bones[i] != null) bones[i].SetLocalPositionAndRotation(restPositions[i], restRotations[i]);
             float step = deltaTime * speed;
-            foreach (LayerState layer in graph)
-            {
-                Advance(layer.current, step);
-                if (layer.next == null) continue;
-                Advance(layer.next, step);
-                layer.fadeElapsed += step;
-                if (layer.fadeElapsed >= layer.fadeDuration)
-                {
-                    layer.current = layer.next;
-                    layer.next = null;
-                }
-            }
+            foreach (LayerState layer in graph) Advance(layer.current, step);
         }
 
         static void Advance(Playing playing, float step)
@@ -235,7 +223,6 @@ namespace UnityEngine
         {
             if (!Find(stateNameHash, layer, out int index, out var state)) return;
             graph[index].current = new Playing { state = state, normalizedTime = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime };
-            graph[index].next = null;
         }
 
         LayerState LayerAt(int layerIndex) =>
@@ -260,13 +247,10 @@ namespace UnityEngine
             return layer == null ? default : Info(layer, layer.current);
         }
 
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex)
-        {
-            LayerState layer = LayerAt(layerIndex);
-            return layer == null ? default : Info(layer, layer.next);
-        }
+        // The stand-in has no transitions: states change only when a script plays one.
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
 
-        public bool IsInTransition(int layerIndex) => LayerAt(layerIndex)?.next != null;
+        public bool IsInTransition(int layerIndex) => false;
 
         public int GetLayerIndex(string layerName) => controller?.layers.FindIndex(layer => layer.name == layerName) ?? -1;
 

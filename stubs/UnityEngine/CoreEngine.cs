@@ -202,7 +202,7 @@ namespace UnityEngine
 
             foreach (var req in type.GetCustomAttributes<RequireComponent>(true))
             {
-                foreach (var r in new[] { req.m_Type0, req.m_Type1, req.m_Type2 })
+                foreach (var r in new[] { req.m_Type0, req.m_Type1 })
                 {
                     if (r != null && go.GetComponent(r) == null && !r.IsAbstract)
                     {

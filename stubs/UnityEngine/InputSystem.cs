@@ -150,35 +150,12 @@ namespace UnityEngine.InputSystem
         public KeyControl rKey => keys[Key.R];
     }
 
+    // The host feeds no gamepad, so none is ever connected: current stays null and the game's gamepad reads find nothing.
     public sealed class Gamepad : InputDevice
     {
-        public Gamepad()
-        {
-            leftStick = Add("leftStick", new StickControl());
-            rightStick = Add("rightStick", new StickControl());
-            dpad = Add("dpad", new DpadControl());
-            buttonNorth = Button("buttonNorth");
-            buttonEast = Button("buttonEast");
-            buttonSouth = Button("buttonSouth");
-            buttonWest = Button("buttonWest");
-            leftStickButton = Button("leftStickPress");
-            rightStickButton = Button("rightStickPress");
-            startButton = Button("start");
-            leftTrigger = Button("leftTrigger");
-            rightTrigger = Button("rightTrigger");
-        }
-
-        ButtonControl Button(string controlName) => Add(controlName, new ButtonControl());
-
         public static Gamepad current { get; internal set; }
-        public StickControl leftStick { get; }
-        public StickControl rightStick { get; }
         public DpadControl dpad { get; }
-        public ButtonControl buttonNorth { get; }
-        public ButtonControl buttonEast { get; }
-        public ButtonControl buttonSouth { get; }
         public ButtonControl buttonWest { get; }
-        public ButtonControl leftStickButton { get; }
         public ButtonControl rightStickButton { get; }
         public ButtonControl startButton { get; }
         public ButtonControl leftTrigger { get; }
@@ -863,27 +840,9 @@ namespace UnityEngine.InputSystem.Controls
         }
     }
 
-    public sealed class StickControl : Vector2Control
-    {
-    }
-
     public sealed class DpadControl : Vector2Control
     {
-        public DpadControl()
-        {
-            up = Add("up", new ButtonControl());
-            down = Add("down", new ButtonControl());
-            left = Add("left", new ButtonControl());
-            right = Add("right", new ButtonControl());
-        }
-
-        public ButtonControl up { get; }
-        public ButtonControl down { get; }
         public ButtonControl left { get; }
         public ButtonControl right { get; }
-
-        public override Vector2 ReadValue() => new(right.ReadValue() - left.ReadValue(), up.ReadValue() - down.ReadValue());
-
-        internal override float Actuation => ReadValue().magnitude;
     }
 }
