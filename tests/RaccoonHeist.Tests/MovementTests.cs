@@ -115,6 +115,48 @@ namespace RaccoonHeist.Tests
             Assert.True(session.Position.Z > Meters(12.2), $"raccoon at {session.Position}");
         }
 
+        /// <summary>
+        /// The Night Bus's entrance as static boxes: its floor (top 0.66 m, underside 0.56 m) with its side at
+        /// x = 0, and beside it the deployed ramp rising north at 22 degrees from the ground to the floor's top.
+        /// </summary>
+        static (HeistWorld World, Map Map, HeistMotor Motor) BusSide(FPVector3 spawn)
+        {
+            var ramp = Box(-0.225, 0.33, 0, 0.225, 0.03, 0.7846);
+            ramp.Rotation = FPQuaternion.Euler(Meters(-22.48), 0, 0);
+            var level = Level(Box(1.25, 0.608, 0, 1.25, 0.05, 3), ramp);
+            level.World.Spawns[0] = spawn;
+            return level;
+        }
+
+        [Fact]
+        public void JumpBesideTheBusFloorsEdgeRisesOntoIt()
+        {
+            // On the ramp about 0.22 m below the floor's top, pressing against its edge.
+            var (world, map, _) = BusSide(Vector(-0.24, 0.45, 0));
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => new Input { Move = new FPVector2(1, 0), Jump = frame >= 20 && frame < 30 };
+            var top = 0f;
+            for (var tick = 0; tick < 90; tick++)
+            {
+                session.Tick();
+                top = Math.Max(top, session.Position.Y.AsFloat);
+            }
+            Assert.True(top > 1f, $"top {top}");
+            Assert.True(session.Position.X > 0, $"raccoon at {session.Position}");
+            Assert.InRange(session.Position.Y.AsFloat, 0.64f, 0.68f);
+        }
+
+        [Fact]
+        public void ClimbsTheBusRampFromUnderTheFloorsEdgeAtItsFoot()
+        {
+            // Close beside the bus side, so climbing brings the head against the floor's underside edge.
+            var (world, map, _) = BusSide(Vector(-0.21, 0, -0.9));
+            using var session = Solo(world, map);
+            session.Input = (slot, frame) => Forward();
+            session.Tick(60);
+            Assert.True(session.Position.Y > Meters(0.4), $"raccoon at {session.Position}");
+        }
+
         [Fact]
         public void JumpBufferTakesAPressJustBeforeLanding()
         {

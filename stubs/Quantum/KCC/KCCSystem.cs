@@ -128,11 +128,13 @@ namespace Quantum
         }
 
         /// <summary>
-        /// Moves by `delta`, sliding along what it hits. Steep surfaces do not lift the capsule, so
-        /// it cannot climb them, but it still slides down them.
+        /// Moves by `delta`, sliding along what it hits, and along the crease where a second surface
+        /// would push it back into the first. Steep surfaces add no rise to the capsule, so it cannot
+        /// climb them, but it keeps the rise it had and still slides down them.
         /// </summary>
         static FPVector3 Slide(KCCContext context, FPVector3 position, FPVector3 delta)
         {
+            var previous = FPVector3.Zero;
             for (var i = 0; i < 4; i++)
             {
                 var length = Geo.Len(delta);
@@ -144,9 +146,18 @@ namespace Quantum
                     break;
                 }
                 position += direction * travel;
-                delta = direction * (length - travel);
-                delta -= hit.Normal * FPVector3.Dot(delta, hit.Normal);
-                if (hit.Normal.Y > 0 && hit.Normal.Y < context.MinGroundNormalY && delta.Y > 0) delta.Y = 0;
+                var rest = direction * (length - travel);
+                delta = rest - hit.Normal * FPVector3.Dot(rest, hit.Normal);
+                if (hit.Normal.Y > 0 && hit.Normal.Y < context.MinGroundNormalY && delta.Y > 0)
+                {
+                    // Slid along as a wall, level, so it keeps the move's own rise and gains none.
+                    var flat = Geo.Unit(hit.Normal.XZ.XOY, FPVector3.Zero);
+                    delta = rest - flat * FPVector3.Dot(rest, flat);
+                    delta.Y = FPMath.Max(FP._0, rest.Y);
+                }
+                var crease = Geo.Unit(FPVector3.Cross(previous, hit.Normal), FPVector3.Zero);
+                if (FPVector3.Dot(delta, previous) < 0 && crease != FPVector3.Zero) delta = crease * FPVector3.Dot(rest, crease);
+                previous = hit.Normal;
             }
             return position;
         }
