@@ -55,7 +55,7 @@ namespace RaccoonHeist {
 				Area nearest = null;
 				float nearestDistance = float.MaxValue;
 				foreach (var area in Areas) {
-					float distance = Distance(area);
+					float distance = area.AlwaysLoaded ? -1 : Distance(area);
 					// Each pass loads at most one missing area. AlwaysLoaded areas rank at
 					// distance -1, so they load before any nearby area.
 					if (area.View == null && (area.AlwaysLoaded || distance <= LoadRadius(area))

@@ -677,8 +677,9 @@ namespace RaccoonHeist
             var foot = feet[index];
             if (!View.Motor.IsGrounded) { foot.initialized = false; return; }
             // Ground plants ramp in while the Animator clip cross-fades out.
-            // Restart only on a real cadence break, never on ordinary ramping.
-            if (blend < 0.95f) foot.initialized = false;
+            // Restart only on a real cadence break, never on ordinary ramping;
+            // while the upright pose has no weight the plant follows the paw.
+            if (blend <= 0f) foot.initialized = false;
             // The two feet run half a cycle apart: at phase 0.7 the second foot is at local 0.2.
             float local = Mathf.Repeat(phase + index * 0.5f, 1f);
             // When the offset phase wraps past one, the second foot counts as already in the next

@@ -77,13 +77,26 @@ namespace RaccoonHeist
         {
             hasPose = false;
             elapsed = 0f;
+            restoring = StartCoroutine(RestoreAfterRendering());
         }
 
         private void Update()
         {
-            // Runs before producers at default order, so they read last frame's full-rate pose
-            // rather than the held one; the flag makes this a one-shot per LateUpdate.
+            // Only a frame whose end-of-frame restore did not run still has a pose to restore
+            // here; the flag makes this a one-shot per LateUpdate.
             RestoreEvaluatedPose();
+        }
+
+        // Update runs at this component's late order, after the producers, so the full-rate pose
+        // goes back once the held one is rendered and producers read it in their next Update.
+        private System.Collections.IEnumerator RestoreAfterRendering()
+        {
+            var endOfFrame = new WaitForEndOfFrame();
+            while (true)
+            {
+                yield return endOfFrame;
+                RestoreEvaluatedPose();
+            }
         }
 
         private void RestoreEvaluatedPose()
@@ -102,9 +115,11 @@ namespace RaccoonHeist
             // Leaves the hierarchy on its evaluated pose rather than a stale held one when the
             // component stops running.
             RestoreEvaluatedPose();
+            if (restoring != null) StopCoroutine(restoring);
         }
 
         private bool hasEvaluatedPose;
+        private Coroutine restoring;
 
         private void LateUpdate()
         {

@@ -232,9 +232,10 @@ namespace RaccoonHeist
                 contactWeight = Mathf.MoveTowards(contactWeight, 0,
                     dt / Mathf.Max(.01f, releaseTime));
             // progress reaches 1 when the blend ends, which is when the swing toward a projected
-            // contact is complete.
+            // contact is complete. Release restarts the blend, not the swing: released paws hold
+            // their targets while they fade.
             if (contactWeight > 0)
-                ApplyContacts(Mathf.Clamp01(elapsed / Mathf.Max(.01f, duration)));
+                ApplyContacts(stopping ? Mathf.Clamp01(elapsed / Mathf.Max(.01f, duration)) : 1);
             elapsed += dt;
             // With hybrid locomotion and an active cadence, history comes from
             // CaptureDisplayedPose, so only poses that were actually shown are sampled.

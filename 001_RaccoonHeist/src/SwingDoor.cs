@@ -141,7 +141,7 @@ namespace RaccoonHeist
 
             scale = transform.lossyScale;
             // Extents must be positive for the overlap queries, so a mirrored (negative) scale is
-            // folded to its magnitude.
+            // folded to its magnitude; the leaf centre keeps the sign, as the collider does.
             scale = new Vector3(Mathf.Abs(scale.x), Mathf.Abs(scale.y), Mathf.Abs(scale.z));
             // The angle is measured from the closed pose and wrapped to -180..180. For example, a
             // relative euler y of 350 becomes -10.
@@ -316,7 +316,7 @@ namespace RaccoonHeist
         private void SamplePushers()
         {
             Quaternion leafRotation = WorldRotation(angle);
-            Vector3 leafCenter = body.position + leafRotation * Vector3.Scale(leafCollider.center, scale);
+            Vector3 leafCenter = body.position + leafRotation * Vector3.Scale(leafCollider.center, transform.lossyScale);
             // The query box is padded slightly in width and height, and by pushReach along the
             // leaf normal, so bodies just short of the leaf still register.
             Vector3 halfExtents = Vector3.Scale(leafCollider.size, scale) * 0.5f + new Vector3(0.035f, 0.025f, pushReach);
@@ -413,11 +413,11 @@ namespace RaccoonHeist
                 return;
             }
             Quaternion leafRotation = WorldRotation(angle);
-            Vector3 leafCenter = body.position + leafRotation * Vector3.Scale(leafCollider.center, scale);
+            Vector3 leafCenter = body.position + leafRotation * Vector3.Scale(leafCollider.center, transform.lossyScale);
             float side = Mathf.Sign(Vector3.Dot(worldPosition - leafCenter, leafRotation * Vector3.forward));
-            // The sign of center.x tells which side of the hinge the leaf extends to, and so which
-            // swing direction moves it away from the point.
-            float direction = Mathf.Sign(leafCollider.center.x) * side;
+            // The sign of the scaled center.x tells which side of the hinge the leaf extends to, and
+            // so which swing direction moves it away from the point.
+            float direction = Mathf.Sign(leafCollider.center.x * transform.lossyScale.x) * side;
             RequestSwing(direction, strength, false);
         }
 
@@ -471,7 +471,7 @@ namespace RaccoonHeist
         private bool WouldBlock(float from, float to)
         {
             Quaternion leafRotation = WorldRotation(to);
-            Vector3 leafCenter = body.position + leafRotation * Vector3.Scale(leafCollider.center, scale);
+            Vector3 leafCenter = body.position + leafRotation * Vector3.Scale(leafCollider.center, transform.lossyScale);
             // A 1 cm pad catches contacts the exact box would just miss.
             Vector3 halfExtents = Vector3.Scale(leafCollider.size, scale) * 0.5f + Vector3.one * 0.01f;
             int found = Physics.OverlapBoxNonAlloc(

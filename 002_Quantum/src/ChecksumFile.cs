@@ -48,6 +48,7 @@ namespace Quantum
       if (index < Checksums.Length) {
         // shortcut check
         Assert.Check(Checksums[index].Frame == frame, "Unexpected checksum frame {0} instead of {1}", Checksums[index].Frame, frame);
+        Assert.Check(Checksums[index].ChecksumAsLong == ChecksumFileHelper.UlongToLong(checksum), "Checksum mismatch at frame {0}", frame);
       }
     }
 
@@ -59,6 +60,7 @@ namespace Quantum
       // Only the entries written so far are copied, so the clone holds no spare capacity.
       var clone = new ChecksumFile() {
         Checksums = new ChecksumEntry[writeIndex],
+        writeIndex = writeIndex,
       };
       Array.Copy(Checksums, clone.Checksums, writeIndex);
       return clone;

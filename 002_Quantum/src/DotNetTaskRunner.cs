@@ -33,6 +33,10 @@ namespace Quantum
         }
       }
 
+      var error = Interlocked.Exchange(ref _error, null);
+      if (error != null) {
+        throw new AggregateException(error);
+      }
       return true;
     }
 
@@ -41,8 +45,9 @@ namespace Quantum
         try {
           Assert.Check(Volatile.Read(ref _done[index]) == false);
           callback();
-        } catch {
-          // Ignore the exception, we are not exposing it to the caller anyway.
+        } catch (Exception exception) {
+          // Kept for PollForComplete to throw, so a failed batch never passes as complete.
+          _error = exception;
         } finally {
           Volatile.Write(ref _done[index], true);
         }
@@ -53,6 +58,7 @@ namespace Quantum
     
     private Boolean[] _done = new Boolean[128];
     private Int32 _length;
+    private Exception _error;
   }
 
   /// <summary>

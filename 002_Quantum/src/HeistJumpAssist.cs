@@ -21,6 +21,8 @@ namespace Quantum {
             // Input shorter than about 0.707 (squared length below 0.5) plans nothing, so a small
             // stick deflection never triggers an assist.
             if (direction.SqrMagnitude < HeistMath.F(500)) return false;
+            // Probe distances and support offsets are in metres along the direction, whatever the stick's length.
+            direction = direction.Normalized;
             // Shared across every candidate and take-off retry, so one call tests at most eight
             // swept arcs.
             int arcBudget = 8;

@@ -117,10 +117,10 @@ namespace Quantum {
     /// </summary>
     public bool UsesSteps => BoardingSteps != null && BoardingSteps.Length >= 6;
     /// <summary>
-    /// The left path is used only for side &lt; 0 and only when it has at least two points;
-    /// otherwise the right-hand BoardingSteps are reused.
+    /// The left path is used only for side &lt; 0 and only when it has the six points UsesSteps
+    /// asks of the right; otherwise the right-hand BoardingSteps are reused.
     /// </summary>
-    public FPVector3[] Steps(int side) => side < 0 && LeftBoardingSteps != null && LeftBoardingSteps.Length > 1 ? LeftBoardingSteps : BoardingSteps;
+    public FPVector3[] Steps(int side) => side < 0 && LeftBoardingSteps != null && LeftBoardingSteps.Length >= 6 ? LeftBoardingSteps : BoardingSteps;
     public bool CanEnter(int side) => (EntrySides & (side < 0 ? 1 : 2)) != 0;
     /// <summary>
     /// Scales each axis separately, then adds BoardingOffset after the scale, so the offset itself

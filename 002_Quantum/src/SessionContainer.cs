@@ -133,7 +133,7 @@ namespace Quantum
                                IDeterministicPlatformTaskRunner taskRunner    = null)
     {
       Start(startParams, new DeterministicSessionArgs {
-        Mode            = DeterministicGameMode.Multiplayer,
+        Mode            = DeterministicGameMode.Spectating,
         Game            = null,
         Replay          = null,
         Communicator    = networkCommunicator,

@@ -30,9 +30,10 @@ namespace Quantum {
         /// <summary>Step height at which the stride is fully shortened.</summary>
         public FP MaximumStep;
         /// <summary>
-        /// Steer indexes clips up to 7 directly, so data must pass this check before use.
+        /// Steer indexes clips up to 7 directly, and AfterMove divides by the strides and the maximum
+        /// step, so data must pass this check before use.
         /// </summary>
-        public bool IsValid => Clips != null && Clips.Length == 8 && WalkStride > FP._0 && RunStride > FP._0;
+        public bool IsValid => Clips != null && Clips.Length == 8 && WalkStride > FP._0 && RunStride > FP._0 && MaximumStep > FP._0;
     }
 
     /// <summary>Start, stop, and pivot clips with braking for grounded raccoon motors.</summary>

@@ -42,9 +42,26 @@ namespace RaccoonHeist.Tests
             }
 
             // Checksums every ten frames: frame 10 meets the entry recorded for frame 5.
-            using var shifted = CheckedRun(world, map, 10, game => game.StartVerifyingChecksums(recorded));
-            var error = Assert.Throws<InvalidOperationException>(() => shifted.Tick(10));
-            Assert.Contains("Unexpected checksum frame 5 instead of 10", error.Message);
+            using (var shifted = CheckedRun(world, map, 10, game => game.StartVerifyingChecksums(recorded)))
+            {
+                var error = Assert.Throws<InvalidOperationException>(() => shifted.Tick(10));
+                Assert.Contains("Unexpected checksum frame 5 instead of 10", error.Message);
+            }
+
+            // A run that differs from the recording at frame 15 fails there.
+            var tampered = recorded.Clone();
+            tampered.Checksums[2].ChecksumAsLong ^= 1;
+            using (var diverged = CheckedRun(world, map, 5, game => game.StartVerifyingChecksums(tampered)))
+            {
+                diverged.Tick(10);
+                var error = Assert.Throws<InvalidOperationException>(() => diverged.Tick(5));
+                Assert.Contains("Checksum mismatch at frame 15", error.Message);
+            }
+
+            // A clone records on after the entries it copied.
+            var extended = recorded.Clone();
+            extended.RecordChecksum(null, 35, 7);
+            Assert.Equal(new[] { 5, 10, 15, 20, 25, 30, 35 }, Array.ConvertAll(extended.Checksums[..7], c => c.Frame));
         }
 
         [Fact]
@@ -150,6 +167,11 @@ namespace RaccoonHeist.Tests
             container.Destroy();
             Assert.Null(container.Session);
             Assert.Equal(new[] { game }, destroyed);
+
+            // An observer's session spectates the match.
+            container.StartSpectator(parameters, null, logInitForConsole: false);
+            Assert.Equal(DeterministicGameMode.Spectating, container.Session.GameMode);
+            container.Destroy();
         }
     }
 }

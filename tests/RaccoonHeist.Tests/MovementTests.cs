@@ -216,6 +216,14 @@ namespace RaccoonHeist.Tests
             Assert.True(planned);
             Assert.InRange(session.Position.Y.AsFloat, 0.58f, 0.63f);
             Assert.True(session.Position.Z > 1);
+
+            // A stick held at 0.8 plans the arc that a full one does.
+            using var standing = Solo(world, map);
+            standing.Tick(20);
+            HeistRaccoon full = standing.Motor, partial = full;
+            Assert.True(HeistJumpAssist.TryPlan(KCCContext.Get(standing.Frame, standing.Raccoon), &full, FPVector3.Forward, motor.Gravity));
+            Assert.True(HeistJumpAssist.TryPlan(KCCContext.Get(standing.Frame, standing.Raccoon), &partial, FPVector3.Forward * Meters(0.8), motor.Gravity));
+            Assert.Equal(full.AssistEnd, partial.AssistEnd);
         }
 
         [Fact]
@@ -236,6 +244,14 @@ namespace RaccoonHeist.Tests
             Assert.Contains(HeistLocomotion.Start, motions);
             Assert.Contains(HeistLocomotion.Stop, motions);
             Assert.Contains(HeistLocomotion.Pivot, motions);
+
+            // Clips without a maximum step are not used: the raccoon walks on ordinary steering.
+            world.Locomotion.MaximumStep = 0;
+            using var unstepped = Solo(world, map, animationDriven: true);
+            unstepped.Input = (slot, frame) => Forward();
+            unstepped.Tick(60);
+            Assert.Equal(HeistLocomotion.Cruise, unstepped.Motor.Motion);
+            Assert.True(unstepped.Position.Z > 1);
         }
     }
 }

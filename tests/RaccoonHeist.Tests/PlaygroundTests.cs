@@ -142,6 +142,18 @@ namespace RaccoonHeist.Tests
             Frames(4f);
             Assert.Contains("PLAYGROUND_DOOR closed", Log);
             Assert.Equal(0f, door.Angle);
+
+            // A left-hand door, its hinge mirrored, opens away from a body on its +Z side and stops at the wall behind it.
+            var wall = new GameObject("Wall") { transform = { position = new Vector3(9.5f, 1f, 9.4f) } }.AddComponent<BoxCollider>();
+            wall.size = new Vector3(1f, 2f, 0.1f);
+            var hinge = new GameObject("Left-hand Door") { transform = { position = new Vector3(10f, 0f, 10f), localScale = new Vector3(-1f, 1f, 1f) } };
+            var mirrored = hinge.AddComponent<SwingDoor>();
+            hinge.GetComponent<BoxCollider>().center = Level.LeafCenter;
+            hinge.GetComponent<BoxCollider>().size = Level.LeafExtents * 2f;
+            mirrored.OpenAwayFrom(new Vector3(9.5f, 1f, 11f));
+            Frames(1f);
+            Assert.InRange(mirrored.Angle, -36f, -28f);
+            Assert.True(mirrored.IsBlocked);
         }
 
         [Fact]

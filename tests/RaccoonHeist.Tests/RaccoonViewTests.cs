@@ -208,6 +208,23 @@ namespace RaccoonHeist.Tests
             Assert.All(paws, paw => Assert.Equal(paw.soleHeight, paw.surface.TransformPoint(paw.localTarget).y, 3));
             Drive(session, _ => new Input { Move = new FPVector2(0, 1) });
             Until(() => !stop.IsStopping);
+
+            // With the full-rate pose restored, a script at default order that moves a bone on from its last transform moves it every frame, though poses are held.
+            var poseRoot = new GameObject("Pose Root");
+            poseRoot.SetActive(false);
+            var drifting = new GameObject("Drifting Bone").AddComponent<Drift>().transform;
+            drifting.SetParent(poseRoot.transform, false);
+            var restoring = poseRoot.AddComponent<RaccoonPoseCadence>();
+            typeof(RaccoonPoseCadence).GetField("visualRoot", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(restoring, drifting);
+            typeof(RaccoonPoseCadence).GetField("restoreEvaluatedPose", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(restoring, true);
+            poseRoot.SetActive(true);
+            Frames(30);
+            Assert.Equal(0.3f, drifting.localPosition.x, 3);
+        }
+
+        sealed class Drift : MonoBehaviour
+        {
+            void Update() => transform.localPosition += new Vector3(0.01f, 0f, 0f);
         }
 
         [Fact]

@@ -192,6 +192,26 @@ namespace RaccoonHeist.Tests
             var seated = session.Frame.Get<KCC>(raccoon).Data;
             Assert.True(seated.Inactive);
             Assert.Equal(kcc.BasePosition, seated.BasePosition);
+
+            // A cab with six boarding steps up its left side and a left path of three points: the
+            // driver boarding from the left climbs the six steps.
+            var (cabWorld, cabMap, cabCar, _) = Garage();
+            var steps = new HeistVehicleConfig
+            {
+                BoardingSteps = new[] { Vector(-1.3, 0, 0.3), Vector(-1.2, 0.3, 0.3), Vector(-1.1, 0.5, 0.2), Vector(-0.9, 0.7, 0.2), Vector(-0.8, 0.8, 0.1), Vector(-0.6, 0.8, 0.1) },
+                LeftBoardingSteps = new[] { Vector(-1.3, 0, 0.3), Vector(-1.0, 0.5, 0.2), Vector(-0.6, 0.8, 0.1) },
+            };
+            cabCar.Config = steps;
+            cabWorld.Spawns[0] = Vector(-7, 0, 0);
+            using var cab = Solo(cabWorld, cabMap);
+            cab.Tick(30);
+            var climbed = Board(cab);
+            Assert.Equal(-1, cab.Frame.Get<HeistVehicle>(climbed).DoorSide);
+            cab.Tick(260);
+            Assert.Equal(0, cab.Frame.Get<HeistVehicle>(climbed).TransferPhase);
+            pose = cab.Frame.Get<Transform3D>(climbed);
+            seat = pose.Position + pose.Rotation * steps.Seat;
+            Assert.True((cab.Position - seat).Magnitude < Meters(0.02), $"driver at {cab.Position}, seat {seat}");
         }
 
         [Fact]
