@@ -114,7 +114,7 @@ namespace RaccoonHeist
                 var previousFrame=PredictedPreviousFrame;
                 if(previousFrame!=null&&previousFrame.TryGet(EntityRef,out HeistRaccoon previousState))
                 {
-                    bool freshMotion=state.Motion==(byte)HeistMotion.JumpUp&&(previousState.Motion!=state.Motion||previousState.MotionTime>state.MotionTime);
+                    bool freshMotion=state.Motion==(byte)HeistMotion.Start&&(previousState.Motion!=state.Motion||previousState.MotionTime>state.MotionTime);
                     // DeltaAngle wraps the phase step across the cycle boundary, so going from
                     // 0.95 to 0.05 reads as +0.1 rather than -0.9.
                     float gaitDelta=Mathf.DeltaAngle(previousState.GaitPhase.AsFloat*360,gaitPhase*360)/360;
@@ -133,7 +133,7 @@ namespace RaccoonHeist
                        &&previousState.MotionTime<=state.MotionTime&&previousState.MotionDuration>0)
                         motionTime=Mathf.Lerp((previousState.MotionTime/previousState.MotionDuration).AsFloat,motionTime,Game.InterpolationFactor);
                 }
-                if(state.Motion==(byte)HeistMotion.JumpAcross)
+                if(state.Motion==(byte)HeistMotion.Stop)
                 {
                     var locomotion=frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld).Locomotion;
                     var clip=locomotion.Clips[state.MotionVariant];

@@ -24,12 +24,12 @@ namespace Quantum
         TwoPaws
     }
 
-    /// <summary>The locomotion motion ids, as HeistLocomotion numbers them (Start, Stop, Pivot).</summary>
+    /// <summary>The locomotion motion ids, as HeistLocomotion numbers them.</summary>
     public enum HeistMotion : byte
     {
         Cruise,
-        JumpUp,
-        JumpAcross,
+        Start,
+        Stop,
         Pivot
     }
 

@@ -16,8 +16,8 @@ namespace Quantum {
             FP index = FPMath.Clamp01(phase) * (Travel.Length - 1);
             // Capping at Length - 2 keeps phase 1 on the last segment, giving a fraction of 1
             // there instead of reading past the end.
-            int surface = System.Math.Min(index.AsInt, Travel.Length - 2);
-            return FPMath.Lerp(Travel[surface], Travel[surface + 1], index - surface);
+            int segment = System.Math.Min(index.AsInt, Travel.Length - 2);
+            return FPMath.Lerp(Travel[segment], Travel[segment + 1], index - segment);
         }
     }
 
