@@ -144,7 +144,7 @@ namespace Quantum {
     /// The hop phase ends later when the transfer is shorter or the step at index 4 is higher.
     /// TransferTimeScale must be non-zero because it is a divisor.
     /// </summary>
-    public FP CabHopEnd(int side) => HeistMath.F(260) + (HeistMath.F(300) + Steps(side)[4].Y * HeistMath.F(100)) / (HeistVehicles.TransferDurationFor(side, 1) * TransferTimeScale);
+    public FP CabHopEnd(int side) => HeistMath.F(260) + (HeistMath.F(300) + Steps(side)[4].Y * HeistMath.F(100)) / (HeistVehicles.TransferDurationFor(side, HeistVehicles.Entering) * TransferTimeScale);
     /// <summary>
     /// Climb timeline by phase of t: walk to the first step, pause there, arc hop to step 2, settle
     /// onto the pedal, climb to step 3, then blend into the seat. Each phase starts where the

@@ -22,10 +22,10 @@ public unsafe class HeistVehicleSeats : SystemMainThread
             // before adding its position; the seat follows the vehicle as it turns.
             FPVector3 seat = transform->Position + transform->Rotation * config.Seat;
             FP progress = HeistVehicles.TransferProgress(vehicle->TransferElapsed, vehicle->DoorSide, vehicle->TransferPhase, config);
-            // Only phase 1 uses the real transfer progress for the timed path below; in any other
+            // Only Entering uses the real transfer progress for the timed path below; in any other
             // phase that path is pinned at its end value of one, so a seated driver stays on the
             // seat.
-            FP age = vehicle->TransferPhase == 1 ? progress : FP._1;
+            FP boarding = vehicle->TransferPhase == HeistVehicles.Entering ? progress : FP._1;
             // The transfer point in the vehicle's local frame, used only for its height on the
             // step and door paths.
             FPVector3 localPoint = FPQuaternion.Inverse(transform->Rotation) * (vehicle->TransferPoint - transform->Position);
@@ -33,25 +33,25 @@ public unsafe class HeistVehicleSeats : SystemMainThread
             {
                 // Progress is flipped when leaving, so the same path runs backwards from seat to
                 // transfer point.
-                FP unified = vehicle->TransferPhase == 1 ? progress : FP._1 - progress;
+                FP inward = vehicle->TransferPhase == HeistVehicles.Entering ? progress : FP._1 - progress;
                 // Smoothstep, 3u² − 2u³: at u = 0.5 this gives 0.5, and it starts and ends with
                 // zero slope.
-                FP smooth = unified * unified * (3 - 2 * unified);
-                // Adds a hop along the vehicle's up axis, 4u(1 − u) times HeistMath.F(140). It is
+                FP smooth = inward * inward * (3 - 2 * inward);
+                // Adds a hop along the vehicle's up axis, 4u(1 − u) times 0.14. It is
                 // zero at both ends and largest at u = 0.5.
-                driver->Position = FPVector3.Lerp(vehicle->TransferPoint, seat, smooth) + transform->Rotation * FPVector3.Up * (4 * unified * (FP._1 - unified) * HeistMath.F(140));
+                driver->Position = FPVector3.Lerp(vehicle->TransferPoint, seat, smooth) + transform->Rotation * FPVector3.Up * (4 * inward * (FP._1 - inward) * HeistMath.F(140));
                 driver->Rotation = FPQuaternion.Slerp(vehicle->TransferRotation, transform->Rotation, smooth);
             }
             else if(config.UsesSteps && vehicle->TransferPhase != 0)
             {
-                FP unified = vehicle->TransferPhase == 1 ? progress : FP._1 - progress;
+                FP inward = vehicle->TransferPhase == HeistVehicles.Entering ? progress : FP._1 - progress;
                 // The climb path is worked out in vehicle-local space and then moved to world
                 // space, so the driver rides along if the vehicle moves mid-climb.
-                FPVector3 local = config.CabClimbPoint(unified, vehicle->DoorSide, localPoint, config.Seat);
+                FPVector3 local = config.CabClimbPoint(inward, vehicle->DoorSide, localPoint, config.Seat);
                 driver->Position = transform->Position + transform->Rotation * local;
                 driver->Rotation = transform->Rotation;
             }
-            else if(vehicle->TransferPhase == 2)
+            else if(vehicle->TransferPhase == HeistVehicles.Exiting)
             {
                 // The share of progress spent getting from the seat to the door point differs by
                 // DoorSide; the rest of the progress is the walk out to the transfer point.
@@ -65,7 +65,7 @@ public unsafe class HeistVehicleSeats : SystemMainThread
                 // leftover progress is rescaled to 0..1 for the walk out. For example, with share
                 // s and progress p > s, the walk parameter is (p − s) / (1 − s).
                 driver->Position = progress < openShare ? FPVector3.Lerp(seat, seated, FPMath.Clamp01(progress / openShare)) : FPVector3.Lerp(seated, vehicle->TransferPoint, HeistVehicles.WalkTravel((progress - openShare) / (FP._1 - openShare)));
-                // The driver turns toward the exit rotation within the first HeistMath.F(380) of
+                // The driver turns toward the exit rotation within the first 0.38 of
                 // progress and then holds it.
                 driver->Rotation = FPQuaternion.Slerp(transform->Rotation, vehicle->TransferRotation, FPMath.Clamp01(progress / HeistMath.F(380)));
             }
@@ -80,13 +80,13 @@ public unsafe class HeistVehicleSeats : SystemMainThread
                 FPVector3 seated = transform->Position + transform->Rotation * inside;
                 // Boarding runs in three timed steps: approach the outside point, move to the
                 // inside point, then settle onto the seat.
-                if(age < HeistMath.F(140))
-                    driver->Position = FPVector3.Lerp(vehicle->TransferPoint, standing, FPMath.Clamp01(age / HeistMath.F(140)));
-                else if(age < HeistMath.F(370))
-                    driver->Position = FPVector3.Lerp(standing, seated, HeistVehicles.WalkTravel((age - HeistMath.F(270)) / HeistMath.F(100)));
+                if(boarding < HeistMath.F(140))
+                    driver->Position = FPVector3.Lerp(vehicle->TransferPoint, standing, FPMath.Clamp01(boarding / HeistMath.F(140)));
+                else if(boarding < HeistMath.F(370))
+                    driver->Position = FPVector3.Lerp(standing, seated, HeistVehicles.WalkTravel((boarding - HeistMath.F(270)) / HeistMath.F(100)));
                 else
-                    driver->Position = FPVector3.Lerp(seated, seat, HeistVehicles.TransferTravel(age));
-                driver->Rotation = FPQuaternion.Slerp(vehicle->TransferRotation, transform->Rotation, HeistVehicles.TransferTravel(age));
+                    driver->Position = FPVector3.Lerp(seated, seat, HeistVehicles.TransferTravel(boarding));
+                driver->Rotation = FPQuaternion.Slerp(vehicle->TransferRotation, transform->Rotation, HeistVehicles.TransferTravel(boarding));
             }
         }
     }

@@ -17,9 +17,9 @@ namespace Quantum
         /// Returns true when a station in range consumed the interaction, even when nothing
         /// spawned. Only the first station in range is handled.
         /// </summary>
-        public static bool Interact(Frame frame, HeistRaccoon* player, FPVector3 feet, Input* input)
+        public static bool Interact(Frame frame, HeistRaccoon* raccoon, FPVector3 feet, Input* input)
         {
-            if (player->Vehicle.IsValid || player->Caught) return false;
+            if (raccoon->Vehicle.IsValid || raccoon->Caught) return false;
             var world = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld);
             var filter = frame.Filter<HeistVehicleStationState>();
             while (filter.NextUnsafe(out _, out var state))
@@ -33,7 +33,7 @@ namespace Quantum
                 int turn = (input->NextVehicle.WasPressed ? 1 : 0) - (input->PreviousVehicle.WasPressed ? 1 : 0);
                 // Adding count before the modulo keeps the result non-negative: with count 3,
                 // selection 0 and turn -1, (0 - 1 + 3) % 3 gives 2.
-                if (turn != 0) { state->Selection = (state->Selection + turn + count) % count; state->Feedback = 0; }
+                if (turn != 0) { state->Selection = (state->Selection + turn + count) % count; state->Feedback = Ready; }
                 if (!input->Interact.WasPressed || state->Cooldown > 0) return true;
                 // The cooldown is set before the checks, so a blocked or occupied attempt also has
                 // to wait.

@@ -15,11 +15,11 @@ namespace Quantum
         public static FP TransferDuration => HeistMath.F(3600);
         public static FP TransferDurationFor(int side, int phase = Exiting)
         {
-            // Side 1 uses the longer HeistMath.F(4800) duration and every other side uses
+            // Side 1 uses the longer 4.8 duration and every other side uses
             // TransferDuration, so both callers and the progress curve must ask for the duration
             // with the same side value.
             var duration = side == 1 ? HeistMath.F(4800) : TransferDuration;
-            // Entering scales the duration by HeistMath.F(900) and adds one second, which is the
+            // Entering scales the duration by 0.9 and adds one second, which is the
             // one second that TransferProgress spends in its slow segment.
             return phase == Entering ? duration * HeistMath.F(900) + 1 : duration;
         }
@@ -33,14 +33,13 @@ namespace Quantum
         {
             var duration = TransferDurationFor(side);
             if (phase != Entering) return FPMath.Clamp01(elapsed / duration);
-            // The hold point sits at HeistMath.F(270) of the plain duration, and progress there
-            // equals HeistMath.F(270).
+            // The hold point sits at 0.27 of the plain duration, and progress there equals 0.27.
             var hold = duration * HeistMath.F(270);
             if (elapsed <= hold) return FPMath.Clamp01(elapsed / duration);
-            // For one second after the hold point, progress rises at HeistMath.F(100) per second,
-            // so it ends at HeistMath.F(270) + HeistMath.F(100).
+            // For one second after the hold point, progress rises at 0.1 per second, so it ends
+            // at 0.27 + 0.1.
             if (elapsed <= hold + 1) return HeistMath.F(270) + (elapsed - hold) * HeistMath.F(100);
-            // The one-second slow segment is removed from the clock and the HeistMath.F(100)
+            // The one-second slow segment is removed from the clock and the 0.1
             // already gained is added back, so this segment joins the previous one without a jump.
             return FPMath.Clamp01((elapsed - (1 - duration * HeistMath.F(100))) / duration);
         }
@@ -55,7 +54,7 @@ namespace Quantum
             TransferProgress(elapsed / config.TransferTimeScale, side, phase);
 
         /// <summary>
-        /// Maps progress to distance travelled with eased ends. The first and last HeistMath.F(150)
+        /// Maps progress to distance travelled with eased ends. The first and last 0.15
         /// of progress accelerate and decelerate, and the middle moves at a constant rate. The
         /// result always starts at 0 and ends at 1.
         /// </summary>
@@ -84,9 +83,8 @@ namespace Quantum
 
         public static FP TransferTravel(FP progress)
         {
-            // Motion only happens between progress HeistMath.F(370) and HeistMath.F(370) +
-            // HeistMath.F(530). Outside that window t is clamped, and smoothstep 3t^2 - 2t^3 eases
-            // the travel inside it.
+            // Motion only happens between progress 0.37 and 0.37 + 0.53. Outside that window t is
+            // clamped, and smoothstep 3t^2 - 2t^3 eases the travel inside it.
             var t = FPMath.Clamp01((progress - HeistMath.F(370)) / HeistMath.F(530));
             return t * t * (3 - 2 * t);
         }
@@ -229,7 +227,7 @@ namespace Quantum
                         frame.Unsafe.GetPointer<Transform3D>(driver)->Rotation = car->TransferRotation;
                         // On cars without a walkable interior, the door the player left through is
                         // held open. Side 1 sets bit 2 and every other side sets bit 1.
-                        if (!c.WalkableInterior) car->HeldDoorMask |= car->DoorSide == Entering ? 2 : 1;
+                        if (!c.WalkableInterior) car->HeldDoorMask |= car->DoorSide == 1 ? 2 : 1;
                         car->Driver = EntityRef.None;
                         seated = false;
                     }
@@ -255,7 +253,7 @@ namespace Quantum
 
             car->WindowOpenAmount = HeistMath.Move(car->WindowOpenAmount,
                 car->WindowsOpen ? FP._1 : FP._0, dt * HeistMath.F(1250));
-            // Input opposite to the current motion above HeistMath.F(250) speed counts as braking,
+            // Input opposite to the current motion above 0.25 speed counts as braking,
             // not as driving the other way.
             var reverse = throttle * car->Speed < -HeistMath.F(250);
             car->Brake = !seated || car->TransferPhase != 0 || open ? FP._1 : reverse ? FPMath.Abs(throttle) : FP._0;
@@ -281,7 +279,7 @@ namespace Quantum
                 // A wheel with no ground contact keeps the full suspension length, which the
                 // anti-roll pass reads as "not compressed".
                 car->Suspension[i] = c.SuspensionLength;
-                if (!Ground(frame, entity, point, -up, maximum, out var hit, EntityRef.None) ||
+                if (!NearestHit(frame, entity, point, -up, maximum, out var hit, EntityRef.None) ||
                     FPVector3.Dot(hit.Normal, up) < HeistMath.F(250)) continue;
 
                 car->GroundedWheels++;
@@ -383,8 +381,8 @@ namespace Quantum
                 }
                 var config = frame.FindAsset<HeistVehicleConfig>(car->Config);
                 if (car->TransferPhase != 0) return;
-                var stopped = frame.Get<PhysicsBody3D>(raccoon->Vehicle);
-                if (stopped.Velocity.Magnitude > config.ExitMaxSpeed) return;
+                var body = frame.Get<PhysicsBody3D>(raccoon->Vehicle);
+                if (body.Velocity.Magnitude > config.ExitMaxSpeed) return;
                 var pose = frame.Get<Transform3D>(raccoon->Vehicle);
                 // The preferred exit is the side used last time, and the opposite side is tried
                 // second.
@@ -405,7 +403,7 @@ namespace Quantum
                     }
                     else
                     {
-                        if (!Ground(frame, raccoon->Vehicle, world + FPVector3.Up, FPVector3.Down,
+                        if (!NearestHit(frame, raccoon->Vehicle, world + FPVector3.Up, FPVector3.Down,
                             3, out var hit, EntityRef.None) || hit.Normal.Y < HeistMath.F(700)) continue;
                         point = hit.Point + FPVector3.Up * HeistMath.F(50);
                     }
@@ -448,16 +446,16 @@ namespace Quantum
                 if (config.WalkableInterior &&
                     FPMath.Abs(local.Y - config.DriverAccessPoint.Y) > HeistMath.F(220)) continue;
                 var seat = pose->Position + pose->Rotation * config.EntryPoint(side);
-                var offset = (seat - transform->Position).SqrMagnitude;
-                if (offset > config.EntryRange * config.EntryRange || offset >= bestDistance) continue;
+                var seatDistance = (seat - transform->Position).SqrMagnitude;
+                if (seatDistance > config.EntryRange * config.EntryRange || seatDistance >= bestDistance) continue;
                 var eye = transform->Position + FPVector3.Up * HeistMath.F(350);
                 var toSeat = seat - eye;
                 // The seat must be visible from eye height. Only a hit on something other than
                 // this car blocks entry.
                 if (toSeat.Magnitude > HeistMath.F(10) &&
-                    Ground(frame, player, eye, toSeat.Normalized, toSeat.Magnitude, out var blocker,
+                    NearestHit(frame, player, eye, toSeat.Normalized, toSeat.Magnitude, out var blocker,
                         EntityRef.None) && blocker.Entity != entity) continue;
-                best = entity; bestDistance = offset; bestSide = side; bestEntrance = false;
+                best = entity; bestDistance = seatDistance; bestSide = side; bestEntrance = false;
             }
             if (!best.IsValid) return;
             var target = frame.Unsafe.GetPointer<HeistVehicle>(best);
@@ -513,11 +511,10 @@ namespace Quantum
         {
             if (c.WalkableInterior) return;
             if (car->HeldDoorMask == 0) return;
-            // During an entry, the door being entered stays held until progress reaches
-            // HeistMath.F(930).
+            // During an entry, the door being entered stays held until progress reaches 0.93.
             var retain = car->TransferPhase == Entering &&
                 TransferProgress(car->TransferElapsed, car->DoorSide, Entering, c) < HeistMath.F(930)
-                ? car->HeldDoorMask & (car->DoorSide == Entering ? 2 : 1) : 0;
+                ? car->HeldDoorMask & (car->DoorSide == 1 ? 2 : 1) : 0;
             var rotation = FPQuaternion.Inverse(pose.Rotation);
             var passengers = frame.Filter<HeistRaccoon, Transform3D>();
             while (passengers.NextUnsafe(out _, out var raccoon, out var transform))
@@ -543,8 +540,7 @@ namespace Quantum
                 (local.Z - c.BoardingOffset.Z) / c.BoardingScale.Z);
             if (local.Y < -1 || local.Y > HeistMath.F(1600)) return false;
             // The door sweep is tested in normalized boarding space: distance from a quarter-arc
-            // band of radius up to HeistMath.F(1400) around the hinge, thickened by
-            // HeistMath.F(650).
+            // band of radius up to 1.4 around the hinge, thickened by 0.65.
             var offset = new FPVector2(side * local.X - HeistMath.F(960), HeistMath.F(800) - local.Z);
             var clamped = new FPVector2(FPMath.Max(0, offset.X), FPMath.Max(0, offset.Y));
             var magnitude = clamped.Magnitude;
@@ -556,8 +552,7 @@ namespace Quantum
         {
             var box = c.EntranceBlocker;
             var shape = Shape3D.CreateBox(box.Extents, box.Center, FPQuaternion.Euler(box.Euler));
-            // Tag 1 equals EntranceTag and marks the entrance blocker shape.
-            shape.UserTag = 1;
+            shape.UserTag = EntranceTag;
             return shape;
         }
 
@@ -594,18 +589,18 @@ namespace Quantum
             var config = frame.FindAsset<HeistVehicleConfig>(frame.Get<HeistVehicle>(vehicle).Config);
             if (config.WalkableInterior)
             {
-                // Walkable interiors cannot be exited while the car is tilted past the
-                // HeistMath.F(700) up threshold.
+                // Walkable interiors cannot be exited while the car is tilted past the 0.7 up
+                // threshold.
                 if ((pose.Rotation * FPVector3.Up).Y < HeistMath.F(700)) return false;
             }
-            else if (!Ground(frame, vehicle, position + FPVector3.Up * HeistMath.F(350),
+            else if (!NearestHit(frame, vehicle, position + FPVector3.Up * HeistMath.F(350),
                 FPVector3.Down, HeistMath.F(500), out var ground, EntityRef.None) || ground.Normal.Y < HeistMath.F(700)) return false;
             var from = pose.Position + pose.Rotation * config.Seat;
             var to = position + FPVector3.Up * HeistMath.F(320);
             var direction = to - from;
             // The line from the seat to the exit point must hit nothing except the car itself and
             // the player.
-            if (Ground(frame, vehicle, from, direction.Normalized, direction.Magnitude, out _, player)) return false;
+            if (NearestHit(frame, vehicle, from, direction.Normalized, direction.Magnitude, out _, player)) return false;
             var overlaps = frame.Physics3D.OverlapShape(position + FPVector3.Up * HeistMath.F(360),
                 FPQuaternion.Identity, Shape3D.CreateCapsule(HeistMath.F(260), HeistMath.F(110)), -1, Solids);
             for (var i = 0; i < overlaps.Count; i++)
@@ -621,7 +616,7 @@ namespace Quantum
         /// Returns the nearest hit from a RaycastAll. This skips the given entities, which the
         /// plain single-hit raycast would not do.
         /// </summary>
-        private static bool Ground(Frame frame, EntityRef ignore, FPVector3 origin, FPVector3 direction,
+        private static bool NearestHit(Frame frame, EntityRef ignore, FPVector3 origin, FPVector3 direction,
             FP distance, out Hit3D closest, EntityRef ignoreAlso = default)
         {
             var hits = frame.Physics3D.RaycastAll(origin, direction, distance, -1, Solids);
