@@ -13,14 +13,14 @@ namespace Quantum
             {
                 var definition = world.Doors[door->Index];
                 var rotation = definition.Rotation * FPQuaternion.Euler(0, door->Angle, 0);
-                var hinge = definition.Position + rotation * definition.Center; var forward = rotation * FPVector3.Forward;
+                var center = definition.Position + rotation * definition.Center; var forward = rotation * FPVector3.Forward;
                 FP speedScale = 1;
                 // Hold counts down every frame and is clamped at zero, so it never goes negative.
                 door->Hold = FPMath.Max(FP._0, door->Hold - frame.DeltaTime);
                 var pushers = frame.Filter<HeistRaccoon, Transform3D>();
                 while (pushers.NextUnsafe(out _, out var pusher, out var pusherTransform))
                 {
-                    var localPush = FPQuaternion.Inverse(rotation) * (pusherTransform->Position + FPVector3.Up * (pusher->Height / 2) - hinge);
+                    var localPush = FPQuaternion.Inverse(rotation) * (pusherTransform->Position + FPVector3.Up * (pusher->Height / 2) - center);
                     // The push box is the door box widened sideways and in depth, and vertically
                     // by half the pusher height, so a character beside the door counts as near it.
                     var reach = definition.Extents + new FPVector3(HeistMath.F(265), pusher->Height / 2, definition.PushReach + HeistMath.F(230));
@@ -29,11 +29,11 @@ namespace Quantum
                     // standing character, so the door does not close on them.
                     if (FPMath.Abs(door->Angle) > 2) door->Hold = definition.HoldTime;
                     if (door->Locked || !pusher->Moving) continue;
-                    var side = FPVector3.Dot(pusherTransform->Position - hinge, forward) >= 0 ? FP._1 : -FP._1;
+                    var side = FPVector3.Dot(pusherTransform->Position - center, forward) >= 0 ? FP._1 : -FP._1;
                     // Only a character moving into the door from its own side pushes it; moving
                     // away or sideways is ignored.
                     if (FPVector3.Dot(pusher->Direction, forward) * side > -HeistMath.F(200)) continue;
-                    var swing = FPVector3.Dot(FPVector3.Cross(hinge - definition.Position, pusher->Direction), rotation * FPVector3.Up);
+                    var swing = FPVector3.Dot(FPVector3.Cross(center - definition.Position, pusher->Direction), rotation * FPVector3.Up);
                     // A push nearly in line with the hinge gives no clear swing direction and is
                     // ignored.
                     if (FPMath.Abs(swing) < HeistMath.F(50)) continue;

@@ -22,8 +22,7 @@ namespace Quantum
                 frame.Set(item, new Transform3D { Position = definition.Position, Rotation = definition.Rotation });
                 frame.Add(item, new View { Current = definition.View });
                 frame.Add(item, PhysicsCollider3D.Create(frame, Shape3D.CreateBox(definition.Extents), layer: definition.Layer));
-                // Mass is never below HeistMath.F(50), however light the definition says the item
-                // is.
+                // Mass is never below 0.05, however light the definition says the item is.
                 var body = PhysicsBody3D.CreateDynamic(FPMath.Max(HeistMath.F(50), definition.Weight), HeistMath.F(80), HeistMath.F(350));
                 // Items start kinematic, so they stay where they were placed until a push or a
                 // put-down makes them dynamic.
@@ -84,10 +83,9 @@ namespace Quantum
             var vehicles = frame.Filter<HeistVehicle, Transform3D>();
             while (vehicles.Next(out var entity, out _, out _))
             {
-                FPVector3 point;
                 // Vehicles are scored at the interaction point TryInteraction gives, not at their
                 // transform.
-                if (Eligible(frame, player, entity, feet, out point)) Consider(frame, player, entity, state.Focus, feet, input.AimOrigin, aim, point, ref best, ref score);
+                if (Eligible(frame, player, entity, feet, out var point)) Consider(frame, player, entity, state.Focus, feet, input.AimOrigin, aim, point, ref best, ref score);
             }
             return best;
         }
@@ -151,7 +149,7 @@ namespace Quantum
         {
             var direction = to - from;
             var length = direction.Magnitude;
-            // Segments shorter than HeistMath.F(10) count as visible without a raycast, which also
+            // Segments shorter than 0.01 count as visible without a raycast, which also
             // keeps the division by length below safe.
             if (length < HeistMath.F(10)) return true;
             var hits = frame.Physics3D.RaycastAll(from, direction / length, length, -1, QueryOptions.HitStatics | QueryOptions.HitKinematics | QueryOptions.HitDynamics | QueryOptions.ComputeDetailedInfo);
@@ -240,9 +238,9 @@ namespace Quantum
         /// Shrinks this tick's KCC move and turn by the fraction the mouth-carried box can sweep
         /// before it hits something.
         /// </summary>
-        public static unsafe void ConstrainMouthCarry(KCCContext context, HeistRaccoon* player)
+        public static unsafe void ConstrainMouthCarry(KCCContext context, HeistRaccoon* state)
         {
-            var d = CarriedDefinition(context.Frame, *player);
+            var d = CarriedDefinition(context.Frame, *state);
             if (d == null || d.CarryMode != HeistCarryMode.Mouth) return;
             ref var data = ref context.KCC->Data;
             var pose = context.Frame.Get<Transform3D>(context.Entity);
@@ -267,16 +265,16 @@ namespace Quantum
                 var hit = hits[i];
                 // Ignores the character, the item, and surfaces the move is leaving or sliding
                 // along.
-                if (hit.Entity == context.Entity || hit.Entity == player->CarriedItem || FPVector3.Dot(requested, hit.Normal) >= 0) continue;
+                if (hit.Entity == context.Entity || hit.Entity == state->CarriedItem || FPVector3.Dot(requested, hit.Normal) >= 0) continue;
                 // Fraction of the move that stays a small gap short of the hit; for example a hit
                 // 0.5 into a 1 unit sweep allows about 0.5.
                 free = FPMath.Min(free, FPMath.Max(FP._0, (hit.CastDistanceNormalized * (sweep + skin) - skin - HeistMath.F(3)) / distance));
             }
             if (free >= FP._1) return;
             data.TargetPosition = FPVector3.Lerp(pose.Position, data.TargetPosition, free);
-            var forward = HeistMath.Yaw(pose.Rotation * FPVector3.Forward);
+            var yaw = HeistMath.Yaw(pose.Rotation * FPVector3.Forward);
             // The turn is cut by the same fraction as the move.
-            data.LookYaw = forward + HeistMath.DeltaAngle(forward, data.LookYaw) * free;
+            data.LookYaw = yaw + HeistMath.DeltaAngle(yaw, data.LookYaw) * free;
         }
 
         private static bool TryCarryPosition(Frame frame, EntityRef player, EntityRef item, FPVector3 feet, HeistLootDefinition definition, out FPVector3 position)
@@ -286,17 +284,17 @@ namespace Quantum
             if (!frame.TryGet<KCC>(player, out var kcc) || !kcc.Data.IsGrounded) return false;
             // Searches on the horizontal line from the item through the character, moving away
             // from the item.
-            var offsetToLoot = (feet - frame.Get<Transform3D>(item).Position).XZ.XOY;
-            if (offsetToLoot.SqrMagnitude < HeistMath.F(1)) return false;
-            offsetToLoot = offsetToLoot.Normalized;
+            var awayFromLoot = (feet - frame.Get<Transform3D>(item).Position).XZ.XOY;
+            if (awayFromLoot.SqrMagnitude < HeistMath.F(1)) return false;
+            awayFromLoot = awayFromLoot.Normalized;
             var context = KCCContext.Get(frame, player);
             try
             {
-                // Up to five spots 100 units apart are tried; the search stops at the first step
+                // Up to five spots 0.1 m apart are tried; the search stops at the first step
                 // with no static ground or too high a step.
                 for (var ring = 1; ring <= 5; ring++)
                 {
-                    var candidate = feet + offsetToLoot * (ring * HeistMath.F(100));
+                    var candidate = feet + awayFromLoot * (ring * HeistMath.F(100));
                     var hits = frame.Physics3D.RaycastAll(candidate + FPVector3.Up * HeistMath.F(160), FPVector3.Down, HeistMath.F(320));
                     var ground = FP.MaxValue;
                     var groundY = feet.Y;
@@ -331,10 +329,10 @@ namespace Quantum
             var success = false;
             for (var ring = 0; ring < 3 && !success; ring++)
             {
-                var forwardPoint = rotation * FPVector3.Forward;
+                var forward = rotation * FPVector3.Forward;
                 // Each ring moves the probe farther ahead, starting above head height, then a ray
                 // is cast down to find ground.
-                var target = pose.Position + forwardPoint * (HeistMath.F(400) + definition.Extents.Z + ring * HeistMath.F(180)) + FPVector3.Up * HeistMath.F(800);
+                var target = pose.Position + forward * (HeistMath.F(400) + definition.Extents.Z + ring * HeistMath.F(180)) + FPVector3.Up * HeistMath.F(800);
                 if (!Visible(frame, player, item, pose.Position + FPVector3.Up * HeistMath.F(400), target)) continue;
                 var hits = frame.Physics3D.RaycastAll(target, FPVector3.Down, HeistMath.F(1800));
                 var ground = FP.MaxValue;

@@ -54,16 +54,16 @@ namespace Quantum {
 
                     // When the direct arc fails, take-off points are retried at fixed offsets behind the origin.
                     for (int offsetMm = 100; offsetMm <= 300; offsetMm += 100) {
-                        FPVector3 advanced = origin - candidate * HeistMath.F(offsetMm);
-                        if (!HeistQueries.Cast(context, advanced + FPVector3.Up * HeistMath.F(250), FP._0, FPVector3.Down,
-                            HeistMath.F(450), out var advancedHit, out _) || FPMath.Abs(advancedHit.Point.Y - origin.Y) > HeistMath.F(100) ||
-                            advancedHit.Normal.Y < HeistMath.F(788) || !Supported(context, advancedHit, candidate)) continue;
+                        FPVector3 takeOff = origin - candidate * HeistMath.F(offsetMm);
+                        if (!HeistQueries.Cast(context, takeOff + FPVector3.Up * HeistMath.F(250), FP._0, FPVector3.Down,
+                            HeistMath.F(450), out var takeOffHit, out _) || FPMath.Abs(takeOffHit.Point.Y - origin.Y) > HeistMath.F(100) ||
+                            takeOffHit.Normal.Y < HeistMath.F(788) || !Supported(context, takeOffHit, candidate)) continue;
                         // The take-off point is rebased onto the ground found there, 0.02 above
                         // it, and must be within 0.1 of origin height.
-                        advanced.Y = advancedHit.Point.Y + HeistMath.F(20);
-                        if (HeistQueries.Occupy(context, advanced, context.KCC->Data.Height) &&
-                            HeistQueries.ClearSegment(context, origin, advanced) &&
-                            BuildArc(context, motor, advanced, directEnd, gravity, ref arcBudget)) return true;
+                        takeOff.Y = takeOffHit.Point.Y + HeistMath.F(20);
+                        if (HeistQueries.Occupy(context, takeOff, context.KCC->Data.Height) &&
+                            HeistQueries.ClearSegment(context, origin, takeOff) &&
+                            BuildArc(context, motor, takeOff, directEnd, gravity, ref arcBudget)) return true;
                         if (arcBudget == 0) return false;
                     }
                 }

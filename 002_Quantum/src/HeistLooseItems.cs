@@ -36,7 +36,7 @@ namespace Quantum
                 for (var contact = 0; contact < volume.Count && pushes < 8; contact++)
                 {
                     var entity = volume[contact].Entity;
-                    if (!frame.TryGet<HeistLoot>(entity, out var mouthLoot) || mouthLoot.Carrier.IsValid || !frame.Unsafe.TryGetPointer<PhysicsBody3D>(entity, out var start)) continue;
+                    if (!frame.TryGet<HeistLoot>(entity, out var loot) || loot.Carrier.IsValid || !frame.Unsafe.TryGetPointer<PhysicsBody3D>(entity, out var body)) continue;
                     var itemPose = frame.Get<Transform3D>(entity);
                     // Only items ahead of the movement direction are pushed.
                     if (FPVector3.Dot(itemPose.Position - pose->Position, movement) < 0) continue;
@@ -44,8 +44,8 @@ namespace Quantum
                     // Impulse only makes up the shortfall between the target speed and the item's
                     // current forward speed, clamped to 0 to 2, so pushing never speeds an item
                     // past it.
-                    var target = FPMath.Clamp(speed - FPVector3.Dot(start->Velocity, movement), 0, 2);
-                    var definition = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld).Loot[mouthLoot.Index];
+                    var target = FPMath.Clamp(speed - FPVector3.Dot(body->Velocity, movement), 0, 2);
+                    var definition = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld).Loot[loot.Index];
                     var mass = definition.Weight;
                     var point = volume[contact].Point;
                     // A contact point behind the character along the move direction is skipped
@@ -56,11 +56,11 @@ namespace Quantum
                     // The contact is clamped onto the item's box so the impulse acts on its
                     // surface and makes it tip and turn.
                     point = itemPose.Position + itemPose.Rotation * new FPVector3(FPMath.Clamp(local.X, -extents.X, extents.X), FPMath.Clamp(local.Y, -extents.Y, extents.Y), FPMath.Clamp(local.Z, -extents.Z, extents.Z));
-                    start->IsKinematic = false;
-                    start->WakeUp();
+                    body->IsKinematic = false;
+                    body->WakeUp();
                     // Clamped mass and the delta time keep the push about even across item weights
                     // and tick rates.
-                    start->AddLinearImpulseAtPosition(movement * target * FPMath.Clamp(mass, HeistMath.F(50), 2) * frame.DeltaTime * 24, point, itemPose);
+                    body->AddLinearImpulseAtPosition(movement * target * FPMath.Clamp(mass, HeistMath.F(50), 2) * frame.DeltaTime * 24, point, itemPose);
                     pushes++;
                 }
             }

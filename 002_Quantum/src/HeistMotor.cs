@@ -173,8 +173,8 @@ namespace Quantum
         static bool JumpClear(KCCContext context, HeistRaccoon* motor)
         {
             // The cast starts at the centre of the top hemisphere of the capsule.
-            var footTop = context.KCC->Data.Height - context.KCC->Data.Radius;
-            var origin = context.KCC->Data.BasePosition + FPVector3.Up * footTop;
+            var topCenter = context.KCC->Data.Height - context.KCC->Data.Radius;
+            var origin = context.KCC->Data.BasePosition + FPVector3.Up * topCenter;
             return motor->Crouch <= HeistMath.F(150) &&
                    !HeistQueries.Cast(context, origin, context.KCC->Data.Radius * HeistMath.F(900), FPVector3.Up, HeistMath.F(150), out _, out _);
         }
