@@ -108,7 +108,7 @@ namespace RaccoonHeist
             float since=(frame.Number*frame.DeltaTime-state.LastJump).AsFloat;
             float gaitPhase=state.GaitPhase.AsFloat;
             // A zero motion duration yields a phase of 0 instead of dividing by zero.
-            float gaitRate=0,motionTime=state.MotionDuration>0?(state.MotionTime/state.MotionDuration).AsFloat:0,assistedTravel=0;
+            float gaitRate=0,motionPhase=state.MotionDuration>0?(state.MotionTime/state.MotionDuration).AsFloat:0,remainingTravel=0;
             if(frame.RuntimeConfig.AnimationDrivenMovement)
             {
                 var previousFrame=PredictedPreviousFrame;
@@ -118,9 +118,9 @@ namespace RaccoonHeist
                     // DeltaAngle wraps the phase step across the cycle boundary, so going from
                     // 0.95 to 0.05 reads as +0.1 rather than -0.9.
                     float gaitDelta=Mathf.DeltaAngle(previousState.GaitPhase.AsFloat*360,gaitPhase*360)/360;
-                    // Interpolation is skipped when a jump has just restarted, or when the phase
-                    // went backwards or moved a quarter cycle or more. Those steps are treated as
-                    // jumps, and the raw predicted phase with a zero rate is used instead.
+                    // Interpolation is skipped when a start clip has just begun or restarted, or when
+                    // the phase went backwards or moved a quarter cycle or more. Those steps are
+                    // treated as jumps, and the raw predicted phase with a zero rate is used instead.
                     if(!freshMotion&&gaitDelta>=0&&gaitDelta<.25f)
                     {
                         gaitRate=gaitDelta/frame.DeltaTime.AsFloat;
@@ -131,7 +131,7 @@ namespace RaccoonHeist
                     // old clip's end.
                     if(previousState.Motion==state.Motion&&previousState.MotionVariant==state.MotionVariant
                        &&previousState.MotionTime<=state.MotionTime&&previousState.MotionDuration>0)
-                        motionTime=Mathf.Lerp((previousState.MotionTime/previousState.MotionDuration).AsFloat,motionTime,Game.InterpolationFactor);
+                        motionPhase=Mathf.Lerp((previousState.MotionTime/previousState.MotionDuration).AsFloat,motionPhase,Game.InterpolationFactor);
                 }
                 if(state.Motion==(byte)HeistMotion.Stop)
                 {
@@ -139,14 +139,14 @@ namespace RaccoonHeist
                     var clip=locomotion.Clips[state.MotionVariant];
                     // This is the remaining root travel of the clip, from the current normalized
                     // time to its end, scaled by the actual speed over the clip's reference speed.
-                    assistedTravel=((clip.Sample(FP._1)-clip.Sample(state.MotionTime/state.MotionDuration))*state.MotionSpeed/clip.ReferenceSpeed).AsFloat;
+                    remainingTravel=((clip.Sample(FP._1)-clip.Sample(state.MotionTime/state.MotionDuration))*state.MotionSpeed/clip.ReferenceSpeed).AsFloat;
                 }
             }
             Motor.ApplyExternalState(new RaccoonMotionState
             {
                 hybridLocomotion=frame.RuntimeConfig.AnimationDrivenMovement,
-                motion=state.Motion,motionVariant=state.MotionVariant,motionPhase=motionTime,
-                motionDuration=state.MotionDuration.AsFloat,motionRemainingTravel=assistedTravel,
+                motion=state.Motion,motionVariant=state.MotionVariant,motionPhase=motionPhase,
+                motionDuration=state.MotionDuration.AsFloat,motionRemainingTravel=remainingTravel,
                 gaitPhase=gaitPhase,gaitRate=gaitRate,
                 velocity=(state.Assisting?data.RealVelocity:state.Velocity).ToUnityVector3(),verticalSpeed=state.VerticalSpeed.AsFloat,
                 direction=state.Direction.ToUnityVector3(),

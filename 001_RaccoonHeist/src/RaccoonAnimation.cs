@@ -110,7 +110,7 @@ namespace RaccoonHeist
             }
 
             // In classic mode, turning in place means grounded, with input, below 0.3 speed and
-            // turning faster than 15°/s. Hybrid mode replaces this with motion 3.
+            // turning faster than 15°/s. Hybrid mode replaces this with the pivot motion.
             bool turning = motor.IsGrounded && motor.HasMoveInput &&
                            motor.Speed < 0.3f && Mathf.Abs(motor.TurnRate) > 15f;
             // Once the hybrid graph is in or heading into a jump state, grounded locomotion must
@@ -123,7 +123,7 @@ namespace RaccoonHeist
                                  !motor.PreparingJump && !motor.JumpAnticipatedThisFrame && !jumpLocked;
             if (hybridManaged)
             {
-                turning = motor.Motion == 3;
+                turning = motor.Motion == RaccoonMotor.MotionMode.Pivot;
                 UpdateHybridLocomotion();
             }
             else
@@ -242,11 +242,11 @@ namespace RaccoonHeist
 
             // Slowing down uses 45% of the damping time, so speed drops faster than it rises and
             // stops do not slide.
-            float blend = motor.Speed < animator.GetFloat(Speed) ? speedDamping * 0.45f : speedDamping;
+            float damping = motor.Speed < animator.GetFloat(Speed) ? speedDamping * 0.45f : speedDamping;
             float strideScale = traversal != null && traversal.isActiveAndEnabled && motor.IsGrounded
                 ? traversal.StrideScale
                 : 1f;
-            animator.SetFloat(Speed, motor.Speed, blend, dt);
+            animator.SetFloat(Speed, motor.Speed, damping, dt);
             // Stride rate is speed relative to 1.4, clamped to 0.04–1, then divided by the
             // traversal stride scale, which is floored at 0.5 so the rate at most doubles.
             animator.SetFloat(StrideRate, Mathf.Clamp(motor.Speed / 1.4f, 0.04f, 1f) /
@@ -268,7 +268,7 @@ namespace RaccoonHeist
             {
                 float forwardSample =
                     Mathf.DeltaAngle(previousGaitSample * 360f, gait * 360f) / 360f;
-                bool startedWalking = motion == 1 && previousMotion != motion;
+                bool startedWalking = motion == RaccoonMotor.MotionMode.Start && previousMotion != motion;
                 // Re-anchors the rendered cycle when the simulated phase jumps: a new walk, a
                 // backward step, or a forward step larger than twice the expected per-frame
                 // advance (at least 0.2). The offset keeps the clip continuous instead of snapping
@@ -282,32 +282,32 @@ namespace RaccoonHeist
 
             previousGaitSample = gait;
             previousMotion = motion;
-            bool turning = motion == 3;
-            bool walking = motion == 2;
+            bool turning = motion == RaccoonMotor.MotionMode.Pivot;
+            bool stopClip = motion == RaccoonMotor.MotionMode.Stop;
             bool activeStop =
                 stopTransition != null && stopTransition.isActiveAndEnabled && stopTransition.IsStopping;
             // A new pivot or movement input always wins over timing for an older stop pose.
-            if (activeStop && (turning || (!walking && motor.HasMoveInput && motor.Speed > 0.055f)))
+            if (activeStop && (turning || (!stopClip && motor.HasMoveInput && motor.Speed > 0.055f)))
             {
                 stopTransition.Release();
                 activeStop = false;
             }
 
-            bool motionFinished = walking && motor.MotionPhase >= 0.5f &&
+            bool motionFinished = stopClip && motor.MotionPhase >= 0.5f &&
                                   motor.MotionRemainingTravel <= 0.1f;
-            bool decelerating = motor.Speed < 0.025f && motion != 1;
-            // An authored stop starts only from Locomotion, and only once a walk has passed half
-            // its motion with at most 0.1 travel left, or speed has fallen below 0.025 outside
-            // motion 1.
+            bool decelerating = motor.Speed < 0.025f && motion != RaccoonMotor.MotionMode.Start;
+            // An authored stop starts only from Locomotion, and only once a stop clip has passed
+            // half its motion with at most 0.1 travel left, or speed has fallen below 0.025
+            // outside a start clip.
             if (!activeStop && !turning && (motionFinished || decelerating) && hybridState == LocomotionState)
             {
                 if (stopTransition != null &&
                     stopTransition.isActiveAndEnabled && stopTransition.HasHistory)
                 {
-                    // A walk finishes over its remaining motion time; for example, a duration of
+                    // A stop clip finishes over its remaining motion time; for example, a duration of
                     // 0.4 at phase 0.6 gives 0.16. Other cases use 0.14. The result is always
                     // clamped to 0.1–0.22 seconds.
-                    float finishTime = walking ? motor.MotionDuration * (1f - motor.MotionPhase) : 0.14f;
+                    float finishTime = stopClip ? motor.MotionDuration * (1f - motor.MotionPhase) : 0.14f;
                     stopTransition.BeginAuthoredStop(Mathf.Clamp(finishTime, 0.1f, 0.22f), motor.MotionRemainingTravel);
                     activeStop = true;
                 }

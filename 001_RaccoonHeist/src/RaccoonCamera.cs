@@ -224,8 +224,8 @@ namespace RaccoonHeist
         {
             get
             {
-                // During a transition, the rotating sticks should use the incoming view's
-                // direction instead of the previous camera's partially settled blend orientation.
+                // During a transition, movement follows the camera's actual blended orientation;
+                // the configured heading applies only once the view has settled.
                 if (initialized && appliedView == view && brain != null && !brain.IsBlending && returnDuration <= 0f)
                 {
                     // The heading each view is configured with, used once the view is settled and
@@ -484,7 +484,7 @@ namespace RaccoonHeist
             Vector2 look = input.Look;
             if (look.sqrMagnitude > .001f)
             {
-                // BaseUI treats the mouse as a pointer, so GetDelta is already frame distance.
+                // The Input System reports the mouse as a pointer, so its delta is already a frame distance.
                 // Ordinary right-stick input is an angular rate and must be integrated over time.
                 float lookScale = input.LookIsPointer ? mouseSensitivity :
                                   stickDegreesPerSecond * Time.deltaTime;
@@ -526,12 +526,12 @@ namespace RaccoonHeist
                     interiorMode || interiorHold > 0f ? 1f : 0f, Time.deltaTime * 4f);
                 // Zero at or below 1.8 speed, one at sprint speed; it widens the FOV and pushes
                 // the camera back by up to 0.18.
-                float speed = Mathf.InverseLerp(1.8f, motor.SprintSpeed, motor.Speed);
+                float sprintBlend = Mathf.InverseLerp(1.8f, motor.SprintSpeed, motor.Speed);
                 thirdPersonCamera.Lens.FieldOfView = Mathf.Lerp(thirdPersonCamera.Lens.FieldOfView,
-                    fieldOfView + sprintFov * speed + interiorBlend * 6f,
+                    fieldOfView + sprintFov * sprintBlend + interiorBlend * 6f,
                     1f - Mathf.Exp(-4f * Time.deltaTime));
                 if (thirdPersonBody != null)
-                    thirdPersonBody.CameraDistance = Mathf.Lerp(distance + speed * .18f, 1.4f, interiorBlend);
+                    thirdPersonBody.CameraDistance = Mathf.Lerp(distance + sprintBlend * .18f, 1.4f, interiorBlend);
             }
 
             // Cinemachine decides the actual orientation and (for top-down) orthographic size.

@@ -18,8 +18,8 @@ namespace RaccoonHeist
             [Range(0.05f, 0.4f)] public float landingRecovery;
             public JumpProfile(float height, float preparation, float forwardBoost, float landingRecovery) { this.height = height; this.preparation = preparation; this.forwardBoost = forwardBoost; this.landingRecovery = landingRecovery; }
         }
-        /// <summary>The simulation's motion ids (HeistLocomotion). Glide is the pivot, whose authored clip steps the paws.</summary>
-        public static class MotionMode { public const int Cruise = Quantum.HeistLocomotion.Cruise, Start = Quantum.HeistLocomotion.Start, Stop = Quantum.HeistLocomotion.Stop, Glide = Quantum.HeistLocomotion.Pivot; }
+        /// <summary>The simulation's motion ids (HeistLocomotion); the pivot's authored clip steps the paws.</summary>
+        public static class MotionMode { public const int Cruise = Quantum.HeistLocomotion.Cruise, Start = Quantum.HeistLocomotion.Start, Stop = Quantum.HeistLocomotion.Stop, Pivot = Quantum.HeistLocomotion.Pivot; }
 
         [Header("Locomotion (metres per second)")]
         [SerializeField, Min(0.1f)] private float walkSpeed = 1.4f, sprintSpeed = 4.2f, sneakSpeed = 0.45f, acceleration = 16f, braking = 22f, airAcceleration = 2.5f;
@@ -240,7 +240,7 @@ namespace RaccoonHeist
             if (IsGrounded) move.y = -Vector3.Dot(move, GroundNormal) / Mathf.Max(0.1f, GroundNormal.y);
             // On an unwalkable support, the part of the move pointing against the slope's
             // horizontal normal is removed, so the slope cannot be climbed by pushing into it.
-            if (hadSupport && !IsWalkable(support.normal)) { var downhill = Vector3.ProjectOnPlane(support.normal, Vector3.up).normalized * -1f; move -= downhill * Mathf.Max(0f, Vector3.Dot(move, downhill)); }
+            if (hadSupport && !IsWalkable(support.normal)) { var intoSlope = Vector3.ProjectOnPlane(support.normal, Vector3.up).normalized * -1f; move -= intoSlope * Mathf.Max(0f, Vector3.Dot(move, intoSlope)); }
             move += Vector3.up * verticalMove;
             // Any gap beyond the 8 cm skin is closed as a downward speed, limited to groundSnap
             // per frame.
@@ -248,12 +248,12 @@ namespace RaccoonHeist
             var flags = MoveSwept(move * dt);
             if ((flags & CollisionFlags.Above) != 0 && verticalVelocity > 0f) verticalVelocity = 0f;
             var probeDistance = groundedBefore && !JumpedThisFrame ? groundSnap : 0.08f;
-            var sameStep = ProbeGround(probeDistance, out var landing);
+            var foundGround = ProbeGround(probeDistance, out var landing);
             // When the body was grounded and is now a short drop above walkable ground, it is
             // pushed down to stay attached, for example when walking down steps.
-            bool retained = groundedBefore && !JumpedThisFrame && verticalVelocity <= 0f && sameStep && IsWalkable(landing.normal) && landing.distance > 0.09f;
-            if (retained) { flags |= MoveSwept(Vector3.down * Mathf.Min(groundSnap, landing.distance - 0.08f)); sameStep = ProbeGround(0.08f, out landing); }
-            bool landed = !JumpedThisFrame && verticalVelocity <= 0f && sameStep && IsWalkable(landing.normal) && ((flags & CollisionFlags.Below) != 0 || landing.distance <= 0.09f);
+            bool retained = groundedBefore && !JumpedThisFrame && verticalVelocity <= 0f && foundGround && IsWalkable(landing.normal) && landing.distance > 0.09f;
+            if (retained) { flags |= MoveSwept(Vector3.down * Mathf.Min(groundSnap, landing.distance - 0.08f)); foundGround = ProbeGround(0.08f, out landing); }
+            bool landed = !JumpedThisFrame && verticalVelocity <= 0f && foundGround && IsWalkable(landing.normal) && ((flags & CollisionFlags.Below) != 0 || landing.distance <= 0.09f);
             // Landing recovery grows with impact speed: 5 m/s gives 0.1 s and 11 m/s gives 0.25 s,
             // but never less than the jump profile's value. At 8 m/s it is 0.175 s.
             if (landed) { IsGrounded = true; GroundNormal = landing.normal; lastGrounded = Time.time; verticalVelocity = -2f; if (!groundedBefore) { LandedThisFrame = true; LandingSpeed = Mathf.Max(0f, -fallSpeedBefore); landingRecovery = Mathf.Max(activeJump.landingRecovery, Mathf.Lerp(.1f, .25f, Mathf.InverseLerp(5f, 11f, LandingSpeed))); } SetPlatform(landing.collider); }
@@ -300,10 +300,10 @@ namespace RaccoonHeist
                 var turningBraking = IsPivoting ? Mathf.Lerp(walkTurnBraking * 2f, pivotBraking, gait) : HasMoveInput && angle > 35f ? Mathf.Lerp(walkTurnBraking, braking, gait) : braking;
                 // Speeding up uses 40% of the acceleration from rest and the full rate at sprint
                 // speed. Slowing down uses the turn-dependent braking.
-                var rate2 = speed < planarSpeed ? turningBraking : acceleration * Mathf.Lerp(.4f, 1f, Mathf.Clamp01(speed / sprintSpeed));
+                var speedChangeRate = speed < planarSpeed ? turningBraking : acceleration * Mathf.Lerp(.4f, 1f, Mathf.Clamp01(speed / sprintSpeed));
                 // BrakingAmount reads 1 when this frame's slowdown equals normal braking, and it
                 // clamps higher rates to 1.
-                var next = Mathf.MoveTowards(planarSpeed, speed, rate2 * dt); BrakingAmount = Mathf.Clamp01((planarSpeed - next) / Mathf.Max(.01f, dt * braking));
+                var next = Mathf.MoveTowards(planarSpeed, speed, speedChangeRate * dt); BrakingAmount = Mathf.Clamp01((planarSpeed - next) / Mathf.Max(.01f, dt * braking));
                 desiredVelocity = transform.forward * next;
             }
             else
@@ -351,8 +351,8 @@ namespace RaccoonHeist
             // the jump (dot below -0.4).
             if (!assistedPlan.HasSurface || (assistedPlan.Landing - assistedPlan.initialLanding).sqrMagnitude > .25f || assistedTime > .12f && inputMagnitude > .2f && Vector3.Dot(inputDirection, assistedPlan.Direction) < -.4f)
             { CancelAssistedJump(); return false; }
-            var target = Mathf.Min(assistedTime + dt, assistedPlan.duration);
-            var travel = assistedPlan.Position(target);
+            var targetTime = Mathf.Min(assistedTime + dt, assistedPlan.duration);
+            var planned = assistedPlan.Position(targetTime);
             var currentHeading = transform.eulerAngles.y;
             var launchHeading = Mathf.Atan2(assistedPlan.Direction.x, assistedPlan.Direction.z) * Mathf.Rad2Deg;
             TurnIntent = Mathf.DeltaAngle(currentHeading, launchHeading);
@@ -362,16 +362,16 @@ namespace RaccoonHeist
             capsule.stepOffset = 0f;
             // The arc is followed in sub-steps of at most 20 ms, so a 50 ms frame makes 3 moves
             // and does not cut corners through geometry.
-            var samples = Mathf.Max(1, Mathf.CeilToInt((target - assistedTime) / 0.02f));
+            var samples = Mathf.Max(1, Mathf.CeilToInt((targetTime - assistedTime) / 0.02f));
             var flags = CollisionFlags.None;
             for (int sample = 1; sample <= samples; sample++)
             {
-                var time = Mathf.Lerp(assistedTime, target, sample / (float)samples);
+                var time = Mathf.Lerp(assistedTime, targetTime, sample / (float)samples);
                 flags |= capsule.Move(assistedPlan.Position(time) - transform.position);
                 if ((flags & CollisionFlags.Above) != 0) break;
             }
-            Velocity = (transform.position - before) / dt; desiredVelocity = PlanarVelocity; verticalVelocity = assistedPlan.VerticalSpeed(target);
-            assistedTime = target;
+            Velocity = (transform.position - before) / dt; desiredVelocity = PlanarVelocity; verticalVelocity = assistedPlan.VerticalSpeed(targetTime);
+            assistedTime = targetTime;
             // LandingApproach ramps from 0 to 1 over the last 0.22 s of the planned descent.
             IsGrounded = false; LandingApproach = verticalVelocity < 0f ? 1f - Mathf.Clamp01((assistedPlan.duration-assistedTime)/.22f) : 0f;
             // Landing only counts on the collider the plan aimed for, so brushing other geometry
@@ -382,10 +382,10 @@ namespace RaccoonHeist
                 desiredVelocity = Vector3.zero; lastGrounded = Time.time; landingRecovery = Mathf.Max(.1f, activeJump.landingRecovery); SetPlatform(landing.collider);
                 return true;
             }
-            var moved = transform.position - travel;
+            var deviation = transform.position - planned;
             // A miss of more than 2.5 cm from the planned point (0.000625 = 0.025²) counts as
             // blocked. Staying blocked beyond 60 ms cancels the jump.
-            var blocked = moved.sqrMagnitude > .000625f;
+            var blocked = deviation.sqrMagnitude > .000625f;
             assistedBlockedTime = blocked ? assistedBlockedTime + dt : 0f;
             if ((flags & CollisionFlags.Above) != 0 || assistedBlockedTime > .06f || assistedTime >= assistedPlan.duration)
             {
@@ -460,8 +460,7 @@ namespace RaccoonHeist
             {
                 var intrinsic = surfaceMotion != null && surfaceMotion.isActiveAndEnabled ? surfaceMotion.GetVelocity(GroundNormal) * dt : Vector3.zero;
                 var start = transform.position;
-                var translation = delta + intrinsic;
-                MoveSwept(translation);
+                MoveSwept(delta + intrinsic);
                 delta = transform.position - start;
                 // Platform velocity is what the body actually moved after collisions, and it feeds
                 // the jump launch.

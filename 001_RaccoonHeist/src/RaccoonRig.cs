@@ -175,7 +175,7 @@ namespace RaccoonHeist {
             // Pivot steps are only used for near-stationary fast turns: below 0.5 m/s and above
             // 25°/s.
             bool pivot = pivotSteps && motor.IsGrounded && motor.Speed < .5f && Mathf.Abs(motor.TurnRate) > 25f &&
-                (!motor.HybridLocomotion || motor.Motion != RaccoonMotor.MotionMode.Glide);
+                (!motor.HybridLocomotion || motor.Motion != RaccoonMotor.MotionMode.Pivot);
             // One full step cycle per 110° of turning, independent of frame rate.
             if (pivot) pivotPhase = Mathf.Repeat(pivotPhase + Mathf.Abs(motor.TurnRate) * dt / 110f, 1f);
             if (adaptiveAnimation) for (int i = 0; i < legs.Length; i++) AdaptPaw(legs[i], i, pivot, dt);
@@ -233,7 +233,7 @@ namespace RaccoonHeist {
             }
             // The normal's y is clamped to 0.55, matching the probe's slope cutoff, so the
             // divisions below stay bounded on steep faces.
-            float planarNormal = Mathf.Max(.55f, hit.normal.y);
+            float normalY = Mathf.Max(.55f, hit.normal.y);
             float soleSupport = SoleSupportHeight(leg, hit.normal, desiredHeight);
             if (terrainAdaptation) {
             float surfacePawHeight = hit.point.y + soleSupport;
@@ -258,12 +258,12 @@ namespace RaccoonHeist {
                 // Moving surfaces carry the plant point with them. The plant is stored in
                 // surface-local space and advanced by the surface velocity.
                 if (leg.surfaceMotion != null) leg.localPlant += leg.surface.InverseTransformVector(leg.surfaceMotion.GetVelocity(motor.GroundNormal) * dt);
-                var local = leg.surface.TransformPoint(leg.localPlant);
-                float maxFlatDrift = Vector3.ProjectOnPlane(local - target, Vector3.up).magnitude;
+                var plantPoint = leg.surface.TransformPoint(leg.localPlant);
+                float flatDrift = Vector3.ProjectOnPlane(plantPoint - target, Vector3.up).magnitude;
                 float releaseDistance = motor.HybridLocomotion ? plantDistance * 1.3f : plantDistance;
                 // A plant releases on too much horizontal drift, more than 32° of body yaw since
                 // planting, a change of surface, or more than 0.08 m vertical mismatch.
-                if (maxFlatDrift > releaseDistance || Mathf.Abs(Mathf.DeltaAngle(leg.plantedYaw, transform.eulerAngles.y)) > 32f || leg.surface != hit.collider.transform || Mathf.Abs(local.y - hit.point.y - soleSupport) > .08f) {
+                if (flatDrift > releaseDistance || Mathf.Abs(Mathf.DeltaAngle(leg.plantedYaw, transform.eulerAngles.y)) > 32f || leg.surface != hit.collider.transform || Mathf.Abs(plantPoint.y - hit.point.y - soleSupport) > .08f) {
                     leg.planted = false;
                     // In hybrid locomotion a released paw must pass through swing (stance below
                     // 0.6) before it may plant again.
@@ -271,10 +271,10 @@ namespace RaccoonHeist {
                 } else if (motor.HybridLocomotion) {
                     // Hybrid mode fades the pinning out smoothly as drift approaches the release
                     // distance, instead of snapping.
-                    float allow = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(plantDistance * .65f, releaseDistance, maxFlatDrift));
-                    float target01 = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.6f, .9f, stance));
-                    target = Vector3.Lerp(target, local, allow * target01);
-                } else target = local;
+                    float allow = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(plantDistance * .65f, releaseDistance, flatDrift));
+                    float stanceWeight = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(.6f, .9f, stance));
+                    target = Vector3.Lerp(target, plantPoint, allow * stanceWeight);
+                } else target = plantPoint;
             }
             if (!leg.planted && stance > .8f && (!motor.HybridLocomotion || !leg.releasedUntilSwing)) {
                 leg.surface = hit.collider.transform; leg.surfaceMotion = motion;
@@ -292,7 +292,7 @@ namespace RaccoonHeist {
                 // normal. In stance the paw sits on it, and in swing it is only kept from going
                 // below it.
                 float plantedHeight = hit.point.y + soleSupport - (hit.normal.x * (desired.x - hit.point.x) +
-                    hit.normal.z * (desired.z - hit.point.z)) / planarNormal;
+                    hit.normal.z * (desired.z - hit.point.z)) / normalY;
                 desired.y = Mathf.Lerp(Mathf.Max(desired.y, plantedHeight), plantedHeight, stance);
             }
             Quaternion upperStart = leg.upper.localRotation, midStart = leg.middle.localRotation, lowerStart = leg.lower.localRotation;
@@ -328,7 +328,7 @@ namespace RaccoonHeist {
             // The ray starts 0.32 m above and reaches 0.38 m below the query point.
             // RaycastNonAlloc returns hits unordered, so the nearest is picked by hand.
             int count = Physics.RaycastNonAlloc(position + Vector3.up * .32f, Vector3.down, hits, .7f,
-                (int)motor.GroundLayers, QueryTriggerInteraction.Ignore);
+                motor.GroundLayers, QueryTriggerInteraction.Ignore);
             nearest = default;
             float best = float.MaxValue;
             for (int i = 0; i < count; i++) {

@@ -248,7 +248,7 @@ namespace RaccoonHeist
                 next = 0f;
             }
 
-            // The push is a kinematic body: it does not know walls exist, so the leaf is walked toward the
+            // The leaf is a kinematic body: it does not know walls exist, so the leaf is walked toward the
             // target and every intermediate pose is tested. A blocked sweep holds the leaf where it hit.
             int stages = Mathf.Max(1, Mathf.CeilToInt(Mathf.Abs(next - angle) / CollisionStage));
             float walked = angle;
@@ -286,8 +286,8 @@ namespace RaccoonHeist
             angle = walked;
             body.MoveRotation(WorldRotation(angle));
 
-            // This uses the same 0.5 degree release threshold as the external path.
-            if (latched && Mathf.Abs(angle) > 0.5f)
+            // This uses the same release threshold as the external path.
+            if (latched && Mathf.Abs(angle) > LeafReleaseAngle)
             {
                 latched = false;
                 PlaySound(unlatchSound);
@@ -357,7 +357,7 @@ namespace RaccoonHeist
                 }
 
                 Vector3 motion;
-                float sprintness = 1f;
+                float strength = 1f;
                 bool sneaking = false;
                 if (motor != null)
                 {
@@ -369,7 +369,7 @@ namespace RaccoonHeist
                     sneaking = motor.IsSneaking;
                     // Sneaking pushes at 0.6. Otherwise the push scales from 1 to 1.55 with the
                     // speed-to-sprint ratio; for example, half sprint speed gives 1.275.
-                    sprintness = sneaking ? 0.6f : Mathf.Lerp(1f, 1.55f, motor.Speed / motor.SprintSpeed);
+                    strength = sneaking ? 0.6f : Mathf.Lerp(1f, 1.55f, motor.Speed / motor.SprintSpeed);
                 }
                 else
                 {
@@ -401,7 +401,7 @@ namespace RaccoonHeist
                 {
                     continue;
                 }
-                RequestSwing(Mathf.Sign(swing), sprintness, sneaking);
+                RequestSwing(Mathf.Sign(swing), strength, sneaking);
             }
         }
 
@@ -495,8 +495,8 @@ namespace RaccoonHeist
                 if (!Physics.ComputePenetration(
                         leafCollider, body.position, leafRotation, neighbour,
                         neighbour.transform.position, neighbour.transform.rotation,
-                        out Vector3 direction, out float intoMotion)
-                    || intoMotion <= DepthTolerance)
+                        out Vector3 direction, out float newDepth)
+                    || newDepth <= DepthTolerance)
                 {
                     continue;
                 }
@@ -506,11 +506,11 @@ namespace RaccoonHeist
                 if (!Physics.ComputePenetration(
                         leafCollider, body.position, WorldRotation(from), neighbour,
                         neighbour.transform.position, neighbour.transform.rotation,
-                        out direction, out float alreadyShoving))
+                        out direction, out float previousDepth))
                 {
-                    alreadyShoving = 0f;
+                    previousDepth = 0f;
                 }
-                if (intoMotion > DepthTolerance && intoMotion > alreadyShoving + ResolutionTolerance)
+                if (newDepth > DepthTolerance && newDepth > previousDepth + ResolutionTolerance)
                 {
                     return true;
                 }

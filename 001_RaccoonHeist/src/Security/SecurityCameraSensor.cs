@@ -58,13 +58,13 @@ namespace RaccoonHeist.Security
         private readonly Collider[] lensOverlaps = new Collider[16];
         private int appliedCameraType = -1;
 
-        /// <summary>Renderer forensics may advance the sweep explicitly instead of reading editor time.</summary>
+        /// <summary>Outside play mode, the sweep time to show; when negative the sweep shows its centre.</summary>
         [NonSerialized] public float EditorPreviewTime = -1f;
 
         /// <summary>Quantum owns exposure and sweep state; this Transform adapter must not also advance it.</summary>
         public bool ExternalSimulation { get; set; }
 
-        /// <summary>Native 0..1 progress toward the one metered operation.</summary>
+        /// <summary>0..1 progress toward a catch (CatchSeconds in sight), or the simulation's value under ExternalSimulation.</summary>
         public float Exposure => ExternalSimulation ? externalExposure : Mathf.Clamp01(elapsed / CatchSeconds);
 
         /// <summary>Whether the current target is unobstructed inside the sweeping solid cone.</summary>
@@ -362,15 +362,15 @@ namespace RaccoonHeist.Security
             // separately through CoverageCeiling.
             Vector3 local = Quaternion.Inverse(CoverageRotation) * (point - Origin);
             if (local.z < 0f) return false;
-            // rearRange is horizontal distance; the near limit uses it, while the far limit uses
-            // full 3D distance.
-            float rearRange = new Vector2(local.x, local.z).magnitude;
-            if (rearRange < visionDistance || local.sqrMagnitude > range * range) return false;
+            // The near limit uses the horizontal distance, while the far limit uses full 3D
+            // distance.
+            float horizontalDistance = new Vector2(local.x, local.z).magnitude;
+            if (horizontalDistance < visionDistance || local.sqrMagnitude > range * range) return false;
             // A point straight above or below the origin is treated as dead ahead to avoid an
             // undefined angle.
-            float yaw = rearRange > 0.0001f ? Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg : 0f;
+            float yaw = horizontalDistance > 0.0001f ? Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg : 0f;
             if (Mathf.Abs(yaw) > horizontalFov * 0.5f) return false;
-            float vertical = Mathf.Atan2(local.y, rearRange) * Mathf.Rad2Deg;
+            float vertical = Mathf.Atan2(local.y, horizontalDistance) * Mathf.Rad2Deg;
             return vertical <= CoverageCeiling(yaw);
         }
 
@@ -441,7 +441,7 @@ namespace RaccoonHeist.Security
             candidate.IsChildOf(transform)
             || (ignoredTarget != null ? candidate.IsChildOf(ignoredTarget.transform) : IsPlayer(candidate));
 
-        /// <summary>Overlap of solid cover with the sensing origin blocks the recorder.</summary>
+        /// <summary>Overlap of solid cover with the sensing origin blocks the camera's sight.</summary>
         public bool IsLensBlocked()
         {
             int count = Physics.OverlapSphereNonAlloc(Origin, 0.015f, lensOverlaps, obstructionLayers,

@@ -120,8 +120,8 @@ namespace RaccoonHeist.Security
                 vertices[v] = axis - across - through; vertices[v + 1] = axis + across - through; vertices[v + 2] = axis + across + through; vertices[v + 3] = axis - across + through;
                 triangles[t] = v; triangles[t + 1] = v + 1; triangles[t + 2] = v + 2; triangles[t + 3] = v; triangles[t + 4] = v + 2; triangles[t + 5] = v + 3;
             }
-            var display = new Mesh { name = "Security projection bounds", hideFlags = HideFlags.HideAndDontSave, vertices = vertices, triangles = triangles };
-            display.RecalculateBounds(); return display;
+            var boundsMesh = new Mesh { name = "Security projection bounds", hideFlags = HideFlags.HideAndDontSave, vertices = vertices, triangles = triangles };
+            boundsMesh.RecalculateBounds(); return boundsMesh;
         }
 
         void CacheDirections(Vector4 shape)
