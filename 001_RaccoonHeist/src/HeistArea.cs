@@ -136,13 +136,10 @@ namespace RaccoonHeist
                                 // Other materials without their own visibility property switch to the fade shader,
                                 // keeping their texture and colour. Particle sources get additive blending, vertex
                                 // colours, no depth write and two-sided display.
-                                Texture texture = source.mainTexture;
-                                Vector2 scale = source.mainTextureScale;
-                                Vector2 offset = source.mainTextureOffset;
                                 copy.shader = unlitFadeShader;
-                                copy.SetTexture("_MainTex", texture);
-                                copy.SetTextureScale("_MainTex", scale);
-                                copy.SetTextureOffset("_MainTex", offset);
+                                copy.SetTexture("_MainTex", source.mainTexture);
+                                copy.SetTextureScale("_MainTex", source.mainTextureScale);
+                                copy.SetTextureOffset("_MainTex", source.mainTextureOffset);
                                 copy.SetColor("_Color", colorProperty != null ? source.GetColor(colorProperty) : Color.white);
                                 bool particle = source.shader.name.Contains("Particles/");
                                 copy.SetFloat("_UseVertexColor", particle ? 1f : 0f);

@@ -39,20 +39,20 @@ namespace RaccoonHeist {
             }
             active = true;
             // A gamepad shows "X" only when no keyboard is connected; otherwise it shows "E".
-            var label = Gamepad.current != null && Keyboard.current == null ? "X" : "E";
+            var key = Gamepad.current != null && Keyboard.current == null ? "X" : "E";
             var held = HeistInteractions.CarriedDefinition(frame, actor);
             // The put-down prompt is set first so a focused loot or vehicle below can replace it;
             // with no focus it stays.
-            prompt = held == null ? null : $"{label}  PUT DOWN  ·  {held.Name.ToUpperInvariant()}";
+            prompt = held == null ? null : $"{key}  PUT DOWN  ·  {held.Name.ToUpperInvariant()}";
             secondary = held == null ? null : $"{(held.CarryMode == HeistCarryMode.Mouth ? "MOUTH CARRY" : held.CarryMode == HeistCarryMode.Overhead ? "OVERHEAD CARRY" : "TWO-PAW CARRY")}  /  {held.Weight.AsFloat:0.#} KG";
             if (!actor.Focus.IsValid) { focused = EntityRef.None; return; }
-            var view2 = Session.ViewUpdater.GetView(actor.Focus);
-            if (view2 == null) { focused = EntityRef.None; return; }
+            var focusView = Session.ViewUpdater.GetView(actor.Focus);
+            if (focusView == null) { focused = EntityRef.None; return; }
             // Renderer and submesh arrays are rebuilt only when focus changes, so a steady aim
             // does no child search each frame.
             if (focused != actor.Focus) {
                 focused = actor.Focus;
-                var filters = view2.GetComponentsInChildren<MeshFilter>(true);
+                var filters = focusView.GetComponentsInChildren<MeshFilter>(true);
                 renderers = new MeshRenderer[filters.Length];
                 submeshes = new int[filters.Length];
                 for (int i = 0; i < filters.Length; ++i) {
@@ -64,31 +64,28 @@ namespace RaccoonHeist {
             }
             if (frame.TryGet(focused, out HeistLoot lootComponent)) {
                 var item = frame.FindAsset<HeistWorld>(frame.RuntimeConfig.HeistWorld).Loot[lootComponent.Index];
-                prompt = $"{label}  STEAL  ·  {item.Name.ToUpperInvariant()}";
+                prompt = $"{key}  STEAL  ·  {item.Name.ToUpperInvariant()}";
                 secondary = $"{item.Weight.AsFloat:0.#} KG";
             } else if (frame.TryGet(focused, out HeistVehicle vehicle)) {
-                var vehicleView = view2.GetComponent<QuantumVehicleView>();
-                var cagePosition = frame.Get<Transform3D>(view.EntityRef).Position;
+                var vehicleView = focusView.GetComponent<QuantumVehicleView>();
+                var raccoonPosition = frame.Get<Transform3D>(view.EntityRef).Position;
                 var vehicleAsset = frame.FindAsset<HeistVehicleConfig>(vehicle.Config);
                 var vehicleTransform = frame.Get<Transform3D>(focused);
                 // This puts the player's position into the vehicle body's local space, centred on
                 // BodyCenter, so the extent test is an axis-aligned box check.
-                var cageLocal = FPQuaternion.Inverse(vehicleTransform.Rotation)
-                    * (cagePosition - vehicleTransform.Position) - vehicleAsset.BodyCenter;
+                var raccoonLocal = FPQuaternion.Inverse(vehicleTransform.Rotation)
+                    * (raccoonPosition - vehicleTransform.Position) - vehicleAsset.BodyCenter;
                 // Standing on the vehicle, or inside a walkable interior box, hides the outline
                 // but keeps the prompt.
                 suppressVehicleOutline = actor.SupportVehicle == focused
-                    || (vehicleAsset.WalkableInterior && FPMath.Abs(cageLocal.X) <= vehicleAsset.BodyExtents.X
-                        && FPMath.Abs(cageLocal.Y) <= vehicleAsset.BodyExtents.Y
-                        && FPMath.Abs(cageLocal.Z) <= vehicleAsset.BodyExtents.Z);
-                FPVector3 closestDoor = default;
-                int frontBody = 0;
-                bool openEntrance = false;
-                HeistVehicles.TryInteraction(frame, view.EntityRef, focused, cagePosition,
-                    out closestDoor, out frontBody, out openEntrance);
-                // When an entrance is open, a held door mask other than zero offers close;
-                // otherwise it offers open. With no open entrance the prompt is to enter.
-                prompt = $"{label}{(openEntrance ? vehicle.HeldDoorMask != 0 ? "  CLOSE ENTRANCE" : "  OPEN ENTRANCE" : "  ENTER VEHICLE")}";
+                    || (vehicleAsset.WalkableInterior && FPMath.Abs(raccoonLocal.X) <= vehicleAsset.BodyExtents.X
+                        && FPMath.Abs(raccoonLocal.Y) <= vehicleAsset.BodyExtents.Y
+                        && FPMath.Abs(raccoonLocal.Z) <= vehicleAsset.BodyExtents.Z);
+                HeistVehicles.TryInteraction(frame, view.EntityRef, focused, raccoonPosition,
+                    out _, out _, out bool atEntrance);
+                // At the entrance, a held door mask other than zero offers close; otherwise it
+                // offers open. Away from the entrance the prompt is to enter.
+                prompt = $"{key}{(atEntrance ? vehicle.HeldDoorMask != 0 ? "  CLOSE ENTRANCE" : "  OPEN ENTRANCE" : "  ENTER VEHICLE")}";
                 secondary = vehicleView != null ? vehicleView.DisplayName : "VEHICLE";
             }
         }

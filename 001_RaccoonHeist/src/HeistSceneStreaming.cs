@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 
 namespace RaccoonHeist {
 	/// First-party co-op area streaming: load resident regions around the live
-	/// raccoon, unload away from that view, and bind into the durable runner.
+	/// raccoon, unload away from that view, and bind into the persistent session.
 	[DisallowMultipleComponent]
 	public sealed class HeistSceneStreaming : MonoBehaviour {
 		[Serializable] public sealed class Area {
@@ -61,7 +61,7 @@ namespace RaccoonHeist {
 					if (area.View == null && (area.AlwaysLoaded || distance <= LoadRadius(area))
 						&& distance < nearestDistance) {
 						nearest = area;
-						nearestDistance = area.AlwaysLoaded ? -1 : distance;
+						nearestDistance = distance;
 					}
 				}
 				if (nearest != null) {
@@ -108,8 +108,7 @@ namespace RaccoonHeist {
 				yield return new WaitForSecondsRealtime(0.2f);
 			}
 		}
-		/// Blocks gameplay until the client's view is loaded/bound. Bootstrap
-		/// also posts this state to peers so a host cannot start prematurely.
+		/// Blocks gameplay until the client's view is loaded/bound.
 		public async Task PrepareAsync (CancellationToken token) {
 			if (!isActiveAndEnabled) throw new InvalidOperationException("Enable the world streamer before starting a heist.");
 			while (true) {

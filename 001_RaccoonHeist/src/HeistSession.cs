@@ -310,7 +310,7 @@ namespace RaccoonHeist {
             // caught state is read from the verified frame so a prediction that is later rolled
             // back cannot flash the caught effect.
             var frame = game?.Frames.Predicted;
-            var svFrame = game?.Frames.Verified;
+            var verifiedFrame = game?.Frames.Verified;
             if (frame == null) return;
             var doors = frame.Filter<HeistDoor>();
             Quantum.EntityRef entity;
@@ -327,8 +327,8 @@ namespace RaccoonHeist {
             // With no local raccoon, the slot is -1 and exposure is shown as 0.
             int slot = LocalView != null ? LocalView.PlayerSlot : -1;
             bool localCaught = LocalView != null &&
-                svFrame != null &&
-                svFrame.TryGet(LocalView.EntityRef, out HeistRaccoon local) &&
+                verifiedFrame != null &&
+                verifiedFrame.TryGet(LocalView.EntityRef, out HeistRaccoon local) &&
                 local.Caught;
             HeistCamera camera;
             while (filter.Next(out entity, out camera)) {
@@ -377,7 +377,7 @@ namespace RaccoonHeist {
 
         void OnGUI() {
             comicGui ??= new ComicGui(comicDisplayFont);
-            var ui = GUI.matrix;
+            var previousMatrix = GUI.matrix;
             // The UI is laid out for a 900 px tall screen and scaled to fit, clamped between 0.65
             // and 1.6; layout sizes below are in these scaled units.
             float uiScale = Mathf.Clamp(Screen.height / 900f, 0.65f, 1.6f);
@@ -394,7 +394,7 @@ namespace RaccoonHeist {
                     : "SOLO HEIST  /  KEEP IT QUIET\nEsc: menu", comicGui.Hud);
                 // The GUI matrix is restored before the early return so other OnGUI code is not
                 // drawn scaled.
-                GUI.matrix = ui;
+                GUI.matrix = previousMatrix;
                 return;
             }
 
@@ -451,7 +451,7 @@ namespace RaccoonHeist {
                 if (GUILayout.Button("PLAY SOLO", comicGui.Secondary, GUILayout.Height(38f))) _ = Connect(false);
             }
             GUILayout.EndArea();
-            GUI.matrix = ui;
+            GUI.matrix = previousMatrix;
         }
     }
 }

@@ -32,11 +32,11 @@ public sealed class HeistStealable:MonoBehaviour {
     bool found=false; Bounds bounds=new();
     foreach(var filter in GetComponentsInChildren<MeshFilter>(true)) {
       if(filter.sharedMesh==null) continue;
-      var mesh=filter.sharedMesh.bounds;
+      var meshBounds=filter.sharedMesh.bounds;
       for(int i=0;i<8;i++) {
         // Bits 0, 1 and 2 of i choose the minus or plus side on x, y and z, so i from 0 to 7
         // reaches all eight corners of each mesh box.
-        var point=transform.InverseTransformPoint(filter.transform.TransformPoint(mesh.center+Vector3.Scale(mesh.extents,new Vector3((i&1)==0?-1:1,(i&2)==0?-1:1,(i&4)==0?-1:1))));
+        var point=transform.InverseTransformPoint(filter.transform.TransformPoint(meshBounds.center+Vector3.Scale(meshBounds.extents,new Vector3((i&1)==0?-1:1,(i&2)==0?-1:1,(i&4)==0?-1:1))));
         if(!found) {bounds=new Bounds(point,Vector3.zero);found=true;} else bounds.Encapsulate(point);
       }
     }

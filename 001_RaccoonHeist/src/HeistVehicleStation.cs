@@ -16,16 +16,16 @@ public sealed class HeistVehicleStation:MonoBehaviour {
   public TextMesh Display;
   int displayedSelection=-1;
   GUIStyle title,controls,detail;
-  bool State(out Frame frame,out HeistVehicleStationState state) {
-    // The Unity object cast makes a destroyed session count as missing as well as a null one.
-    frame=(UnityEngine.Object)Session!=null?Session.Runner?.Game?.Frames.Predicted:null; state=default;
+  bool TryGetState(out Frame frame,out HeistVehicleStationState state) {
+    // A destroyed session counts as missing as well as a null one.
+    frame=Session!=null?Session.Runner?.Game?.Frames.Predicted:null; state=default;
     if(frame==null) return false;
     var filter=frame.Filter<HeistVehicleStationState>();
     while(filter.Next(out _,out state)) if(state.Index==BakedIndex) return true;
     return false;
   }
   void Update() {
-    if(!State(out var frame,out var state)) {displayedSelection=-1;return;}
+    if(!TryGetState(out var frame,out var state)) {displayedSelection=-1;return;}
     // The display text is rebuilt only when the selection changes.
     if(Display==null||displayedSelection==state.Selection) return;
     displayedSelection=state.Selection;
@@ -37,7 +37,7 @@ public sealed class HeistVehicleStation:MonoBehaviour {
     // present and no keyboard is.
     if(Session==null||Session.MenuOpen||Session.LocalView==null) return;
     var local=Session.LocalView.EntityRef;
-    if(!State(out var frame,out var state)) return;
+    if(!TryGetState(out var frame,out var state)) return;
     // The panel is hidden while the local raccoon drives, is caught, focuses on something or
     // carries an item.
     if(!frame.TryGet(local,out HeistRaccoon raccoon)||raccoon.Vehicle.IsValid||raccoon.Caught) return;
@@ -49,13 +49,13 @@ public sealed class HeistVehicleStation:MonoBehaviour {
     // Layout scaled by screen height against 900 pixels, so a fullscreen
     // window reads as the same comic card as windowed; the panel sits at the
     // bottom centre.
-    float compact=Mathf.Clamp(Screen.height/900f,.75f,1.4f);
+    float scale=Mathf.Clamp(Screen.height/900f,.75f,1.4f);
     var savedMatrix=GUI.matrix;
-    GUI.matrix=Matrix4x4.Scale(new Vector3(compact,compact,1));
+    GUI.matrix=Matrix4x4.Scale(new Vector3(scale,scale,1));
     const float width=540,height=136;
     // Position is divided by the scale because GUI.matrix scales coordinates too; the card sits 20
     // scaled pixels above the bottom.
-    float left=Screen.width/compact/2-width/2,top=Screen.height/compact-height-20;
+    float left=Screen.width/scale/2-width/2,top=Screen.height/scale-height-20;
     ComicGui.Panel(new Rect(left,top,width,height),new Color(.96f,.94f,.85f), true);
     GUI.Label(new Rect(left+12,top+6,width-24,22),"PARKING LOT  /  VEHICLE TEST",detail);
     GUI.Label(new Rect(left+12,top+30,width-24,32),definition.Choices[state.Selection].Name+"   "+(state.Selection+1)+" / "+definition.Choices.Length,title);

@@ -33,7 +33,7 @@ public sealed class QuantumLootView:Quantum.QuantumEntityViewComponent<HeistSess
     if(carrier!=loot.Carrier||(loot.Carrier.IsValid&&rig==null)) {
       // A view missing for the carrier leaves the rig null, and the lookup is retried on the next
       // update.
-      carrier=loot.Carrier; var available=carrier.IsValid?ViewContext.ViewUpdater.GetView(carrier):null; rig=RaccoonCarryRig.Find(available);
+      carrier=loot.Carrier; var carrierView=carrier.IsValid?ViewContext.ViewUpdater.GetView(carrier):null; rig=RaccoonCarryRig.Find(carrierView);
     }
     // The cosmetic collider is off while the item is carried.
     if(cosmeticCollider!=null)cosmeticCollider.enabled=!carrier.IsValid;

@@ -144,10 +144,10 @@ namespace RaccoonHeist {
 			if (Boarding == null)
 				return;
 			HeistRaccoon driver = default;
-			bool driving = state.Driver.IsValid &&
+			bool occupied = state.Driver.IsValid &&
 				PredictedFrame.TryGet(state.Driver, out driver);
-			int slot = driving ? (int)driver.Player : -1;
-			bool cleanSkin = driving &&
+			int slot = occupied ? (int)driver.Player : -1;
+			bool cleanSkin = occupied &&
 				PredictedFrame.GetPlayerData(driver.Player).CleanRaccoonSkin;
 			// The driver mesh is re-tinted only when the slot or skin changes. A slot of -1 means
 			// the seat is empty.

@@ -102,7 +102,7 @@ namespace RaccoonHeist
         private bool hasCarryMotion;
         private RaccoonUprightSkin uprightSkin;
         private HeistLootDefinition definition;
-        private QuantumLootView carriedShape;
+        private QuantumLootView carriedView;
         private Transform[] modified;
         private Quaternion[] animatedRotations;
         private float[] tailAngles, tailVelocities;
@@ -202,12 +202,12 @@ namespace RaccoonHeist
                 ? HeistInteractions.CarriedDefinition(frame, raccoon) : null;
             if (definition != previousDefinition)
             {
-                carriedShape = definition != null ? frame.FindAsset<EntityView>(definition.View).Prefab
+                carriedView = definition != null ? frame.FindAsset<EntityView>(definition.View).Prefab
                     .GetComponent<QuantumLootView>() : null;
                 // Jaw opening is worked out only when the carried item changes, since it runs a
                 // bisection.
                 if (definition?.CarryMode == HeistCarryMode.Mouth)
-                    mouthOpening = OpeningForThickness(carriedShape != null ? carriedShape.MouthGripThickness : 0.035f);
+                    mouthOpening = OpeningForThickness(carriedView != null ? carriedView.MouthGripThickness : 0.035f);
             }
             mouthWeight = Mathf.MoveTowards(mouthWeight, definition?.CarryMode == HeistCarryMode.Mouth ? 1f : 0f, Time.deltaTime * 8f);
             boxWeight = Mathf.MoveTowards(boxWeight, definition?.CarryMode == HeistCarryMode.Box ? 1f : 0f, Time.deltaTime * 8f);
@@ -374,9 +374,9 @@ namespace RaccoonHeist
             // Sneaking adds a slow chest sway and a head that glances around.
             if (sneakBlend > 0f)
             {
-                float action = Mathf.Sin(Time.time * 2.1f);
-                ApplyBodyRotation(Chest, new Vector3(action * 0.65f, 0f, 0f) * sneakBlend);
-                ApplyBodyRotation(Head, new Vector3(-action * 0.45f, Mathf.Sin(Time.time * 0.8f) * 2f +
+                float sway = Mathf.Sin(Time.time * 2.1f);
+                ApplyBodyRotation(Chest, new Vector3(sway * 0.65f, 0f, 0f) * sneakBlend);
+                ApplyBodyRotation(Head, new Vector3(-sway * 0.45f, Mathf.Sin(Time.time * 0.8f) * 2f +
                     Mathf.Clamp(View.Motor.TurnIntent * 0.08f, -12f, 12f), 0f) * sneakBlend);
             }
             AnimateTail(blend);
@@ -386,9 +386,9 @@ namespace RaccoonHeist
             bool overhead = definition.CarryMode == HeistCarryMode.Overhead;
             Vector3 halfExtents = definition.Extents.ToUnityVector3();
             Quaternion itemRotation = socketRotation *
-                Quaternion.Euler(carriedShape != null ? carriedShape.CarryEuler : Vector3.zero);
+                Quaternion.Euler(carriedView != null ? carriedView.CarryEuler : Vector3.zero);
             socketPosition += socketRotation *
-                (carriedShape != null ? carriedShape.CarryOffset : Vector3.zero);
+                (carriedView != null ? carriedView.CarryOffset : Vector3.zero);
             // Carry becomes fully upright with the rest of the raccoon so
             // neither body nor paws detach from the kinematic motor.
             float gripWeight = overhead ? overheadWeight : boxWeight;
@@ -441,22 +441,22 @@ namespace RaccoonHeist
                 Mathf.Sin(locomotion) * 1.2f * stride + Mathf.Clamp(-turnRate * 0.02f, -4f, 4f),
                 Mathf.Sin(locomotion) * 5f * stride + Mathf.Clamp(-turnRate * 0.025f, -5f, 5f));
             float limit = Mathf.Clamp(WobbleLimit, 0f, 24f); target = Vector3.ClampMagnitude(target, limit * 0.7f);
-            // Frequency is in Hz and becomes rad/s. Its floor reuses the 0.6 stance constant.
-            float frequency = Mathf.Clamp(WobbleFrequency, Stance, 3f) * Mathf.PI * 2f;
+            // Frequency is in Hz and becomes rad/s.
+            float frequency = Mathf.Clamp(WobbleFrequency, 0.6f, 3f) * Mathf.PI * 2f;
             float damping = Mathf.Clamp(WobbleDamping, 0.15f, 1f);
             float remaining = Mathf.Min(dt, 0.1f);
             // Substeps of at most 1/120 s keep the explicit spring stable. A frame of 0.05 s gives
             // 6 substeps.
             int substepCount = Mathf.CeilToInt(remaining * 120f);
-            float step2 = remaining / substepCount;
+            float substepDt = remaining / substepCount;
             for (int substep = 0; substep < substepCount; substep++)
             {
-                StepWobble(ref spineAngles[0], ref spineVelocities[0], target, frequency, damping, limit, step2);
+                StepWobble(ref spineAngles[0], ref spineVelocities[0], target, frequency, damping, limit, substepDt);
                 for (int i = 1; i < spineAngles.Length; i++)
                     StepWobble(ref spineAngles[i], ref spineVelocities[i], spineAngles[i - 1] * 1.12f,
-                        frequency * 0.8f, Mathf.Min(1f, damping + 0.04f), limit, step2);
+                        frequency * 0.8f, Mathf.Min(1f, damping + 0.04f), limit, substepDt);
                 StepWobble(ref headAngles, ref headVelocity, spineAngles[2] * 0.65f,
-                    frequency * 0.78f, 0.58f, limit * 0.65f, step2);
+                    frequency * 0.78f, 0.58f, limit * 0.65f, substepDt);
             }
             float shape = Mathf.SmoothStep(0f, 1f, UprightWeight) * CarryWobble;
             // Apply as residual poses so the Animator can keep owning gait,
@@ -626,32 +626,32 @@ namespace RaccoonHeist
         {
             if (!View.Motor.IsGrounded || View.Motor.GroundNormal.y >= 0.9f
                 || (feet[0].surfaceMotion == null && feet[1].surfaceMotion == null)) return;
-            BodyReach(HindLegs[0], feet[0].lastTarget, out float rearLow, out float rearHigh);
-            BodyReach(HindLegs[1], feet[1].lastTarget, out float frontLow, out float frontHigh);
+            BodyReach(HindLegs[0], feet[0].lastTarget, out float leftLow, out float leftHigh);
+            BodyReach(HindLegs[1], feet[1].lastTarget, out float rightLow, out float rightHigh);
             // If the two reach bands overlap, one body offset already serves both feet and no paw
             // needs to slide.
-            if (Mathf.Max(rearLow, frontLow) <= Mathf.Min(rearHigh, frontHigh)) return;
+            if (Mathf.Max(leftLow, rightLow) <= Mathf.Min(leftHigh, rightHigh)) return;
 
             // Slide the higher paw along the slope towards the other one until
             // a single body offset reaches both.
             int high = feet[0].lastTarget.y > feet[1].lastTarget.y ? 0 : 1;
-            var poking = feet[high]; var supporting = feet[1 - high];
+            var sliding = feet[high]; var supporting = feet[1 - high];
             var highSide = Vector3.ProjectOnPlane(View.Motor.GroundNormal, Vector3.up).normalized;
             // Clamped to 25 cm so a paw never slides more than that along the slope.
             float relativeHeight = Mathf.Clamp(Vector3.Dot(
-                supporting.lastTarget - poking.lastTarget, highSide), -0.25f, 0.25f);
+                supporting.lastTarget - sliding.lastTarget, highSide), -0.25f, 0.25f);
             BodyReach(HindLegs[1 - high], supporting.lastTarget, out float supportLow, out float supportHigh);
             // Tries a quarter, half, three quarters and the full distance, keeping the first
             // candidate that shares a reach band with the supporting foot.
             for (int attempt = 1; attempt <= 4; attempt++)
             {
-                var candidate = GroundPoint(poking.lastTarget + highSide * (relativeHeight * attempt / 4f),
-                    HindLegs[high], poking.targetRotation, out Transform surface, out _, false, true);
+                var candidate = GroundPoint(sliding.lastTarget + highSide * (relativeHeight * attempt / 4f),
+                    HindLegs[high], sliding.targetRotation, out Transform surface, out _, false, true);
                 BodyReach(HindLegs[high], candidate, out float candidateLow, out float candidateHigh);
                 if (Mathf.Max(candidateLow, supportLow) > Mathf.Min(candidateHigh, supportHigh)) continue;
-                poking.lastTarget = candidate;
+                sliding.lastTarget = candidate;
                 // A swinging foot only gets its target moved; its plant is rewritten on touchdown.
-                if (!poking.swinging) SetPlant(poking, surface, candidate);
+                if (!sliding.swinging) SetPlant(sliding, surface, candidate);
                 return;
             }
         }
@@ -701,14 +701,14 @@ namespace RaccoonHeist
             float sole = Mathf.InverseLerp(0.75f, 0.98f, View.Motor.GroundNormal.y);
             float roll = FootRoll.Evaluate(local) * Mathf.Clamp01(gaitSpeed / 0.2f) * Mathf.Lerp(0.3f, 1f, sole);
             // Progress through the swing part of the cycle: with stance 0.6, local 0.8 gives 0.5.
-            float planted = Mathf.Clamp01((local - stanceFraction) / (1f - stanceFraction));
+            float swingProgress = Mathf.Clamp01((local - stanceFraction) / (1f - stanceFraction));
             float toe = swinging
-                ? SneakToeAngle + 10f * (1f - SmootherStep(planted)) +
-                  24f * Mathf.Pow(Mathf.Sin(planted * Mathf.PI), 2f)
+                ? SneakToeAngle + 10f * (1f - SmootherStep(swingProgress)) +
+                  24f * Mathf.Pow(Mathf.Sin(swingProgress * Mathf.PI), 2f)
                 : SneakToeAngle + 10f * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.35f, stanceFraction, local));
             // Sneaking replaces the walking roll with the toe angle, which is reduced to 60
             // percent on steep ground.
-            roll = Mathf.Lerp(roll, toe * Mathf.Lerp(Stance, 1f, sole), sneakBlend);
+            roll = Mathf.Lerp(roll, toe * Mathf.Lerp(0.6f, 1f, sole), sneakBlend);
             var footRest = BodyRoot.rotation * Quaternion.Euler(0f, (index == 0 ? -1f : 1f) * FootTurnout, 0f) *
                 (index == 0 ? LeftFootRotation : RightFootRotation);
 
@@ -724,22 +724,22 @@ namespace RaccoonHeist
                 foot.rotation = currentRotation;
                 foot.lastTarget = currentPaw; foot.initialized = true; foot.swinging = false;
             }
-            Vector3 localPlant = foot.surface != null ? foot.surface.TransformPoint(foot.plant) : foot.plant;
+            Vector3 plantPosition = foot.surface != null ? foot.surface.TransformPoint(foot.plant) : foot.plant;
             // Re-plant when the pinned foot drifts too far from its rest
             // position or from the body's travel plane.
             Vector3 restTarget = BodyRoot.TransformPoint(new Vector3(index == 0 ? -width : width, 0f, FootRestZ));
             float restHeight = BodyRoot.position.y - Vector3.Dot(View.Motor.GroundNormal,
-                new Vector3(localPlant.x - BodyRoot.position.x, 0f, localPlant.z - BodyRoot.position.z)) /
-                Mathf.Max(Stance, View.Motor.GroundNormal.y);
+                new Vector3(plantPosition.x - BodyRoot.position.x, 0f, plantPosition.z - BodyRoot.position.z)) /
+                Mathf.Max(0.6f, View.Motor.GroundNormal.y);
             // The threshold is compared to a squared distance, so the horizontal drift allowed is
             // about 36 cm (sqrt 0.13).
-            if (Vector3.ProjectOnPlane(localPlant - restTarget, Vector3.up).sqrMagnitude > FootHalfWidth ||
-                Mathf.Abs(localPlant.y - restHeight) > 0.5f)
+            if (Vector3.ProjectOnPlane(plantPosition - restTarget, Vector3.up).sqrMagnitude > 0.13f ||
+                Mathf.Abs(plantPosition.y - restHeight) > 0.5f)
             {
-                localPlant = GroundPoint(leg.paw.position, leg, footRest, out Transform surface, out Quaternion currentRotation);
-                SetPlant(foot, surface, localPlant);
+                plantPosition = GroundPoint(leg.paw.position, leg, footRest, out Transform surface, out Quaternion currentRotation);
+                SetPlant(foot, surface, plantPosition);
                 foot.rotation = currentRotation;
-                foot.lastTarget = localPlant; foot.swinging = false;
+                foot.lastTarget = plantPosition; foot.swinging = false;
             }
             // Lift-off position and rotation are captured once, at the moment the swing begins,
             // and the swing interpolates from them.
@@ -778,9 +778,9 @@ namespace RaccoonHeist
                 float presentation = 0.035f * Mathf.Sin(Mathf.PI *
                     Mathf.InverseLerp(0.8f, 1f, Mathf.Repeat(phase * 2f, 1f))) * sneakBlend;
                 target.y += Mathf.Lerp(SwingLift.Evaluate(arc), smoothLift, sneakBlend) * arcHeight + presentation;
-                var targetSurface = GroundPoint(target, leg, rotation, out Transform currentSurface, out Quaternion currentRotation, alignRotation: false);
+                var groundBelow = GroundPoint(target, leg, rotation, out _, out _, alignRotation: false);
                 // Keep the swing arc above the ground beneath it.
-                target.y = Mathf.Max(target.y, targetSurface.y + smoothLift * arcHeight * sneakBlend + presentation);
+                target.y = Mathf.Max(target.y, groundBelow.y + smoothLift * arcHeight * sneakBlend + presentation);
             }
             else
             {
@@ -788,17 +788,17 @@ namespace RaccoonHeist
                 if (foot.swinging)
                 {
                     Vector3 touchdown = GroundPoint(foot.lastTarget, leg, footRest, out Transform touchdownSurface, out Quaternion touchdownRotation);
-                    SetPlant(foot, touchdownSurface, touchdown); localPlant = touchdown;
+                    SetPlant(foot, touchdownSurface, touchdown); plantPosition = touchdown;
                     foot.rotation = touchdownRotation;
                 }
                 var current = foot.rotation * Quaternion.Inverse(index == 0 ? LeftFootRotation : RightFootRotation);
                 var rollRotation = Quaternion.AngleAxis(roll, current * Vector3.right);
                 // roll occurring about the ankle so the sole swings through
                 // the walking cycle.
-                var ankle = localPlant + current * new Vector3(0f, 0f, 0.19f);
-                target = ankle + rollRotation * (localPlant - ankle);
+                var ankle = plantPosition + current * new Vector3(0f, 0f, 0.19f);
+                target = ankle + rollRotation * (plantPosition - ankle);
                 rotation = rollRotation * foot.rotation;
-                target = GroundPoint(target, leg, rotation, out Transform rollSurface, out Quaternion rollSurfaceRotation, alignRotation: false);
+                target = GroundPoint(target, leg, rotation, out _, out _, alignRotation: false);
             }
             foot.swinging = swinging; foot.lastTarget = target; foot.targetRotation = rotation;
         }
@@ -819,7 +819,7 @@ namespace RaccoonHeist
             // plane. Never use raw world Y as the slope/platform reference.
             float restHeight = BodyRoot.position.y - Vector3.Dot(normal,
                 new Vector3(target.x - BodyRoot.position.x, 0f, target.z - BodyRoot.position.z))
-                / Mathf.Max(Stance, normal.y);
+                / Mathf.Max(0.6f, normal.y);
             float surfaceHeight = restHeight;
             Vector3 surfaceNormal = Vector3.up;
             // Start above the travel plane so gentle upward steps are followed,
@@ -832,7 +832,7 @@ namespace RaccoonHeist
                 var hit = groundHits[i];
                 // The raccoon's own colliders and surfaces steeper than a 0.6 normal Y are
                 // skipped.
-                if (hit.collider.transform.IsChildOf(BodyRoot) || hit.normal.y < Stance) continue;
+                if (hit.collider.transform.IsChildOf(BodyRoot) || hit.normal.y < 0.6f) continue;
                 if (GroundGeometry != null && !GroundGeometry.TryResolveContact(ref hit)) continue;
                 var motion = hit.collider.GetComponentInParent<RaccoonSurfaceMotion>();
                 if (motion != null && motion.TryGetTreadContact(hit.point, out Vector3 footArea))
@@ -848,8 +848,8 @@ namespace RaccoonHeist
                 surfaceNormal = hit.normal;
             }
             // Foot alignment to the surface is capped at 30 degrees.
-            var actorRotation = Quaternion.RotateTowards(Quaternion.identity, Quaternion.FromToRotation(Vector3.up, surfaceNormal), 30f);
-            groundedRotation = alignRotation ? actorRotation * rotation : rotation;
+            var surfaceAlignment = Quaternion.RotateTowards(Quaternion.identity, Quaternion.FromToRotation(Vector3.up, surfaceNormal), 30f);
+            groundedRotation = alignRotation ? surfaceAlignment * rotation : rotation;
             // Without sole points the target sits exactly on the surface, which the reach checks
             // in FitTreadSpan and FitBodyToSupport rely on.
             if (!includeSole) { target.y = surfaceHeight; return target; }
@@ -873,7 +873,7 @@ namespace RaccoonHeist
             // Lifts the paw until its lowest sole point is 2 mm clear. When no sole points are
             // set, the leg's soleHeight is used instead.
             float requiredLift = worstContact < float.MaxValue ? Mathf.Max(0f, 0.002f - worstContact) : leg.soleHeight;
-            target.y = surfaceHeight + requiredLift / Mathf.Max(Stance, surfaceNormal.y);
+            target.y = surfaceHeight + requiredLift / Mathf.Max(0.6f, surfaceNormal.y);
             return target;
         }
 
@@ -881,7 +881,7 @@ namespace RaccoonHeist
         private float HalfStride() => Mathf.Lerp(
             Mathf.Lerp(0.12f, 0.21f, Mathf.InverseLerp(0.65f, 3f, gaitSpeed)),
             SneakHalfStride, sneakBlend) *
-            Mathf.Lerp(Stance, 1f, Mathf.InverseLerp(0.75f, 0.98f, View.Motor.GroundNormal.y));
+            Mathf.Lerp(0.6f, 1f, Mathf.InverseLerp(0.75f, 0.98f, View.Motor.GroundNormal.y));
 
         private static void FitLeg(RaccoonRig.Leg leg, Vector3 target, Vector3 forward, float blend, float tuck = 0f)
         {
@@ -889,25 +889,25 @@ namespace RaccoonHeist
             Vector3 hip = leg.upper.position;
             float thigh = Vector3.Distance(hip, leg.middle.position);
             float shin = Vector3.Distance(leg.middle.position, leg.lower.position);
-            float peg = thigh + shin;
-            float anklePeg = Vector3.Distance(leg.lower.position, leg.paw.position);
+            float legLength = thigh + shin;
+            float footLength = Vector3.Distance(leg.lower.position, leg.paw.position);
             // Keep the paw target a little below the hip.
             target.y = Mathf.Min(target.y, hip.y - Mathf.Lerp(0.12f, 0.045f, tuck));
             Vector3 reachDirection = (target - hip).normalized;
             // Clamp with a small anatomical margin so the leg is never fed a
             // fully straight or fully folded pose.
-            float minimumReach = MinimumLegReach(peg, anklePeg, tuck);
+            float minimumReach = MinimumLegReach(legLength, footLength, tuck);
             // The 0.985 factor keeps the chain just short of full extension, where the bend
             // direction becomes undefined.
-            float reach = Mathf.Clamp(Vector3.Distance(hip, target), minimumReach, (peg + anklePeg) * 0.985f);
+            float reach = Mathf.Clamp(Vector3.Distance(hip, target), minimumReach, (legLength + footLength) * 0.985f);
             target = hip + reachDirection * reach;
 
             // Place the ankle first, then the knee between hip and ankle.
-            float anklePosition = Mathf.Clamp(Mathf.Max(
-                peg * 0.76f, reach - anklePeg + 0.012f),
-                Mathf.Max(Mathf.Abs(thigh - shin) + 0.001f, Mathf.Abs(reach - anklePeg) + 0.001f),
-                Mathf.Min(peg - 0.001f, reach + anklePeg - 0.001f));
-            Vector3 ankle = BendPoint(hip, target, anklePosition, anklePeg, forward);
+            float hipToAnkle = Mathf.Clamp(Mathf.Max(
+                legLength * 0.76f, reach - footLength + 0.012f),
+                Mathf.Max(Mathf.Abs(thigh - shin) + 0.001f, Mathf.Abs(reach - footLength) + 0.001f),
+                Mathf.Min(legLength - 0.001f, reach + footLength - 0.001f));
+            Vector3 ankle = BendPoint(hip, target, hipToAnkle, footLength, forward);
             Vector3 knee = BendPoint(hip, ankle, thigh, shin,
                 Vector3.Lerp(-forward, Vector3.down, tuck));
             leg.upper.rotation = Quaternion.FromToRotation(leg.middle.position - hip, knee - hip) * leg.upper.rotation;
@@ -931,13 +931,13 @@ namespace RaccoonHeist
                 2f * squashedThigh * shin * Mathf.Cos(kneeAngle));
         }
 
-        private static Vector3 BendPoint(Vector3 start, Vector3 end, float first, float second, Vector3 forward)
+        private static Vector3 BendPoint(Vector3 start, Vector3 end, float first, float second, Vector3 hint)
         {
             var axis = (end - start).normalized;
             float distance = Vector3.Distance(start, end);
             // The bend goes towards the hint direction; a hint parallel to the axis normalises to
             // zero and gives no sideways bend.
-            var tangent = Vector3.ProjectOnPlane(forward, axis).normalized;
+            var tangent = Vector3.ProjectOnPlane(hint, axis).normalized;
             // Law of cosines: the distance along the start-end axis to the foot of the bend point.
             // With lengths 3 and 4 spanning 5, along is (9 - 16 + 25) / 10 = 1.8 and height is
             // 2.4.
@@ -986,9 +986,9 @@ namespace RaccoonHeist
             for (int i = 0; i < 10; i++)
             {
                 float candidate = (lower + upper) * 0.5f;
-                Vector3 plantedJaw = Jaw.localPosition +
+                Vector3 bitePoint = Jaw.localPosition +
                     ClosedJawRotation * Quaternion.Euler(-candidate, 0f, 0f) * anchor;
-                float currentThickness = Vector3.Dot(socket - plantedJaw, opening) * perpendicularMetres;
+                float currentThickness = Vector3.Dot(socket - bitePoint, opening) * perpendicularMetres;
                 // Thickness is assumed to grow with the opening angle; a thicker item pushes the
                 // search towards a wider jaw.
                 if (currentThickness < thickness) lower = candidate; else upper = candidate;

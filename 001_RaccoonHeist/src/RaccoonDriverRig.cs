@@ -96,7 +96,7 @@ namespace RaccoonHeist
             var brace = Gesture(cycle, 7f, 10f);
             var growl = Gesture(cycle, 11f, 14.5f);
             var startle = Gesture(cycle, 15.3f, 16.5f);
-            var cheekyTail = Gesture(cycle, 16.5f, 17.1f);
+            var cheekyTilt = Gesture(cycle, 16.5f, 17.1f);
             // Engine strength reaches 1 at speed 5 either way, e.g. speed 2.5 gives 0.5.
             var engine = Mathf.Clamp01(Mathf.Abs(speed) / 5f);
             var engineShake = Mathf.Sin(time * 9f) * growl * (0.35f + engine * 0.65f);
@@ -105,18 +105,18 @@ namespace RaccoonHeist
 
             Offset(spine, new Vector3(Mathf.Clamp(acceleration * 0.12f, -2f, 2f) + breath, 0f, steeringLean + engineShake * 2f));
 
-            // Only reversing turns the head; at speed -2 or lower it looks back the full 38
+            // Reversing turns the head back; at speed -2 or lower it looks back the full 38
             // degrees.
             var reversePeek = Mathf.Clamp01(-speed / 2f) * 38f;
             var neckTurn = steering * 0.28f - nod * 32f + brace * 28f + reversePeek;
-            var neckTilt = engineShake * 7f - startle * 7f + cheekyTail * 24f;
+            var neckTilt = engineShake * 7f - startle * 7f + cheekyTilt * 24f;
             Offset(head, new Vector3(
                 neckTilt,
                 Mathf.Clamp(neckTurn, -42f, 48f),
                 nod * -7f + brace * 6f + engineShake * 3f));
-            jaw.localRotation *= Quaternion.Euler(-12f * startle - 5f * cheekyTail, 0f, 0f);
+            jaw.localRotation *= Quaternion.Euler(-12f * startle - 5f * cheekyTilt, 0f, 0f);
 
-            var earTwitch = Mathf.Sin(time * 24f) * Gesture(cycle, 5.5f, 6.1f) + cheekyTail;
+            var earTwitch = Mathf.Sin(time * 24f) * Gesture(cycle, 5.5f, 6.1f) + cheekyTilt;
             leftEar.localRotation *= Quaternion.Euler(earTwitch * 12f, 0f, -earTwitch * 7f);
             rightEar.localRotation *= Quaternion.Euler(earTwitch * 9f, 0f, earTwitch * 7f);
 

@@ -228,19 +228,19 @@ namespace RaccoonHeist
                 int side = state.DoorSide;
                 if (!boarding) { PresentExit(state, outside, side, progress); return; }
                 // Boarding path in unmapped vehicle space: the raccoon settles beside the door at
-                // outside to siting (0 to 0.14), waits while the door opens (0.14 to 0.27), then
+                // outside to waitPoint (0 to 0.14), waits while the door opens (0.14 to 0.27), then
                 // walks to entered (0.27 to 0.37) and climbs in along bodyPath.
-                var siting = new Vector3(side * 1.95f, outside.y, -0.65f);
+                var waitPoint = new Vector3(side * 1.95f, outside.y, -0.65f);
                 var entered = new Vector3(side * 1.4f, outside.y, 0.02f);
                 var turned = Quaternion.Euler(0f, -side * 90f, 0f);
                 // DoorSide 1 goes to the rear seat. That path finishes at 0.7 and then hops across
                 // the mirrored seat position in the last stretch, 0.7 to 0.9.
                 bool rearSeat = side == 1;
-                const float opening = 0.37f;
+                const float climbStart = 0.37f;
                 // Climbing fraction. For example, on the front seat a progress of 0.635 gives
                 // InverseLerp(0.37, 0.9, 0.635) = 0.5.
-                float seated = Mathf.InverseLerp(opening, rearSeat ? 0.7f : 0.9f, progress);
-                float seatRecovery = rearSeat ? Smooth(0.84f, 1f, progress) : Smooth(0.64f, 1f, seated);
+                float climb = Mathf.InverseLerp(climbStart, rearSeat ? 0.7f : 0.9f, progress);
+                float seatRecovery = rearSeat ? Smooth(0.84f, 1f, progress) : Smooth(0.64f, 1f, climb);
                 for (int i = 0; i < bones.Length; i++)
                 {
                     bones[i].localRotation = Quaternion.Slerp(idleRotations[i], seatedRotations[i], seatRecovery);
@@ -248,11 +248,11 @@ namespace RaccoonHeist
                 }
                 Vector3 position;
                 Quaternion rotation;
-                if (progress < opening)
+                if (progress < climbStart)
                 {
                     bool settling = progress < 0.14f;
-                    Vector3 walkStart = settling ? outside : siting, walkEnd = settling ? siting : entered;
-                    float walk = settling ? Smooth(0f, 0.14f, progress) : WalkingProgress(0.27f, opening, progress);
+                    Vector3 walkStart = settling ? outside : waitPoint, walkEnd = settling ? waitPoint : entered;
+                    float walk = settling ? Smooth(0f, 0.14f, progress) : WalkingProgress(0.27f, climbStart, progress);
                     position = Vector3.Lerp(walkStart, walkEnd, walk);
                     var forward = Vector3.ProjectOnPlane(walkEnd - walkStart, Vector3.up);
                     // LookRotation needs a non-zero direction, so a degenerate walk falls back to
@@ -297,81 +297,81 @@ namespace RaccoonHeist
                     // The rear seat is reached by first landing on the mirrored home x; the
                     // crossover hop after 0.7 then brings the body to the real home position.
                     bodyPath[5] = rearSeat ? new Vector3(-homePosition.x, homePosition.y, homePosition.z) : homePosition;
-                    position = BodyPosition(seated);
-                    rotation = Quaternion.Slerp(turned, homeRotation, Smooth(0.62f, 0.94f, seated))
-                        * Quaternion.Euler(-18f * Smooth(0f, 0.22f, seated) * (1f - Smooth(0.45f, 0.73f, seated)), 0f, 0f);
+                    position = BodyPosition(climb);
+                    rotation = Quaternion.Slerp(turned, homeRotation, Smooth(0.62f, 0.94f, climb))
+                        * Quaternion.Euler(-18f * Smooth(0f, 0.22f, climb) * (1f - Smooth(0.45f, 0.73f, climb)), 0f, 0f);
                 }
                 if (rearSeat && progress >= 0.7f)
                 {
-                    float half = Mathf.InverseLerp(0.7f, 0.9f, progress);
+                    float hop = Mathf.InverseLerp(0.7f, 0.9f, progress);
                     // The hop to the rear seat goes through x = 0.08 in two eased halves and dips
                     // as much as 0.1 at the midpoint.
-                    float bodyX = half < 0.5f
-                        ? Mathf.Lerp(-homePosition.x, 0.08f, Smooth(0f, 0.5f, half))
-                        : Mathf.Lerp(0.08f, homePosition.x, Smooth(0.5f, 1f, half));
-                    position = new Vector3(bodyX, homePosition.y - Mathf.Sin(half * Mathf.PI) * 0.1f, homePosition.z);
+                    float bodyX = hop < 0.5f
+                        ? Mathf.Lerp(-homePosition.x, 0.08f, Smooth(0f, 0.5f, hop))
+                        : Mathf.Lerp(0.08f, homePosition.x, Smooth(0.5f, 1f, hop));
+                    position = new Vector3(bodyX, homePosition.y - Mathf.Sin(hop * Mathf.PI) * 0.1f, homePosition.z);
                     rotation = homeRotation;
                 }
                 SetRoot(position, rotation);
                 // The outside character is drawn at scale 2; the rider shrinks to its seated scale
                 // while climbing.
-                DriverRoot.localScale = Vector3.Lerp(Vector3.one * 2f, homeScale, Smooth(0.22f, 0.88f, seated));
-                if (progress < opening) return;
-                AddLife(seated, Smooth(0f, 0.12f, seated) * (1f - seatRecovery), side, false);
+                DriverRoot.localScale = Vector3.Lerp(Vector3.one * 2f, homeScale, Smooth(0.22f, 0.88f, climb));
+                if (progress < climbStart) return;
+                AddLife(climb, Smooth(0f, 0.12f, climb) * (1f - seatRecovery), side, false);
 
                 for (int i = 0; i < 4; i++)
                 {
-                    bool front = i < 2, right = i % 2 == 0;
+                    bool front = i < 2, left = i % 2 == 0;
                     // Paw start positions are the idle foot offsets placed at the entered spot
                     // facing the door, doubled to match the outside scale of 2.
                     var preAnchor = entered + turned * (idleFeet[i] * 2f);
-                    var midAnchor = new Vector3(side * (front ? 0.87f : 0.93f), front ? 0.365f : 0.38f, 0.04f + (right ? -side : side) * 0.1f);
-                    var nativeAnchor = new Vector3(side * 0.7f, 0.57f, 0.05f + (right ? -side : side) * 0.11f);
+                    var midAnchor = new Vector3(side * (front ? 0.87f : 0.93f), front ? 0.365f : 0.38f, 0.04f + (left ? -side : side) * 0.1f);
+                    var nativeAnchor = new Vector3(side * 0.7f, 0.57f, 0.05f + (left ? -side : side) * 0.11f);
                     var settled = rearSeat ? PassengerPaw(i) : seatedFeet[i];
                     var settledRotation = rearSeat ? homeRotation * idleFootRotations[i] : seatedFootRotations[i];
                     var solveRotation = turned * idleFootRotations[i];
                     Vector3 target;
                     if (front)
                     {
-                        // Right paws lead and left paws lag by about 0.1, so the paws step one
+                        // Left paws lead and right paws lag by about 0.1, so the paws step one
                         // after another instead of together.
-                        float preStart = right ? 0f : 0.09f;
-                        float preEnd = right ? 0.17f : 0.25f;
-                        target = Step(preAnchor, midAnchor, preStart, preEnd, seated, 0.06f);
-                        if (seated >= preEnd) target = Step(midAnchor, nativeAnchor, right ? 0.18f : 0.28f, right ? 0.36f : 0.46f, seated, 0.055f);
-                        float generalStart = right ? 0.6f : 0.67f;
-                        if (seated >= generalStart)
+                        float preStart = left ? 0f : 0.09f;
+                        float preEnd = left ? 0.17f : 0.25f;
+                        target = Step(preAnchor, midAnchor, preStart, preEnd, climb, 0.06f);
+                        if (climb >= preEnd) target = Step(midAnchor, nativeAnchor, left ? 0.18f : 0.28f, left ? 0.36f : 0.46f, climb, 0.055f);
+                        float settleStart = left ? 0.6f : 0.67f;
+                        if (climb >= settleStart)
                         {
-                            target = Step(nativeAnchor, settled, generalStart, right ? 0.94f : 1f, seated, 0.04f);
-                            solveRotation = Quaternion.Slerp(solveRotation, settledRotation, Smooth(generalStart, right ? 0.94f : 1f, seated));
+                            target = Step(nativeAnchor, settled, settleStart, left ? 0.94f : 1f, climb, 0.04f);
+                            solveRotation = Quaternion.Slerp(solveRotation, settledRotation, Smooth(settleStart, left ? 0.94f : 1f, climb));
                         }
                     }
                     else
                     {
-                        float riseStart = right ? 0.26f : 0.36f;
-                        float descentStart = right ? 0.51f : 0.59f;
-                        target = Step(preAnchor, midAnchor, riseStart, descentStart, seated, 0.09f);
-                        float plantStart = right ? 0.55f : 0.64f;
-                        float plantEnd = right ? 0.79f : 0.88f;
-                        if (seated >= descentStart) target = Step(midAnchor, settled, plantStart, plantEnd, seated, 0.07f);
-                        solveRotation = Quaternion.Slerp(solveRotation, settledRotation, Smooth(plantStart, plantEnd, seated));
+                        float riseStart = left ? 0.26f : 0.36f;
+                        float descentStart = left ? 0.51f : 0.59f;
+                        target = Step(preAnchor, midAnchor, riseStart, descentStart, climb, 0.09f);
+                        float plantStart = left ? 0.55f : 0.64f;
+                        float plantEnd = left ? 0.79f : 0.88f;
+                        if (climb >= descentStart) target = Step(midAnchor, settled, plantStart, plantEnd, climb, 0.07f);
+                        solveRotation = Quaternion.Slerp(solveRotation, settledRotation, Smooth(plantStart, plantEnd, climb));
                     }
                     if (rearSeat && progress >= 0.7f)
                     {
-                        float half = Mathf.InverseLerp(0.7f, 0.9f, progress);
-                        // Paw order for the rear-seat hop is front right, rear right, front left,
-                        // rear left, with each lift staggered by 0.1.
+                        float hop = Mathf.InverseLerp(0.7f, 0.9f, progress);
+                        // Paw order for the rear-seat hop is front left, rear left, front right,
+                        // rear right, with each lift staggered by 0.1.
                         float start = i == 0 ? 0f : i == 2 ? 0.1f : i == 1 ? 0.2f : 0.3f;
                         float peak = i == 0 ? 0.45f : i == 2 ? 0.52f : i == 1 ? 0.65f : 0.75f;
-                        var jump = new Vector3(right ? 0f : 0.18f, front ? 0.6f : 0.565f, front ? 0.27f : 0.04f);
-                        var port = front ? new Vector3(right ? -0.54f : -0.386f, 0.57f, 0.27f) : seatedFeet[i];
-                        target = Step(PassengerPaw(i), jump, start, start + 0.25f, half, 0.065f);
-                        if (half >= start + 0.25f) target = Step(jump, port, peak, peak + 0.25f, half, 0.065f);
+                        var jump = new Vector3(left ? 0f : 0.18f, front ? 0.6f : 0.565f, front ? 0.27f : 0.04f);
+                        var port = front ? new Vector3(left ? -0.54f : -0.386f, 0.57f, 0.27f) : seatedFeet[i];
+                        target = Step(PassengerPaw(i), jump, start, start + 0.25f, hop, 0.065f);
+                        if (hop >= start + 0.25f) target = Step(jump, port, peak, peak + 0.25f, hop, 0.065f);
                         solveRotation = homeRotation * idleFootRotations[i];
-                        if (front && progress >= (right ? 0.85f : 0.88f))
+                        if (front && progress >= (left ? 0.85f : 0.88f))
                         {
-                            float seatStart = right ? 0.85f : 0.88f;
-                            float seatEnd = right ? 0.98f : 1f;
+                            float seatStart = left ? 0.85f : 0.88f;
+                            float seatEnd = left ? 0.98f : 1f;
                             target = Step(port, seatedFeet[i], seatStart, seatEnd, progress, 0.035f);
                             solveRotation = Quaternion.Slerp(solveRotation, seatedFootRotations[i], Smooth(seatStart, seatEnd, progress));
                         }
@@ -379,9 +379,9 @@ namespace RaccoonHeist
                     }
                     // IK fades in over the first 8% of climbing and out at the end, so the seated
                     // animation takes over the paws once the rider is in the seat.
-                    float weight = rearSeat ? Smooth(0.97f, 1f, progress) : Smooth(0.91f, 1f, seated);
+                    float weight = rearSeat ? Smooth(0.97f, 1f, progress) : Smooth(0.91f, 1f, climb);
                     Plant(Limbs[i], parent.TransformPoint(Map(target)), parent.rotation * solveRotation,
-                        Smooth(0f, 0.08f, seated) * (1f - weight));
+                        Smooth(0f, 0.08f, climb) * (1f - weight));
                 }
             }
         }
@@ -398,8 +398,7 @@ namespace RaccoonHeist
             var turned = Quaternion.Euler(0f, side * 90f, 0f);
             var rise = new Vector3(rear ? homePosition.x : -0.54f, homePosition.y, 0.04f);
             var cross = new Vector3(side * 0.54f, homePosition.y, 0.04f);
-            var thresholdLand = new Vector3(side * 1.58f, outside.y, 0.04f);
-            var threshold = thresholdLand;
+            var threshold = new Vector3(side * 1.58f, outside.y, 0.04f);
             // The timing is rescaled so the rise always takes the front seat's 0.38 of moveT. For
             // example, on the rear seat t = 0.27 gives moveT = 0.38.
             float moveT = t * 0.38f / riseEnd;
@@ -459,17 +458,17 @@ namespace RaccoonHeist
             Offset(Head, new Vector3(0, side * 24f * Smooth(0, 0.08f, moveT) * (1f - rise01), 0));
             for (int i = 0; i < 4; i++)
             {
-                bool front = i < 2, right = i % 2 == 0;
+                bool front = i < 2, left = i % 2 == 0;
                 // The front paws first move to a flat 0.57 or 0.55 shelf height near the seat, and
                 // then step to the side of the rising body.
                 var home = homePosition + homeRotation * (idleFeet[i] * homeScale.x);
                 home.y = front ? 0.57f : 0.55f;
                 var rearSeat = ExitSeatPaw(i, rise, turned);
                 var passengerSeat = ExitSeatPaw(i, cross, turned);
-                float seatingStart = right ? 0f : 0.035f;
-                float seatingEnd = right ? 0.16f : 0.2f;
-                float leavingStart = front ? right ? 0.16f : 0.2f : right ? 0.08f : 0.15f;
-                float leavingEnd = front ? right ? 0.33f : 0.38f : right ? 0.29f : 0.35f;
+                float seatingStart = left ? 0f : 0.035f;
+                float seatingEnd = left ? 0.16f : 0.2f;
+                float leavingStart = front ? left ? 0.16f : 0.2f : left ? 0.08f : 0.15f;
+                float leavingEnd = front ? left ? 0.33f : 0.38f : left ? 0.29f : 0.35f;
                 var target = front
                     ? Step(seatedFeet[i], home, seatingStart, seatingEnd, moveT, 0.035f)
                     : seatedFeet[i];
@@ -485,20 +484,20 @@ namespace RaccoonHeist
                 if (rear && t >= riseEnd)
                 {
                     var collar = new Vector3(front ? 0.18f : 0f, front ? 0.6f : 0.565f, rearSeat.z);
-                    float bridgeStart = front ? right ? 0f : 0.12f : right ? 0.2f : 0.3f;
-                    float bridgeEnd = front ? right ? 0.42f : 0.54f : right ? 0.61f : 0.7f;
+                    float bridgeStart = front ? left ? 0f : 0.12f : left ? 0.2f : 0.3f;
+                    float bridgeEnd = front ? left ? 0.42f : 0.54f : left ? 0.61f : 0.7f;
                     target = Step(rearSeat, collar, bridgeStart, bridgeStart + 0.3f, cross01, 0.055f);
                     if (cross01 >= bridgeStart + 0.3f) target = Step(collar, passengerSeat, bridgeEnd, bridgeEnd + 0.3f, cross01, 0.055f);
                     solveRotation = turned * idleFootRotations[i];
                 }
                 if (t >= crossEnd)
                 {
-                    var half = new Vector3(side * 0.94f, 0.37f, 0.04f + (right ? side : -side) * 0.085f);
+                    var half = new Vector3(side * 0.94f, 0.37f, 0.04f + (left ? side : -side) * 0.085f);
                     var thresholdStep = threshold + turned * (idleFeet[i] * 2f);
-                    float halfStart = front ? right ? 0f : 0.12f : right ? 0.23f : 0.34f;
-                    float halfPeak = front ? right ? 0.24f : 0.36f : right ? 0.52f : 0.63f;
-                    float stepStart = front ? right ? 0.31f : 0.43f : right ? 0.57f : 0.67f;
-                    float stepEnd = front ? right ? 0.67f : 0.79f : right ? 0.9f : 1f;
+                    float halfStart = front ? left ? 0f : 0.12f : left ? 0.23f : 0.34f;
+                    float halfPeak = front ? left ? 0.24f : 0.36f : left ? 0.52f : 0.63f;
+                    float stepStart = front ? left ? 0.31f : 0.43f : left ? 0.57f : 0.67f;
+                    float stepEnd = front ? left ? 0.67f : 0.79f : left ? 0.9f : 1f;
                     target = Step(passengerSeat, half, halfStart, halfPeak, descent01, 0.055f);
                     if (descent01 >= halfPeak) target = Step(half, thresholdStep, stepStart, stepEnd, descent01, 0.055f);
                     solveRotation = turned * idleFootRotations[i];
