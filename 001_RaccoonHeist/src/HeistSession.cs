@@ -64,7 +64,7 @@ namespace RaccoonHeist {
         ComicGui comicGui;
 
         void Awake() {
-            // Quantum callbacks keep advancing while the host or this client is stopped; otherwise
+            // Quantum callbacks keep advancing while this window is in the background; otherwise
             // a server waiting for a player (or a background map check) turns arriving input into a burst.
             Application.runInBackground = true;
             nickname = PlayerPrefs.GetString("Heist.Nickname", "Raccoon");

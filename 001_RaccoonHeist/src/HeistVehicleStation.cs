@@ -62,7 +62,7 @@ public sealed class HeistVehicleStation:MonoBehaviour {
     bool gamepadOnly=Gamepad.current!=null && Keyboard.current==null;
     GUI.Label(new Rect(left+12,top+65,width-24,26),gamepadOnly?"D-PAD LEFT / RIGHT   CYCLE       X   SPAWN":"[ / ]   CYCLE VEHICLE       E   SPAWN",controls);
     // Feedback 0 and any unknown value fall back to the replacement warning.
-    string status=state.Feedback==2?"Step away from the test vehicle; everyone must exit first.":state.Feedback==3?"Spawn space blocked. Clear the marked bay, then press E again.":state.Feedback==1?"Vehicle ready in the marked bay. Walk over and press E to enter.":"Spawning replaces the previous test vehicle.";
+    string status=state.Feedback==HeistVehicleStations.Occupied?"Step away from the test vehicle; everyone must exit first.":state.Feedback==HeistVehicleStations.PadBlocked?"Spawn space blocked. Clear the marked bay, then press E again.":state.Feedback==HeistVehicleStations.Spawned?"Vehicle ready in the marked bay. Walk over and press E to enter.":"Spawning replaces the previous test vehicle.";
     GUI.Label(new Rect(left+10,top+100,width-20,24),status,detail);
     // The matrix is restored so later OnGUI calls are not scaled.
     GUI.matrix=savedMatrix;

@@ -508,7 +508,7 @@ namespace RaccoonHeist {
 				Fill(new Rect(x + 18, y + 108, 194, 4), new Color(.18f, .21f, .25f)); Fill(new Rect(x + 18, y + 108, 194 * rpm / 6500, 4), Accent);
 				string controls = state.Handbraking ? "HANDBRAKE" : "W  ACCELERATE   ·   HOLD S  BRAKE / REVERSE"; ComicGui.Panel(new Rect(w / 2 - 326, h - 92, 652, 82), Panel, true);
 				GUI.Label(new Rect(w / 2 - 250, h - 56, 500, 25), controls, smallStyle); GUI.Label(new Rect(w / 2 - 320, h - 34, 640, 20), "A / D  STEER   ·   SPACE  HANDBRAKE" + (config.HasWindows ? "   ·   O  " + (state.WindowsOpen ? "CLOSE WINDOWS" : "OPEN WINDOWS") : ""), smallStyle);
-				string prompt = state.TransferPhase == 1 ? "CLIMBING IN…" : state.TransferPhase == 2 ? "CLIMBING OUT…" : velocity.magnitude <= config.ExitMaxSpeed.AsFloat ? (config.WalkableInterior ? "[ E ]  LEAVE DRIVER'S SEAT" : "[ E ]  EXIT VEHICLE") : "BRAKE TO EXIT";
+				string prompt = state.TransferPhase == HeistVehicles.Entering ? "CLIMBING IN…" : state.TransferPhase == HeistVehicles.Exiting ? "CLIMBING OUT…" : velocity.magnitude <= config.ExitMaxSpeed.AsFloat ? (config.WalkableInterior ? "[ E ]  LEAVE DRIVER'S SEAT" : "[ E ]  EXIT VEHICLE") : "BRAKE TO EXIT";
 				GUI.Label(new Rect(w / 2 - 250, h - 87, 500, 28), prompt, promptStyle);
 			}
 			GUI.matrix = oldMatrix;

@@ -144,7 +144,7 @@ namespace RaccoonHeist
             JumpAnticipatedThisFrame = LandedThisFrame = JumpedThisFrame = false;
             landingRecovery = Mathf.Max(0f, landingRecovery - dt);
             bool groundedBefore = IsGrounded;
-            var fallSpeedBefore = verticalVelocity;
+            var verticalVelocityBefore = verticalVelocity;
             FollowPlatform(dt);
             var position = capsule.transform.position;
             var hadSupport = ProbeGround(groundSnap, out var support);
@@ -256,7 +256,7 @@ namespace RaccoonHeist
             bool landed = !JumpedThisFrame && verticalVelocity <= 0f && foundGround && IsWalkable(landing.normal) && ((flags & CollisionFlags.Below) != 0 || landing.distance <= 0.09f);
             // Landing recovery grows with impact speed: 5 m/s gives 0.1 s and 11 m/s gives 0.25 s,
             // but never less than the jump profile's value. At 8 m/s it is 0.175 s.
-            if (landed) { IsGrounded = true; GroundNormal = landing.normal; lastGrounded = Time.time; verticalVelocity = -2f; if (!groundedBefore) { LandedThisFrame = true; LandingSpeed = Mathf.Max(0f, -fallSpeedBefore); landingRecovery = Mathf.Max(activeJump.landingRecovery, Mathf.Lerp(.1f, .25f, Mathf.InverseLerp(5f, 11f, LandingSpeed))); } SetPlatform(landing.collider); }
+            if (landed) { IsGrounded = true; GroundNormal = landing.normal; lastGrounded = Time.time; verticalVelocity = -2f; if (!groundedBefore) { LandedThisFrame = true; LandingSpeed = Mathf.Max(0f, -verticalVelocityBefore); landingRecovery = Mathf.Max(activeJump.landingRecovery, Mathf.Lerp(.1f, .25f, Mathf.InverseLerp(5f, 11f, LandingSpeed))); } SetPlatform(landing.collider); }
             else { IsGrounded = false; platform = null; surfaceMotion = null; if (groundedBefore && !JumpedThisFrame) { airSpeedLimit = Mathf.Max(walkSpeed, desiredVelocity.magnitude); JumpTravel = Mathf.InverseLerp(0.3f, 3.2f, desiredVelocity.magnitude); } }
             LandingApproach = 0f;
             if (!IsGrounded && verticalVelocity < 0f && ProbeGround(1.5f, out var approach, Vector3.ClampMagnitude(desiredVelocity * 0.08f, 0.3f)) && IsWalkable(approach.normal)) LandingApproach = 1f - Mathf.InverseLerp(.04f, .5f, Mathf.Max(0f, approach.distance - .08f));

@@ -374,8 +374,8 @@ namespace RaccoonHeist {
                 if (tail[i] == null) continue;
                 // Idle wave travels down the tail, with each bone 0.65 rad behind the previous
                 // one. It is suppressed fully at full squeeze.
-                float lag = Mathf.Sin(Time.time * 2.1f - i * .65f) * 1.2f * (1f - squeeze);
-                tail[i].rotation = Quaternion.AngleAxis((tailLag + lag) * (.3f + i * .12f), transform.up) * tail[i].rotation;
+                float wave = Mathf.Sin(Time.time * 2.1f - i * .65f) * 1.2f * (1f - squeeze);
+                tail[i].rotation = Quaternion.AngleAxis((tailLag + wave) * (.3f + i * .12f), transform.up) * tail[i].rotation;
             }
         }
 

@@ -150,7 +150,7 @@ namespace RaccoonHeist
                 var walkerRig = walker != null ? walker.GetComponent<RaccoonCarryRig>() : null;
                 // A raccoon boarding while standing upright from carrying cargo starts from the
                 // idle pose instead of its carry pose.
-                bool uprightFromCargo = state.TransferPhase == 1 && walkerRig != null && walkerRig.IsUpright;
+                bool uprightFromCargo = state.TransferPhase == HeistVehicles.Entering && walkerRig != null && walkerRig.IsUpright;
                 for (int i = 0; i < bones.Length; i++)
                 {
                     var source = walkingBones != null && walkingBones.Length == bones.Length ? walkingBones[i] : bones[i];
@@ -161,7 +161,7 @@ namespace RaccoonHeist
             // The quantum clock is immediate; the view eases toward it without
             // exceeding the simulated travel fraction.
             progress = Mathf.Lerp(progress, t, 1f - Mathf.Exp(-35f * dt));
-            bool boarding = state.TransferPhase == 1;
+            bool boarding = state.TransferPhase == HeistVehicles.Entering;
 
             bool steps = Config != null && Config.UsesSteps;
             // Door opening curves: while boarding the door opens at 0.14 to 0.27 and closes over
@@ -534,7 +534,7 @@ namespace RaccoonHeist
             // rider travels directly from the transfer point into its seat.
             var parent = DriverRoot.parent;
             // Exiting plays the walkable-interior path in reverse.
-            float p = state.TransferPhase == 1 ? progress : 1f - progress;
+            float p = state.TransferPhase == HeistVehicles.Entering ? progress : 1f - progress;
             float travel = Smooth(0f, 1f, p);
             float snap = Smooth(0.48f, 0.96f, p);
             var approach = Quaternion.Inverse(parent.rotation) * state.TransferRotation.ToUnityQuaternion();
@@ -558,13 +558,13 @@ namespace RaccoonHeist
                 var rotation = Quaternion.Slerp(approach * idleFootRotations[i], seatedFootRotations[i], snap);
                 Plant(Limbs[i], parent.TransformPoint(Map(target)), parent.rotation * rotation, 1f);
             }
-            AddLife(p, 1f - snap, 1, state.TransferPhase == 2);
+            AddLife(p, 1f - snap, 1, state.TransferPhase == HeistVehicles.Exiting);
         }
 
         void PresentSteps(HeistVehicle state, Vector3 outside, float progress)
         {
             var parent = DriverRoot.parent;
-            float p = state.TransferPhase == 1 ? progress : 1f - progress;
+            float p = state.TransferPhase == HeistVehicles.Entering ? progress : 1f - progress;
             int side = state.DoorSide;
             // Only steps[0], [1] and [4] are read: the spot before the step, the front step and
             // the back step.
